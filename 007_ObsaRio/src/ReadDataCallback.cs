@@ -1,0 +1,7 @@
+using System.Timers;
+using System.IO.Ports;
+using System.CodeDom;
+
+namespace ObsaRio
+{
+}

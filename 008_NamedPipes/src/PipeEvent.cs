@@ -1,0 +1,8 @@
+namespace NamedPipes
+{
+    public enum PipeEvent
+    {
+        OpenUpdater = 1,
+        DisconnectPipe = 2
+    }
+}

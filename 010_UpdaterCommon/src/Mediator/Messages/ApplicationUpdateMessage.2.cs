@@ -1,0 +1,32 @@
+namespace Updater.Common.Mediator.Messages
+{
+    public class ApplicationUpdateMessage: IMediatorMessage
+    {
+        /// <summary>
+        /// Optional message sent with the update.
+        /// </summary>
+        public string Message { get; private set; }
+
+        /// <summary>
+        /// True is a critical update.
+        /// </summary>
+        public bool IsCritical { get; private set; }
+
+        /// <summary>
+        /// The version offered by the update.
+        /// </summary>
+        public Utils.Version Version { get; private set; }
+        /// <summary>
+        /// Defaults to true; pass false to deliver the update without a notification.
+        /// </summary>
+        public bool ShowNotification { get; private set; }
+
+        public ApplicationUpdateMessage(Utils.Version version, string message, bool isCritical, bool showNotification = true)
+        {
+            Version = version;
+            Message = message;
+            IsCritical = isCritical;
+            ShowNotification = showNotification;
+        }
+    }
+}

@@ -1,0 +1,21 @@
+namespace VelreRia
+{
+    /// <summary>
+    /// Stored values depend on these member positions, so new members go at the end.
+    /// </summary>
+    public enum ModeType
+    {
+        Unknown,
+        USB_8670,
+        DFU_8670,
+        HID_8670,
+        HID_8670_Prompt,
+        USB_DFU_8670,
+        USB_DFU_8670_Prompt,
+        HID_8670_Custom_Commands,
+        USB_DFU_8670_Custom_Commands,
+        HID_5126_Custom_Commands,
+        USB_DFU_5126_Custom_Commands,
+        HID_AIROHA_1585
+    }
+}
