@@ -2,7 +2,7 @@ using System;
 using System.Configuration;
 using System.Linq;
 using System.Windows;
-using Logger;
+using RenriVel;
 using Updater.Common;
 using Updater.Properties;
 

@@ -10,7 +10,7 @@ using System.Configuration;
 using System.Linq;
 using System.Windows;
 
-using Logger;
+using RenriVel;
 using Updater.Common;
 using Updater.Properties;
 

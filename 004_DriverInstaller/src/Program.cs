@@ -6,7 +6,7 @@
  * code and every callback code is 0; otherwise the first nonzero code becomes the exit code.
  */
 using System;
-using Logger;
+using RenriVel;
 using System.Threading.Tasks;
 using ObsaRio;
 
@@ -35,7 +35,7 @@ namespace DriverInstaller
                 initTCS = new TaskCompletionSource<int>();
                 initDbTCS = new TaskCompletionSource<bool>();
 
-                var ret = GNAUpdaterApi.Initialize(SdkInitializeHandler,
+                var ret = ELLEVIOUpdaterApi.Initialize(SdkInitializeHandler,
                       context: _context,
                       dataSourceMode: GNAEnums.SdkDataSourceMode.Local,
                       numParallelDownloads: 3,
@@ -67,7 +67,7 @@ namespace DriverInstaller
                
                 // Created before InstallDrivers so that SdkInstallDriversHandler can complete it.
                 installTCS = new TaskCompletionSource<int>();
-                ret = GNAUpdaterApi.Instance.InstallDrivers(SdkInstallDriversHandler, _context);
+                ret = ELLEVIOUpdaterApi.Instance.InstallDrivers(SdkInstallDriversHandler, _context);
                 if (ret != 0)
                 {
                     LogWriter.Error($"Failed to initialize SDK API, return code is {ret}");
@@ -92,7 +92,7 @@ namespace DriverInstaller
             }
         }
 
-        private static void SdkInitializeHandler(int resultCode, GNAUpdaterApi api, ulong context)
+        private static void SdkInitializeHandler(int resultCode, ELLEVIOUpdaterApi api, ulong context)
         {
             try
             {
@@ -102,7 +102,7 @@ namespace DriverInstaller
                 {
                     // Subscribes to the database event before initTCS completes, so the handler is
                     // in place by the time Main starts waiting on initDbTCS.
-                    GNAUpdaterApi.Instance.SubscribeEvents(
+                    ELLEVIOUpdaterApi.Instance.SubscribeEvents(
                             null,
                             null,
                             null,

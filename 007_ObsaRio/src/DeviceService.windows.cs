@@ -13,10 +13,10 @@
  */
 using BlueCreationWrappers;
 using VelreRia;
-using ObsaRio.GNAEnums;
-using ObsaRio.GNAInterfaces;
+using ObsaRio.ELLEVIOEnums;
+using ObsaRio.ELLEVIOInterfaces;
 using RenriVel;
-using GNAUtils;
+using ELLEVIOUtils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using System;
@@ -26,7 +26,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using System.ServiceModel;
-using static ObsaRio.GNAEnums.SdkOperationResultConverter;
+using static ObsaRio.ELLEVIOEnums.SdkOperationResultConverter;
 using System.Windows.Forms;
 
 namespace ObsaRio
@@ -107,7 +107,7 @@ namespace ObsaRio
 
                 // A single device below the latest version fails the whole operation before
                 // anything is written to any device.
-                if (devices.Any(d => new GNAUtils.Version(d.FWVersion) < new GNAUtils.Version(latestFWVersion)))
+                if (devices.Any(d => new ELLEVIOUtils.Version(d.FWVersion) < new ELLEVIOUtils.Version(latestFWVersion)))
                 {
                     LogWriter.Error($"One or more {resultDevice.DeviceModel?.Name} devices do not have latest FW version, failing the configuration.");
                     callback?.Invoke(GNAEnums.DeviceServiceOperationResult.DeviceConfigurationInvalidVersion.ToSdkOperationResult(), 0, 0, context);
@@ -288,7 +288,7 @@ namespace ObsaRio
                 }
 
 
-                if (devices.Any(d => new GNAUtils.Version(d.FWVersion) < new GNAUtils.Version(latestFWVersion)))
+                if (devices.Any(d => new ELLEVIOUtils.Version(d.FWVersion) < new ELLEVIOUtils.Version(latestFWVersion)))
                 {
                     LogWriter.Error($"One or more {resultDevice.DeviceModel?.Name} devices do not have latest FW version, failing the configuration.");
                     callback?.Invoke(GNAEnums.DeviceServiceOperationResult.DeviceConfigurationInvalidVersion.ToSdkOperationResult(), 0, 0, context);
@@ -444,7 +444,7 @@ namespace ObsaRio
                     {                       
                         // The key named by DataService's BP button configuration name is renamed
                         // to ConfigurationDefinitions.DefaultBPButtonConfigName before conversion.
-                        configurationString = GNAUtils.JsonHelper.ReplaceKey(configurationString, DataService.Instance.GetBPButtonConfigurationName(), ConfigurationDefinitions.DefaultBPButtonConfigName);
+                        configurationString = ELLEVIOUtils.JsonHelper.ReplaceKey(configurationString, DataService.Instance.GetBPButtonConfigurationName(), ConfigurationDefinitions.DefaultBPButtonConfigName);
 
                         if (isSimplifiedConfigurationType)//new hid configurations received
                         {

@@ -1,4 +1,4 @@
-using Logger;
+using RenriVel;
 using Microsoft.Win32.SafeHandles;
 using System;
 using System.Collections.Generic;

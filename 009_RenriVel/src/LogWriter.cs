@@ -47,7 +47,7 @@ namespace RenriVel
                 FileName = loggingDir,
                 Layout = layout,
                 ArchiveAboveSize = archiveAboveSize,
-                ArchiveNumbering = ArchiveNumberingMode.DateAndSequence
+                ArchiveSuffixFormat = "_{1:yyyyMMdd}_{0:00}"
             };
 
             var loglvl = getLoggerLevel(loglevel);

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using Ionic.Zip;
-using Utils;
+using ELLEVIOUtils;
 
 namespace Updater.Common
 {

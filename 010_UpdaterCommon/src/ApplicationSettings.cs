@@ -4,8 +4,8 @@ using System.IO;
 using System.Reflection;
 using System.Windows;
 using ObsaRio;
-using Utils;
-using Version = Utils.Version;
+using ELLEVIOUtils;
+using Version = ELLEVIOUtils.Version;
 
 namespace Updater.Common
 {

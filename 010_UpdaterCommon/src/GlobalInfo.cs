@@ -1,4 +1,4 @@
-using Logger;
+using RenriVel;
 using System;
 
 namespace Updater.Common
@@ -32,7 +32,7 @@ namespace Updater.Common
 
         public VelreRia.ProductVersionTypes ProductVersionType = VelreRia.ProductVersionTypes.Production;
 
-        public Utils.Version ProductVersion;
+        public ELLEVIOUtils.Version ProductVersion;
 
         public string ProductName = string.Empty;
 

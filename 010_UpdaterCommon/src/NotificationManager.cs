@@ -6,7 +6,7 @@
  * Windows notification when it asks for one or the window is minimized or hidden. Removal, by
  * timer or by the close command, calls NotifyClosed on the message.
  */
-using Logger;
+using RenriVel;
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
@@ -17,7 +17,7 @@ using System.Windows;
 using Updater.Common;
 using Updater.Common.Mediator;
 using Updater.Common.Mediator.Messages;
-using Utils;
+using ELLEVIOUtils;
 
 namespace Updater.Common
 {

@@ -1,12 +1,12 @@
 using ObsaRio;
-using Logger;
+using RenriVel;
 using Updater.Common.Enums;
 using Messages.Properties;
 using System;
 using System.Threading.Tasks;
 using System.Windows;
 using Updater.Common.Statistics.ServerConnectionTestStatistics;
-using Utils;
+using ELLEVIOUtils;
 using VelreRia;
 
 namespace Updater.Common

@@ -5,7 +5,7 @@
  * its return code. Code 0 sets Available and any other code sets NotAvailable. Optionally, the
  * result and latency are posted as statistics from a pool thread.
  */
-using Logger;
+using RenriVel;
 using System;
 using System.Threading.Tasks;
 using System.Windows;
@@ -59,7 +59,7 @@ namespace Updater.Common
                 serverConnectionTestTCS = new TaskCompletionSource<int>();
 
                 var past = DateTime.Now.Ticks;
-                var result = ObsaRio.GNAUpdaterApi.Instance?.TestServerAccess((rc, ctx) =>
+                var result = ObsaRio.ELLEVIOUpdaterApi.Instance?.TestServerAccess((rc, ctx) =>
                 {
                     serverConnectionTestTCS?.SetResult(rc);
                 }, ulong.MaxValue);
@@ -124,7 +124,7 @@ namespace Updater.Common
                 var availableStr = (result == 0) ? Messages.Properties.Resources.Available : Messages.Properties.Resources.NA;
 
                 ServerConnectionTestStatisticsService.Instance.SendStatistics(new ServerConnectionTestStatisticsItem(version,
-                            Utils.ProductVersionTypeHelper.ResolveString(VelreRia.ProductVersionTypes.Elbetec),
+                            ELLEVIOUtils.ProductVersionTypeHelper.ResolveString(VelreRia.ProductVersionTypes.Elbetec),
                                                                                                                          Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor,
                                                                                                                                                            Environment.Is64BitOperatingSystem, statusStr, availableStr, latency));
             });

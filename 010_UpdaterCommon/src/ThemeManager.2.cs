@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using Microsoft.Win32;
-using static Utils.ThemeHelper;
+using static ELLEVIOUtils.ThemeHelper;
 
 namespace Updater.Common
 {

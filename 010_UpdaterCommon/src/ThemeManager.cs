@@ -13,7 +13,7 @@ using System.Linq;
 
 using System.Windows;
 using Updater.Common.Enums;
-using Utils;
+using ELLEVIOUtils;
 
 namespace Updater.Common
 {

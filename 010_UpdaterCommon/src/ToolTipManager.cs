@@ -1,5 +1,5 @@
 using Hardcodet.Wpf.TaskbarNotification;
-using Logger;
+using RenriVel;
 using System;
 using Updater.Common.Enums;
 

@@ -18,12 +18,12 @@ namespace Helper
     {
         public AboutWindow()
         {
-            Logger.LogWriter.Trace("Entering..");
+            RenriVel.LogWriter.Trace("Entering..");
             InitializeComponent();
             Title = Messages.Language.Instance.GetMessage(Messages.MessageType.UI_NAME_HELPHAKECITY_ABOUT);
 
             LoadDoc();
-            Logger.LogWriter.Trace("Exiting.");
+            RenriVel.LogWriter.Trace("Exiting.");
 
         }
 
@@ -34,7 +34,7 @@ namespace Helper
         /// </summary>
         private void LoadDoc()
         {
-            Logger.LogWriter.Trace("Entering..");
+            RenriVel.LogWriter.Trace("Entering..");
             MemoryStream aboutDocStream = null;
             string readmeContent = "";
 
@@ -47,14 +47,14 @@ namespace Helper
                 var bytes = File.ReadAllBytes(docPath);
                 if (bytes != null)
                 {
-                    Logger.LogWriter.Debug("Load ReadMe from installation folder");
+                    RenriVel.LogWriter.Debug("Load ReadMe from installation folder");
                     aboutDocStream = new MemoryStream(bytes);
                 }
             }
 
             if (aboutDocStream == null)
             {
-                Logger.LogWriter.Debug("Load ReadMeOnline");
+                RenriVel.LogWriter.Debug("Load ReadMeOnline");
                 string culture = Messages.Language.Instance.GetCulture();
                 // Only "en" gets built-in text; any other culture loads an empty string, which
                 // yields a blank document rather than English.
@@ -81,7 +81,7 @@ namespace Helper
 
             HelpTextFlowView.Document = document;
 
-            Logger.LogWriter.Trace("Exiting.");
+            RenriVel.LogWriter.Trace("Exiting.");
         }
 
         private void SubscribeHyperlinkHandlers(FlowDocument flowDocument)

@@ -16,12 +16,12 @@ namespace Helper
     {
         public HelpWindow()
         {
-            Logger.LogWriter.Trace("Entering..");
+            RenriVel.LogWriter.Trace("Entering..");
             InitializeComponent();
             Title = Messages.Language.Instance.GetMessage(Messages.MessageType.UI_NAME_HELP_WINDOW);
 
             LoadDoc();
-            Logger.LogWriter.Trace("Exiting.");
+            RenriVel.LogWriter.Trace("Exiting.");
 
         }
 
@@ -31,7 +31,7 @@ namespace Helper
         /// </summary>
         private void LoadDoc()
         {
-            Logger.LogWriter.Trace("Entering..");
+            RenriVel.LogWriter.Trace("Entering..");
             MemoryStream troubleshootingDocStream = null;
             string troubleshootingContent = "";
 
@@ -44,14 +44,14 @@ namespace Helper
                 var bytes = File.ReadAllBytes(docPath);
                 if (bytes != null)
                 {
-                    Logger.LogWriter.Debug("Load Troubleshooting from installation folder");
+                    RenriVel.LogWriter.Debug("Load Troubleshooting from installation folder");
                     troubleshootingDocStream = new MemoryStream(bytes);
                 }
             }
 
             if (troubleshootingDocStream== null)
             {
-                Logger.LogWriter.Debug("Load TroubleshootingOnline");
+                RenriVel.LogWriter.Debug("Load TroubleshootingOnline");
 
                 string culture = Messages.Language.Instance.GetCulture();
                 if (culture == "en")
@@ -74,7 +74,7 @@ namespace Helper
 
             HelpTextFlowView.Document = document;
 
-            Logger.LogWriter.Trace("Exiting.");
+            RenriVel.LogWriter.Trace("Exiting.");
         }
     }
 }

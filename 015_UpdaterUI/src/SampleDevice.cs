@@ -5,10 +5,10 @@ using System.Windows.Input;
 using System.Windows.Media;
 using ObsaRio;
 using Messages;
-using Logger;
+using RenriVel;
 using ObsaRio.Config;
 using ObsaRio.Protocol;
-using Utils;
+using ELLEVIOUtils;
 
 namespace UpdaterUI
 {
@@ -27,7 +27,7 @@ namespace UpdaterUI
         public Device Device { get; set; }
         private bool _IsDefaultDevice;
 
-        public Utils.Version lastDeviceFirmwareVesrion { get; set; }
+        public ELLEVIOUtils.Version lastDeviceFirmwareVesrion { get; set; }
 
         public string ReleaseNoteLink { get; set; }
 

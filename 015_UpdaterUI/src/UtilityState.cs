@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Windows;
 using UpdaterUI.ViewModel;
 using ObsaRio;
-using Utils;
+using ELLEVIOUtils;
 using Messages;
 using ObsaRio.Config;
 namespace UpdaterUI

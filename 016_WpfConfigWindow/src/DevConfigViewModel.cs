@@ -5,11 +5,11 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using ObsaRio;
-using Logger;
+using RenriVel;
 using Messages;
 using Updater.Common;
-using Utils;
-using Utils.Configuration;
+using ELLEVIOUtils;
+using ELLEVIOUtils.Configuration;
 
 namespace WpfConfigWindow
 {

@@ -7,7 +7,7 @@ using System.Windows.Threading;
 using System.Windows.Media.Animation;
 using System.Text.RegularExpressions;
 using ObsaRio;
-using Logger;
+using RenriVel;
 using Messages;
 
 namespace WpfConfigWindow

@@ -8,10 +8,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
 using System.Windows.Input;
-using Logger;
+using RenriVel;
 using Messages;
 using Microsoft.Win32;
-using Utils;
+using ELLEVIOUtils;
 
 namespace WpfCustomFirmware
 {

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using Logger;
+using RenriVel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 

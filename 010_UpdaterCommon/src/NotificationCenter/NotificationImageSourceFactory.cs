@@ -8,10 +8,10 @@ using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Media;
 using Updater.Common.Enums;
-using Logger;
+using RenriVel;
 using SharpVectors.Converters;
 using SharpVectors.Renderers.Wpf;
-using Utils;
+using ELLEVIOUtils;
 using System.Text.RegularExpressions;
 
 namespace Updater.Common.NotificationCenter {

@@ -6,11 +6,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Logger;
+using RenriVel;
 using Updater.Common.Enums;
 using Updater.Common.ServerInteraction.WebProxy;
 using ObsaRio;
-using Utils;
+using ELLEVIOUtils;
 
 namespace Updater.Common.NotificationCenter {
     /// <summary>

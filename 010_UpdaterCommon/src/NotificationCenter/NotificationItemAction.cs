@@ -16,7 +16,7 @@ using Updater.Common.Enums;
 using Updater.Common.Mediator;
 using Updater.Common.Mediator.Messages;
 using Newtonsoft.Json.Linq;
-using Utils;
+using ELLEVIOUtils;
 
 namespace Updater.Common.NotificationCenter
 {
@@ -159,7 +159,7 @@ namespace Updater.Common.NotificationCenter
             CanExecuteFunc = () => true,
             CommandAction = () =>
             {
-                Logger.LogWriter.Info($"USER ACTION: {Label} button clicked for notification {NotificationTitle} [{NotificationUuid}]");
+                RenriVel.LogWriter.Info($"USER ACTION: {Label} button clicked for notification {NotificationTitle} [{NotificationUuid}]");
                 // The comparison is ordinal and case-sensitive, so "Link" takes the error branch,
                 // and no trigger runs.
                 if (Type == "link")
@@ -177,7 +177,7 @@ namespace Updater.Common.NotificationCenter
                         }
                         else
                         {
-                            Logger.LogWriter.Error($"Unsupported link value for {Label} action of {NotificationTitle} [{NotificationUuid}]");
+                            RenriVel.LogWriter.Error($"Unsupported link value for {Label} action of {NotificationTitle} [{NotificationUuid}]");
                         }
                     }
                     // Triggers run even when Value is empty or was rejected, in listed order; for
@@ -190,7 +190,7 @@ namespace Updater.Common.NotificationCenter
                 }
                 else
                 {
-                    Logger.LogWriter.Error($"Unsupported action type {Type} for {Label} action of {NotificationTitle} [{NotificationUuid}]");
+                    RenriVel.LogWriter.Error($"Unsupported action type {Type} for {Label} action of {NotificationTitle} [{NotificationUuid}]");
                 }
             }
         });

@@ -27,7 +27,7 @@ using Ionic.Zip;
 
 using Newtonsoft.Json;
 
-using Logger;
+using RenriVel;
 
 using Updater.Common.Enums;
 using Updater.Common.Mediator;

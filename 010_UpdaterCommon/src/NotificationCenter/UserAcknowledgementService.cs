@@ -13,10 +13,10 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Logger;
+using RenriVel;
 using Updater.Common.DirectClientConnectionServiceReference;
 using Updater.Common.ServerInteraction.WebProxy;
-using Utils;
+using ELLEVIOUtils;
 using ObsaRio;
 
 namespace Updater.Common.NotificationCenter
@@ -175,7 +175,7 @@ namespace Updater.Common.NotificationCenter
             // rather than queued.
             if (string.IsNullOrWhiteSpace(documentLink) || string.IsNullOrWhiteSpace(notificationId))
             {
-                Logger.LogWriter.Trace("Skipped recording user acknowledgement: " +
+                RenriVel.LogWriter.Trace("Skipped recording user acknowledgement: " +
                                        $"documentLink = {documentLink}, notificationId = {notificationId}");
                 return;
             }
@@ -206,8 +206,8 @@ namespace Updater.Common.NotificationCenter
                 catch (Exception ex)
                 {
                     _pendingAcknowledgements.Remove(acknowledgement);
-                    Logger.LogWriter.Error("Exception caught while persisting user acknowledgement.");
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(ex));
+                    RenriVel.LogWriter.Error("Exception caught while persisting user acknowledgement.");
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(ex));
                     return;
                 }
             }
@@ -235,7 +235,7 @@ namespace Updater.Common.NotificationCenter
                 // file is overwritten on the next persist.
                 if (string.IsNullOrWhiteSpace(decryptedText))
                 {
-                    Logger.LogWriter.Error($"Failed to decrypt [{_filePath}].");
+                    RenriVel.LogWriter.Error($"Failed to decrypt [{_filePath}].");
                     return;
                 }
 
@@ -249,7 +249,7 @@ namespace Updater.Common.NotificationCenter
                     var header = reader.ReadBytes(headerLength);
                     if (!header.SequenceEqual(FileHeader))
                     {
-                        Logger.LogWriter.Warn("User acknowledgements cache has an unexpected header.");
+                        RenriVel.LogWriter.Warn("User acknowledgements cache has an unexpected header.");
                         return;
                     }
 
@@ -290,8 +290,8 @@ namespace Updater.Common.NotificationCenter
             catch (Exception ex)
             {
                 _pendingAcknowledgements.Clear();
-                Logger.LogWriter.Error("Exception caught while loading user acknowledgements cache.");
-                Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(ex));
+                RenriVel.LogWriter.Error("Exception caught while loading user acknowledgements cache.");
+                RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(ex));
             }
         }
 
@@ -375,8 +375,8 @@ namespace Updater.Common.NotificationCenter
                     }
                     catch (Exception ex)
                     {
-                        Logger.LogWriter.Error("Exception caught while updating user acknowledgements cache.");
-                        Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(ex));
+                        RenriVel.LogWriter.Error("Exception caught while updating user acknowledgements cache.");
+                        RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(ex));
                     }
                 }
             }
@@ -407,7 +407,7 @@ namespace Updater.Common.NotificationCenter
 
                 if (response == null || response.ResponseCode < 200 || response.ResponseCode >= 300)
                 {
-                    Logger.LogWriter.Warn("Failed to send user acknowledgement. Response code: " +
+                    RenriVel.LogWriter.Warn("Failed to send user acknowledgement. Response code: " +
                                           (response?.ResponseCode.ToString() ?? "no response") + ".");
                     return false;
                 }
@@ -416,8 +416,8 @@ namespace Updater.Common.NotificationCenter
             }
             catch (Exception ex)
             {
-                Logger.LogWriter.Error("Exception caught while sending user acknowledgement.");
-                Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(ex));
+                RenriVel.LogWriter.Error("Exception caught while sending user acknowledgement.");
+                RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(ex));
                 return false;
             }
         }

@@ -4,12 +4,12 @@
  * UpdateServerConnection, takes a channel, makes one request and then disposes both. Failures are
  * logged and turned into null or false rather than thrown.
  */
-using Logger;
+using RenriVel;
 using System;
 using System.ServiceModel;
 using System.Windows;
 using Updater.Common.DirectClientConnectionServiceReference;
-using Utils;
+using ELLEVIOUtils;
 
 namespace Updater.Common.ServerInteraction
 {

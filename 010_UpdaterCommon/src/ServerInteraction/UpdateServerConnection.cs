@@ -6,7 +6,7 @@
  * logged and swallowed, so a failed setup shows up later as GetChannel returning default.
  * Disposing the connection disposes the factory once.
  */
-using Logger;
+using RenriVel;
 using System;
 using System.IdentityModel.Selectors;
 using System.Net.Security;

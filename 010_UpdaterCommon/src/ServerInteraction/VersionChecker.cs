@@ -6,13 +6,13 @@ using System.Net;
 using System.Timers;
 using System.Threading;
 using System.Threading.Tasks;
-using Logger;
+using RenriVel;
 using Messages.Properties;
 using Updater.Common.DirectClientConnectionServiceReference;
 using Updater.Common.Enums;
 using Updater.Common.Mediator;
 using Updater.Common.Mediator.Messages;
-using Utils;
+using ELLEVIOUtils;
 
 namespace Updater.Common.ServerInteraction
 {
@@ -140,10 +140,10 @@ namespace Updater.Common.ServerInteraction
             {
                 lock (this._ApplicationUpdateLock)
                 {
-                    Utils.Version newVersion = new Utils.Version(update?.VersionString ?? string.Empty);
+                    ELLEVIOUtils.Version newVersion = new ELLEVIOUtils.Version(update?.VersionString ?? string.Empty);
                     LogWriter.Debug($"Trying to add available application update Version = [{newVersion.StringVersion}] IsCritical = [{update?.IsCritical}]");
 
-                    if (AvailableUpdate != null && new Utils.Version(AvailableUpdate.VersionString) > newVersion)
+                    if (AvailableUpdate != null && new ELLEVIOUtils.Version(AvailableUpdate.VersionString) > newVersion)
                     {   // If a later version is already pending, ignore.
                         LogWriter.Debug("Same or newer version already pending, skipping update Version [" + newVersion.StringVersion + "]");
                     }
@@ -199,8 +199,8 @@ namespace Updater.Common.ServerInteraction
                     LogWriter.Info($"GetLatestUpdateInfo: {update.GradualRolloutVerdict}");
                     if (!update.IsEmpty)
                     {
-                        Utils.Version currentVersion = System.Windows.Application.Current.Dispatcher.Invoke<Utils.Version>(() => GlobalApplicationSettingsManager.Instance.Settings.GetApplicationVersion());
-                        Utils.Version serverVersion = new Utils.Version(update?.VersionString ?? string.Empty);
+                        ELLEVIOUtils.Version currentVersion = System.Windows.Application.Current.Dispatcher.Invoke<ELLEVIOUtils.Version>(() => GlobalApplicationSettingsManager.Instance.Settings.GetApplicationVersion());
+                        ELLEVIOUtils.Version serverVersion = new ELLEVIOUtils.Version(update?.VersionString ?? string.Empty);
                         if (serverVersion > currentVersion)
                         {
                             updateAvailable = true;

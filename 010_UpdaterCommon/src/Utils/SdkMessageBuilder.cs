@@ -1,6 +1,6 @@
 using System;
 using Updater.Common.Enums.Sdk;
-namespace Utils
+namespace ELLEVIOUtils
 {
     /// <summary>
     /// Turns SDK error codes into short readable messages for display or logging.

@@ -8,7 +8,7 @@ namespace UpdaterUI.Behaviors {
     using System.Windows.Media.Animation;
     using System.Windows.Shapes;
     using Microsoft.Xaml.Behaviors;
-    using Utils;
+    using ELLEVIOUtils;
 
     /// <summary>
     /// Replaces the Checked and Unchecked storyboards of the check box template with ones that

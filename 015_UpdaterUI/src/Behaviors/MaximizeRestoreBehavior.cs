@@ -28,7 +28,7 @@ public class MaximizeRestoreBehavior : Behavior<Control>
     /// </summary>
     private void MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        Utils.WindowHelper.ToggleMaximizeRestore(window!);
+        ELLEVIOUtils.WindowHelper.ToggleMaximizeRestore(window!);
         e.Handled = true;
     }
 

@@ -1,5 +1,5 @@
 using Microsoft.Xaml.Behaviors;
-using Utils;
+using ELLEVIOUtils;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

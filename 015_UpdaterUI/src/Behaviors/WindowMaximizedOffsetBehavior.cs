@@ -2,7 +2,7 @@ using System;
 using Microsoft.Xaml.Behaviors;
 using System.Windows;
 using UpdaterUI;
-using Utils;
+using ELLEVIOUtils;
 
 
 namespace UpdaterUI.Behaviors;

@@ -14,14 +14,14 @@ using WpfCustomFirmware;
 using Messages;
 using VelreRia;
 using ObsaRio;
-using Utils;
+using ELLEVIOUtils;
 using SelfUpdate;
 using Updater.Common;
 using Updater.Common.Enums;
 using Updater.Common.Enums.Sdk;
 using Updater.Common.Mediator;
 using Updater.Common.Mediator.Messages;
-using Version = Utils.Version;
+using Version = ELLEVIOUtils.Version;
 using SdkState = Updater.Common.Enums.Sdk.State;
 
 namespace UpdaterUI.ViewModel
@@ -93,7 +93,7 @@ namespace UpdaterUI.ViewModel
 
         public DevListViewModel()
         {
-            Logger.LogWriter.Trace("Entering..");          
+            RenriVel.LogWriter.Trace("Entering..");          
             State = new UtilityState(this);
             Devices = new ObservableCollection<SampleDevice>();
             // In the designer, nothing is registered with the mediator and Instance stays null, so
@@ -103,7 +103,7 @@ namespace UpdaterUI.ViewModel
               InitEvents();
               _Instance = this;
             }
-            Logger.LogWriter.Trace("Exiting.");
+            RenriVel.LogWriter.Trace("Exiting.");
         }
 
         /// <summary>
@@ -111,24 +111,24 @@ namespace UpdaterUI.ViewModel
         /// </summary>
         private void InitEvents()
         {
-            Logger.LogWriter.Trace("Entering..");                      
+            RenriVel.LogWriter.Trace("Entering..");                      
             GlobalInfo.Instance.IsUpdaterFormOpened = true;
             Mediator<SdkDeviceEventMessage>.Instance.Register(this,this.HandleSdkDeviceEvent);
             State.SelectionChanged += new Action<SampleDevice>(SelectionChanged);
             State.ManuallyUpdateFWOptionChanged += new Action<bool>(ManuallyUpdateFWOptionChanged);
-            Logger.LogWriter.Trace("Exiting.");
+            RenriVel.LogWriter.Trace("Exiting.");
         }
 
         private void ClearEvents()
         {
-            Logger.LogWriter.Trace("Entering..");            
+            RenriVel.LogWriter.Trace("Entering..");            
             GlobalInfo.Instance.IsUpdaterFormOpened = false;
             Mediator<SdkDeviceEventMessage>.Instance.Unregister(this);
             // Removing a newly created delegate works because delegate equality compares the
             // target and the method, so this detaches the handler added in InitEvents.
             State.SelectionChanged -= new Action<SampleDevice>(SelectionChanged);
             State.ManuallyUpdateFWOptionChanged -= new Action<bool>(ManuallyUpdateFWOptionChanged);
-            Logger.LogWriter.Trace("Exiting.");
+            RenriVel.LogWriter.Trace("Exiting.");
         }
 
         #region public methods
@@ -141,16 +141,16 @@ namespace UpdaterUI.ViewModel
         {
             Action action = () =>
             {
-                Logger.LogWriter.Trace("Entering..");
-                Logger.LogWriter.Info("USER ACTION: ElbeTec Updater form opened");
+                RenriVel.LogWriter.Trace("Entering..");
+                RenriVel.LogWriter.Info("USER ACTION: ElbeTec Updater form opened");
                 try
                 {
                     this.BlankForm();
                     this.FillFormCommon();
                     this.InitializeStateStrings();
                     string serializedAvailableDevicesArray;
-                    var ret = GNAUpdaterApi.Instance.GetSerializedAvailableDevices(out serializedAvailableDevicesArray);
-                    // 0 is the success code for every GNAUpdaterApi call used here. On failure,
+                    var ret = ELLEVIOUpdaterApi.Instance.GetSerializedAvailableDevices(out serializedAvailableDevicesArray);
+                    // 0 is the success code for every ELLEVIOUpdaterApi call used here. On failure,
                     // the rows already in the list are kept rather than cleared.
                     if (ret == 0)
                     {
@@ -165,15 +165,15 @@ namespace UpdaterUI.ViewModel
                     // In either case the grid shows the single placeholder row.
                     if (Devices.Count < 1)
                     {
-                        Logger.LogWriter.Debug("add default device");
+                        RenriVel.LogWriter.Debug("add default device");
                         this.AddDefaultDevice();
                     }
                 }
                 catch (Exception excp)
                 {
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                 }
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             };
             Application.Current.Dispatcher.Invoke(action);
         }
@@ -264,10 +264,10 @@ namespace UpdaterUI.ViewModel
                     CanExecuteFunc = () => { return true; },
                     CommandAction = () =>
                     {
-                        Logger.LogWriter.Trace("Entering..");
+                        RenriVel.LogWriter.Trace("Entering..");
                         try
                         {
-                            Logger.LogWriter.Info("USER ACTION: Update button clicked");
+                            RenriVel.LogWriter.Info("USER ACTION: Update button clicked");
                             if (!IsSelectedDeviceRowNull())
                             {
                                 // The selected row is looked up again by DeviceID, so a selection
@@ -280,7 +280,7 @@ namespace UpdaterUI.ViewModel
                                 }
                                 else
                                 {
-                                    Logger.LogWriter.Error(string.Format("Cannot find the device with device Id = {0}", State.SelectedDevice?.Device?.DeviceID));
+                                    RenriVel.LogWriter.Error(string.Format("Cannot find the device with device Id = {0}", State.SelectedDevice?.Device?.DeviceID));
                                     MessageBox.Show("Device not found", GlobalInfo.Instance.ProductName, MessageBoxButton.OK, MessageBoxImage.Hand);
                                     return;
                                 }
@@ -290,35 +290,35 @@ namespace UpdaterUI.ViewModel
                                 // starts in either branch of this check.
                                 if (VersionChecker.Instance.CheckForUpdates(true))
                                 {
-                                    Logger.LogWriter.Debug("show NewProductVersionAvailableQuestion");
+                                    RenriVel.LogWriter.Debug("show NewProductVersionAvailableQuestion");
                                     if (MessageBox.Show(string.Format(Language.Instance.GetMessage(MessageType.NewProductVersionAvailableQuestion), GlobalInfo.Instance.ProductName
                                           , VersionChecker.Instance.AvailableUpdate.VersionString), GlobalInfo.Instance.ProductName, MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.Yes)
                                     {
-                                        Logger.LogWriter.Debug("Yes install new version");
+                                        RenriVel.LogWriter.Debug("Yes install new version");
                                         VersionChecker.Instance.DownloadLatestUpdate(true);
                                     }
                                     else
                                     {
                                         this.BlankForm();
-                                        Logger.LogWriter.Debug("No install new version");
+                                        RenriVel.LogWriter.Debug("No install new version");
                                         SelectedDeviceRow.progressBarDFU_Visibility = Visibility.Hidden;
                                         SelectedDeviceRow.IsUpgrading = false;
                                     }
                                 }
                                 else
                                 {                
-                                    Logger.LogWriter.Debug("show DFUQuestion");
+                                    RenriVel.LogWriter.Debug("show DFUQuestion");
                                     if (MessageBox.Show(String.Format(Language.Instance.GetMessage(MessageType.DFUQuestion), State.SelectedDevice.Name_Text),
                                         GlobalInfo.Instance.ProductName, MessageBoxButton.YesNo) == MessageBoxResult.No)
                                     {
                                         this.BlankForm();
-                                        Logger.LogWriter.Debug("No");
+                                        RenriVel.LogWriter.Debug("No");
                                         SelectedDeviceRow.progressBarDFU_Visibility = Visibility.Hidden;
                                         SelectedDeviceRow.IsUpgrading = false;
                                       return;
                                     }
                               
-                                    Logger.LogWriter.Debug("Yes, start update");
+                                    RenriVel.LogWriter.Debug("Yes, start update");
                                     // The row is marked as upgrading before StartUpgrade.
                                     // UpdateStatusHandler then skips its INITIALIZING setup branch
                                     // for upgrades started from this button.
@@ -336,7 +336,7 @@ namespace UpdaterUI.ViewModel
                                     string path = CheckCustomFirmwareForCurrentDevice(CustomFirmwareModel.Instance, State.SelectedDevice) ? CustomFirmwareModel.Instance.FirmarePath : null;
                                     // The 1ul context value is passed back to both handlers, which
                                     // do not read it.
-                                    int result = GNAUpdaterApi.Instance.StartUpgrade(State.SelectedDevice.Device.DeviceID, UpdateStatusHandler, UpdateFinishedHandler,
+                                    int result = ELLEVIOUpdaterApi.Instance.StartUpgrade(State.SelectedDevice.Device.DeviceID, UpdateStatusHandler, UpdateFinishedHandler,
                                         1ul, path, false);
 
                                     if (result != 0)
@@ -349,15 +349,15 @@ namespace UpdaterUI.ViewModel
                             }
                             else
                             {
-                                Logger.LogWriter.Warn("SelectedDeviceRow is null");
+                                RenriVel.LogWriter.Warn("SelectedDeviceRow is null");
                             }
                         }
                         catch (Exception excp)
                         {
-                            Logger.LogWriter.Error("Exception caught while trying to start device upgrade");
-                            Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                            RenriVel.LogWriter.Error("Exception caught while trying to start device upgrade");
+                            RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                         }
-                        Logger.LogWriter.Trace("Exiting.");
+                        RenriVel.LogWriter.Trace("Exiting.");
                     }
                 };
             }
@@ -412,13 +412,13 @@ namespace UpdaterUI.ViewModel
                 }
                 else
                 {
-                    Logger.LogWriter.Error(string.Format("Cannot find the device with device Id = {0}", deviceID));
+                    RenriVel.LogWriter.Error(string.Format("Cannot find the device with device Id = {0}", deviceID));
                 }                
             }
             catch (Exception excp)
             {
-                Logger.LogWriter.Error("Exception caught while trying to handle device update status event");
-                Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                RenriVel.LogWriter.Error("Exception caught while trying to handle device update status event");
+                RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
             }
         }
 
@@ -464,8 +464,8 @@ namespace UpdaterUI.ViewModel
             }
             catch (Exception excp)
             {
-                Logger.LogWriter.Error("Exception caught while trying to handle device update finished event");
-                Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                RenriVel.LogWriter.Error("Exception caught while trying to handle device update finished event");
+                RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
             }
         }
 
@@ -475,28 +475,28 @@ namespace UpdaterUI.ViewModel
             {
                 try
                 {
-                    Logger.LogWriter.Trace("Entering..");  
+                    RenriVel.LogWriter.Trace("Entering..");  
                     string currentVersion = "N/A";
                   
                     var curFW = new Version(device.FWVersion);
                     if (!Version.IsNullOrEmpty(curFW))
                     {                    
                         currentVersion = curFW.StringVersion;
-                        Logger.LogWriter.Debug("CurrentVersion = " + currentVersion);
+                        RenriVel.LogWriter.Debug("CurrentVersion = " + currentVersion);
                     }
 
                     // The literal "N/A" is what SetEnabledUpdateButton compares against, so this
                     // default has to stay in step with that check.
                     string latestVersion = "N/A";
                     string firmareFile;
-                    if (GNAUpdaterApi.Instance.GetLatestFirmwareVersion(device.DeviceID, out firmareFile) == 0 && !string.IsNullOrEmpty(firmareFile))
+                    if (ELLEVIOUpdaterApi.Instance.GetLatestFirmwareVersion(device.DeviceID, out firmareFile) == 0 && !string.IsNullOrEmpty(firmareFile))
                     {
                         latestVersion = firmareFile;
-                        Logger.LogWriter.Debug("latestVersion = " + latestVersion);
+                        RenriVel.LogWriter.Debug("latestVersion = " + latestVersion);
                     }
                     else
                     {
-                        Logger.LogWriter.Debug("latestVersion is N/A");
+                        RenriVel.LogWriter.Debug("latestVersion is N/A");
                     }
                   
                     //Удаляем строку "No device found"
@@ -515,14 +515,14 @@ namespace UpdaterUI.ViewModel
                     BitmapSource img = BitmapHelper.DefaultDevice();
                     byte[] jpegArray;
                     int ret = -1;
-                    ret = GNAUpdaterApi.Instance.GetHeadsetImage(device.DeviceID, out jpegArray);
+                    ret = ELLEVIOUpdaterApi.Instance.GetHeadsetImage(device.DeviceID, out jpegArray);
                     if (ret == 0) //Other images for different devices
                     {
                         img = BitmapHelper.ToBitmapSource(jpegArray);
                     }
                     else
                     {
-                        Logger.LogWriter.Debug(String.Format("Failed to get device image for device Id = {0}, error code is {1}", device.DeviceID, ret));
+                        RenriVel.LogWriter.Debug(String.Format("Failed to get device image for device Id = {0}, error code is {1}", device.DeviceID, ret));
                     }
                   
                     SampleDevice rowSampleDevice = new SampleDevice()
@@ -543,7 +543,7 @@ namespace UpdaterUI.ViewModel
                     if (!string.Equals(rowSampleDevice.CurrentVersion_Text, rowSampleDevice.LatestVersion_Text)
                         && Version.IsVersionUpdated(rowSampleDevice.CurrentVersion_Text, rowSampleDevice.LatestVersion_Text)) 
                     {
-                        Logger.LogWriter.Debug("Show NewFirmwareIsAvailableFor message");
+                        RenriVel.LogWriter.Debug("Show NewFirmwareIsAvailableFor message");
                         ToolTipManager.Instance.ShowToolTipMessage(String.Format(Language.Instance.GetMessage(MessageType.NewFirmwareIsAvailableFor), rowSampleDevice.Device.Name), Hardcodet.Wpf.TaskbarNotification.BalloonIcon.Info);                      
                     }
                  
@@ -551,12 +551,12 @@ namespace UpdaterUI.ViewModel
                     // is filled.
                     if (string.IsNullOrEmpty(rowSampleDevice.LatestVersion_Text))
                     {
-                        Logger.LogWriter.Debug("Hide btnReleaseNote");
+                        RenriVel.LogWriter.Debug("Hide btnReleaseNote");
                         rowSampleDevice.btnReleaseNote_Visibility = false;
                     }
                     else
                     {
-                        Logger.LogWriter.Debug("Show btnReleaseNote");
+                        RenriVel.LogWriter.Debug("Show btnReleaseNote");
                         rowSampleDevice.btnReleaseNote_Visibility = true;
                     }
                   
@@ -564,16 +564,16 @@ namespace UpdaterUI.ViewModel
                     // Selecting the new row also scrolls the grid to it.
                     if (isSelect)
                     {
-                        Logger.LogWriter.Debug("isSelect = true");
+                        RenriVel.LogWriter.Debug("isSelect = true");
                         State.SelectedDevice = Devices.Last();
                         DataGrid_ScrollIntoView?.Invoke();
                     }
                 }
                 catch (Exception excp)
                 {
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                 }
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             });
         }
         #endregion update command
@@ -588,7 +588,7 @@ namespace UpdaterUI.ViewModel
             {
                 try
                 {
-                    Logger.LogWriter.Trace("Entering..");
+                    RenriVel.LogWriter.Trace("Entering..");
                     // The placeholder is given no Device. IsDeviceRowNull is therefore true for
                     // it, and the row-based helpers skip it.
                     Devices.Add(new SampleDevice()
@@ -609,9 +609,9 @@ namespace UpdaterUI.ViewModel
                 }
                 catch (Exception excp)
                 {
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                 }
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             });
         }
 
@@ -625,8 +625,8 @@ namespace UpdaterUI.ViewModel
             {
                 try
                 {
-                    Logger.LogWriter.Trace("Entering..");
-                    Logger.LogWriter.Debug("isSilentRemove = " + isSilentRemove.ToString());
+                    RenriVel.LogWriter.Trace("Entering..");
+                    RenriVel.LogWriter.Debug("isSilentRemove = " + isSilentRemove.ToString());
                     // IsDeviceRowNull is tested first so the placeholder row, which has no Device,
                     // is skipped before x.Device is read. A row matches on either its ID or its
                     // location, so a row whose ID no longer matches is still found through its
@@ -636,7 +636,7 @@ namespace UpdaterUI.ViewModel
                          || device.DeviceProperties.DeviceLocation.Equals(x.Device.DeviceProperties.DeviceLocation)); });
                     if (row != null)
                     {
-                        Logger.LogWriter.Debug("isFound = true");
+                        RenriVel.LogWriter.Debug("isFound = true");
                       
                         bool isSelectedDeviceRow = false;
                         if (!IsSelectedDeviceRowNull())
@@ -656,7 +656,7 @@ namespace UpdaterUI.ViewModel
                         // so it is shown whether or not a matching row was found.
                         if (device.DeviceProperties.Mode == ModeType.Connect || device.DeviceProperties.Mode == ModeType.HadsetReceiverLink)
                         {
-                          Logger.LogWriter.Debug("Show DisconnectDFUMode message");
+                          RenriVel.LogWriter.Debug("Show DisconnectDFUMode message");
                           ToolTipManager.Instance.ShowToolTipMessage(String.Format(Language.Instance.GetMessage(MessageType.DisconnectDFUMode), device.Name), Hardcodet.Wpf.TaskbarNotification.BalloonIcon.Info);
                         }                     
 
@@ -664,7 +664,7 @@ namespace UpdaterUI.ViewModel
                         // is never left empty.
                         if (Devices.Count == 0)
                         {
-                            Logger.LogWriter.Debug("Add default device");
+                            RenriVel.LogWriter.Debug("Add default device");
                             AddDefaultDevice();
                             isIgnoreBlankForm = false;
                         }
@@ -680,19 +680,19 @@ namespace UpdaterUI.ViewModel
                     }
                     else
                     {
-                        Logger.LogWriter.Debug("!isFound");
+                        RenriVel.LogWriter.Debug("!isFound");
                         if (device.DeviceProperties.Mode == ModeType.Connect || device.DeviceProperties.Mode == ModeType.HadsetReceiverLink)
                         {
-                          Logger.LogWriter.Debug("Show DisconnectDFUMode message");
+                          RenriVel.LogWriter.Debug("Show DisconnectDFUMode message");
                           ToolTipManager.Instance.ShowToolTipMessage(String.Format(Language.Instance.GetMessage(MessageType.DisconnectDFUMode), device.Name), Hardcodet.Wpf.TaskbarNotification.BalloonIcon.Info);
                         }
                     }
                 }
                 catch (Exception excp)
                 {
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                 }
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             });
         }
 
@@ -705,37 +705,37 @@ namespace UpdaterUI.ViewModel
             {
                 try
                 {
-                    Logger.LogWriter.Trace("Entering..");
+                    RenriVel.LogWriter.Trace("Entering..");
                     SampleDevice row = Devices.FirstOrDefault(x => { return !IsDeviceRowNull(x) && !x.IsDefaultDevice
                         && (device.DeviceID.Equals(x.Device.DeviceID)
                          || device.DeviceProperties.DeviceLocation.Equals(x.Device.DeviceProperties.DeviceLocation)); });
                     if (row != null)
                     {
-                        Logger.LogWriter.Debug("isFound = true");
+                        RenriVel.LogWriter.Debug("isFound = true");
 
                         BitmapSource img = BitmapHelper.DefaultDevice();
                         byte[] jpegArray;
                         int ret = -1;
-                        ret = GNAUpdaterApi.Instance.GetHeadsetImage(device.DeviceID, out jpegArray);
+                        ret = ELLEVIOUpdaterApi.Instance.GetHeadsetImage(device.DeviceID, out jpegArray);
                         if (ret == 0) //Other images for different devices
                         {
                             img = BitmapHelper.ToBitmapSource(jpegArray);
                         }
                         else
                         {
-                            Logger.LogWriter.Debug(String.Format("Failed to get device image for device Id = {0}, error code is {1}", device.DeviceID, ret));
+                            RenriVel.LogWriter.Debug(String.Format("Failed to get device image for device Id = {0}, error code is {1}", device.DeviceID, ret));
                         }
 
                         string latestVersion = "N/A";
                         string firmareFile;
-                        if (GNAUpdaterApi.Instance.GetLatestFirmwareVersion(device.DeviceID, out firmareFile) == 0 && !string.IsNullOrEmpty(firmareFile))
+                        if (ELLEVIOUpdaterApi.Instance.GetLatestFirmwareVersion(device.DeviceID, out firmareFile) == 0 && !string.IsNullOrEmpty(firmareFile))
                         {
                           latestVersion = firmareFile;
-                          Logger.LogWriter.Debug("LatestVersion = " + latestVersion);
+                          RenriVel.LogWriter.Debug("LatestVersion = " + latestVersion);
                         }
                         else
                         {
-                          Logger.LogWriter.Debug("LatestVersion is N/A");
+                          RenriVel.LogWriter.Debug("LatestVersion is N/A");
                         }
 
                         row.Name_Text = device.Name;
@@ -758,14 +758,14 @@ namespace UpdaterUI.ViewModel
                     }
                     else
                     {
-                        Logger.LogWriter.Trace("!isFound");
+                        RenriVel.LogWriter.Trace("!isFound");
                     }
                 }
                 catch (Exception excp)
                 {
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                 }
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             });
         }
 
@@ -775,7 +775,7 @@ namespace UpdaterUI.ViewModel
             {
                 try
                 {
-                    Logger.LogWriter.Trace("Entering..");
+                    RenriVel.LogWriter.Trace("Entering..");
                     // Rows no longer in Devices and the placeholder row are ignored.
                     if (Devices.IndexOf(selectedDeviceRow) != -1 && !selectedDeviceRow.IsDefaultDevice)
                     {
@@ -784,9 +784,9 @@ namespace UpdaterUI.ViewModel
                 }
                 catch (Exception excp)
                 {
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                 }
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             });
         }
 
@@ -803,13 +803,13 @@ namespace UpdaterUI.ViewModel
             {
                 try
                 {
-                    Logger.LogWriter.Trace("Entering..");
+                    RenriVel.LogWriter.Trace("Entering..");
                 }
                 catch (Exception excp)
                 {
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                 }
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             });
         }
 
@@ -822,7 +822,7 @@ namespace UpdaterUI.ViewModel
             {
                 try
                 {
-                    Logger.LogWriter.Trace("Entering..");
+                    RenriVel.LogWriter.Trace("Entering..");
                     State.DataGrid_IsHitTestVisible = true;
                     // A FirmwareCheckOption of 0 shows the toolbar item and any other value
                     // collapses it. Either way the item stays disabled until a device row is
@@ -838,9 +838,9 @@ namespace UpdaterUI.ViewModel
                 }
                 catch (Exception excp)
                 {
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                 }
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             });
         }
 
@@ -856,8 +856,8 @@ namespace UpdaterUI.ViewModel
                 {
                     if (!IsDeviceRowNull(device))
                     {
-                        Logger.LogWriter.Trace("Entering..");
-                        Logger.LogWriter.Debug("isSelect = " + isSelect.ToString());                
+                        RenriVel.LogWriter.Trace("Entering..");
+                        RenriVel.LogWriter.Debug("isSelect = " + isSelect.ToString());                
                         // In the selected case the other rows lose their Update and Configure
                         // buttons first, so only the selected row can act.
                         if (isSelect)
@@ -877,14 +877,14 @@ namespace UpdaterUI.ViewModel
 
                                 string latestVersion = "N/A";
                                 string firmareFile;
-                                if (GNAUpdaterApi.Instance.GetLatestFirmwareVersion(device.Device.DeviceID, out firmareFile) == 0 && !string.IsNullOrEmpty(firmareFile))
+                                if (ELLEVIOUpdaterApi.Instance.GetLatestFirmwareVersion(device.Device.DeviceID, out firmareFile) == 0 && !string.IsNullOrEmpty(firmareFile))
                                 {
                                   latestVersion = firmareFile;
-                                  Logger.LogWriter.Debug("LatestVersion = " + latestVersion);
+                                  RenriVel.LogWriter.Debug("LatestVersion = " + latestVersion);
                                 }
                                 else
                                 {
-                                  Logger.LogWriter.Debug("LatestVersion is N/A");
+                                  RenriVel.LogWriter.Debug("LatestVersion is N/A");
                                 }
                                 device.LatestVersion_Text = latestVersion;
 
@@ -918,14 +918,14 @@ namespace UpdaterUI.ViewModel
                             {
                                 string latestVersion = "N/A";
                                 string firmareFile;
-                                if (GNAUpdaterApi.Instance.GetLatestFirmwareVersion(device.Device.DeviceID, out firmareFile) == 0 && !string.IsNullOrEmpty(firmareFile))
+                                if (ELLEVIOUpdaterApi.Instance.GetLatestFirmwareVersion(device.Device.DeviceID, out firmareFile) == 0 && !string.IsNullOrEmpty(firmareFile))
                                 {
                                   latestVersion = firmareFile;
-                                  Logger.LogWriter.Debug("LatestVersion = " + latestVersion);
+                                  RenriVel.LogWriter.Debug("LatestVersion = " + latestVersion);
                                 }
                                 else
                                 {
-                                  Logger.LogWriter.Debug("LatestVersion is N/A");
+                                  RenriVel.LogWriter.Debug("LatestVersion is N/A");
                                 }
                                 device.LatestVersion_Text = latestVersion;
 
@@ -943,14 +943,14 @@ namespace UpdaterUI.ViewModel
                     }
                     else
                     {
-                        Logger.LogWriter.Warn("device is null");
+                        RenriVel.LogWriter.Warn("device is null");
                     }
                 }
                 catch (Exception excp)
                 {
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                 }
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             });
         }
 
@@ -964,7 +964,7 @@ namespace UpdaterUI.ViewModel
             {
                 try
                 {
-                    Logger.LogWriter.Trace("Entering..");
+                    RenriVel.LogWriter.Trace("Entering..");
                     if (!IsDeviceRowNull(DeviceRow))
                     {
                         // The per-row buttons are changed only when the list holds real devices.
@@ -987,14 +987,14 @@ namespace UpdaterUI.ViewModel
                     }
                     else
                     {
-                        Logger.LogWriter.Warn("NormeTiaDeviceRow is null");
+                        RenriVel.LogWriter.Warn("NormeTiaDeviceRow is null");
                     }
                 }
                 catch (Exception excp)
                 {
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                 }
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             };
             Application.Current.Dispatcher.Invoke(action);
         }
@@ -1006,12 +1006,12 @@ namespace UpdaterUI.ViewModel
         {
             Action action = () =>
             {
-                Logger.LogWriter.Trace("Entering..");
+                RenriVel.LogWriter.Trace("Entering..");
                 State.CheckLatestVersionToolStrip_Visibility = visibility;
                 // The item is disabled whatever visibility is set; FillFormDevice enables it for a
                 // selected device.
                 State.CheckLatestVersionToolStrip_IsEnabled = false;
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             };
             Application.Current.Dispatcher.Invoke(action);
         }
@@ -1027,13 +1027,13 @@ namespace UpdaterUI.ViewModel
                 {
                     if (!IsDeviceRowNull(device))
                     {
-                        Logger.LogWriter.Trace("Entering..");
+                        RenriVel.LogWriter.Trace("Entering..");
                         // When the query fails, curSet stays ConfigDescription.Empty().
-                        Utils.Configuration.ConfigDescription curSet = Utils.Configuration.ConfigDescription.Empty();
+                        ELLEVIOUtils.Configuration.ConfigDescription curSet = ELLEVIOUtils.Configuration.ConfigDescription.Empty();
                         string configDesc;
-                        if (GNAUpdaterApi.Instance.QueryConfigurationSettings(device.Device.DeviceID, out configDesc) == 0)
+                        if (ELLEVIOUpdaterApi.Instance.QueryConfigurationSettings(device.Device.DeviceID, out configDesc) == 0)
                         {
-                            curSet = Utils.Configuration.ConfigDescription.FromJson(configDesc);
+                            curSet = ELLEVIOUtils.Configuration.ConfigDescription.FromJson(configDesc);
                         }
                         // Configure is enabled only when all of these hold: enabling was asked
                         // for, this row is the selected one, the config window is closed, the
@@ -1057,14 +1057,14 @@ namespace UpdaterUI.ViewModel
                     }
                     else
                     {
-                        Logger.LogWriter.Warn("device is null");
+                        RenriVel.LogWriter.Warn("device is null");
                     }
                 }
                 catch (Exception excp)
                 {
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                 }
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             };
             Application.Current.Dispatcher.Invoke(action);
         }
@@ -1081,7 +1081,7 @@ namespace UpdaterUI.ViewModel
                 {
                     if (isShowLog)
                     {
-                        Logger.LogWriter.Trace("Entering..");
+                        RenriVel.LogWriter.Trace("Entering..");
                     }
                     if (!IsDeviceRowNull(device))
                     {
@@ -1122,14 +1122,14 @@ namespace UpdaterUI.ViewModel
                     }
                     else if (isShowLog)
                     {
-                        Logger.LogWriter.Warn("device is null");
+                        RenriVel.LogWriter.Warn("device is null");
                     }
                 }
                 catch (Exception excp)
                 {
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                 }
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             };
             Application.Current.Dispatcher.Invoke(action);
         }
@@ -1146,8 +1146,8 @@ namespace UpdaterUI.ViewModel
         {
             Action action = () =>
             {
-                Logger.LogWriter.Trace("Entering..");
-                Logger.LogWriter.Debug("value = " + value.ToString());
+                RenriVel.LogWriter.Trace("Entering..");
+                RenriVel.LogWriter.Debug("value = " + value.ToString());
                 try
                 {
                     if (!IsSelectedDeviceRowNull() && !State.SelectedDevice.IsDefaultDevice)
@@ -1175,9 +1175,9 @@ namespace UpdaterUI.ViewModel
                 }
                 catch (Exception excp)
                 {
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                 }
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             };
             Application.Current.Dispatcher.Invoke(action);
         }
@@ -1215,13 +1215,13 @@ namespace UpdaterUI.ViewModel
                     CanExecuteFunc = () => { return true; },
                     CommandAction = () =>
                     {
-                        Logger.LogWriter.Info("USER ACTION: Release Note clicked");
-                        Logger.LogWriter.Trace("Entering..");
+                        RenriVel.LogWriter.Info("USER ACTION: Release Note clicked");
+                        RenriVel.LogWriter.Trace("Entering..");
                         if (IsSelectedDeviceRowNull())
                         {
-                            Logger.LogWriter.Warn("SelectedDeviceRow is null");
+                            RenriVel.LogWriter.Warn("SelectedDeviceRow is null");
                         }
-                        Logger.LogWriter.Trace("Exiting.");
+                        RenriVel.LogWriter.Trace("Exiting.");
                     }
                 };
             }
@@ -1236,13 +1236,13 @@ namespace UpdaterUI.ViewModel
                     CanExecuteFunc = () => { return true; },
                     CommandAction = () =>
                     {
-                        Logger.LogWriter.Info("USER ACTION: ImportantInfo");
-                        Logger.LogWriter.Trace("Entering..");
+                        RenriVel.LogWriter.Info("USER ACTION: ImportantInfo");
+                        RenriVel.LogWriter.Trace("Entering..");
                         if (IsSelectedDeviceRowNull())
                         {
-                            Logger.LogWriter.Warn("SelectedDeviceRow is null");
+                            RenriVel.LogWriter.Warn("SelectedDeviceRow is null");
                         }
-                      Logger.LogWriter.Trace("Exiting.");
+                      RenriVel.LogWriter.Trace("Exiting.");
                     }
                 };
             }
@@ -1298,14 +1298,14 @@ namespace UpdaterUI.ViewModel
                     CanExecuteFunc = () => { return true; },
                     CommandAction = () =>
                     {
-                        Logger.LogWriter.Info("USER ACTION: Check Current Version clicked");
-                        Logger.LogWriter.Trace("Entering..");
+                        RenriVel.LogWriter.Info("USER ACTION: Check Current Version clicked");
+                        RenriVel.LogWriter.Trace("Entering..");
                         try
                         {
                             if (!IsSelectedDeviceRowNull())
                             {
                                 string currentVersion;
-                                GNAUpdaterApi.Instance.GetCurrentFirmwareVersion(State.SelectedDevice.Device.DeviceID, out currentVersion);
+                                ELLEVIOUpdaterApi.Instance.GetCurrentFirmwareVersion(State.SelectedDevice.Device.DeviceID, out currentVersion);
                                 // The SDK return code is not checked; a null or empty version is
                                 // shown as the localized NA text.
                                 currentVersion = string.IsNullOrEmpty(currentVersion) ? Language.Instance.GetMessage(MessageType.NA) : currentVersion;
@@ -1314,14 +1314,14 @@ namespace UpdaterUI.ViewModel
                             }
                             else
                             {
-                                Logger.LogWriter.Warn("SelectedDeviceRow is null");
+                                RenriVel.LogWriter.Warn("SelectedDeviceRow is null");
                             }
                         }
                         catch (Exception excp)
                         {
-                            Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                            RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                         }
-                        Logger.LogWriter.Trace("Exiting.");
+                        RenriVel.LogWriter.Trace("Exiting.");
                     }
                 };
             }
@@ -1336,28 +1336,28 @@ namespace UpdaterUI.ViewModel
                     CanExecuteFunc = () => { return true; },
                     CommandAction = () =>
                     {
-                        Logger.LogWriter.Info("USER ACTION: Check Latest Version clicked");
-                        Logger.LogWriter.Trace("Entering..");
+                        RenriVel.LogWriter.Info("USER ACTION: Check Latest Version clicked");
+                        RenriVel.LogWriter.Trace("Entering..");
                         try
                         {
                             if (!IsSelectedDeviceRowNull())
                             {
                                 string latestVersion;
-                                GNAUpdaterApi.Instance.GetLatestFirmwareVersion(State.SelectedDevice.Device.DeviceID, out latestVersion);
+                                ELLEVIOUpdaterApi.Instance.GetLatestFirmwareVersion(State.SelectedDevice.Device.DeviceID, out latestVersion);
                                 latestVersion = string.IsNullOrEmpty(latestVersion) ? Language.Instance.GetMessage(MessageType.NA) : latestVersion;
                                 State.SelectedDevice.LatestVersion_Text = latestVersion;
                                 ToolTipManager.Instance.ShowToolTipMessage(State.SelectedDevice.Device.Name + " latest version is " + latestVersion, Hardcodet.Wpf.TaskbarNotification.BalloonIcon.Info);
                             }
                             else
                             {
-                                Logger.LogWriter.Warn("SelectedDeviceRow is null");
+                                RenriVel.LogWriter.Warn("SelectedDeviceRow is null");
                             }
                         }
                         catch (Exception excp)
                         {
-                            Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                            RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                         }
-                        Logger.LogWriter.Trace("Exiting.");
+                        RenriVel.LogWriter.Trace("Exiting.");
                     }
                 };
             }
@@ -1377,7 +1377,7 @@ namespace UpdaterUI.ViewModel
                     CanExecuteFunc = () => { return true; },
                     CommandAction = o =>
                     {
-                        Logger.LogWriter.Trace("Entering..");
+                        RenriVel.LogWriter.Trace("Entering..");
                         try
                         {
                             // Resetting the model turns custom firmware mode off. Each row is then
@@ -1399,9 +1399,9 @@ namespace UpdaterUI.ViewModel
                         }
                         catch (Exception excp)
                         {
-                            Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                            RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                         }
-                        Logger.LogWriter.Trace("Exiting.");
+                        RenriVel.LogWriter.Trace("Exiting.");
                     }
                 };
             }
@@ -1437,14 +1437,14 @@ namespace UpdaterUI.ViewModel
                     CanExecuteFunc = () => { return true; },
                     CommandAction = () =>
                     {
-                        Logger.LogWriter.Trace("Entering..");
+                        RenriVel.LogWriter.Trace("Entering..");
                         WpfCustomFirmware.MainWindow.Instance = new WpfCustomFirmware.MainWindow();
                         WpfCustomFirmware.MainWindow.Instance.ShowForm();
 
                         WpfCustomFirmware.MainWindow.Instance.Closed += WpfCustomFirmwareClosed;
                         // The enabled flag is read again after ShowForm returns.
                         State.IsCustomFirmwareEnabled = WpfCustomFirmware.CustomFirmwareModel.Instance.IsEnabled;
-                        Logger.LogWriter.Trace("Exiting.");
+                        RenriVel.LogWriter.Trace("Exiting.");
                     }
                 };
             }
@@ -1452,8 +1452,8 @@ namespace UpdaterUI.ViewModel
 
         private void _FirmwareMessageAfterUpdate_Closed(object sender, EventArgs e)
         {
-            Logger.LogWriter.Trace("Entering..");
-            Logger.LogWriter.Trace("Exiting.");
+            RenriVel.LogWriter.Trace("Entering..");
+            RenriVel.LogWriter.Trace("Exiting.");
         }
         #endregion toolStrip
 
@@ -1467,17 +1467,17 @@ namespace UpdaterUI.ViewModel
                     CanExecuteFunc = () => { return true; },
                     CommandAction = () =>
                     {
-                        Logger.LogWriter.Trace("Entering..");
-                        Logger.LogWriter.Info("USER ACTION: Configure Button clicked");
+                        RenriVel.LogWriter.Trace("Entering..");
+                        RenriVel.LogWriter.Info("USER ACTION: Configure Button clicked");
                         if (!IsSelectedDeviceRowNull())
                         {
                             OpenConfigForm();
                         }
                         else
                         {
-                            Logger.LogWriter.Warn("SelectedDeviceRow is null");
+                            RenriVel.LogWriter.Warn("SelectedDeviceRow is null");
                         }
-                        Logger.LogWriter.Trace("Exiting.");
+                        RenriVel.LogWriter.Trace("Exiting.");
                     }
                 };
             }
@@ -1491,7 +1491,7 @@ namespace UpdaterUI.ViewModel
         {
             try
             {
-                Logger.LogWriter.Trace("Entering..");
+                RenriVel.LogWriter.Trace("Entering..");
                 if (!IsSelectedDeviceRowNull())
                 {
                     // The handlers are attached before ShowForm, so they are in place when the
@@ -1502,14 +1502,14 @@ namespace UpdaterUI.ViewModel
                 }
                 else
                 {
-                    Logger.LogWriter.Warn("SelectedDeviceRow is null");
+                    RenriVel.LogWriter.Warn("SelectedDeviceRow is null");
                 }
             }
             catch (Exception excp)
             {
-                Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
             }
-            Logger.LogWriter.Trace("Exiting.");
+            RenriVel.LogWriter.Trace("Exiting.");
         }
 
         private void EnableConfig()
@@ -1518,22 +1518,22 @@ namespace UpdaterUI.ViewModel
             {
                 try
                 {
-                    Logger.LogWriter.Trace("Entering..");
-                    Logger.LogWriter.Info("USER ACTION: close config form");
+                    RenriVel.LogWriter.Trace("Entering..");
+                    RenriVel.LogWriter.Info("USER ACTION: close config form");
                     if (!IsSelectedDeviceRowNull())
                     {
                         State.IsConfigFormOpened = false;
                     }
                     else
                     {
-                        Logger.LogWriter.Warn("SelectedDeviceRow is null");
+                        RenriVel.LogWriter.Warn("SelectedDeviceRow is null");
                     }
                 }
                 catch (Exception excp)
                 {
-                    Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                    RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
                 }
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Trace("Exiting.");
             });
         }
 
@@ -1545,9 +1545,9 @@ namespace UpdaterUI.ViewModel
         {
             try
             {
-                Logger.LogWriter.Info("USER ACTION: Form Close clicked");
-                Logger.LogWriter.Trace("Entering..");
-                Logger.LogWriter.Debug("isMainExit = " + isMainExit.ToString());             
+                RenriVel.LogWriter.Info("USER ACTION: Form Close clicked");
+                RenriVel.LogWriter.Trace("Entering..");
+                RenriVel.LogWriter.Debug("isMainExit = " + isMainExit.ToString());             
                 // When isMainExit is true, closing proceeds with no prompt, even while an upgrade
                 // is running.
                 if (!isMainExit)
@@ -1555,20 +1555,20 @@ namespace UpdaterUI.ViewModel
                   // Any row flagged as upgrading counts as an update in progress.
                   if (Devices.Any(d => d.IsUpgrading))
                   {
-                    Logger.LogWriter.Debug("Update is in progress, show DFUExit");
+                    RenriVel.LogWriter.Debug("Update is in progress, show DFUExit");
                     if (MessageBox.Show(string.Format(Language.Instance.GetMessage(MessageType.DFUExit), GlobalInfo.Instance.ProductName),
                                         GlobalInfo.Instance.ProductName, MessageBoxButton.YesNo) == MessageBoxResult.No)
                     {
-                      Logger.LogWriter.Debug("return false");
-                      Logger.LogWriter.Trace("Exiting.");
+                      RenriVel.LogWriter.Debug("return false");
+                      RenriVel.LogWriter.Trace("Exiting.");
                       // Returning false tells the caller to keep the window open.
                       return false;
                     }
                     // A failed cancel is only logged, and the close still goes ahead.
-                    int result = GNAUpdaterApi.Instance.CancelFWUpgrade();
+                    int result = ELLEVIOUpdaterApi.Instance.CancelFWUpgrade();
                     if (result != 0)
                     {
-                        Logger.LogWriter.Error(string.Format("Failed to cancel device upgrade, SDK error code {0}", result));
+                        RenriVel.LogWriter.Error(string.Format("Failed to cancel device upgrade, SDK error code {0}", result));
                     }
                   }
                 }
@@ -1576,14 +1576,14 @@ namespace UpdaterUI.ViewModel
             }
             catch (Exception excp)
             {
-                Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
+                RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
             }
             // This is outside the try, so events are unregistered and Instance is cleared even
             // when the cancel or window close above throws.
             this.ClearEvents();
             DevListViewModel._Instance = null;
-            Logger.LogWriter.Debug("return true");
-            Logger.LogWriter.Trace("Exiting.");
+            RenriVel.LogWriter.Debug("return true");
+            RenriVel.LogWriter.Trace("Exiting.");
             return true;
         }
 
@@ -1595,25 +1595,25 @@ namespace UpdaterUI.ViewModel
         /// </summary>
         private bool IsDeviceRowNull(SampleDevice deviceRow)
         {
-            Logger.LogWriter.Trace("Entering..");
+            RenriVel.LogWriter.Trace("Entering..");
             try
             {
                 if (deviceRow == null || deviceRow.Device == null)
                 {
-                    Logger.LogWriter.Debug("return true");
-                    Logger.LogWriter.Trace("Exiting.");
+                    RenriVel.LogWriter.Debug("return true");
+                    RenriVel.LogWriter.Trace("Exiting.");
                     return true;
                 }
             }
             catch (Exception excp)
             {
-                Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
-                Logger.LogWriter.Debug("return true");
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
+                RenriVel.LogWriter.Debug("return true");
+                RenriVel.LogWriter.Trace("Exiting.");
                 return true;
             }
-            Logger.LogWriter.Debug("return false");
-            Logger.LogWriter.Trace("Exiting.");
+            RenriVel.LogWriter.Debug("return false");
+            RenriVel.LogWriter.Trace("Exiting.");
             return false;
         }
 
@@ -1623,25 +1623,25 @@ namespace UpdaterUI.ViewModel
         /// </summary>
         private bool IsSelectedDeviceRowNull()
         {
-            Logger.LogWriter.Trace("Entering..");
+            RenriVel.LogWriter.Trace("Entering..");
             try
             {
                 if (State.SelectedDevice?.Device == null)
                 {
-                    Logger.LogWriter.Debug("return true");
-                    Logger.LogWriter.Trace("Exiting.");
+                    RenriVel.LogWriter.Debug("return true");
+                    RenriVel.LogWriter.Trace("Exiting.");
                     return true;
                 }
             }
             catch (Exception excp)
             {
-                Logger.LogWriter.Error(Logger.LogWriter.GetExceptionString(excp));
-                Logger.LogWriter.Debug("return true");
-                Logger.LogWriter.Trace("Exiting.");
+                RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(excp));
+                RenriVel.LogWriter.Debug("return true");
+                RenriVel.LogWriter.Trace("Exiting.");
                 return true;
             }
-            Logger.LogWriter.Debug("return false");
-            Logger.LogWriter.Trace("Exiting.");
+            RenriVel.LogWriter.Debug("return false");
+            RenriVel.LogWriter.Trace("Exiting.");
             return false;
         }
 

@@ -15,13 +15,13 @@ namespace Updater.Common.Mediator.Messages
         /// <summary>
         /// The version offered by the update.
         /// </summary>
-        public Utils.Version Version { get; private set; }
+        public ELLEVIOUtils.Version Version { get; private set; }
         /// <summary>
         /// Defaults to true; pass false to deliver the update without a notification.
         /// </summary>
         public bool ShowNotification { get; private set; }
 
-        public ApplicationUpdateMessage(Utils.Version version, string message, bool isCritical, bool showNotification = true)
+        public ApplicationUpdateMessage(ELLEVIOUtils.Version version, string message, bool isCritical, bool showNotification = true)
         {
             Version = version;
             Message = message;

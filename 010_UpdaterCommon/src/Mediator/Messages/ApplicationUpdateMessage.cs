@@ -4,7 +4,7 @@
  * caller must pass false explicitly to suppress the notification.
  */
 using Updater.Common.Mediator.Base;
-using Utils;
+using ELLEVIOUtils;
 
 namespace Updater.Common.Mediator.Messages
 {

@@ -13,8 +13,8 @@ using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using Updater.Common.Enums;
 using Updater.Common.Mediator.Base;
-using Utils;
-using Logger;
+using ELLEVIOUtils;
+using RenriVel;
 using Messages.Properties;
 
 namespace Updater.Common.Mediator.Messages

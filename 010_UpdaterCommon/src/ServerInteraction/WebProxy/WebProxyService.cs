@@ -1,5 +1,5 @@
 using System;
-using Logger;
+using RenriVel;
 using Updater.Common.DirectClientConnectionServiceReference;
 
 namespace Updater.Common.ServerInteraction.WebProxy

@@ -23,7 +23,7 @@ namespace Updater.Common.Statistics.ServerConnectionTestStatistics
             Latency = latency;
             // Read from the SDK at construction rather than passed in, so each instance takes the
             // id current at that moment.
-            ClientId = ObsaRio.GNAUpdaterApi.Instance.ClientId.ToString();
+            ClientId = ObsaRio.ELLEVIOUpdaterApi.Instance.ClientId.ToString();
         }
 
         /// <summary>

@@ -6,7 +6,7 @@ using FenteTro;
 using System.Collections.Generic;
 using Updater.Common.ServerInteraction;
 using Updater.Common.ServerInteraction.WebProxy;
-using Utils;
+using ELLEVIOUtils;
 
 namespace Updater.Common.Statistics.ServerConnectionTestStatistics
 {

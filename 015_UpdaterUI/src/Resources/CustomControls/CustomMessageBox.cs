@@ -1,7 +1,7 @@
 using System.Windows.Controls;
 using System.Windows;
 using System;
-using Utils;
+using ELLEVIOUtils;
 using System.Media;
 
 namespace UpdaterUI.Resources.CustomControls;
