@@ -1,0 +1,121 @@
+/*
+ * STAND-IN for the USB/HID headsets (a device; not in the repository). A simulated headset that
+ * enumerates, answers reads from its own state, takes a firmware image and reports progress.
+ *
+ * API (all in namespace DeviceSim):
+ *   SimulatedUsb.Devices                 snapshot list of the attached headsets
+ *   SimulatedUsb.Attached / .Detached    events (SimulatedHeadset) raised by Attach / Detach
+ *   SimulatedUsb.Attach(h) / Detach(h)   plug / unplug a headset
+ *   SimulatedUsb.Reenumerate(h)          Detach then Attach (what a real device does after a reset)
+ *   SimulatedUsb.Find(id)                headset whose DevicePath, InstanceId or ContainerId equals id
+ *                                        (case-insensitive) or whose DevicePath contains id; else null
+ *   SimulatedUsb.Reset()                 back to the start state (event handlers are kept)
+ *   SimulatedHeadset                     see SimulatedHeadset.cs
+ *
+ * Start state: DEVICESIM_HEADSETS (environment variable, integer, default 1) default headsets are
+ * attached. Headset n (0-based) has VendorId 0x04D2 (1234), ProductId 0x0010 (16) - the ids the
+ * SDK's own comments use as their example (DeviceService.5.cs IdsToString) - Name "Simulated
+ * Headset", FirmwareVersion "1.0.0", Mode "HID", BatteryLevel 80, and
+ *   DevicePath  \\?\hid#vid_04d2&pid_0010#sim&n#{4d1e55b2-f16f-11cf-88cb-001111000030}
+ *   InstanceId  HID\VID_04D2&PID_0010\SIM&n
+ *   ContainerId {00000000-0000-0000-0000-00000000000n}  (n in hex, 12 digits)
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace DeviceSim
+{
+    public static class SimulatedUsb
+    {
+        public const int DefaultVendorId = 0x04D2;
+        public const int DefaultProductId = 0x0010;
+
+        private static readonly object Sync = new object();
+        private static readonly List<SimulatedHeadset> attached = new List<SimulatedHeadset>();
+
+        public static event Action<SimulatedHeadset> Attached;
+        public static event Action<SimulatedHeadset> Detached;
+
+        static SimulatedUsb()
+        {
+            Reset();
+        }
+
+        public static IList<SimulatedHeadset> Devices
+        {
+            get { lock (Sync) { return attached.ToList(); } }
+        }
+
+        public static SimulatedHeadset CreateDefault(int n)
+        {
+            return new SimulatedHeadset
+            {
+                VendorId = DefaultVendorId,
+                ProductId = DefaultProductId,
+                DevicePath = $@"\\?\hid#vid_04d2&pid_0010#sim&{n}#{{4d1e55b2-f16f-11cf-88cb-001111000030}}",
+                InstanceId = $@"HID\VID_04D2&PID_0010\SIM&{n}",
+                ContainerId = "{00000000-0000-0000-0000-" + n.ToString("x12") + "}",
+                Name = "Simulated Headset",
+                FirmwareVersion = "1.0.0",
+                Mode = "HID",
+                BatteryLevel = 80
+            };
+        }
+
+        /// <summary>Detaches every headset without events, then attaches the default ones (DEVICESIM_HEADSETS).</summary>
+        public static void Reset()
+        {
+            int count;
+            if (!int.TryParse(Environment.GetEnvironmentVariable("DEVICESIM_HEADSETS"), out count))
+            {
+                count = 1;
+            }
+            lock (Sync)
+            {
+                attached.Clear();
+                for (int n = 0; n < count; n++)
+                {
+                    attached.Add(CreateDefault(n));
+                }
+            }
+        }
+
+        public static void Attach(SimulatedHeadset headset)
+        {
+            lock (Sync)
+            {
+                if (attached.Contains(headset)) return;
+                attached.Add(headset);
+            }
+            Attached?.Invoke(headset);
+        }
+
+        public static void Detach(SimulatedHeadset headset)
+        {
+            lock (Sync)
+            {
+                if (!attached.Remove(headset)) return;
+            }
+            Detached?.Invoke(headset);
+        }
+
+        public static void Reenumerate(SimulatedHeadset headset)
+        {
+            Detach(headset);
+            Attach(headset);
+        }
+
+        public static SimulatedHeadset Find(string id)
+        {
+            if (string.IsNullOrEmpty(id)) return null;
+            lock (Sync)
+            {
+                return attached.FirstOrDefault(h => string.Equals(h.DevicePath, id, StringComparison.OrdinalIgnoreCase)
+                                                 || string.Equals(h.InstanceId, id, StringComparison.OrdinalIgnoreCase)
+                                                 || string.Equals(h.ContainerId, id, StringComparison.OrdinalIgnoreCase))
+                    ?? attached.FirstOrDefault(h => h.DevicePath != null && h.DevicePath.IndexOf(id, StringComparison.OrdinalIgnoreCase) >= 0);
+            }
+        }
+    }
+}
