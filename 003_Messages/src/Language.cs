@@ -205,200 +205,200 @@ namespace Messages
             // the int overload, so callers cannot tell "unknown code" from "no text".
             switch (code)
             {
-                case SdkErrorCodes.Error_RemoteServerUnavailable:
+                case SdkErrorCodes.ServerNotAvailable:
                     result = "Remote server not available";
                     break;
-                case SdkErrorCodes.Error_UnexpectedRemoteServerResponse:
+                case SdkErrorCodes.InvalidServerResponse:
                     result = "Unexpected remote server response";
                     break;
-                case SdkErrorCodes.Error_AppCertificateNotInstalled:
+                case SdkErrorCodes.CertificateNotInstalled:
                     result = "Application certificate is not installed";
                     break;
-                case SdkErrorCodes.Error_ReadLocalDBFileFailed:
+                case SdkErrorCodes.ReadDBFailed:
                     result = "Failed to read local DB file";
                     break;
-                case SdkErrorCodes.Error_LoadDeviceListFromDBFailed:
+                case SdkErrorCodes.LoadDevicesFailed:
                     result = "Failed to load device list";
                     break;
-                case SdkErrorCodes.Error_MemoryAccessViolation:
+                case SdkErrorCodes.AccessViolation:
                     result = "Memory access violation";
                     break;
-                case SdkErrorCodes.Error_ReadDevicePSKeyFailed:
+                case SdkErrorCodes.ReadPSKeyFailed:
                     result = "Failed to read device PSKey";
                     break;
-                case SdkErrorCodes.Error_WriteDevicePSKeyFailed:
+                case SdkErrorCodes.WritePSKeyFailed:
                     result = "Failed to write device PSKey";
                     break;
-                case SdkErrorCodes.Error_ReadDeviceHIDDataFailed:
+                case SdkErrorCodes.ReadHIDDataFailed:
                     result = "Failed to read device HID data";
                     break;
-                case SdkErrorCodes.Error_ReadDeviceNameFailed:
+                case SdkErrorCodes.GetDeviceNameFailed:
                     result = "Failed to read device name";
                     break;
-                case SdkErrorCodes.Error_ReadDeviceFirmwareVersionFailed:
+                case SdkErrorCodes.GetFirmwareVersionFailed:
                     result = "Failed to read device firmware version";
                     break;
-                case SdkErrorCodes.Error_ReadDeviceHIDInterfaceNumbersFailed:
+                case SdkErrorCodes.GetDeviceHIDInterfaceNumbersFailed:
                     result = "Failed to read device HID interface numbers";
                     break;
-                case SdkErrorCodes.Error_ReadDeviceUSBInformationFailed:
+                case SdkErrorCodes.GetDeviceUSBInfoFailed:
                     result = "Failed to read device USB information";
                     break;
-                case SdkErrorCodes.Error_ProcessDeviceArrivalEventFailed:
+                case SdkErrorCodes.GetDeviceArrivalProcessingFailed:
                     result = "Failed to process device arrival event";
                     break;
-                case SdkErrorCodes.Error_ProcessDeviceRemovalEventFailed:
+                case SdkErrorCodes.GetDeviceRemoveProcessingFailed:
                     result = "Failed to process device removal event";
                     break;
-                case SdkErrorCodes.Error_ReadDevicePathFailed:
+                case SdkErrorCodes.GetDevicePathFailed:
                     result = "Failed to read device path";
                     break;
-                case SdkErrorCodes.Error_SdkDatabaseNotAvailable:
+                case SdkErrorCodes.DatabaseUnavailable:
                     result = "SDK database not available";
                     break;
-                case SdkErrorCodes.Error_DetectOperatingSystemFailed:
+                case SdkErrorCodes.UnknownOperatingSystem:
                     result = "Failed to detect operating system";
                     break;
-                case SdkErrorCodes.Error_ReadRemoteServerDataFailed:
+                case SdkErrorCodes.DataServerError:
                     result = "Failed to read data from remote server";
                     break;
-                case SdkErrorCodes.Error_DataInvalid:
+                case SdkErrorCodes.InvalidData:
                     result = "Invalid data";
                     break;
-                case SdkErrorCodes.Error_SwitchDeviceToDFUModeFailed:
+                case SdkErrorCodes.SwitchToDFUModeFailed:
                     result = "Failed to switch device to DFU mode";
                     break;
-                case SdkErrorCodes.Error_SerializeToJsonObjectFailed:
+                case SdkErrorCodes.SerializationFailed:
                     result = "Failed to serialize object";
                     break;
-                case SdkErrorCodes.Error_DeviceNotFound:
+                case SdkErrorCodes.DeviceNotFound:
                     result = "Device not found";
                     break;
-                case SdkErrorCodes.Error_DeviceModelNotFound:
+                case SdkErrorCodes.DeviceModelNotFound:
                     result = "Device model not found";
                     break;
-                case SdkErrorCodes.Error_ReconfigureDeviceFailed:
+                case SdkErrorCodes.DeviceReconfiguringFailed:
                     result = "Device reconfiguring failed";
                     break;
-                case SdkErrorCodes.Error_DownloadDeviceFirmwareFailed:
+                case SdkErrorCodes.DeviceDownloadingFailed:
                     result = "Device firmware download failed";
                     break;
-                case SdkErrorCodes.Error_VerifyDeviceFirmwareFailed:
+                case SdkErrorCodes.DeviceVerifyingFailed:
                     result = "Device firmware verification failed";
                     break;
-                case SdkErrorCodes.Error_CoreConfigurationNotFound:
+                case SdkErrorCodes.CoreConfigurationNotFound:
                     result = "Matching core configuration not found";
                     break;
-                case SdkErrorCodes.Error_DriverFileNotFound:
+                case SdkErrorCodes.DriverNotFound:
                     result = "Driver file not found";
                     break;
-                case SdkErrorCodes.Error_DriverFileCorrupted:
+                case SdkErrorCodes.DriverFileCorrupted:
                     result = "Driver file corrupted";
                     break;
-                case SdkErrorCodes.Error_DriverInstallerIsNotFound:
+                case SdkErrorCodes.DriverInstallerMissing:
                     result = "Driver installer is missing";
                     break;
-                case SdkErrorCodes.Error_DriverInstallerInternalError:
+                case SdkErrorCodes.DriverInstallerError:
                     result = "Driver installer internal error";
                     break;
-                case SdkErrorCodes.Error_DriverInstallationFailed:
+                case SdkErrorCodes.DriverInstallationFailed:
                     result = "Driver installation failed";
                     break;
-                case SdkErrorCodes.Error_FirmwareNotFound:
+                case SdkErrorCodes.FirmwareNotFound:
                     result = "Firmware not found";
                     break;
-                case SdkErrorCodes.Error_FirmwareFileCorrupted:
+                case SdkErrorCodes.FirmwareFileCorrupted:
                     result = "Firmware file corrupted";
                     break;
-                case SdkErrorCodes.Error_FirmwareFileIsMissing:
+                case SdkErrorCodes.FirmwareFileMissing:
                     result = "Firmware file missing";
                     break;
-                case SdkErrorCodes.Error_FirmwareFileIsNotValidForCurrentDeviceMode:
+                case SdkErrorCodes.FirmwareNotValidForMode:
                     result = "Firmware file not valid for current device mode";
                     break;
-                case SdkErrorCodes.Error_DeviceUpgradeIsInProgress:
+                case SdkErrorCodes.UpgradeInProgress:
                     result = "Another upgrade is in progress";
                     break;
-                case SdkErrorCodes.Error_NoActiveDeviceUpgrade:
+                case SdkErrorCodes.NoActiveUpgrade:
                     result = "No active device upgrade";
                     break;
-                case SdkErrorCodes.Error_UpgradeDeviceIsNotSupported:
+                case SdkErrorCodes.DeviceUpgradeNotSupported:
                     result = "Device upgrade not supported for current device";
                     break;
-                case SdkErrorCodes.Error_SelectedDevicesAreNotCompatible:
+                case SdkErrorCodes.NotCompatibleDevicesForUpgrade:
                     result = "Not compatible devices are selected for an upgrade";
                     break;
-                case SdkErrorCodes.Error_DeviceUpgradeByUserCancelled:
+                case SdkErrorCodes.UpgradeAborted:
                     result = "Upgrade was cancelled by user";
                     break;
-                case SdkErrorCodes.Error_ReadDeviceSettingsFailed:
+                case SdkErrorCodes.DeviceSettingsReadFailed:
                     result = "Failed to read device settings";
                     break;
-                case SdkErrorCodes.Error_ReadDeviceConfigurationFailed:
+                case SdkErrorCodes.DeviceConfigurationReadFailed:
                     result = "Failed to read device configuration";
                     break;
-                case SdkErrorCodes.Error_WriteDeviceConfigurationFailed:
+                case SdkErrorCodes.DeviceConfigurationWriteFailed:
                     result = "Failed to write device configuration";
                     break;
-                case SdkErrorCodes.Error_DeviceConfigurationReadIsAlreadyInProgress:
+                case SdkErrorCodes.DeviceConfigurationReadInProgress:
                     result = "Another device configuration read is in progress";
                     break;
-                case SdkErrorCodes.Error_DeviceConfigurationWriteIsAlreadyInProgress:
+                case SdkErrorCodes.DeviceConfigurationWriteInProgress:
                     result = "Another device configuration write is in progress";
                     break;
-                case SdkErrorCodes.Error_ConfigurationFormatIsInvalid:
+                case SdkErrorCodes.DeviceConfigurationInvalidFormat:
                     result = "Invalid configuration format provided";
                     break;
-                case SdkErrorCodes.Error_ConfigurationDataIsInvalid:
+                case SdkErrorCodes.DeviceConfigurationInvalidData:
                     result = "Invalid configuration data provided";
                     break;
-                case SdkErrorCodes.Error_LatestFirmwareNotInstalled:
+                case SdkErrorCodes.DeviceConfigurationInvalidVersion:
                     result = "Latest firmware not installed";
                     break;
-                case SdkErrorCodes.Error_DeviceConfigurationFailed:
+                case SdkErrorCodes.DeviceConfigurationFailed:
                     result = "Device configuration failed";
                     break;
-                case SdkErrorCodes.Error_DeviceConfigurationPartiallySucceeded:
+                case SdkErrorCodes.DeviceConfigurationPartialSuccess:
                     result = "Device configuration partially succeeded";
                     break;
-                case SdkErrorCodes.Error_OpenTestEngineFailed:
+                case SdkErrorCodes.OpenTestEngineFailed:
                     result = "Failed to open test engine";
                     break;
-                // Shares its text with Error_ReadDeviceHIDDataFailed, so the returned message
+                // Shares its text with ReadHIDDataFailed, so the returned message
                 // alone cannot tell these two codes apart.
-                case SdkErrorCodes.Error_ReadDeviceHIDDataFailed0:
+                case SdkErrorCodes.FailedToReadDeviceHidData:
                     result = "Failed to read device HID data";
                     break;
-                case SdkErrorCodes.Error_SdkNotInitialized:
+                case SdkErrorCodes.NotInitialized:
                     result = "Updater SDK not initialized";
                     break;
-                case SdkErrorCodes.Error_DeviceInvokeAsyncFailed:
+                case SdkErrorCodes.AsyncInvocationFailed:
                     result = "Failed to invoke async SDK operation";
                     break;
-                case SdkErrorCodes.Error_CancelledByUser:
+                case SdkErrorCodes.UserInterrupted:
                     result = "Operation cancelled by user";
                     break;
-                case SdkErrorCodes.Error_OperationForbiddenInOfflineMode:
+                case SdkErrorCodes.ForbiddenInOfflineMode:
                     result = "Operation is forbidden in offline mode";
                     break;
-                case SdkErrorCodes.Error_DLLMissing:
+                case SdkErrorCodes.DLLDependencyMissing:
                     result = "Dependency DLL library is missing";
                     break;
-                case SdkErrorCodes.Error_DeviceDetectionFailed:
+                case SdkErrorCodes.ConnectedDevicesDetectionFailed:
                     result = "Device detection failed";
                     break;
-                case SdkErrorCodes.Error_InstallAppCertificateFailed:
+                case SdkErrorCodes.CertificateInstallationFailed:
                     result = "Application certificate installation failed";
                     break;
-                case SdkErrorCodes.Error_ServerConnectionFailed:
+                case SdkErrorCodes.ServerConnectionFailed:
                     result = "Server connection failed";
                     break;
-                case SdkErrorCodes.Error_ServerOperationFailed:
+                case SdkErrorCodes.ServerOperationFailed:
                     result = "Server operation failed";
                     break;
-                // Error_Unknown gets a readable text, unlike codes that fall to default and return
+                // UnknownError gets a readable text, unlike codes that fall to default and return
                 // empty.
-                case SdkErrorCodes.Error_Unknown:
+                case SdkErrorCodes.UnknownError:
                     result = "Unknown error";
                     break;
                 default:

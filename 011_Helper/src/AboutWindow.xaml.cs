@@ -20,7 +20,7 @@ namespace Helper
         {
             RenriVel.LogWriter.Trace("Entering..");
             InitializeComponent();
-            Title = Messages.Language.Instance.GetMessage(Messages.MessageType.UI_NAME_HELPHAKECITY_ABOUT);
+            Title = Messages.Language.Instance.GetMessage(Messages.MessageType.About);
 
             LoadDoc();
             RenriVel.LogWriter.Trace("Exiting.");

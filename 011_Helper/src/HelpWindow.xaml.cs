@@ -18,7 +18,7 @@ namespace Helper
         {
             RenriVel.LogWriter.Trace("Entering..");
             InitializeComponent();
-            Title = Messages.Language.Instance.GetMessage(Messages.MessageType.UI_NAME_HELP_WINDOW);
+            Title = Messages.Language.Instance.GetMessage(Messages.MessageType.Help);
 
             LoadDoc();
             RenriVel.LogWriter.Trace("Exiting.");
