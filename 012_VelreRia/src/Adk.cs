@@ -5,6 +5,7 @@ using System.Runtime.Serialization;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Web.Mvc;
 using ELLEVIOUtils;
+using ELLEVIOUtils.Configuration;
 using VelreRia.DeviceOptions;
 using RenriVel;
 

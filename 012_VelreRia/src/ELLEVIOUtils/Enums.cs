@@ -1,0 +1,4 @@
+namespace ELLEVIOUtils.Enums
+{
+    // Namespace of the helper enums; the data model's error kinds are VelreRia.ErrorType.
+}
