@@ -641,6 +641,17 @@ namespace Messages
         FirmwareSignatureError,
         EFNotLoaded,
         ImportantInfo,
-        DonNotShowPrompt
+        DonNotShowPrompt,
+        Initializing,
+        PreparingFirmwareFile,
+        Percent,
+        DFUWarning,
+        CustomFirmwareSet,
+        MSG_CHECK_LATEST_BUTTON,
+        UnableToCommunicateWithHeadset,
+        CFKeyFileMissing,
+        MalformedJson,
+        CFWMalformedJson,
+        CouldNotSave
     }
 }

@@ -270,7 +270,7 @@ namespace UpdaterUI
             // binding reads it again.
             get
             {
-                return Language.Instance.GetMessage(MessageType.MSG_CHECK_LATEST_TITLE);
+                return Language.Instance.GetMessage(MessageType.CheckLatestVersion);
             }
         }
 

@@ -263,12 +263,12 @@ namespace WpfConfigWindow
 
         private void InitializeLabels()
         {
-            DeviceConfigurationTitle = Language.Instance.GetMessage(MessageType.DeviceConfigTitle);
+            DeviceConfigurationTitle = Language.Instance.GetMessage(MessageType.DeviceConfigurationTitle);
             ColumnNameLabel = "Name";
             ColumnValueLabel = "Value";
             ColumnDescriptionLabel = "Description";
-            CloseLabel = Language.Instance.GetMessage(MessageType.CloseUpper);
-            SaveLabel = Language.Instance.GetMessage(MessageType.SaveUpper);
+            CloseLabel = Language.Instance.GetMessage(MessageType.Close);
+            SaveLabel = Language.Instance.GetMessage(MessageType.Save);
             DoNotUnplugLabel = "Please do not unplug the device";
             ReadInProgressLabel = "Reading device configuration...";
             WriteInProgressLabel = "Writing device configuration...";

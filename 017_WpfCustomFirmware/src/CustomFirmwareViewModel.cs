@@ -20,22 +20,22 @@ namespace WpfCustomFirmware
         public CustomFirmwareViewModel()
         {
             //Custom firmware labels
-            windowCustomFirmwareConfigurationTitle = Language.Instance.GetMessage(MessageType.CustomFirmwareConfigurationtitle);
-            lblCustomFirmwarePathContent = Language.Instance.GetMessage(MessageType.lblCustomFirmwarePathContent);
-            btnCustomFirmwareBrowseContent = Language.Instance.GetMessage(MessageType.BrowseLabel);
+            windowCustomFirmwareConfigurationTitle = Language.Instance.GetMessage(MessageType.CustomFirmwareConfiguration);
+            lblCustomFirmwarePathContent = Language.Instance.GetMessage(MessageType.CustomFirmwarePath);
+            btnCustomFirmwareBrowseContent = Language.Instance.GetMessage(MessageType.Browse);
 
-            btnKeyBrowseContent = Language.Instance.GetMessage(MessageType.BrowseLabel);
-            btnOkContent = Language.Instance.GetMessage(MessageType.OkLabel);
-            btnCancelContent = Language.Instance.GetMessage(MessageType.CancelLabel);
+            btnKeyBrowseContent = Language.Instance.GetMessage(MessageType.Browse);
+            btnOkContent = Language.Instance.GetMessage(MessageType.OK);
+            btnCancelContent = Language.Instance.GetMessage(MessageType.Cancel);
             textBlockCustomFirmwareFile = "";
             textBlockKey = "";
             //Device Config labels
 
-            lblErasePath = Language.Instance.GetMessage(MessageType.lblErasePath);
-            lblEFPath = Language.Instance.GetMessage(MessageType.lblEFPath);
-            lblDeviceSelection = Language.Instance.GetMessage(MessageType.lblDeviceSelection);
-            lblEncryption = Language.Instance.GetMessage(MessageType.lblEncryption);
-            btnEFBrowseContent = Language.Instance.GetMessage(MessageType.BrowseLabel);
+            lblErasePath = Language.Instance.GetMessage(MessageType.EraseFilePath);
+            lblEFPath = Language.Instance.GetMessage(MessageType.EFFilePath);
+            lblDeviceSelection = Language.Instance.GetMessage(MessageType.DeviceSelection);
+            lblEncryption = Language.Instance.GetMessage(MessageType.Encryption);
+            btnEFBrowseContent = Language.Instance.GetMessage(MessageType.Browse);
             if (CustomFirmwareModel.Instance.IsEnabled)
             {
                 textBlockCustomFirmwareFile = CustomFirmwareModel.Instance.CustomFirmwareFilePath;
@@ -341,7 +341,7 @@ namespace WpfCustomFirmware
                                     using (FileStream fs = new FileStream(DescriptionFilePath, FileMode.OpenOrCreate))
                                     {
                                         var customFirmwareModel = (CustomFirmwareModel)new DataContractJsonSerializer(typeof(CustomFirmwareModel)).ReadObject(fs);
-                                        if ((customFirmwareModel.DFUFile != null) || (String.IsNullOrEmpty(customFirmwareModel.CustomFirmwareFilePath)))
+                                        if ((customFirmwareModel.DFUFile != null) && (!String.IsNullOrEmpty(customFirmwareModel.CustomFirmwareFilePath)))
                                         {
                                             var deviceName = String.IsNullOrEmpty(customFirmwareModel.DeviceName) ? String.Empty : customFirmwareModel.DeviceName;
                                             var fileExtention = Path.GetExtension(customFirmwareModel.FirmarePath);
@@ -350,7 +350,7 @@ namespace WpfCustomFirmware
                                             if (!IsInsideFolder(customFirmwarePath, firmwarePath))
                                             {
                                                 MessageBox.Show(Language.Instance.GetMessage(MessageType.MalformedJson),
-                                                        Language.Instance.GetMessage(MessageType.ErrorTitle), MessageBoxButton.OK, MessageBoxImage.Hand);
+                                                        Language.Instance.GetMessage(MessageType.Error), MessageBoxButton.OK, MessageBoxImage.Hand);
                                                 LogWriter.Error("Custom firmware device name leads outside the custom firmware folder");
                                                 return;
                                             }
@@ -361,7 +361,7 @@ namespace WpfCustomFirmware
                                         else
                                         {
                                             MessageBox.Show(Language.Instance.GetMessage(MessageType.MalformedJson),
-                                                    Language.Instance.GetMessage(MessageType.ErrorTitle), MessageBoxButton.OK, MessageBoxImage.Hand);
+                                                    Language.Instance.GetMessage(MessageType.Error), MessageBoxButton.OK, MessageBoxImage.Hand);
                                             return;
                                         }
 
@@ -375,8 +375,8 @@ namespace WpfCustomFirmware
                                 }
                                 else
                                 {
-                                    MessageBox.Show(Language.Instance.GetMessage(MessageType.CFWFileMissing),
-                                        Language.Instance.GetMessage(MessageType.ErrorTitle), MessageBoxButton.OK,
+                                    MessageBox.Show(Language.Instance.GetMessage(MessageType.UnableToFindFirmwareFile),
+                                        Language.Instance.GetMessage(MessageType.Error), MessageBoxButton.OK,
                                         MessageBoxImage.Exclamation);
                                     LogWriter.Error("Unable to find Custom firmware file");
                                     return;
@@ -385,7 +385,7 @@ namespace WpfCustomFirmware
                             else
                             {
                                 MessageBox.Show(Language.Instance.GetMessage(MessageType.CFKeyFileMissing),
-                                    Language.Instance.GetMessage(MessageType.ErrorTitle), MessageBoxButton.OK,
+                                    Language.Instance.GetMessage(MessageType.Error), MessageBoxButton.OK,
                                     MessageBoxImage.Exclamation);
                                 LogWriter.Error("Unable to find Key file");
                                 return;
@@ -401,19 +401,19 @@ namespace WpfCustomFirmware
                         catch (SerializationException epSerializationException)
                         {
                             MessageBox.Show(Language.Instance.GetMessage(MessageType.CFWMalformedJson) + "\n",
-                                        Language.Instance.GetMessage(MessageType.ErrorTitle), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                        Language.Instance.GetMessage(MessageType.Error), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                             LogWriter.Error(LogWriter.GetExceptionString(epSerializationException));
                         }
                         catch (CryptographicException epCryptoException)
                         {
-                            MessageBox.Show(Language.Instance.GetMessage(MessageType.CannotDecrypt) + "\n",
-                                        Language.Instance.GetMessage(MessageType.ErrorTitle), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                            MessageBox.Show(Language.Instance.GetMessage(MessageType.UnableToDecryptFile) + "\n",
+                                        Language.Instance.GetMessage(MessageType.Error), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                             LogWriter.Error(LogWriter.GetExceptionString(epCryptoException));
                         }
                         catch (Exception ex)
                         {
                             MessageBox.Show(Language.Instance.GetMessage(MessageType.CouldNotSave) + "\n" + ex.ToString(),
-                                   Language.Instance.GetMessage(MessageType.ErrorTitle),
+                                   Language.Instance.GetMessage(MessageType.Error),
                                    MessageBoxButton.OK,
                                    MessageBoxImage.Exclamation);
                             LogWriter.Error(LogWriter.GetExceptionString(ex));

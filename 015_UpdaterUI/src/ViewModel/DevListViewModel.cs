@@ -204,14 +204,14 @@ namespace UpdaterUI.ViewModel
             State.CheckVersionString = Language.Instance.GetMessage(MessageType.CheckVersion);
             State.LatestVersionString = Language.Instance.GetMessage(MessageType.LatestVersion);
             State.ReleaseNoteString = Language.Instance.GetMessage(MessageType.ReleaseNote);
-            State.ImportantInfoString = Language.Instance.GetMessage(MessageType.ImportantInfoButtonToolTip);
+            State.ImportantInfoString = Language.Instance.GetMessage(MessageType.ImportantInfo);
             State.ViewNoteString = Language.Instance.GetMessage(MessageType.ReleaseNote);
             State.UpdateString = Language.Instance.GetMessage(MessageType.Update);
             State.ConfigureString = Language.Instance.GetMessage(MessageType.Configure);
             State.NoDeviceFoundString = Language.Instance.GetMessage(MessageType.NoDeviceFound);
             State.NAString = Language.Instance.GetMessage(MessageType.NA);
-            State.CustomFirmwareTitle = Language.Instance.GetMessage(MessageType.CustomFirmawareTitle);
-            State.ExitCustomFirmwareHeader = Language.Instance.GetMessage(MessageType.ExitCustomFirmwareHeader);
+            State.CustomFirmwareTitle = Language.Instance.GetMessage(MessageType.CustomFirmwareTitle);
+            State.ExitCustomFirmwareHeader = Language.Instance.GetMessage(MessageType.ExitCustomFirmware);
             State.ModifyCustomFirmware = Language.Instance.GetMessage(MessageType.ModifyCustomFirmware);
             State.AddCustomFirmware = Language.Instance.GetMessage(MessageType.AddCustomFirmware);
             // The custom firmware header starts with the "add" text.
@@ -220,7 +220,7 @@ namespace UpdaterUI.ViewModel
             // The mode text is taken from the model once here; ExitCommand and
             // WpfCustomFirmwareClosed keep it current afterwards.
             State.IsCustomFirmwareEnabled = WpfCustomFirmware.CustomFirmwareModel.Instance.IsEnabled;
-            State.ElbeTecUpdaterMode = State.IsCustomFirmwareEnabled ? Language.Instance.GetMessage(MessageType.ElbeTecUpdaterCustomMode) : Language.Instance.GetMessage(MessageType.ElbeTecUpdaterGNANormalMode);
+            State.ElbeTecUpdaterMode = State.IsCustomFirmwareEnabled ? Language.Instance.GetMessage(MessageType.ElbeTecUpdaterCustomMode) : Language.Instance.GetMessage(MessageType.ElbeTecUpdater);
         }
         #endregion public methods
 
@@ -399,10 +399,10 @@ namespace UpdaterUI.ViewModel
                             SelectedDeviceRow.lbDfuStatusDescription_Text = Language.Instance.GetMessage(MessageType.PreparingFirmwareFile);
                             break;
                         case SdkState.UPGRADING:
-                            SelectedDeviceRow.lbDfuStatusDescription_Text = Language.Instance.GetMessage(MessageType.UpdatingFirmware);
+                            SelectedDeviceRow.lbDfuStatusDescription_Text = Language.Instance.GetMessage(MessageType.DFUStarted);
                             break;
                         case SdkState.ACTIVATING:
-                            SelectedDeviceRow.lbDfuStatusDescription_Text = Language.Instance.GetMessage(MessageType.UpgradingFinishing);
+                            SelectedDeviceRow.lbDfuStatusDescription_Text = Language.Instance.GetMessage(MessageType.DFUVerifying);
                             SelectedDeviceRow.lbBytes_Visibility = Visibility.Visible;
                             SelectedDeviceRow.lbBytes_Text = Language.Instance.GetMessage(MessageType.Percent);
                             break;
@@ -452,7 +452,7 @@ namespace UpdaterUI.ViewModel
                 // GetSdkErrorMessage.
                 if (resultCode == 0) 
                 {
-                    State.lbWarning_Text = Language.Instance.GetMessage(MessageType.HeadsetUpdateSuccessful);
+                    State.lbWarning_Text = Language.Instance.GetMessage(MessageType.DFUSuccess);
                     ToolTipManager.Instance.ShowToolTipMessage((string.IsNullOrEmpty(name) ? "Device" : name) + " upgrade complete", Hardcodet.Wpf.TaskbarNotification.BalloonIcon.Info);
                 }
                 else
@@ -1394,7 +1394,7 @@ namespace UpdaterUI.ViewModel
                             // WpfCustomFirmwareClosed handles the opposite case.
                             if (!State.IsCustomFirmwareEnabled)
                             {
-                                State.ElbeTecUpdaterMode = Language.Instance.GetMessage(MessageType.ElbeTecUpdaterGNANormalMode);
+                                State.ElbeTecUpdaterMode = Language.Instance.GetMessage(MessageType.ElbeTecUpdater);
                             }
                         }
                         catch (Exception excp)
