@@ -109,7 +109,7 @@ namespace ObsaRio
         /// </summary>
         private static readonly ApplicationSettings _DefaultApplicationSettings = new ApplicationSettings(
             "",
-            ProductVersionTypes.Online,
+            ProductVersionTypes.ELLEVIO_Updater_Online,
             3600,
             3600,
             86400,

@@ -105,7 +105,7 @@ namespace ObsaRio
                     // branch.
                     int index = -1;
                     DiscoverableDevice searchDevice = null;
-                    if (eventType == RaiseEvent.Arrival)
+                    if (eventType == RaiseEvent.Connect)
                     {
                         if (deviceProperty?.DeviceLocation != null)
                         {

@@ -611,13 +611,13 @@ namespace ObsaRio
                         // follows is caught and logged below, and no callback fires.
                         Device currentDevice = _AvailableDevices.FirstOrDefault(dev => dev.DeviceID == deviceId);
 
-                        if (evt == (int)StateEvent.StartEvent || evt == (int)StateEvent.InProgressEvent)
+                        if (evt == (int)EventUpdateType.StartedType || evt == (int)EventUpdateType.ProgressType)
                         {
                             currentDevice.updateStatusDeviceCallback?.Invoke(deviceId, state, evt, percent, currentDevice.contextId);
                             return;
                         }
 
-                        if (evt == (int)StateEvent.CompletionEvent)
+                        if (evt == (int)EventUpdateType.CompletedType)
                         {
                             // Reconfiguring has finished, so the main firmware download starts;
                             // the state becomes Downloading only after StartDownloading has been
@@ -651,13 +651,13 @@ namespace ObsaRio
                                 if (!USBClass.GetUSBDevice(currentDevice.DeviceProperties.DeviceLocation, ref deviceProperty, false, currentDevice.DeviceModel, currentDevice.DeviceModel != null))
                                 {
                                     RenriVel.LogWriter.Debug("Delete device " + currentDevice.Name + " - " + currentDevice.DeviceProperties.DeviceLocation + " manually");
-                                    currentDevice.CallUpdateStatus((int)GlobalState.DoneVerify, (int)StateEvent.ErrorEvent, (int)GeneralOperationResult.UpgradingFailed, false);
+                                    currentDevice.CallUpdateStatus((int)GlobalState.DoneVerify, (int)EventUpdateType.ErrorType, (int)GeneralOperationResult.UpgradingFailed, false);
                                     return;
                                 }
 
                                 if (IsDeviceDisconnected(currentDevice))
                                 {
-                                    currentDevice.CallUpdateStatus((int)GlobalState.DoneVerify, (int)StateEvent.ErrorEvent, (int)GeneralOperationResult.UpgradingFailed, false);
+                                    currentDevice.CallUpdateStatus((int)GlobalState.DoneVerify, (int)EventUpdateType.ErrorType, (int)GeneralOperationResult.UpgradingFailed, false);
                                     return;
                                 }
 
@@ -698,11 +698,11 @@ namespace ObsaRio
                                 // stage.
                                 if (IsDeviceDisconnected(currentDevice))
                                 {
-                                    currentDevice.CallUpdateStatus((int)GlobalState.DoneVerify, (int)StateEvent.ErrorEvent, (int)GeneralOperationResult.UpgradingFailed, false);
+                                    currentDevice.CallUpdateStatus((int)GlobalState.DoneVerify, (int)EventUpdateType.ErrorType, (int)GeneralOperationResult.UpgradingFailed, false);
                                     return;
                                 }
 
-                                currentDevice.updateStatusDeviceCallback?.Invoke(deviceId, (int)GlobalState.UpgradeCompleted, (int)StateEvent.CompletionEvent, percent, currentDevice.contextId);
+                                currentDevice.updateStatusDeviceCallback?.Invoke(deviceId, (int)GlobalState.UpgradeCompleted, (int)EventUpdateType.CompletedType, percent, currentDevice.contextId);
                                 return;
                             }
                             else if ((GlobalState)state == GlobalState.ReconfiguringExternalFlash
@@ -732,7 +732,7 @@ namespace ObsaRio
                                 // and a failed switch is reported as an error with percent 0.
                                 if (IsDeviceDisconnected(currentDevice))
                                 {
-                                    currentDevice.CallUpdateStatus((int)GlobalState.DoneVerifyExternalFlash, (int)StateEvent.ErrorEvent, (int)GeneralOperationResult.UpgradingFailed, false);
+                                    currentDevice.CallUpdateStatus((int)GlobalState.DoneVerifyExternalFlash, (int)EventUpdateType.ErrorType, (int)GeneralOperationResult.UpgradingFailed, false);
                                     return;
                                 }
 
@@ -741,13 +741,13 @@ namespace ObsaRio
                                     currentDevice.CurrentState = GlobalState.ResetUpdateExternalFlash;
                                     if (!currentDevice.SwitchToClassicDFU())
                                     {
-                                        currentDevice.updateStatusDeviceCallback?.Invoke(deviceId, state, (int)StateEvent.ErrorEvent, 0, currentDevice.contextId);
+                                        currentDevice.updateStatusDeviceCallback?.Invoke(deviceId, state, (int)EventUpdateType.ErrorType, 0, currentDevice.contextId);
                                     }
                                 });
                             }
                         }
 
-                        if (evt == (int)StateEvent.ErrorEvent)
+                        if (evt == (int)EventUpdateType.ErrorType)
                         {
                             // The callback hears about the error first. The device then returns to
                             // Idle, its subscriptions are cleared and the upgrade flag is reset,

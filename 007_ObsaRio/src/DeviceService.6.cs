@@ -83,7 +83,7 @@ namespace ObsaRio
                     if (string.IsNullOrEmpty(firmwareFilePath))
                     {
                         isDFUContentDownloaded = true;
-                        if (GetLatestFirmwareVersion(deviceId, out string fwr) != SdkOperationResult.Success)
+                        if (GetLatestFirmwareVersion(deviceId, out string fwr) != DeviceServiceOperationResult.Success)
                         {
                             RenriVel.LogWriter.Error($"Failed to get latest firmware version.");
                             finishCallback?.Invoke(SdkOperationResultConverter.ToSdkOperationResult(DeviceServiceOperationResult.FirmwareNotFound), SerializationHelper.SerializeObject<Device>(new Device()), context);
@@ -126,7 +126,7 @@ namespace ObsaRio
                             else
                             {
                                 var result = DataServerService.Instance.GetFirmwareContent(fw.FirmwareId, out fwContent);
-                                if (result != SdkOperationResult.Success)
+                                if (result != DeviceServiceOperationResult.Success)
                                 {
                                     RenriVel.LogWriter.Error($"Failed to download firmware content for firmware Id = {fw.FirmwareId}");
                                     finishCallback?.Invoke(SdkOperationResultConverter.ToSdkOperationResult(DeviceServiceOperationResult.DataServerError), SerializationHelper.SerializeObject<Device>(new Device()), context);
@@ -179,7 +179,7 @@ namespace ObsaRio
                             if (fwContent == null)
                             {
                                 var result = DataServerService.Instance.GetFirmwareContent(fw.FirmwareId, out fwContent);
-                                if (result != SdkOperationResult.Success)
+                                if (result != DeviceServiceOperationResult.Success)
                                 {
                                     RenriVel.LogWriter.Error($"Failed to download firmware content for firmware Id = {fw.FirmwareId}");
                                     finishCallback?.Invoke(SdkOperationResultConverter.ToSdkOperationResult(DeviceServiceOperationResult.DataServerError), SerializationHelper.SerializeObject<Device>(new Device()), context);
