@@ -41,3 +41,12 @@ namespace ObsaRio
 
     #endregion
 }
+
+namespace ObsaRio
+{
+    /// <summary>Reports a device's battery level (percent).</summary>
+    public delegate void DeviceBatteryLevelCallback(int deviceId, int batteryLevel);
+
+    /// <summary>Relays the notifications JSON that the notification service received.</summary>
+    public delegate void NotificationsUpdatedCallback(string notificationsJson);
+}

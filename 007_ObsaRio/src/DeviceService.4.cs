@@ -16,7 +16,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using VelreRia;
-using ELLEVIOEnums;
+using CommonUpdateState = Updater.Common.Enums.Sdk;
 using ObsaRio.ELLEVIOEnums;
 using ObsaRio.ELLEVIOInterfaces;
 using RenriVel;

@@ -41,7 +41,7 @@ namespace ObsaRio
         /// except on DFU cancellation, where no summary is sent. A cancelled token surfaces as
         /// OperationCanceledException rather than as a callback.
         /// </summary>
-        GNAEnums.DeviceServiceOperationResult SetHeadsetConfigurationInternal(int deviceId,
+        ELLEVIOEnums.DeviceServiceOperationResult SetHeadsetConfigurationInternal(int deviceId,
                                                                                         string configuration,
                                                                                         SetHeadsetConfigurationByDeviceCallback deviceCallback,
                                                                                         SetHeadsetConfigurationCallback callback,
@@ -61,8 +61,8 @@ namespace ObsaRio
                 if (IsUpgradeInProgressCheck())
                 {
                     LogWriter.Error(string.Format("Unable to start configuration for device ID={0} - device upgrade operation is in progress.", deviceId));
-                    callback?.Invoke(GNAEnums.DeviceServiceOperationResult.UpgradeInProgress.ToSdkOperationResult(), 0, 0, context);
-                    return GNAEnums.DeviceServiceOperationResult.UpgradeInProgress;
+                    callback?.Invoke(ELLEVIOEnums.DeviceServiceOperationResult.UpgradeInProgress.ToSdkOperationResult(), 0, 0, context);
+                    return ELLEVIOEnums.DeviceServiceOperationResult.UpgradeInProgress;
                 }
 
                 token?.ThrowIfCancellationRequested();
@@ -72,8 +72,8 @@ namespace ObsaRio
                 if (!SetConfigurationInProgress(deviceCallback, configuration, context, token))
                 {
                     LogWriter.Error(string.Format("Unable to start configuration for device ID={0} - another configuration is already in progress.", deviceId));
-                    callback?.Invoke(GNAEnums.DeviceServiceOperationResult.DeviceConfigurationWriteInProgress.ToSdkOperationResult(), 0, 0, context);
-                    return GNAEnums.DeviceServiceOperationResult.DeviceConfigurationWriteInProgress;
+                    callback?.Invoke(ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationWriteInProgress.ToSdkOperationResult(), 0, 0, context);
+                    return ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationWriteInProgress;
                 }
 
                 token?.ThrowIfCancellationRequested();
@@ -84,8 +84,8 @@ namespace ObsaRio
                 if (resultDevice == null)
                 {
                     LogWriter.Error(string.Format("Failed to find device with device Id = {0}", deviceId));
-                    callback?.Invoke(GNAEnums.DeviceServiceOperationResult.DeviceNotFound.ToSdkOperationResult(), 0, 0, context);
-                    return GNAEnums.DeviceServiceOperationResult.DeviceNotFound;
+                    callback?.Invoke(ELLEVIOEnums.DeviceServiceOperationResult.DeviceNotFound.ToSdkOperationResult(), 0, 0, context);
+                    return ELLEVIOEnums.DeviceServiceOperationResult.DeviceNotFound;
                 }
 
                 token?.ThrowIfCancellationRequested();
@@ -98,7 +98,7 @@ namespace ObsaRio
                 // The latest firmware is looked up for the requested device only and used as the
                 // bar for every device in the group.
                 var fwVersionResult = GetLatestFirmwareVersion(deviceId, out string latestFWVersion);
-                if (fwVersionResult != GNAEnums.DeviceServiceOperationResult.Success)
+                if (fwVersionResult != ELLEVIOEnums.DeviceServiceOperationResult.Success)
                 {
                     LogWriter.Error(string.Format("Failed to get latest FW Version for device Id = {0}", deviceId));
                     callback?.Invoke(fwVersionResult.ToSdkOperationResult(), 0, 0, context);
@@ -110,8 +110,8 @@ namespace ObsaRio
                 if (devices.Any(d => new ELLEVIOUtils.Version(d.FWVersion) < new ELLEVIOUtils.Version(latestFWVersion)))
                 {
                     LogWriter.Error($"One or more {resultDevice.DeviceModel?.Name} devices do not have latest FW version, failing the configuration.");
-                    callback?.Invoke(GNAEnums.DeviceServiceOperationResult.DeviceConfigurationInvalidVersion.ToSdkOperationResult(), 0, 0, context);
-                    return GNAEnums.DeviceServiceOperationResult.DeviceConfigurationInvalidVersion;
+                    callback?.Invoke(ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationInvalidVersion.ToSdkOperationResult(), 0, 0, context);
+                    return ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationInvalidVersion;
                 }
 
                 token?.ThrowIfCancellationRequested();
@@ -124,7 +124,7 @@ namespace ObsaRio
                 {
                     // jsonFormatValid splits the failure: JSON that parsed but broke the schema
                     // gives SchemaValidationError, and JSON that did not parse gives Malformed.
-                    GNAEnums.DeviceServiceOperationResult retResult = jsonFormatValid ? GNAEnums.DeviceServiceOperationResult.DeviceConfigurationSchemaValidationError : GNAEnums.DeviceServiceOperationResult.DeviceConfigurationMalformed;
+                    ELLEVIOEnums.DeviceServiceOperationResult retResult = jsonFormatValid ? ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationSchemaValidationError : ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationMalformed;
                     LogWriter.Error(string.Format("Device configuration validation failed, formatValid: {0}", jsonFormatValid));
                     callback?.Invoke(retResult.ToSdkOperationResult(), 0, 0, context);
                     return retResult;
@@ -136,8 +136,8 @@ namespace ObsaRio
                 // counts.
                 if (isReportOnly)
                 {
-                    callback?.Invoke(GNAEnums.DeviceServiceOperationResult.Success.ToSdkOperationResult(), 0, 0, context);
-                    return GNAEnums.DeviceServiceOperationResult.Success;
+                    callback?.Invoke(ELLEVIOEnums.DeviceServiceOperationResult.Success.ToSdkOperationResult(), 0, 0, context);
+                    return ELLEVIOEnums.DeviceServiceOperationResult.Success;
                 }
 
                 
@@ -161,14 +161,14 @@ namespace ObsaRio
 
                     // Result blocks this thread with no timeout until the completion source is
                     // set.
-                    GNAEnums.DeviceServiceOperationResult result = configurationTask.Result;
+                    ELLEVIOEnums.DeviceServiceOperationResult result = configurationTask.Result;
 
                     // A cancelled result sends no summary callback. Otherwise the success count
                     // comes from WriteConfigurationMetaData.Results, the total is the group size,
                     // and the context is the one stored in the metadata.
-                    if (result != GNAEnums.DeviceServiceOperationResult.DeviceServiceOperationCancelled)
+                    if (result != ELLEVIOEnums.DeviceServiceOperationResult.DeviceServiceOperationCancelled)
                     {
-                        callback?.Invoke(result.ToSdkOperationResult(), WriteConfigurationMetaData.Results.Count(r => r == GNAEnums.DeviceServiceOperationResult.Success), devices.Count(), WriteConfigurationMetaData.Context);
+                        callback?.Invoke(result.ToSdkOperationResult(), WriteConfigurationMetaData.Results.Count(r => r == ELLEVIOEnums.DeviceServiceOperationResult.Success), devices.Count(), WriteConfigurationMetaData.Context);
                     }
 
                     return result;
@@ -177,7 +177,7 @@ namespace ObsaRio
                 // The combined result follows every device in turn. Example: writes of ok, fail,
                 // ok give Success, then PartialDFUFailure, then PartialDFUFailure, because
                 // anyFailed stays true. Writes of fail, fail give DFUFailed.
-                GNAEnums.DeviceServiceOperationResult result1 = GNAEnums.DeviceServiceOperationResult.Success;
+                ELLEVIOEnums.DeviceServiceOperationResult result1 = ELLEVIOEnums.DeviceServiceOperationResult.Success;
                 var anySucceeded = false;
                 var anyFailed = false;
                 int numOfSuccessfulConfigWrites = 0;
@@ -186,18 +186,18 @@ namespace ObsaRio
                 {
                     // Devices are written one after another, and the token is not checked inside
                     // this loop.
-                    GNAEnums.DeviceServiceOperationResult result2 = ApplyHeadsetConfiguration(_Device, configuration);
+                    ELLEVIOEnums.DeviceServiceOperationResult result2 = ApplyHeadsetConfiguration(_Device, configuration);
 
-                    if (result2 == GNAEnums.DeviceServiceOperationResult.Success)
+                    if (result2 == ELLEVIOEnums.DeviceServiceOperationResult.Success)
                     {
                         anySucceeded = true;
                         numOfSuccessfulConfigWrites++;
-                        result1 = anyFailed ? GNAEnums.DeviceServiceOperationResult.PartialDFUFailure : GNAEnums.DeviceServiceOperationResult.Success;
+                        result1 = anyFailed ? ELLEVIOEnums.DeviceServiceOperationResult.PartialDFUFailure : ELLEVIOEnums.DeviceServiceOperationResult.Success;
                     }
                     else
                     {
                         anyFailed = true;
-                        result1 = anySucceeded ? GNAEnums.DeviceServiceOperationResult.PartialDFUFailure : GNAEnums.DeviceServiceOperationResult.DFUFailed;
+                        result1 = anySucceeded ? ELLEVIOEnums.DeviceServiceOperationResult.PartialDFUFailure : ELLEVIOEnums.DeviceServiceOperationResult.DFUFailed;
                     }
 
                     // The per-device callback fires after each write, whatever its outcome.
@@ -221,8 +221,8 @@ namespace ObsaRio
                 // the return value.
                 LogWriter.Error("Exception caught while setting device configuration.");
                 LogWriter.Error(RenriVel.LogWriter.GetExceptionString(e));
-                callback?.Invoke(GNAEnums.DeviceServiceOperationResult.UnknownError.ToSdkOperationResult(), 0, 0, context);
-                return GNAEnums.DeviceServiceOperationResult.UnknownError;
+                callback?.Invoke(ELLEVIOEnums.DeviceServiceOperationResult.UnknownError.ToSdkOperationResult(), 0, 0, context);
+                return ELLEVIOEnums.DeviceServiceOperationResult.UnknownError;
             }
             finally
             {
@@ -237,7 +237,7 @@ namespace ObsaRio
         /// the configuration and no JSON validation. It resets every device in the group and
         /// returns whatever the shared completion source yields within 30 seconds.
         /// </summary>
-        GNAEnums.DeviceServiceOperationResult ResetHeadsetConfigurationInternal(int deviceId,
+        ELLEVIOEnums.DeviceServiceOperationResult ResetHeadsetConfigurationInternal(int deviceId,
                                                                                         SetHeadsetConfigurationByDeviceCallback deviceCallback,
                                                                                         SetHeadsetConfigurationCallback callback,
                                                                                         ulong context,
@@ -252,8 +252,8 @@ namespace ObsaRio
                 if (IsUpgradeInProgressCheck())
                 {
                     LogWriter.Error(string.Format("Unable to start configuration reset for device ID={0} - device upgrade operation is in progress.", deviceId));
-                    callback?.Invoke(GNAEnums.DeviceServiceOperationResult.UpgradeInProgress.ToSdkOperationResult(), 0, 0, context);
-                    return GNAEnums.DeviceServiceOperationResult.UpgradeInProgress;
+                    callback?.Invoke(ELLEVIOEnums.DeviceServiceOperationResult.UpgradeInProgress.ToSdkOperationResult(), 0, 0, context);
+                    return ELLEVIOEnums.DeviceServiceOperationResult.UpgradeInProgress;
                 }
 
                 token?.ThrowIfCancellationRequested();
@@ -261,8 +261,8 @@ namespace ObsaRio
                 if (!SetConfigurationInProgress(deviceCallback, ResetConfigurationString, context, token))
                 {
                     LogWriter.Error(string.Format("Unable to start configuration reset for device ID={0} - another configuration is already in progress.", deviceId));
-                    callback?.Invoke(GNAEnums.DeviceServiceOperationResult.DeviceConfigurationWriteInProgress.ToSdkOperationResult(), 0, 0, context);
-                    return GNAEnums.DeviceServiceOperationResult.DeviceConfigurationWriteInProgress;
+                    callback?.Invoke(ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationWriteInProgress.ToSdkOperationResult(), 0, 0, context);
+                    return ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationWriteInProgress;
                 }
 
                 token?.ThrowIfCancellationRequested();
@@ -271,8 +271,8 @@ namespace ObsaRio
                 if (resultDevice == null)
                 {
                     LogWriter.Error(string.Format("Failed to find device with device Id = {0}", deviceId));
-                    callback?.Invoke(GNAEnums.DeviceServiceOperationResult.DeviceNotFound.ToSdkOperationResult(), 0, 0, context);
-                    return GNAEnums.DeviceServiceOperationResult.DeviceNotFound;
+                    callback?.Invoke(ELLEVIOEnums.DeviceServiceOperationResult.DeviceNotFound.ToSdkOperationResult(), 0, 0, context);
+                    return ELLEVIOEnums.DeviceServiceOperationResult.DeviceNotFound;
                 }
 
                 token?.ThrowIfCancellationRequested();
@@ -280,7 +280,7 @@ namespace ObsaRio
                 List<Device> devices = _AvailableDevices.Where(d => d.DeviceProperties.ProductId == resultDevice.DeviceProperties.ProductId).ToList();
 
                 var fwVersionResult = GetLatestFirmwareVersion(deviceId, out string latestFWVersion);
-                if (fwVersionResult != GNAEnums.DeviceServiceOperationResult.Success)
+                if (fwVersionResult != ELLEVIOEnums.DeviceServiceOperationResult.Success)
                 {
                     LogWriter.Error(string.Format("Failed to get latest FW Version for device Id = {0}", deviceId));
                     callback?.Invoke(fwVersionResult.ToSdkOperationResult(), 0, 0, context);
@@ -291,16 +291,16 @@ namespace ObsaRio
                 if (devices.Any(d => new ELLEVIOUtils.Version(d.FWVersion) < new ELLEVIOUtils.Version(latestFWVersion)))
                 {
                     LogWriter.Error($"One or more {resultDevice.DeviceModel?.Name} devices do not have latest FW version, failing the configuration.");
-                    callback?.Invoke(GNAEnums.DeviceServiceOperationResult.DeviceConfigurationInvalidVersion.ToSdkOperationResult(), 0, 0, context);
-                    return GNAEnums.DeviceServiceOperationResult.DeviceConfigurationInvalidVersion;
+                    callback?.Invoke(ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationInvalidVersion.ToSdkOperationResult(), 0, 0, context);
+                    return ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationInvalidVersion;
                 }
 
                 token?.ThrowIfCancellationRequested();
 
                 if (isReportOnly)
                 {
-                    callback?.Invoke(GNAEnums.DeviceServiceOperationResult.Success.ToSdkOperationResult(), 0, 0, context);
-                    return GNAEnums.DeviceServiceOperationResult.Success;
+                    callback?.Invoke(ELLEVIOEnums.DeviceServiceOperationResult.Success.ToSdkOperationResult(), 0, 0, context);
+                    return ELLEVIOEnums.DeviceServiceOperationResult.Success;
                 }
 
                 int numOfResetWrites = 0;
@@ -317,7 +317,7 @@ namespace ObsaRio
                     // callback; the device stays queued and the loop goes on.
                     if (!_Device.ResetConfigurationToDefault())
                     {
-                        deviceCallback?.Invoke(_Device.DeviceID, GNAEnums.DeviceServiceOperationResult.DeviceConfigurationWriteFailed.ToSdkOperationResult(), context);
+                        deviceCallback?.Invoke(_Device.DeviceID, ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationWriteFailed.ToSdkOperationResult(), context);
                     }
                 }
 
@@ -326,9 +326,9 @@ namespace ObsaRio
                 // A faulted task throws from Wait and ends as UnknownError.
                 var result = configurationTask.Wait(TimeSpan.FromSeconds(30)) ?
                                     configurationTask.Result :
-                                    GNAEnums.DeviceServiceOperationResult.DeviceServiceOperationCancelled;
+                                    ELLEVIOEnums.DeviceServiceOperationResult.DeviceServiceOperationCancelled;
 
-                if (result != GNAEnums.DeviceServiceOperationResult.DeviceServiceOperationCancelled)
+                if (result != ELLEVIOEnums.DeviceServiceOperationResult.DeviceServiceOperationCancelled)
                 {
                     // The total is the size of the product group.
                     callback?.Invoke(result.ToSdkOperationResult(), numOfResetWrites, devices.Count(), context);
@@ -344,8 +344,8 @@ namespace ObsaRio
             {
                 LogWriter.Error("Exception caught while resetting device configuration.");
                 LogWriter.Error(RenriVel.LogWriter.GetExceptionString(e));
-                callback?.Invoke(GNAEnums.DeviceServiceOperationResult.UnknownError.ToSdkOperationResult(), 0, 0, context);
-                return GNAEnums.DeviceServiceOperationResult.UnknownError;
+                callback?.Invoke(ELLEVIOEnums.DeviceServiceOperationResult.UnknownError.ToSdkOperationResult(), 0, 0, context);
+                return ELLEVIOEnums.DeviceServiceOperationResult.UnknownError;
             }
             finally
             {
@@ -377,7 +377,7 @@ namespace ObsaRio
                 if (!WriteConfigurationMetaData.Devices.Any())
                 {
                     LogWriter.Error("No devices to configure in WriteConfigurationMetadata.");
-                    WriteConfigurationMetaData.WriteConifgurationTcs.SetResult(GNAEnums.DeviceServiceOperationResult.DeviceNotFound);
+                    WriteConfigurationMetaData.WriteConifgurationTcs.SetResult(ELLEVIOEnums.DeviceServiceOperationResult.DeviceNotFound);
                     return;
                 }
 
@@ -425,7 +425,7 @@ namespace ObsaRio
         /// devices are written through a test engine handle. The first failed write stops the
         /// device with DeviceConfigurationWriteFailed, and any exception gives UnknownError.
         /// </summary>
-        GNAEnums.DeviceServiceOperationResult ApplyHeadsetConfiguration(Device device, string configurationString)
+        ELLEVIOEnums.DeviceServiceOperationResult ApplyHeadsetConfiguration(Device device, string configurationString)
         {
             LogWriter.Trace("Entering...");
             LogWriter.Debug($"Starting device configuration for device ID = {device.DeviceID}, configuration = [{configurationString}]");
@@ -471,15 +471,15 @@ namespace ObsaRio
                                     // applied.
                                     if (configurationsInGroup.Any(conf => !device.ApplyConfiguration(conf, string.Empty)))
                                     {
-                                        return GNAEnums.DeviceServiceOperationResult.DeviceConfigurationWriteFailed;
+                                        return ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationWriteFailed;
                                     }
                                 }
-                                return GNAEnums.DeviceServiceOperationResult.Success;
+                                return ELLEVIOEnums.DeviceServiceOperationResult.Success;
                             }
                             else
                             {
                                 LogWriter.Error($"Failed to find configurations for given list of options");
-                                return GNAEnums.DeviceServiceOperationResult.DeviceSettingsReadFailed;
+                                return ELLEVIOEnums.DeviceServiceOperationResult.DeviceSettingsReadFailed;
                             }
                         }
                         else //Classic configurations
@@ -513,10 +513,10 @@ namespace ObsaRio
                                             if (configurationsInGroup.Any(conf => !device.ApplyConfiguration(conf, string.Empty, devHandle, testEngine)))
                                             {
                                                 LogWriter.Error($"Failed to apply configuration for deviceId={device.DeviceID}");
-                                                return GNAEnums.DeviceServiceOperationResult.DeviceConfigurationWriteFailed;
+                                                return ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationWriteFailed;
                                             }
                                         }
-                                        return GNAEnums.DeviceServiceOperationResult.Success;
+                                        return ELLEVIOEnums.DeviceServiceOperationResult.Success;
                                     }
                                     finally
                                     {
@@ -528,30 +528,30 @@ namespace ObsaRio
                                 else
                                 {
                                     LogWriter.Error($"TestEngine can't open the device");
-                                    return GNAEnums.DeviceServiceOperationResult.OpenTestEngineFailed;
+                                    return ELLEVIOEnums.DeviceServiceOperationResult.OpenTestEngineFailed;
                                 }
                             }
                             else
                             {
                                 LogWriter.Error($"Failed to find configurations for given list of options");
-                                return GNAEnums.DeviceServiceOperationResult.DeviceSettingsReadFailed;
+                                return ELLEVIOEnums.DeviceServiceOperationResult.DeviceSettingsReadFailed;
                             }
                         }
                     }
 
                     // Reached only when the configuration failed validation for this device.
                     LogWriter.Warn($"Configuration string is not valid, jsonFormatValid={jsonFormatValid}");
-                    return jsonFormatValid ? GNAEnums.DeviceServiceOperationResult.DeviceConfigurationSchemaValidationError : GNAEnums.DeviceServiceOperationResult.DeviceConfigurationMalformed;
+                    return jsonFormatValid ? ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationSchemaValidationError : ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationMalformed;
                 }
 
                 LogWriter.Warn("CurrentADK is null");
                 // Reached only when the device has no CurrentADK.
-                return GNAEnums.DeviceServiceOperationResult.CoreConfigurationNotFound;
+                return ELLEVIOEnums.DeviceServiceOperationResult.CoreConfigurationNotFound;
             }
             catch (Exception e)
             {
                 LogWriter.Error(RenriVel.LogWriter.GetExceptionString(e));
-                return GNAEnums.DeviceServiceOperationResult.UnknownError;
+                return ELLEVIOEnums.DeviceServiceOperationResult.UnknownError;
             }
             finally
             {

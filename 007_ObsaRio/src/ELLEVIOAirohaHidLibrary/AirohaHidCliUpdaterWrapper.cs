@@ -6,7 +6,7 @@
  * and turns lines containing a percentage into progress events. CurrentDevice is set only during
  * Update, and the handler ignores output when it is null.
  */
-using ELLEVIOEnums;
+using CommonUpdateState = Updater.Common.Enums.Sdk;
 using RenriVel;
 using ObsaRio.ELLEVIOEnums;
 using System;
