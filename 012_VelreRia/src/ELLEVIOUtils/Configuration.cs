@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace ELLEVIOUtils.Configuration
 {
@@ -78,17 +77,10 @@ namespace ELLEVIOUtils.Configuration
         public static ConfigSet FromJsonNameValue(string json)
         {
             var set = Empty();
-            foreach (var property in JObject.Parse(json).Properties())
-                set.Add(property.Name, (string)property.Value);
+            set.Settings.AddRange(JsonHelper.DeserializeObject<List<KeyValuePair<string, string>>>(json, new KvpListJsonConverter()));
             return set;
         }
 
-        public override string ToString()
-        {
-            var obj = new JObject();
-            foreach (var pair in Settings)
-                obj[pair.Key] = pair.Value;
-            return obj.ToString(Formatting.None);
-        }
+        public override string ToString() => JsonConvert.SerializeObject(Settings, new KvpListJsonConverter());
     }
 }
