@@ -1,4 +1,4 @@
-using USBClass;
+using static ObsaRio.USBClass;
 
 namespace ObsaRio.ELLEVIOInterfaces
 {

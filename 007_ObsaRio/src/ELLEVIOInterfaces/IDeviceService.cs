@@ -8,7 +8,7 @@
 using System;
 using ObsaRio.ELLEVIOEnums;
 using ObsaRio.ELLEVIOServerInteraction;
-using USBClass;
+using static ObsaRio.USBClass;
 
 namespace ObsaRio.ELLEVIOInterfaces
 {

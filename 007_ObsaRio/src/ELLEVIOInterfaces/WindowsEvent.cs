@@ -1,5 +1,5 @@
 using System;
-using USBClass;
+using static ObsaRio.USBClass;
 
 namespace ObsaRio.ELLEVIOInterfaces
 {
