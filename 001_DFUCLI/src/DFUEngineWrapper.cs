@@ -95,15 +95,15 @@ namespace DFU_CLI
 
         /// <summary>
         /// Sends the image in blocks, each followed by a status poll, then a zero-length block that
-        /// ends it. Reports state 3 (start, progress 1..98, success at 99) unless it is the erase
-        /// image; a failure is always reported as state 3 event 3.
+        /// ends it. Reports state 4 (start, progress 1..98, success at 99) unless it is the erase
+        /// image; a failure is always reported as state 4 event 3.
         /// </summary>
         private unsafe ResultCode DownloadDFU(string entryPath, byte* dfuFile, long dfuFileLen, bool isErase)
         {
-            ResultCode result = this.SendImage(entryPath, dfuFile, dfuFileLen, 3, !isErase);
+            ResultCode result = this.SendImage(entryPath, dfuFile, dfuFileLen, 4, !isErase);
             if (result != ResultCode.Success)
             {
-                this.SendEvent(3, 3, 0);
+                this.SendEvent(4, 3, 0);
             }
             return result;
         }

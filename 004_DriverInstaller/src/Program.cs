@@ -37,9 +37,8 @@ namespace DriverInstaller
 
                 var ret = ELLEVIOUpdaterApi.Initialize(SdkInitializeHandler,
                       context: _context,
-                      dataSourceMode: GNAEnums.SdkDataSourceMode.Local,
-                      numParallelDownloads: 3,
-                      serverType: GNAEnums.ServerType.PROD);
+                      dataSourceMode: ObsaRio.ELLEVIOEnums.SdkDataSourceMode.Offline,
+                      serverType: ObsaRio.ELLEVIOEnums.ServerType.Production);
 
                 if (ret != 0)
                 {

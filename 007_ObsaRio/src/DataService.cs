@@ -122,7 +122,7 @@ namespace ObsaRio
                 new OS("", Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor, OSType.Windows, null, new List<ApplicationSettings>(), null)
             },
             true,
-            LogLevels.Warn,
+            VelreRia.LogLevels.Warn,
             null,
             true,
             true,

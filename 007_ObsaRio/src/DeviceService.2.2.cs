@@ -191,7 +191,7 @@ namespace ObsaRio
                 case ModeType.PSKeyClassicDFUBypassAlt:
                     return ELLEVIOStructures.DFUFileStructure.IsDFUFile(file);
 
-                case ModeType.AirohaHid:
+                case ModeType.HID_AIROHA_1585:
                     return ELLEVIOStructures.AirohaZipFileStructure.IsZipFile(file)
                             && !String.IsNullOrWhiteSpace(ELLEVIOStructures.AirohaZipFileStructure.ParseTargetVersion(file));
                 default:
@@ -215,7 +215,7 @@ namespace ObsaRio
                             && ELLEVIOStructures.DFUFileStructure.IsDFUFileHasValidCRC(fwContent.Dfu)
                             && (fwContent.EF is null || ELLEVIOStructures.DFUFileStructure.IsDFUFileHasValidCRCEF(fwContent.EF));
 
-                case ModeType.AirohaHid:
+                case ModeType.HID_AIROHA_1585:
                     return fwContent.Dfu.IsFileHashMatches(fwContent.HashResult);
 
 

@@ -20,8 +20,9 @@ using ELLEVIOUtils;
 using ObsaRio.ELLEVIOEnums;
 using ObsaRio.ELLEVIOInterfaces;
 using System.Threading.Tasks;
-using static VelreRia.DeviceOptions;
-using static VelreRia.DeviceOptions.ListOptions.BacklightOption;
+using VelreRia.DeviceOptions;
+using ConfigDescription = ELLEVIOUtils.Configuration.ConfigDescription;
+using ConfigSet = ELLEVIOUtils.Configuration.ConfigSet;
 
 namespace ObsaRio
 {

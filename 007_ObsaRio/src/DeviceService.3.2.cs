@@ -7,6 +7,8 @@ using System.Linq;
 using System.Windows.Forms;
 using VelreRia;
 using DFU_CLI;
+using BlueCreationWrappers;
+using ConfigSet = ELLEVIOUtils.Configuration.ConfigSet;
 
 namespace ObsaRio
 {
@@ -109,7 +111,7 @@ namespace ObsaRio
                                                 // every value is skipped, the default fallback
                                                 // applies.
                                                 var containsTextFieldConfig = pbConfigurations.Any(c =>
-                                                    c.Method == ConfigurationMethod.TextFieldSet ||
+                                                    c.Method == ConfigurationMethod.TextField ||
                                                     c.Method == ConfigurationMethod.TextFieldSetAsNumber);
                                                 if (containsTextFieldConfig)
                                                 {
@@ -277,7 +279,7 @@ namespace ObsaRio
                                                     // Only the offending value is skipped; other values
                                                     // of the same option are still checked.
                                                     var containsTextFieldConfig = doConfigurations.Any(c =>
-                                                        c.Method == ConfigurationMethod.TextFieldSet ||
+                                                        c.Method == ConfigurationMethod.TextField ||
                                                         c.Method == ConfigurationMethod.TextFieldSetAsNumber);
                                                     if (containsTextFieldConfig)
                                                     {
@@ -420,7 +422,7 @@ namespace ObsaRio
                                         if (pbConfigurations != null)
                                         {
                                             var containsTextFieldConfig = pbConfigurations.Any(c =>
-                                                c.Method == HIDConfigurationMethod.TextFieldSet ||
+                                                c.Method == HIDConfigurationMethod.TextField ||
                                                 c.Method == HIDConfigurationMethod.TextFieldSetAsNumber);
                                             if (containsTextFieldConfig)
                                             {
@@ -557,7 +559,7 @@ namespace ObsaRio
                                             if (doConfigurations != null)
                                             {
                                                 var containsTextFieldConfig = doConfigurations.Any(c =>
-                                                    c.Method == HIDConfigurationMethod.TextFieldSet ||
+                                                    c.Method == HIDConfigurationMethod.TextField ||
                                                     c.Method == HIDConfigurationMethod.TextFieldSetAsNumber);
                                                 if (containsTextFieldConfig)
                                                 {

@@ -21,7 +21,6 @@ using ObsaRio.ELLEVIOEnums;
 using ObsaRio.ELLEVIOInterfaces;
 using RenriVel;
 using ObsaRio.ELLEVIODeviceStatistics;
-using ObsaRio.Utils;
 using ELLEVIOUtils;
 using Version = ELLEVIOUtils.Version;
 
@@ -128,7 +127,7 @@ namespace ObsaRio
                         {
                             // Container IDs are compared as strings, ignoring case. Stored empty
                             // GUIDs are skipped, so an unset container ID never matches.
-                            searchDevice = DetectedDevices.FirstOrDefault(x => x.device.DeviceProperties?.ContainerID != null && x.device.DeviceProperties.ContainerID != Guid.Empty && string.Compare(x.device.DeviceProperties.ContainerID.ToString(), deviceProperty.ContainerID.ToString(), true) == 0);
+                            searchDevice = DetectedDevices.FirstOrDefault(x => x.device.DeviceProperties?.ContainerID != null && x.device.DeviceProperties.ContainerID != Guid.Empty.ToString("B") && string.Compare(x.device.DeviceProperties.ContainerID.ToString(), deviceProperty.ContainerID.ToString(), true) == 0);
                             index = DetectedDevices.IndexOf(searchDevice);
                             if (index != -1)
                             {
@@ -199,12 +198,12 @@ namespace ObsaRio
                                 dev.ReadMacAddress();
                                 // The handler is attached before ReadBatteryLevelFromHid is
                                 // called. Every battery report after that updates BatteryLevel and
-                                // is forwarded as a BatteryLevelType data change under this
+                                // is forwarded as a battery level change under this
                                 // device's ID.
                                 dev.BatteryLevelDataReceived += (batteryLevel) =>
                                     {
                                         dev.BatteryLevel = batteryLevel;
-                                        DeviceDataChangedEvent?.Invoke(dev.DeviceID, BatteryLevelType, dev.BatteryLevel);
+                                        DeviceBatteryLevelChangedEvent?.Invoke(dev.DeviceID, dev.BatteryLevel);
                                     };
                                 dev.ReadBatteryLevelFromHid();
 
@@ -647,7 +646,7 @@ namespace ObsaRio
                                                 LogWriter.Debug("Custom EFChipType = " + searchDevice.device.EF_UpdateSettings.EFChipType);
                                                 // The EF version key, the version and the word shift
                                                 // are only logged. Nothing below uses them.
-                                                UInt16 pskeyEfVersion = searchDevice.device.EF_UpdateSettings.EFVersionPSKey;
+                                                UInt16 pskeyEfVersion = (UInt16)searchDevice.device.EF_UpdateSettings.EFVersionPSKey;
                                                 LogWriter.Debug($"Custom PSKeyEFVersion = {searchDevice.device.EF_UpdateSettings.EFVersionPSKey}");
                                                 UInt16 efVersion = searchDevice.device.EF_UpdateSettings.EFVersion;
                                                 LogWriter.Debug($"Custom EFVersion = {searchDevice.device.EF_UpdateSettings.EFVersion}");

@@ -20,7 +20,7 @@ namespace ObsaRio
 {
 	internal partial class DeviceService : Form, IDeviceService, IDisposable
 	{
-        public void StartUpgrade(int deviceId, UpdateDeviceCallback finishCallback, ulong context, string firmwareFilePath, UpdateStatusCallback statusCallBack, string externalFlashFirmwareFilePath, string externalFlashSettingsJson, bool isReportOnly)
+        private void UpgradeWorkflow(int deviceId, UpdateDeviceCallback finishCallback, ulong context, string firmwareFilePath, UpdateStatusCallback statusCallBack, string externalFlashFirmwareFilePath, string externalFlashSettingsJson, bool isReportOnly)
         {
             ManualResetEvent invocationComplete = new ManualResetEvent(false);
             CancellationToken token = upgradeDeviceCancelTokenSource.Token;
@@ -72,7 +72,7 @@ namespace ObsaRio
                         return;
                     }
                     UpgradingProductId = resultDevice.device?.DeviceProperties.ProductId ?? -1;
-                    if (resultDevice.device.DeviceProperties.Mode != ModeType.HID_5126 && resultDevice.device.DeviceProperties.Mode != ModeType.HID_8670 && resultDevice.device.DeviceProperties.Mode != ModeType.HID_5135 && resultDevice.device.DeviceProperties.Mode != ModeType.DFU_OTA_IN_APP && resultDevice.device.DeviceProperties.Mode != ModeType.AIROHA_HID)
+                    if (resultDevice.device.DeviceProperties.Mode != ModeType.HID_5126 && resultDevice.device.DeviceProperties.Mode != ModeType.HID_8670 && resultDevice.device.DeviceProperties.Mode != ModeType.HID_5135 && resultDevice.device.DeviceProperties.Mode != ModeType.DFU_OTA_IN_APP && resultDevice.device.DeviceProperties.Mode != ModeType.HID_AIROHA_1585)
                     {
                         RenriVel.LogWriter.Error($"Unable to upgrade unsupported device mode {resultDevice.device.DeviceProperties.Mode} - only HID_5126, HID_8670 modes are supported.");
                         finishCallback?.Invoke(SdkOperationResultConverter.ToSdkOperationResult(DeviceServiceOperationResult.DeviceUpgradeNotSupported), new Device().SerializeObject(), context);
@@ -257,7 +257,7 @@ namespace ObsaRio
                         case ModeType.HID_5135:
                             StartClassicDFUUpgrade(discoverableDevices, statusCallBack, finishCallback, context, firmwareFilePath, externalFlashFirmwareFilePath, efUpdateSettings);
                             break;
-                        case ModeType.AIROHA_HID:
+                        case ModeType.HID_AIROHA_1585:
                             StartAirohaHidUpgrade(discoverableDevices, firmwareFilePath, statusCallBack, finishCallback, upgradeDeviceCancelTokenSource, context);
                             break;
                         default:

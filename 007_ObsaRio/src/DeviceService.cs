@@ -385,7 +385,7 @@ namespace ObsaRio
                 CancellationToken token = upgradeDeviceCancelTokenSource.Token;
 
                 // Run it on a separate thread.
-                Task.Factory.StartNew(() => { UpgradeWorkflow(deviceId, statusCallBack, context, firmwareFilePath, finishCallback, isReportOnly); });
+                Task.Factory.StartNew(() => { UpgradeWorkflow(deviceId, finishCallback, context, firmwareFilePath, statusCallBack, externalFlashFirmwareFilePath, externalFlashSettingsJson, isReportOnly); });
 
                 // Success means only that the workflow was scheduled. Progress, completion and any
                 // failure inside UpgradeWorkflow reach the caller through statusCallBack and

@@ -124,7 +124,7 @@ namespace ObsaRio
                 {
                     // jsonFormatValid splits the failure: JSON that parsed but broke the schema
                     // gives SchemaValidationError, and JSON that did not parse gives Malformed.
-                    ELLEVIOEnums.DeviceServiceOperationResult retResult = jsonFormatValid ? ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationSchemaValidationError : ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationMalformed;
+                    ELLEVIOEnums.DeviceServiceOperationResult retResult = jsonFormatValid ? ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationInvalidData : ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationInvalidFormat;
                     LogWriter.Error(string.Format("Device configuration validation failed, formatValid: {0}", jsonFormatValid));
                     callback?.Invoke(retResult.ToSdkOperationResult(), 0, 0, context);
                     return retResult;
@@ -192,12 +192,12 @@ namespace ObsaRio
                     {
                         anySucceeded = true;
                         numOfSuccessfulConfigWrites++;
-                        result1 = anyFailed ? ELLEVIOEnums.DeviceServiceOperationResult.PartialDFUFailure : ELLEVIOEnums.DeviceServiceOperationResult.Success;
+                        result1 = anyFailed ? ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationPartialSuccess : ELLEVIOEnums.DeviceServiceOperationResult.Success;
                     }
                     else
                     {
                         anyFailed = true;
-                        result1 = anySucceeded ? ELLEVIOEnums.DeviceServiceOperationResult.PartialDFUFailure : ELLEVIOEnums.DeviceServiceOperationResult.DFUFailed;
+                        result1 = anySucceeded ? ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationPartialSuccess : ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationWriteFailed;
                     }
 
                     // The per-device callback fires after each write, whatever its outcome.
@@ -541,7 +541,7 @@ namespace ObsaRio
 
                     // Reached only when the configuration failed validation for this device.
                     LogWriter.Warn($"Configuration string is not valid, jsonFormatValid={jsonFormatValid}");
-                    return jsonFormatValid ? ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationSchemaValidationError : ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationMalformed;
+                    return jsonFormatValid ? ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationInvalidData : ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationInvalidFormat;
                 }
 
                 LogWriter.Warn("CurrentADK is null");

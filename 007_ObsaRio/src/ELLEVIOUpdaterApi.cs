@@ -24,6 +24,7 @@ using ObsaRio.ELLEVIOServerInteraction;
 using ObsaRio.ELLEVIOSettings;
 using ObsaRio.ELLEVIONotifications;
 using System.Threading.Tasks;
+using ClientIdManager = ELLEVIOUtils.ClientIdManager;
 
 namespace ObsaRio
 {

@@ -67,7 +67,7 @@ namespace RenriVel
             // while it is being enumerated.
             foreach (var loggingRule in config.LoggingRules.Where(r => r.NameMatches(Instance.Name)).ToList())
             {
-                config.RemoveRuleByName(loggingRule.RuleName);
+                config.LoggingRules.Remove(loggingRule);
             }
 
             config.LoggingRules.Add(rule);

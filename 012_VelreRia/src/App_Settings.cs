@@ -43,7 +43,7 @@ namespace VelreRia
         IsShowMessagePromptAfterUpdate
     }
 
-    public enum DisplayUpdatesNotificationsOption { Unknown, DisplayToolTip, DisplayMessageBox }
+    public enum DisplayUpdatesNotificationsOption { Unknown, DisplayToolTip, DisplayMessageBox, Always }
 
     public enum ApplySettingsOption { Unknown, ApplySettingsImmediately, ApplySettingsLaterUser }
 

@@ -4,7 +4,7 @@ namespace VelreRia
 {
     public enum ConfigurationType { Unknown, MultipointOn, MultipointOff, A2DPOn, A2DPOff, ClearPairingMemory, SwitchToClassicDFU}
 
-    public enum ConfigurationMethod { Unknown, SingleWord, EntirePSKey, TextField, DependsOnTextField, CustomHIDCommand, SingleBit}
+    public enum ConfigurationMethod { Unknown, SingleWord, EntirePSKey, TextField, DependsOnTextField, CustomHIDCommand, SingleBit, MultiSelectTextField, TextFieldSetAsNumber}
 
     /// <summary>
     /// SingleBit is set to 6 so its number matches ConfigurationMethod.SingleBit.
@@ -13,7 +13,7 @@ namespace VelreRia
 
     public enum ConfigurationTypeEF { Unknown, Test1, Test2, Test3}
 
-    public enum HIDConfigurationMethod { Unknown, SingleBit, SingleByte, TextField, DependsOnTextField, CustomHIDCommand}
+    public enum HIDConfigurationMethod { Unknown, SingleBit, SingleByte, TextField, DependsOnTextField, CustomHIDCommand, MultiSelectTextField, TextFieldSetAsNumber}
 
     /// <summary>
     /// Looks up configurations by a key/value option pair.

@@ -37,6 +37,12 @@ namespace VelreRia
         public ModeType Mode { get; set; }
 
         [DataMember]
+        public string BL_Version { get; set; }
+
+        [DataMember]
+        public string SplitedDeviceVersion { get; set; }
+
+        [DataMember]
         public virtual ICollection<DeviceModel> DeviceModels { get; set; }
 
         [DataMember]

@@ -29,9 +29,9 @@ namespace VelreRia.DeviceOptions
         /// <summary>
         /// The state sub-options, then the value sub-options; a missing list adds none.
         /// </summary>
-        public IEnumerable<DeviceSubOption> GetAllSubOptions()
+        public ICollection<DeviceSubOption> GetAllSubOptions()
         {
-            return (StateSubOptions ?? Enumerable.Empty<DeviceSubOption>()).Concat(ValueSubOptions ?? Enumerable.Empty<DeviceSubOption>());
+            return (StateSubOptions ?? Enumerable.Empty<DeviceSubOption>()).Concat(ValueSubOptions ?? Enumerable.Empty<DeviceSubOption>()).ToList();
         }
     }
 
@@ -44,10 +44,13 @@ namespace VelreRia.DeviceOptions
         public string Name { get; set; }
         [DataMember]
         public string UserPrompt { get; set; }
+        [DataMember]
+        public bool IsDefault { get; set; }
     }
 
     /// <summary>
-    /// Per device settings override of whether a device option is enabled.
+    /// Per device settings override of a device option: whether it is enabled, its description
+    /// and its sub-option lists.
     /// </summary>
     [DataContract]
     public class DeviceOptionCustomData
@@ -56,5 +59,11 @@ namespace VelreRia.DeviceOptions
         public int DeviceOptionId { get; set; }
         [DataMember]
         public bool IsEnabled { get; set; }
+        [DataMember]
+        public string Description { get; set; }
+        [DataMember]
+        public ICollection<DeviceSubOption> StateSubOptions { get; set; }
+        [DataMember]
+        public ICollection<DeviceSubOption> ValueSubOptions { get; set; }
     }
 }

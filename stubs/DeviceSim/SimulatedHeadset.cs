@@ -4,7 +4,7 @@
  *
  * API: VendorId, ProductId, Usage (default 1), UsagePage (default 0xFF00), InstanceId, DevicePath,
  *   ContainerId, Name, FirmwareVersion, Mode ("HID", "DFU", or "BOOT" = external flash loader),
- *   BatteryLevel, FirmwareImage (last image written), ExternalFlash (last external flash image), Configuration
+ *   BatteryLevel, MacAddress, Registers (HID configuration registers), PsKeys, FirmwareImage (last image written), ExternalFlash (last external flash image), Configuration
  *   (name/value store; GetConfiguration(name) gives null for an unknown name, SetConfiguration(name,
  *   value) stores), LastError, WriteFirmware(byte[] or file path, progress callback).
  *
@@ -40,6 +40,11 @@ namespace DeviceSim
         public byte[] ExternalFlash { get; set; }
         public string LastError { get; private set; }
         public Dictionary<string, string> Configuration { get; } = new Dictionary<string, string>();
+        public string MacAddress { get; set; }
+        /// <summary>HID configuration registers, read and written by register number.</summary>
+        public byte[] Registers { get; } = new byte[256];
+        /// <summary>PS keys of the chip, by key number.</summary>
+        public Dictionary<int, ushort[]> PsKeys { get; } = new Dictionary<int, ushort[]>();
 
         public string GetConfiguration(string name)
         {

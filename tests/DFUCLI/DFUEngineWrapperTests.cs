@@ -45,9 +45,9 @@ namespace Tests.DFUCLI
 
             Assert.Equal("2.1.0", headset.FirmwareVersion);
             Assert.Equal("HID", headset.Mode);
-            Assert.Contains(events, s => s.State == 3 && s.Event == 1);
+            Assert.Contains(events, s => s.State == 4 && s.Event == 1);
             Assert.DoesNotContain(events, s => s.Event == 3);
-            Assert.Equal(new[] { 2, 3, 5 }, events.FindAll(s => s.Event == 2).ConvertAll(s => s.State));
+            Assert.Equal(new[] { 2, 4, 5 }, events.FindAll(s => s.Event == 2).ConvertAll(s => s.State));
         }
 
         [Fact]
@@ -59,8 +59,8 @@ namespace Tests.DFUCLI
             SimulatedUsb.Detach(headset);
 
             Assert.Equal("1.0.0", headset.FirmwareVersion);
-            Assert.Contains(events, s => s.State == 3 && s.Event == 3);
-            Assert.DoesNotContain(events, s => s.State == 3 && s.Event == 2);
+            Assert.Contains(events, s => s.State == 4 && s.Event == 3);
+            Assert.DoesNotContain(events, s => s.State == 4 && s.Event == 2);
         }
     }
 }

@@ -40,6 +40,7 @@ namespace ObsaRio.ELLEVIOEnums
         /// No member has the value -29, and -41 through -49 are unnamed too; casting such an int
         /// gives a value that matches no member, and ToString prints it as the bare number.
         /// </summary>
+        DeviceSettingsEmpty = -29,
         DeviceSettingsReadFailed = -30,
         DeviceConfigurationReadFailed = -31,
         DeviceConfigurationWriteFailed = -32,

@@ -54,5 +54,7 @@ namespace ObsaRio.ELLEVIOEnums
         GetDeviceRemoveProcessingFailed = -30,
 
         GetDevicePathFailed = -31,
+
+        UpgradingFailed = -32,
     }
 }

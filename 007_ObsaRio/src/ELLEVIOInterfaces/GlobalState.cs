@@ -45,5 +45,16 @@ namespace ObsaRio.ELLEVIOInterfaces
         ResetReconfiguringExternalFlash = 18,
 
         WaitingForUpdate = 19,
+
+        // Stages that the DFU engine reports as done, by their engine state numbers.
+        ReconfiguringDone = Updater.Common.Enums.Sdk.State.Reconfiguring,
+
+        DoneDownload = Updater.Common.Enums.Sdk.State.Downloading,
+
+        DoneVerify = Updater.Common.Enums.Sdk.State.Verifying,
+
+        DoneDownloadExternalFlash = Updater.Common.Enums.Sdk.State.DownloadingExternalFlash,
+
+        DoneVerifyExternalFlash = Updater.Common.Enums.Sdk.State.VerifyingExternalFlash,
     }
 }

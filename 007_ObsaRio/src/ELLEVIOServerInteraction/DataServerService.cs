@@ -479,6 +479,86 @@ namespace ObsaRio.ELLEVIOServerInteraction
             }
         }
 
+        public DataServerOperationResult GetNotificationsJson(string input, out string result, CancellationToken? token = null)
+        {
+            result = null;
+            ELLEVIODeviceDbServiceReference.INotificationService channel = null;
+
+            try
+            {
+                token?.ThrowIfCancellationRequested();
+
+                using (var dataServerConnection = new DataServerConnection<ELLEVIODeviceDbServiceReference.INotificationService>(serverType))
+                {
+                    channel = dataServerConnection.GetChannel();
+
+                    token?.ThrowIfCancellationRequested();
+
+                    result = channel.GetNotificationsJson(input);
+                }
+
+                return DataServerOperationResult.Success;
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                LogWriter.Error("Exception caught when trying to get notifications from server.");
+                LogWriter.Error(LogWriter.GetExceptionString(ex));
+
+                return DataServerOperationResult.UnknownError;
+            }
+            finally
+            {
+                (channel as System.ServiceModel.ICommunicationObject)?.Close();
+                (channel as IDisposable)?.Dispose();
+            }
+        }
+
+        public GeneralOperationResult GetNotificationsJsonAsync(string inputData, GetNotificationsJsonCallback callback, ulong context)
+        {
+            try
+            {
+                CancellationTokenSource cts = new CancellationTokenSource();
+                var tsItem = new KeyValuePair<ulong, CancellationTokenSource>(context, cts);
+                lock (_CancellationLock)
+                {
+                    _CancellationTokens.Add(tsItem);
+                }
+
+                _ = Task.Run(() =>
+                {
+                    try
+                    {
+                        DataServerOperationResult op = GetNotificationsJson(inputData, out var json, cts.Token);
+                        callback?.Invoke(SdkOperationResultConverter.ToSdkOperationResult(op), json, context);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        LogWriter.Info("Async operation was cancelled by user. No callback will be received.");
+                    }
+                    finally
+                    {
+                        lock (_CancellationLock)
+                        {
+                            _CancellationTokens.Remove(tsItem);
+                        }
+                    }
+                }, cts.Token);
+
+                return GeneralOperationResult.Success;
+            }
+            catch (Exception ex)
+            {
+                LogWriter.Error("Error caught while trying to run async Task.");
+                LogWriter.Error(LogWriter.GetExceptionString(ex));
+
+                return GeneralOperationResult.AsyncInvocationFailed;
+            }
+        }
+
         public GeneralOperationResult CeaseActivity()
         {
             try

@@ -10,11 +10,11 @@ namespace ObsaRio.ELLEVIOServerInteraction
         {
             OperatingSystems = operatingSystems;
             DeviceModels = deviceModels;
-            InitialUpdate = initialUpdate;
+            IsInitializingUpdate = initialUpdate;
         }
 
         public OS[] OperatingSystems { get; }
         public DeviceModel[] DeviceModels { get; }
-        public bool InitialUpdate { get; }
+        public bool IsInitializingUpdate { get; }
     }
 }

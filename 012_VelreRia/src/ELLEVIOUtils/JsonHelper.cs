@@ -18,6 +18,11 @@ namespace ELLEVIOUtils
             return string.IsNullOrWhiteSpace(json) ? default(T) : JsonConvert.DeserializeObject<T>(json, converters);
         }
 
+        public static T DeserializeObject<T>(string json, JsonSerializerSettings settings)
+        {
+            return string.IsNullOrWhiteSpace(json) ? default(T) : JsonConvert.DeserializeObject<T>(json, settings);
+        }
+
         /// <summary>Renames the top-level key oldKey of a JSON object to newKey, keeping its value.</summary>
         public static string ReplaceKey(string json, string oldKey, string newKey)
         {

@@ -6,7 +6,7 @@ namespace ELLEVIOUtils
     /// <summary>XML text of an object, as the SDK sends devices to the UI, and back.</summary>
     public static class SerializationHelper
     {
-        public static string SerializeObject<T>(T value)
+        public static string SerializeObject<T>(this T value)
         {
             using (var writer = new StringWriter())
             {

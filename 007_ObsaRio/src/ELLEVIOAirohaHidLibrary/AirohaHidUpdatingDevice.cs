@@ -1,0 +1,8 @@
+namespace ObsaRio.ELLEVIOAirohaHidLibrary
+{
+    /// <summary>The version that the firmware package being installed brings.</summary>
+    class AirohaHidUpdatingDevice
+    {
+        public string TargetVersion { get; set; }
+    }
+}
