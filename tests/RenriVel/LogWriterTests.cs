@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("Logging")]
     public class LogWriterTests
     {
         [Fact]
