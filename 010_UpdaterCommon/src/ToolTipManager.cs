@@ -26,7 +26,7 @@ namespace Updater.Common
             }
         }
 
-        public void ShowToolTipMessage(string text, BalloonIcon icon, int timeout, AvailableUpdateType type)
+        public void ShowToolTipMessage(string text, BalloonIcon icon, int timeout = 0, AvailableUpdateType type = AvailableUpdateType.Unknown)
         {
             LogWriter.Trace("Entering..");
 

@@ -9,7 +9,10 @@ namespace VelreRia
         ELLEVIO_Updater_Online,
         ELLEVIO_Updater_Offline,
         ELLEVIO_Updater_Mac,
-        ELLEVIO_Updater_Mac_Offline
+        ELLEVIO_Updater_Mac_Offline,
+        Production,
+        Elbetec,
+        SystemTray
     }
 
     public enum DevicePurposes { ELLEVIOUpdater, ELLEVIOConnect, AudioTesting }

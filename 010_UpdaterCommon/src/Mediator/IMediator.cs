@@ -2,6 +2,8 @@
  * Contract for a message hub bound to one message type: register a handler per client, unregister
  * by client, send to handlers.
  */
+using Updater.Common.Mediator.Base;
+
 namespace Updater.Common.Mediator
 {
     public interface IMediator<T> where T : IMediatorMessage

@@ -4,6 +4,7 @@
  */
 using System;
 using System.Collections.Generic;
+using Updater.Common.Mediator.Base;
 
 namespace Updater.Common.Mediator
 {

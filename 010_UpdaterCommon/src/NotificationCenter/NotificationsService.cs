@@ -304,7 +304,7 @@ namespace Updater.Common.NotificationCenter
 					return;
 				}
 
-				var decryptedText = Logger.StringCipher.Decrypt(encryptedText, NotificationsFilePassword);
+				var decryptedText = StringCipher.Decrypt(encryptedText, NotificationsFilePassword);
 				if (string.IsNullOrWhiteSpace(decryptedText))
 				{
 					LogWriter.Error($"Failed to decrypt [{filePath}].");
@@ -499,7 +499,7 @@ namespace Updater.Common.NotificationCenter
 
 			var payloadBytes = SerializeItems(snapshot);
 			var plainText = Convert.ToBase64String(payloadBytes);
-			var encryptedText = Logger.StringCipher.Encrypt(plainText, NotificationsFilePassword);
+			var encryptedText = StringCipher.Encrypt(plainText, NotificationsFilePassword);
 
 			File.WriteAllText(_notificationsFilePath, encryptedText, Encoding.UTF8);
 		}

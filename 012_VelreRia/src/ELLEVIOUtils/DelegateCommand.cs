@@ -40,4 +40,21 @@ namespace ELLEVIOUtils
             remove { CommandManager.RequerySuggested -= value; }
         }
     }
+
+    /// <summary>A view command whose function and action take the command parameter as T.</summary>
+    public class DelegateCommand<T> : IDelegateCommand
+    {
+        public Func<T, bool> CanExecuteFunc { get; set; }
+        public Action<T> CommandAction { get; set; }
+
+        public bool CanExecute(object parameter) => CanExecuteFunc == null || CanExecuteFunc((T)parameter);
+
+        public void Execute(object parameter) => CommandAction?.Invoke((T)parameter);
+
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
+    }
 }

@@ -1,4 +1,5 @@
 using Updater.Common.Enums;
+using Updater.Common.Mediator.Base;
 
 namespace Updater.Common.Mediator.Messages
 {
