@@ -28,7 +28,7 @@ namespace Updater
             GlobalApplicationSettingsManager.Instance.Settings = Settings;
         }
 
-        private void HandleApplicationSettingsPropertyChanged(DependencyPropertyChangedEventArgs e)
+        private void HandleApplicationSettingsPropertyChanged(ApplicationSettingsChangedEventArgs e)
         {
             SaveApplicationSetting(e.Property.Name, e.NewValue);
         }
