@@ -39,6 +39,10 @@ namespace VelreRia
         USB_DFU_HID_ANC,
         USB_DFU_HID_BT,
         USB_DFU_HID_HID,
-        USB_DFU_HID_SPP
+        USB_DFU_HID_SPP,
+        Connect,
+        HadsetReceiverLink,
+        HeadsetLink,
+        Disconnected
     }
 }

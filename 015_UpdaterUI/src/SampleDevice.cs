@@ -6,8 +6,6 @@ using System.Windows.Media;
 using ObsaRio;
 using Messages;
 using RenriVel;
-using ObsaRio.Config;
-using ObsaRio.Protocol;
 using ELLEVIOUtils;
 
 namespace UpdaterUI

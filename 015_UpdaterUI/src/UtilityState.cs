@@ -5,7 +5,6 @@ using UpdaterUI.ViewModel;
 using ObsaRio;
 using ELLEVIOUtils;
 using Messages;
-using ObsaRio.Config;
 namespace UpdaterUI
 {
     /// <summary>

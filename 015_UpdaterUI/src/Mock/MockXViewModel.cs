@@ -1,4 +1,3 @@
-using UpdaterUI.Util;
 
 namespace UpdaterUI.Mock
 {

@@ -9,13 +9,14 @@ using System.IO;
 using System.Collections.ObjectModel;
 using Microsoft.Win32;
 using System.Diagnostics;
+using System.Threading;
 using WpfConfigWindow;
 using WpfCustomFirmware;
 using Messages;
 using VelreRia;
 using ObsaRio;
 using ELLEVIOUtils;
-using SelfUpdate;
+using Updater.Common.ServerInteraction;
 using Updater.Common;
 using Updater.Common.Enums;
 using Updater.Common.Enums.Sdk;
@@ -233,13 +234,13 @@ namespace UpdaterUI.ViewModel
         {
           switch (msg.Type)
           {
-            case SdkDeviceEventMessage.SdkDeviceEventType.DeviceArrived:
+            case SdkDeviceEventMessage.SdkDeviceEventType.Attached:
               AddDevice(msg.Device);
               break;
-            case SdkDeviceEventMessage.SdkDeviceEventType.DeviceRemoved:
+            case SdkDeviceEventMessage.SdkDeviceEventType.Detached:
               RemoveDevice(msg.Device);
               break;
-            case SdkDeviceEventMessage.SdkDeviceEventType.DeviceUpdated:
+            case SdkDeviceEventMessage.SdkDeviceEventType.PropertiesUpdated:
               UpdateDevice(msg.Device);
               break;
             default:
@@ -295,7 +296,7 @@ namespace UpdaterUI.ViewModel
                                           , VersionChecker.Instance.AvailableUpdate.VersionString), GlobalInfo.Instance.ProductName, MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.Yes)
                                     {
                                         RenriVel.LogWriter.Debug("Yes install new version");
-                                        VersionChecker.Instance.DownloadLatestUpdate(true);
+                                        VersionChecker.Instance.DownloadAndInstallLatestUpdate(CancellationToken.None);
                                     }
                                     else
                                     {
@@ -320,7 +321,7 @@ namespace UpdaterUI.ViewModel
                               
                                     RenriVel.LogWriter.Debug("Yes, start update");
                                     // The row is marked as upgrading before StartUpgrade.
-                                    // UpdateStatusHandler then skips its INITIALIZING setup branch
+                                    // UpdateStatusHandler then skips its Starting setup branch
                                     // for upgrades started from this button.
                                     SelectedDeviceRow.IsUpgrading = true;
                                     SetEnabledUpdateButton(SelectedDeviceRow, false);
@@ -377,10 +378,10 @@ namespace UpdaterUI.ViewModel
                     // The cast accepts any int. Values not listed below still update progress and
                     // leave the status text as it is.
                     SdkState upgradeState = (SdkState)state;
-                    // An INITIALIZING status for a row not yet marked as upgrading sets up the
+                    // A Starting status for a row not yet marked as upgrading sets up the
                     // same progress display the Update button would, so upgrades started by other
                     // paths are shown too.
-                    if (!SelectedDeviceRow.IsUpgrading && upgradeState == SdkState.INITIALIZING)
+                    if (!SelectedDeviceRow.IsUpgrading && upgradeState == SdkState.Starting)
                     {
                         SelectedDeviceRow.progressBarDFU_Visibility = Visibility.Visible;
                         SelectedDeviceRow.lbWarning_Visibility = Visibility.Visible;
@@ -388,20 +389,20 @@ namespace UpdaterUI.ViewModel
                         SelectedDeviceRow.IsUpgrading = true;
                         SetEnabledUpdateButton(SelectedDeviceRow, false);
                     }
-                    else if(upgradeState == SdkState.RESERVED)
+                    else if(upgradeState == SdkState.Idle)
                     {
                         return;
                     }
                     SelectedDeviceRow.progressBarDFU_Value = percent;
                     switch (upgradeState)
                     {
-                        case SdkState.PREPARE:        
+                        case SdkState.Reconfiguring:        
                             SelectedDeviceRow.lbDfuStatusDescription_Text = Language.Instance.GetMessage(MessageType.PreparingFirmwareFile);
                             break;
-                        case SdkState.UPGRADING:
+                        case SdkState.Downloading:
                             SelectedDeviceRow.lbDfuStatusDescription_Text = Language.Instance.GetMessage(MessageType.DFUStarted);
                             break;
-                        case SdkState.ACTIVATING:
+                        case SdkState.Verifying:
                             SelectedDeviceRow.lbDfuStatusDescription_Text = Language.Instance.GetMessage(MessageType.DFUVerifying);
                             SelectedDeviceRow.lbBytes_Visibility = Visibility.Visible;
                             SelectedDeviceRow.lbBytes_Text = Language.Instance.GetMessage(MessageType.Percent);
@@ -1099,7 +1100,7 @@ namespace UpdaterUI.ViewModel
                                   (device.Device.DeviceProperties.Mode != ModeType.HeadsetLink) || 
                                   (
                                     (device.Device.DeviceProperties.Mode == ModeType.HeadsetLink) && 
-                                    !State.SelectedDevice.CurrentVersion_Text.Equals("N/A")
+                                    !device.CurrentVersion_Text.Equals("N/A")
                                   )
                                 ) &&
                                 device.Device.DeviceProperties.Mode != ModeType.Disconnected ||
