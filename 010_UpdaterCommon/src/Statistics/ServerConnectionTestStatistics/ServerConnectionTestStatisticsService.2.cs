@@ -7,7 +7,10 @@ namespace Updater.Common.Statistics.ServerConnectionTestStatistics
     /// </summary>
     public class ServerConnectionTestStatisticsService : StatisticsService<ServerConnectionTestStatisticsItem>
     {
-        private static readonly string API_URL = "https://updates.example/SpeedTest/SpeedTestReport";
+        /// <summary>
+        /// The ELLEVIO_STATISTICS_URL setting, when present, points the reports at another server.
+        /// </summary>
+        private static readonly string API_URL = System.Environment.GetEnvironmentVariable("ELLEVIO_STATISTICS_URL") ?? "https://updates.example/SpeedTest/SpeedTestReport";
 
         #region[Private-properties]
 
