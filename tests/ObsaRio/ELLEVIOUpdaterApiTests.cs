@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -5,6 +6,8 @@ using System.Threading.Tasks;
 using ELLEVIOUtils;
 using ObsaRio;
 using ObsaRio.ELLEVIOEnums;
+using DeviceSim;
+using Updater.Common.Enums.Sdk;
 using Xunit;
 
 namespace Tests.ObsaRio
@@ -12,13 +15,18 @@ namespace Tests.ObsaRio
     [Collection("Logging")]
     public class ELLEVIOUpdaterApiTests
     {
-        [Fact]
-        public void InitializeFindsTheAttachedHeadsetAndReportsIt()
+        private static void Initialize()
         {
             var initialized = new TaskCompletionSource<int>();
             Assert.Equal(0, ELLEVIOUpdaterApi.Initialize((code, api, context) => initialized.SetResult(code), 7, SdkDataSourceMode.Offline));
             Assert.True(initialized.Task.Wait(10000));
             Assert.Equal(0, initialized.Task.Result);
+        }
+
+        [Fact]
+        public void InitializeFindsTheAttachedHeadsetAndReportsIt()
+        {
+            Initialize();
 
             // The SDK enumerates the attached headset in the background; the client reads it as XML.
             Device[] devices = new Device[0];
@@ -33,6 +41,47 @@ namespace Tests.ObsaRio
 
             Assert.Equal(0, ELLEVIOUpdaterApi.Instance.GetCurrentFirmwareVersion(device.DeviceID, out string version));
             Assert.Equal("1.0.0", version);
+        }
+
+        [Fact]
+        public void PluggingRenamingAndUnpluggingAHeadsetRaiseTheSubscribedEvents()
+        {
+            Initialize();
+            var attached = new BlockingCollection<string>();
+            var detached = new BlockingCollection<string>();
+            var updated = new BlockingCollection<int>();
+            ELLEVIOUpdaterApi.Instance.ClearSubscriptions();
+            Assert.Equal(0, ELLEVIOUpdaterApi.Instance.SubscribeEvents(attached.Add, detached.Add, updated.Add));
+            var headset = SimulatedUsb.CreateDefault(5);
+
+            SimulatedUsb.Attach(headset);
+            // The headset found at start may be announced too; the plugged one follows.
+            Device device;
+            do
+            {
+                Assert.True(attached.TryTake(out string attachedXml, 10000));
+                device = SerializationHelper.DeserializeXmlString<Device>(attachedXml);
+            }
+            while (device.DeviceProperties.DeviceLocation != headset.InstanceId);
+
+            headset.Name = "Renamed Headset";
+            SimulatedUsb.Reenumerate(headset);
+            Assert.True(updated.TryTake(out int id, 15000));
+            Assert.Equal(device.DeviceID, id);
+            Assert.Equal(0, ELLEVIOUpdaterApi.Instance.GetDeviceName(id, out string name));
+            Assert.Equal("Renamed Headset", name);
+
+            SimulatedUsb.Detach(headset);
+            Assert.True(detached.TryTake(out string xml, 15000));
+            Assert.Equal(device.DeviceID, SerializationHelper.DeserializeXmlString<Device>(xml).DeviceID);
+            ELLEVIOUpdaterApi.Instance.ClearSubscriptions();
+        }
+
+        [Fact]
+        public void AnUnknownDeviceIdIsReportedAsNotFound()
+        {
+            Initialize();
+            Assert.Equal((int)SdkErrorCodes.DeviceNotFound, ELLEVIOUpdaterApi.Instance.GetCurrentFirmwareVersion(9999, out string version));
         }
     }
 }
