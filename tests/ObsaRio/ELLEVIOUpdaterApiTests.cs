@@ -78,6 +78,16 @@ namespace Tests.ObsaRio
         }
 
         [Fact]
+        public void DriverInstallWithoutTheOperatingSystemDataEndsInItsError()
+        {
+            Initialize();
+            var installed = new TaskCompletionSource<int>();
+            Assert.Equal(0, ELLEVIOUpdaterApi.Instance.InstallDrivers((code, context) => installed.SetResult(code), 3));
+            Assert.True(installed.Task.Wait(10000));
+            Assert.Equal((int)SdkErrorCodes.UnknownOperatingSystem, installed.Task.Result);
+        }
+
+        [Fact]
         public void AnUnknownDeviceIdIsReportedAsNotFound()
         {
             Initialize();
