@@ -36,6 +36,8 @@ namespace DeviceSim
         public string FirmwareVersion { get; set; }
         public string Mode { get; set; } = "HID";
         public int BatteryLevel { get; set; }
+        /// <summary>A busy headset (in a call, streaming) refuses a firmware update.</summary>
+        public bool Busy { get; set; }
         public byte[] FirmwareImage { get; set; }
         public byte[] ExternalFlash { get; set; }
         public string LastError { get; private set; }

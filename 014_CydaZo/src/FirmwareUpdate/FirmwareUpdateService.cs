@@ -28,7 +28,7 @@ namespace CydaZo.FirmwareUpdate
         {
             var matchingDevice = await deviceMatcher.GetMatchingDeviceAsync();
 
-            if (await matchingDevice.IsBusyAsync() is true)
+            if (matchingDevice is not null && await matchingDevice.IsBusyAsync() is true)
             {
                 return ExitCode.DeviceBusy;
             }
