@@ -9,13 +9,15 @@ using Updater.Common;
 using Updater.Common.Enums;
 using Updater.Common.Mediator;
 using Updater.Common.Mediator.Messages;
+using Updater.Common.ServerInteraction;
 using UpdaterUI.ViewModel;
 using EventType = Updater.Common.Mediator.Messages.SdkDeviceEventMessage.SdkDeviceEventType;
 
 namespace UpdaterUI
 {
     /// <summary>
-    /// The start of the updater: loads the user settings and their theme, initializes the SDK and,
+    /// The start of the updater: loads the user settings and their theme, starts the application
+    /// update checker, initializes the SDK and,
     /// once it has answered, forwards its device events to the mediator and opens the main window.
     /// </summary>
     public partial class App : Application
@@ -26,6 +28,7 @@ namespace UpdaterUI
             GlobalInfo.Instance.ProductName = Language.Instance.GetMessage(MessageType.ElbeTecUpdater);
             ApplicationSettings settings = PersistentApplicationSettingsManager.Instance.Settings;
             ThemeManager.SetTheme((Theme)Enum.Parse(typeof(Theme), settings.PreferredTheme), false);
+            VersionChecker.Instance.Run();
             int result = ELLEVIOUpdaterApi.Initialize(SdkInitialized, 0);
             if (result != 0)
             {

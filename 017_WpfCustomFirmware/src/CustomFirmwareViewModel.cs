@@ -341,7 +341,7 @@ namespace WpfCustomFirmware
                                     using (FileStream fs = new FileStream(DescriptionFilePath, FileMode.OpenOrCreate))
                                     {
                                         var customFirmwareModel = (CustomFirmwareModel)new DataContractJsonSerializer(typeof(CustomFirmwareModel)).ReadObject(fs);
-                                        if ((customFirmwareModel.DFUFile != null) && (!String.IsNullOrEmpty(customFirmwareModel.CustomFirmwareFilePath)))
+                                        if ((customFirmwareModel.DFUFile != null) && (!String.IsNullOrEmpty(customFirmwareModel.FirmarePath)))
                                         {
                                             var deviceName = String.IsNullOrEmpty(customFirmwareModel.DeviceName) ? String.Empty : customFirmwareModel.DeviceName;
                                             var fileExtention = Path.GetExtension(customFirmwareModel.FirmarePath);

@@ -21,12 +21,12 @@ namespace WpfCustomFirmware
         }
 
         /// <summary>
-        /// Shows the window modally; the caller reads the custom firmware state once it is closed.
+        /// Shows the window without blocking; the caller reads the custom firmware state on its Closed event.
         /// </summary>
         public void ShowForm()
         {
             LogWriter.Trace("Entering..");
-            ShowDialog();
+            Show();
             LogWriter.Trace("Exiting.");
         }
     }
