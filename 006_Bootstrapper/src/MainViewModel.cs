@@ -7,7 +7,7 @@ using System.Globalization;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 
 namespace Bootstrapper
 {
