@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -85,6 +88,39 @@ namespace Tests.ObsaRio
             Assert.Equal(0, ELLEVIOUpdaterApi.Instance.InstallDrivers((code, context) => installed.SetResult(code), 3));
             Assert.True(installed.Task.Wait(10000));
             Assert.Equal((int)SdkErrorCodes.UnknownOperatingSystem, installed.Task.Result);
+        }
+
+        [Fact]
+        public void AConnectedHeadsetIsInTheKnownDevicesCacheThatTheNextStartReads()
+        {
+            Initialize();
+            var cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PRIROVIK", "ObsaRio", "known-devices.bin");
+            File.Delete(cache);
+            var headset = SimulatedUsb.CreateDefault(6);
+            SimulatedUsb.Attach(headset);
+            try
+            {
+                // The next start is a new statistics service, which loads the enciphered cache file.
+                var service = typeof(ELLEVIOUpdaterApi).Assembly.GetType("ObsaRio.ELLEVIODeviceStatistics.DeviceStatisticsService");
+                bool known = false;
+                for (var watch = Stopwatch.StartNew(); !known && watch.ElapsedMilliseconds < 15000; Thread.Sleep(200))
+                {
+                    var records = (IEnumerable<object>)service.GetMethod("GetKnownDevicesList").Invoke(Activator.CreateInstance(service, true), null);
+                    known = records.Any(r => (string)r.GetType().GetProperty("MacAddress").GetValue(r) == headset.MacAddress);
+                }
+                Assert.True(known);
+            }
+            finally
+            {
+                SimulatedUsb.Detach(headset);
+            }
+        }
+
+        [Fact]
+        public void NotificationsAreRefusedOffline()
+        {
+            Initialize();
+            Assert.Equal((int)SdkErrorCodes.ForbiddenInOfflineMode, ELLEVIOUpdaterApi.Instance.GetNotifications((code, json, context) => { }, 4));
         }
 
         [Fact]
