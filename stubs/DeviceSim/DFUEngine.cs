@@ -18,7 +18,8 @@
  * with these control codes (CTL_CODE(0x22, function, METHOD_BUFFERED, FILE_ANY_ACCESS)):
  *   IoctlDetach   0x220000  HID -> DFU mode
  *   IoctlDownload 0x220004  one block of the image (in buffer); a zero-length block ends the image,
- *                           which is then written (Mode "DFU": firmware; Mode "BOOT": external flash)
+ *                           which is then written (Mode "DFU": firmware; Mode "BOOT": external flash,
+ *                           stored with SimulatedUsb.Save)
  *   IoctlStatus   0x22000C  DFU status block (out buffer, 6 bytes: status, poll timeout x3, state,
  *                           string index); state 2 idle, 5 download idle, 10 error (status 2)
  *   IoctlReset    0x220018  reset: Mode "HID" (no Detached/Attached events are raised)
@@ -287,6 +288,7 @@ public static unsafe class Module1
                     if (ok && headset.Mode == "BOOT")
                     {
                         headset.ExternalFlash = image;
+                        SimulatedUsb.Save(headset);
                     }
                     else if (ok)
                     {

@@ -9,6 +9,7 @@
  *   SwitchToDfu                       Mode "DFU", then the headset re-enumerates
  *   Reset                             Mode "HID", then the headset re-enumerates
  *   RestoreDefaults                   registers zeroed and PS keys cleared, then Reset
+ * Register writes and RestoreDefaults store the headset's state (SimulatedUsb.Save).
  */
 using System;
 using System.Collections.Generic;
@@ -46,6 +47,7 @@ namespace ObsaRio.ELLEVIOGenericHidLibrary
             var headset = SimulatedUsb.Find(devicePath);
             if (headset == null || data == null || reg < 0 || reg + data.Length > headset.Registers.Length) return false;
             Array.Copy(data, 0, headset.Registers, reg, data.Length);
+            SimulatedUsb.Save(headset);
             return true;
         }
 
@@ -59,6 +61,7 @@ namespace ObsaRio.ELLEVIOGenericHidLibrary
             if (headset == null) return false;
             Array.Clear(headset.Registers, 0, headset.Registers.Length);
             lock (headset.PsKeys) headset.PsKeys.Clear();
+            SimulatedUsb.Save(headset);
             return Reset(devicePath);
         }
 

@@ -13,6 +13,10 @@
  *   reported in steps of 10 and the new FirmwareVersion is the run of digits and dots that follows
  *   the first ASCII marker "VERSION=" in the image; an image without the marker leaves the version
  *   unchanged. The headset then is in Mode "HID".
+ *
+ * FirmwareVersion, FirmwareImage, ExternalFlash, Configuration, PsKeys and Registers are what the
+ * headset keeps: WriteFirmware and SetConfiguration store them in the state file (SimulatedUsb.Save),
+ * other writers call SimulatedUsb.Save themselves. Setting a property alone stores nothing.
  */
 using System;
 using System.Collections.Generic;
@@ -63,6 +67,7 @@ namespace DeviceSim
             {
                 Configuration[name] = value;
             }
+            SimulatedUsb.Save(this);
         }
 
         public bool WriteFirmware(string imagePath, Action<int> progress)
@@ -99,6 +104,7 @@ namespace DeviceSim
             FirmwareImage = image;
             Mode = "HID";
             LastError = null;
+            SimulatedUsb.Save(this);
             return true;
         }
 

@@ -10,6 +10,7 @@
  *   SimulatedUsb.Find(id)                headset whose DevicePath, InstanceId or ContainerId equals id
  *                                        (case-insensitive) or whose DevicePath contains id; else null
  *   SimulatedUsb.Reset()                 back to the start state (event handlers are kept)
+ *   SimulatedUsb.Save(h)                 stores the headset's state in the state file
  *   SimulatedHeadset                     see SimulatedHeadset.cs
  *
  * Start state: DEVICESIM_HEADSETS (environment variable, integer, default 1) default headsets are
@@ -19,6 +20,14 @@
  *   DevicePath  \\?\hid#vid_04d2&pid_0010#sim&n#{4d1e55b2-f16f-11cf-88cb-001111000030}
  *   InstanceId  HID\VID_04D2&PID_0010\SIM&n
  *   ContainerId {00000000-0000-0000-0000-00000000000n}  (n in hex, 12 digits)
+ *
+ * Stored state: what a headset keeps (see StateFile.cs) lives in the state file that all processes
+ * share. Reset and Attach give a headset its stored state (by InstanceId); Devices, Find and Attach
+ * first read the file again when its last write time differs from when this process last read or
+ * wrote it, and give the attached headsets the stored state (an unreadable file keeps the current
+ * state). Save (called where the stored state changes: WriteFirmware, SetConfiguration, PS key and
+ * register writes, external flash and image transfers) writes the headset's entry into the file,
+ * keeping the others.
  */
 using System;
 using System.Collections.Generic;
@@ -33,6 +42,9 @@ namespace DeviceSim
 
         private static readonly object Sync = new object();
         private static readonly List<SimulatedHeadset> attached = new List<SimulatedHeadset>();
+        private static Dictionary<string, HeadsetState> stored = new Dictionary<string, HeadsetState>(StringComparer.OrdinalIgnoreCase);
+        private static string storedPath;
+        private static DateTime storedTime;
 
         public static event Action<SimulatedHeadset> Attached;
         public static event Action<SimulatedHeadset> Detached;
@@ -44,7 +56,7 @@ namespace DeviceSim
 
         public static IList<SimulatedHeadset> Devices
         {
-            get { lock (Sync) { return attached.ToList(); } }
+            get { lock (Sync) { Refresh(); return attached.ToList(); } }
         }
 
         public static SimulatedHeadset CreateDefault(int n)
@@ -64,7 +76,7 @@ namespace DeviceSim
             };
         }
 
-        /// <summary>Detaches every headset without events, then attaches the default ones (DEVICESIM_HEADSETS).</summary>
+        /// <summary>Detaches every headset without events, then attaches the default ones (DEVICESIM_HEADSETS) with their stored state.</summary>
         public static void Reset()
         {
             int count;
@@ -79,6 +91,8 @@ namespace DeviceSim
                 {
                     attached.Add(CreateDefault(n));
                 }
+                storedPath = null;
+                Refresh();
             }
         }
 
@@ -87,6 +101,8 @@ namespace DeviceSim
             lock (Sync)
             {
                 if (attached.Contains(headset)) return;
+                Refresh();
+                Apply(headset);
                 attached.Add(headset);
             }
             Attached?.Invoke(headset);
@@ -112,11 +128,56 @@ namespace DeviceSim
             if (string.IsNullOrEmpty(id)) return null;
             lock (Sync)
             {
+                Refresh();
                 return attached.FirstOrDefault(h => string.Equals(h.DevicePath, id, StringComparison.OrdinalIgnoreCase)
                                                  || string.Equals(h.InstanceId, id, StringComparison.OrdinalIgnoreCase)
                                                  || string.Equals(h.ContainerId, id, StringComparison.OrdinalIgnoreCase))
                     ?? attached.FirstOrDefault(h => h.DevicePath != null && h.DevicePath.IndexOf(id, StringComparison.OrdinalIgnoreCase) >= 0);
             }
+        }
+
+        /// <summary>Writes the headset's state into the state file, keeping the other headsets' entries.</summary>
+        public static void Save(SimulatedHeadset headset)
+        {
+            if (headset.InstanceId == null) return;
+            lock (Sync)
+            {
+                string path = StateFile.Path;
+                DateTime time = StateFile.LastWrite(path);
+                var states = StateFile.Read(path);
+                if (states != null && (path != storedPath || time != storedTime))
+                {
+                    // Another process wrote since: the other headsets take what it stored.
+                    stored = states;
+                    foreach (var other in attached.Where(h => h != headset)) Apply(other);
+                }
+                states = states ?? stored;
+                states[headset.InstanceId] = HeadsetState.Of(headset);
+                StateFile.Write(path, states);
+                stored = states;
+                storedPath = path;
+                storedTime = StateFile.LastWrite(path);
+            }
+        }
+
+        /// <summary>Reads the state file again when it changed since this process last read or wrote it (under Sync).</summary>
+        private static void Refresh()
+        {
+            string path = StateFile.Path;
+            DateTime time = StateFile.LastWrite(path);
+            if (path == storedPath && time == storedTime) return;
+            var states = StateFile.Read(path);
+            if (states == null) return;
+            stored = states;
+            storedPath = path;
+            storedTime = time;
+            foreach (var headset in attached) Apply(headset);
+        }
+
+        private static void Apply(SimulatedHeadset headset)
+        {
+            HeadsetState state;
+            if (headset.InstanceId != null && stored.TryGetValue(headset.InstanceId, out state)) state.ApplyTo(headset);
         }
     }
 }

@@ -2,7 +2,8 @@
  * STAND-IN for the chip vendor's test engine (native PS key access to a headset; a device, not in
  * the repository). TryOpenTestEngine gives a handle (0 when no headset has the path), PsRead and
  * PsWrite read and write the PS keys of the simulated headset, CloseTestEngine ends the handle.
- * A PS key that was never written reads as missing (false).
+ * A PS key that was never written reads as missing (false). PsWrite stores the headset's state
+ * (SimulatedUsb.Save).
  */
 using System.Collections.Generic;
 using DeviceSim;
@@ -43,6 +44,7 @@ namespace BlueCreationWrappers
             SimulatedHeadset headset;
             if (!open.TryGetValue(handle, out headset) || data == null) return false;
             lock (headset.PsKeys) headset.PsKeys[psKey] = (ushort[])data.Clone();
+            SimulatedUsb.Save(headset);
             return true;
         }
     }

@@ -4,7 +4,9 @@
  * 014_CydaZo calls. The attached devices are the simulated headsets of stubs/DeviceSim: they are
  * matched by instance id, product id or serial number, and updated from a firmware file with
  * progress events. A headset's serial number is its "SerialNumber" setting, else its MAC address
- * without colons.
+ * without colons. An update's precondition is NoUpdatesNeeded when the file's version equals the
+ * headset's (a headset in update mode is always updated); what an update writes is stored in the
+ * simulated headsets' state file, so a later run sees it.
  */
 using System;
 using System.Collections;
@@ -120,7 +122,10 @@ namespace GNAudio.DeviceApis.FirmwareUpdate
         public LanguageId LanguageCode { get; set; }
         public RegionId TunePackRegion { get; set; }
 
-        public Task<PreconditionStatusCode> GetPreconditionStatusAsync() => Task.FromResult(PreconditionStatusCode.Success);
+        public Task<PreconditionStatusCode> GetPreconditionStatusAsync() =>
+            Task.FromResult(!device.InUpdateMode && FirmwareFileVersion == device.Headset.FirmwareVersion
+                ? PreconditionStatusCode.NoUpdatesNeeded
+                : PreconditionStatusCode.Success);
 
         public TimeSpan GetMaxUpdateTimeout() => TimeSpan.FromMinutes(5);
 
@@ -140,6 +145,7 @@ namespace GNAudio.DeviceApis.FirmwareUpdate
             Task.Run(() =>
             {
                 device.Headset.FirmwareImage = File.ReadAllBytes(firmwareFile);
+                SimulatedUsb.Save(device.Headset);
                 ProgressChanged?.Invoke(100, FirmwareUpdateProgressStatus.Completed, true, null);
             });
             return Task.CompletedTask;

@@ -48,8 +48,35 @@ namespace Tests
             }
             finally
             {
-                headset.FirmwareVersion = original;
+                headset.WriteFirmware(FirmwareFile(original), null);
             }
+        }
+
+        [Fact]
+        public void AnUpdateIsWhatTheNextProcessReadsFromTheHeadset()
+        {
+            var headset = DeviceSim.SimulatedUsb.Devices[0];
+            var (instanceId, original) = (headset.InstanceId, headset.FirmwareVersion);
+            try
+            {
+                Assert.Equal(0, Run("-instanceid", instanceId, "-f", FirmwareFile("4.2.0")).ExitCode);
+
+                // A new process starts from the default headsets and the state file.
+                DeviceSim.SimulatedUsb.Reset();
+                Assert.Contains("4.2.0", Run("list", "-instanceid", instanceId).Output);
+            }
+            finally
+            {
+                DeviceSim.SimulatedUsb.Find(instanceId).WriteFirmware(FirmwareFile(original), null);
+            }
+        }
+
+        [Fact]
+        public void UpdatingToTheHeadsetsOwnVersionEndsAsAlreadyUpToDate()
+        {
+            var headset = DeviceSim.SimulatedUsb.Devices[0];
+
+            Assert.Equal((int)ExitCode.FirmwareAlreadyUpToDate, Run("-instanceid", headset.InstanceId, "-f", FirmwareFile(headset.FirmwareVersion)).ExitCode);
         }
 
         [Fact]
