@@ -142,26 +142,20 @@ namespace DeviceSim
             if (headset.InstanceId == null) return;
             lock (Sync)
             {
-                string path = StateFile.Path;
-                DateTime time = StateFile.LastWrite(path);
-                var states = StateFile.Read(path);
-                if (states != null && (path != storedPath || time != storedTime))
-                {
-                    // Another process wrote since: the other headsets take what it stored.
-                    stored = states;
-                    foreach (var other in attached.Where(h => h != headset)) Apply(other);
-                }
-                states = states ?? stored;
-                states[headset.InstanceId] = HeadsetState.Of(headset);
-                StateFile.Write(path, states);
-                stored = states;
-                storedPath = path;
-                storedTime = StateFile.LastWrite(path);
+                // What another process wrote since reaches the other headsets, not this one's change.
+                Refresh(headset);
+                stored[headset.InstanceId] = HeadsetState.Of(headset);
+                storedPath = StateFile.Path;
+                StateFile.Write(storedPath, stored);
+                storedTime = StateFile.LastWrite(storedPath);
             }
         }
 
-        /// <summary>Reads the state file again when it changed since this process last read or wrote it (under Sync).</summary>
-        private static void Refresh()
+        /// <summary>
+        /// Reads the state file again when it changed since this process last read or wrote it, and
+        /// gives the attached headsets but the one excepted their stored state (under Sync).
+        /// </summary>
+        private static void Refresh(SimulatedHeadset except = null)
         {
             string path = StateFile.Path;
             DateTime time = StateFile.LastWrite(path);
@@ -171,7 +165,7 @@ namespace DeviceSim
             stored = states;
             storedPath = path;
             storedTime = time;
-            foreach (var headset in attached) Apply(headset);
+            foreach (var headset in attached.Where(h => h != except)) Apply(headset);
         }
 
         private static void Apply(SimulatedHeadset headset)
