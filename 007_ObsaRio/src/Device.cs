@@ -140,7 +140,10 @@ namespace ObsaRio
             }
             if (CurrentADK == null || !configSet.Settings.Any())
                 return false;
-            return configSet.Settings.All(option => isSimplifiedConfigurationType
+            // The BP button setting is matched under the default name it is written with.
+            string bpButtonName = DataService.Instance.GetBPButtonConfigurationName();
+            var options = configSet.Settings.Select(o => o.Key == bpButtonName ? new KeyValuePair<string, string>(ConfigurationDefinitions.DefaultBPButtonConfigName, o.Value) : o);
+            return options.All(option => isSimplifiedConfigurationType
                 ? CurrentADK.HIDConfigurations?.Any(c => c.HasMatch(option)) == true
                 : CurrentADK.Configurations?.Any(c => c.HasMatch(option)) == true);
         }
@@ -152,7 +155,7 @@ namespace ObsaRio
             if (conf.RegBytes != null && conf.RegBytes.Length > 0)
                 Array.Copy(conf.RegBytes, 0, result, conf.Reg, conf.RegBytes.Length);
             else
-                result[conf.Reg + conf.ByteShift] = (byte)conf.ByteValue.ToInt();
+                result[conf.Reg + conf.ByteShift] = (byte)ByteData.ApplyMaskInt(result[conf.Reg + conf.ByteShift], conf.ByteValue);
             return result;
         }
 
@@ -164,14 +167,18 @@ namespace ObsaRio
             var result = (words ?? new ushort[0]).ToList();
             while (result.Count <= conf.WordShift)
                 result.Add(0);
-            result[conf.WordShift] = (ushort)conf.WordValue.ToInt();
+            result[conf.WordShift] = (ushort)WordData.ApplyMaskInt(result[conf.WordShift], conf.WordValue);
             return result.ToArray();
         }
 
         public bool IsConfigurationSet(HIDConfiguration conf, byte[] fullConfigHidData, out byte[] data)
         {
             data = fullConfigHidData;
-            return fullConfigHidData != null && Apply(conf, fullConfigHidData).SequenceEqual(fullConfigHidData);
+            if (fullConfigHidData == null)
+                return false;
+            return conf.RegBytes?.Length > 0
+                ? Apply(conf, fullConfigHidData).SequenceEqual(fullConfigHidData)
+                : ByteData.CheckMask(fullConfigHidData[conf.Reg + conf.ByteShift], conf.ByteValue);
         }
 
         public bool IsConfigurationSet(Configuration conf, uint devHandle, TestEngineWrapper testEngine, out byte[] data)
@@ -180,6 +187,8 @@ namespace ObsaRio
             if (!testEngine.PsRead(devHandle, conf.PSKey, out ushort[] words))
                 return false;
             data = words.SelectMany(BitConverter.GetBytes).ToArray();
+            if (conf.Method != ConfigurationMethod.EntirePSKey)
+                return words.Length > conf.WordShift && WordData.CheckMask(words[conf.WordShift], conf.WordValue);
             return Apply(conf, words).SequenceEqual(words);
         }
 

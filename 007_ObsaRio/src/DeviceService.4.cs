@@ -213,7 +213,6 @@ namespace ObsaRio
                                 DiscoverableDevice deviceToAdd = new DiscoverableDevice(dev);
                                 DetectedDevices.Add(deviceToAdd);
                                 DeviceAttachedEvent?.Invoke(dev);
-                                DeviceAttachedStringEvent?.Invoke(dev.SerializeObject());
                                 LogWriter.Info($"Device {dev.Name} ID={dev.DeviceID} has been connected.");
 
                                 // Statistics receive the vendor and product IDs along with
@@ -751,7 +750,6 @@ namespace ObsaRio
                             if (searchDevice != null && searchDevice.device != null)
                             {
                                 DeviceDetachedEvent?.Invoke(searchDevice.device);
-                                DeviceDetachedStringEvent?.Invoke(searchDevice.device.SerializeObject());
                             }
                             break;
                         case ReturnCode.None:

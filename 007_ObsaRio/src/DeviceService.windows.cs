@@ -120,7 +120,7 @@ namespace ObsaRio
                 bool jsonFormatValid;
                 // Both PSKeys modes count as PSKeys for validation.
                 bool isPSKeysModeType = ((resultDevice.DeviceProperties.Mode == ModeType.PSKeysMode) || (resultDevice.DeviceProperties.Mode == ModeType.PSKeysModeNoOCS));
-                if (!resultDevice.IsConfigurationValid(configuration, isPSKeysModeType, out jsonFormatValid))
+                if (!resultDevice.IsConfigurationValid(configuration, !isPSKeysModeType, out jsonFormatValid))
                 {
                     // jsonFormatValid splits the failure: JSON that parsed but broke the schema
                     // gives SchemaValidationError, and JSON that did not parse gives Malformed.

@@ -66,6 +66,9 @@ namespace Tests.ObsaRio
                 device = SerializationHelper.DeserializeXmlString<Device>(attachedXml);
             }
             while (device.DeviceProperties.DeviceLocation != headset.InstanceId);
+            // Each plug and unplug is announced once.
+            Thread.Sleep(1000);
+            Assert.DoesNotContain(attached.ToArray(), x => SerializationHelper.DeserializeXmlString<Device>(x).DeviceProperties.DeviceLocation == headset.InstanceId);
 
             headset.Name = "Renamed Headset";
             SimulatedUsb.Reenumerate(headset);
@@ -77,6 +80,8 @@ namespace Tests.ObsaRio
             SimulatedUsb.Detach(headset);
             Assert.True(detached.TryTake(out string xml, 15000));
             Assert.Equal(device.DeviceID, SerializationHelper.DeserializeXmlString<Device>(xml).DeviceID);
+            Thread.Sleep(1000);
+            Assert.DoesNotContain(detached.ToArray(), x => SerializationHelper.DeserializeXmlString<Device>(x).DeviceID == device.DeviceID);
             ELLEVIOUpdaterApi.Instance.ClearSubscriptions();
         }
 

@@ -19,6 +19,14 @@ namespace Tests
         }
 
         [Fact]
+        public void FirmwareVersionIntervalsReadBackFromJson()
+        {
+            var firmware = new Firmware { VersionIntervals = new[] { new VersionInterval("1.0.0", "2.0.0") } };
+            Assert.True(VersionInterval.IsVersionInIntervals(new Version("1.5.0"), firmware.VersionIntervals));
+            Assert.False(VersionInterval.IsVersionInIntervals(new Version("2.1.0"), firmware.VersionIntervals));
+        }
+
+        [Fact]
         public void XmlRoundTripKeepsTheData()
         {
             var interval = new ConfigOptionValueDescription { Name = "On", Description = "Light on" };

@@ -9,7 +9,7 @@ namespace ObsaRio.ELLEVIOAirohaHidLibrary
     /// <summary>
     /// Upgrades Airoha HID devices one after another by running the command-line updater
     /// (AirohaHidCliUpdaterWrapper) for each, on a background task. Exit code 0 completes the
-    /// device's update; any other code fails it.
+    /// device's update; any other code fails it, unless the wrapper has already ended it.
     /// </summary>
     public class AirohaHidUpdate : DFUBase
     {
@@ -31,10 +31,14 @@ namespace ObsaRio.ELLEVIOAirohaHidLibrary
                     device.CurrentState = GlobalState.Downloading;
                     var wrapper = new AirohaHidCliUpdaterWrapper(updatingDevice, FirmwareFilePath, TokenSource.Token);
                     wrapper.StatusUpdate += UpdateStatus;
+                    // A timeout already ends the device's update in the wrapper.
+                    bool endReported = false;
+                    wrapper.StatusUpdate += (d, state, type, percent) => endReported |= d != null && type == EventUpdateType.ErrorType;
                     UpdateStatus(device, CommonUpdateState.State.Downloading, EventUpdateType.StartedType, 0);
                     int exitCode = wrapper.Update(device);
                     RenriVel.LogWriter.Info($"Airoha HID update of device ID={device.DeviceID} ended with code {exitCode}");
-                    UpdateStatus(device, CommonUpdateState.State.Downloading, exitCode == 0 ? EventUpdateType.CompletedType : EventUpdateType.ErrorType, exitCode == 0 ? 100 : 0);
+                    if (!endReported)
+                        UpdateStatus(device, CommonUpdateState.State.Downloading, exitCode == 0 ? EventUpdateType.CompletedType : EventUpdateType.ErrorType, exitCode == 0 ? 100 : 0);
                 }
                 DeviceService.ResetIsUpgradeInProgress();
             });

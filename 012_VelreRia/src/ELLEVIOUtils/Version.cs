@@ -9,9 +9,9 @@ namespace ELLEVIOUtils
     /// </summary>
     public class Version : IComparable<Version>
     {
-        public Version(string version)
+        public Version(string stringVersion)
         {
-            StringVersion = version ?? string.Empty;
+            StringVersion = stringVersion ?? string.Empty;
         }
 
         public string StringVersion { get; }
