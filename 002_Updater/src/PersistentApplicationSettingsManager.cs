@@ -64,7 +64,7 @@ namespace Updater
             if (prop == null)
                 throw new System.NotImplementedException("Unknown ApplicationSetting Name=" + name);
             // if the type is not the same as the settings type: exception
-            if (prop.PropertyType != value.GetType())
+            if (value == null ? prop.PropertyType.IsValueType : prop.PropertyType != value.GetType())
                 throw new System.ArgumentException("Wrong data type for ApplicationSetting Name=" + name);
 
             // save setting

@@ -26,6 +26,9 @@ namespace Tests
             var manager = new PersistentApplicationSettingsManager();
             Assert.Throws<NotImplementedException>(() => manager.SaveApplicationSetting("NoSuchSetting", "x"));
             Assert.Throws<ArgumentException>(() => manager.SaveApplicationSetting("LogLevel", 3L));
+            Assert.Throws<ArgumentException>(() => manager.SaveApplicationSetting("LogLevel", null));
+            // A cleared text setting is saved.
+            manager.SaveApplicationSetting("SoftwareUpdateCheckMode", null);
         }
     }
 }
