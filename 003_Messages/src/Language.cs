@@ -83,14 +83,15 @@ namespace Messages
                 cultureFromRegistry = regkey_bp_updater
                     .GetValue("LanguageCode")
                     ?.ToString();
+                regkey_bp_updater.Close();
             }
-            // The registry value is read but never fed to the culture: both the try and catch
-            // create en-US, so cul is en-US whatever LanguageCode holds.
+            // The try builds the culture from the registry value; the catch falls back to en-US
+            // when that value is not a valid culture name.
             try
             {
-                // creates the culture "en-US"
+                // creates the culture read from the registry
                 cul = CultureInfo
-                    .CreateSpecificCulture("en-US");
+                    .CreateSpecificCulture(cultureFromRegistry);
             }
             catch (Exception exc)
             {

@@ -1,4 +1,5 @@
 using Messages;
+using Microsoft.Win32;
 using Updater.Common.Enums.Sdk;
 using Xunit;
 
@@ -12,6 +13,15 @@ namespace Tests
             Assert.Equal("DFU started", Language.Instance.GetMessage(MessageType.DFUStarted));
             Assert.Equal("en", Language.Instance.GetCulture());
             Assert.Equal("About client id copied to clipboard", Messages.Properties.Resources.AboutClientIdCopiedToClipboard);
+
+            // The language stored by the updater sets the culture of a new instance.
+            using (var key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\ElbeTec\ElbeTec Updater"))
+            {
+                key.SetValue("LanguageCode", "zh-CN");
+                var culture = new Language().GetCulture();
+                key.DeleteValue("LanguageCode");
+                Assert.Equal("zh", culture);
+            }
         }
 
         [Fact]
