@@ -170,6 +170,7 @@ namespace TELDEDOR.HostTools.Common.EngineFrameworkClr
 			{
 				NativeModule.DestroyMember((UnmanagedMember*)((byte*)ptr + 4));
 				NativeModule.Delete((void*)ptr, 8u);
+				this.mUnmanaged = null;
 			}
 		}
 		[SpecialName]
