@@ -220,12 +220,11 @@ namespace Bootstrapper
 
         void OnError(object sender, ErrorEventArgs e)
         {
-            IsMainWindowEnabled = false;
-
             // 1602 is skipped, so that code keeps the window open without a message. Any other
             // error shows the code and message, then exits.
             if (1602 != e.ErrorCode)
             {
+                IsMainWindowEnabled = false;
                 MessageBox.Show(String.Format("Error Message = {0} , Error Code = {1}", e.ErrorMessage, e.ErrorCode), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 ExitExecute();
             }
@@ -248,7 +247,7 @@ namespace Bootstrapper
         {
             IsThinking= false;
             // Shutdown is requested first, but the lines below still run in this call.
-            if(IsExitAfterAction)
+            if(IsExitAfterAction && e.Status >= 0)
             {
                 ExitExecute();
             }
@@ -259,7 +258,7 @@ namespace Bootstrapper
                 IsRepairEnabled = true;
             }
             IsRepairAfterAction = false;
-            InstallerText = "Done.";
+            InstallerText = e.Status >= 0 ? "Done." : "Failed.";
         }
 
         void OnDetectPackageComplete(object sender, DetectPackageCompleteEventArgs e)
