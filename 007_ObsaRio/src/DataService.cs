@@ -49,8 +49,9 @@ namespace ObsaRio
         /// </summary>
         private static readonly object _DBReadWriteLock = new object();
         /// <summary>
-        /// Guards _CancellationTokens, which RefreshConfigAsync tasks, CancelAsyncCallback and
-        /// CeaseActivity all modify from different threads.
+        /// Guards _CancellationTokens and _ServiceCancellationTokens, which RefreshConfigAsync
+        /// tasks, Run, timer ticks, CancelAsyncCallback and CeaseActivity all modify from
+        /// different threads.
         /// </summary>
         private static readonly object _CancellationLock = new object();
 
@@ -98,8 +99,8 @@ namespace ObsaRio
         private static List<KeyValuePair<ulong, CancellationTokenSource>> _CancellationTokens = new List<KeyValuePair<ulong, CancellationTokenSource>>();
 
         /// <summary>
-        /// Token sources for reads started by Run and by the timer; they are not removed per read,
-        /// only cancelled and cleared together in CeaseActivity.
+        /// Token sources for reads started by Run and by the timer; a timer read removes its own
+        /// when it ends, and CeaseActivity cancels and clears the rest together.
         /// </summary>
         private static List<CancellationTokenSource> _ServiceCancellationTokens = new List<CancellationTokenSource>();
 
@@ -151,8 +152,22 @@ namespace ObsaRio
             _DatabaseUpdateTimer.Elapsed += (sender, args) =>
             {
                 var dbUpdateCancellationTokenSource = new CancellationTokenSource();
-                _ServiceCancellationTokens.Add(dbUpdateCancellationTokenSource);
-                ReadDatabase(dbUpdateCancellationTokenSource.Token);
+                lock (_CancellationLock)
+                {
+                    _ServiceCancellationTokens.Add(dbUpdateCancellationTokenSource);
+                }
+                try
+                {
+                    ReadDatabase(dbUpdateCancellationTokenSource.Token);
+                }
+                finally
+                {
+                    lock (_CancellationLock)
+                    {
+                        _ServiceCancellationTokens.Remove(dbUpdateCancellationTokenSource);
+                    }
+                    dbUpdateCancellationTokenSource.Dispose();
+                }
             };
             _DatabaseUpdateTimer.Interval = _DatabaseCheckInterval.TotalMilliseconds;
             // Left disabled; Run is what starts it.
@@ -284,7 +299,10 @@ namespace ObsaRio
                     if (!_Running)
                     {
                         var cancellationTokenSource = new CancellationTokenSource();
-                        _ServiceCancellationTokens.Add(cancellationTokenSource);
+                        lock (_CancellationLock)
+                        {
+                            _ServiceCancellationTokens.Add(cancellationTokenSource);
+                        }
                         // An immediate read, so data can arrive before the first timer tick; its
                         // token source is registered for CeaseActivity.
                         Task.Run(() => ReadDatabase(cancellationTokenSource.Token));
@@ -507,6 +525,7 @@ namespace ObsaRio
                             // Waits for the finally block below to signal as the method returns;
                             // the extra 100 ms sleep pushes the callback further past that return.
                             invocationComplete.WaitOne();
+                            invocationComplete.Dispose();
                             Thread.Sleep(100);
                             callback?.Invoke(result.ToSdkOperationResult(), context);
                         }
@@ -603,9 +622,9 @@ namespace ObsaRio
                         {
                             LogWriter.Debug($"Retrying to read database. Retry interval: {_ReadDatabaseRetryIntervals[currentAttempt].TotalMinutes} min, attemt: { currentAttempt + 1 } of { _ReadDatabaseRetryIntervals.Length }");
 
-                            // A cancellation requested during this sleep is seen at the first
-                            // token check after it ends.
-                            Thread.Sleep(_ReadDatabaseRetryIntervals[currentAttempt]);
+                            // A cancellation requested during this wait ends it and is seen at
+                            // the first token check after it.
+                            (token ?? CancellationToken.None).WaitHandle.WaitOne(_ReadDatabaseRetryIntervals[currentAttempt]);
 
                             // Recursion advances the attempt index; reads from the timer or Run
                             // start at 0 and pass through all five intervals before giving up.
@@ -724,11 +743,14 @@ namespace ObsaRio
                 // dropped from the list.
                 if (_ServiceCancellationTokens != null)
                 {
-                    _ServiceCancellationTokens.ForEach(t =>
+                    lock (_CancellationLock)
                     {
-                        t.Cancel();
-                    });
-                    _ServiceCancellationTokens.Clear();
+                        _ServiceCancellationTokens.ForEach(t =>
+                        {
+                            t.Cancel();
+                        });
+                        _ServiceCancellationTokens.Clear();
+                    }
                 }
 
                 // Cancel all ongoing read db operations
