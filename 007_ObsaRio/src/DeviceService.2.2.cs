@@ -133,14 +133,15 @@ namespace ObsaRio
                 // /q runs quietly, /a installs without asking, and /path points DPInst at the
                 // extracted driver folder. The path is quoted because it may contain spaces.
                 var driverInstallationArguments = $"/q /a /path \"{driverBasePath}\"";
-                var driverInstallerProcess = Process.Start(new ProcessStartInfo(dpinstFloc, driverInstallationArguments)
+                using (var driverInstallerProcess = Process.Start(new ProcessStartInfo(dpinstFloc, driverInstallationArguments)
                 {
                     Verb = "runas",
                     RedirectStandardOutput = false,
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden,
                     UseShellExecute = true
-                });
+                }))
+                {
 
                 // The wait is capped at 300000 ms (5 minutes); if the installer is still running
                 // after that, reading ExitCode throws and the outer catch returns UnknownError.
@@ -166,6 +167,7 @@ namespace ObsaRio
 
                 RenriVel.LogWriter.Info("Successfully installed " + driver.Name + ".");
                 return DeviceServiceOperationResult.Success;
+                }
             }
             catch (Exception ex)
             {
@@ -446,8 +448,9 @@ namespace ObsaRio
         {
             try
             {
-                // DeviceBatteryLevelChangedEvent is not reset here, so a battery handler stays
-                // attached and blocks a new one in SubscribeEvents.
+                // DeviceBatteryLevelChangedEvent is reset here too, so SubscribeEvents can attach
+                // a new battery handler.
+                DeviceBatteryLevelChangedEvent = null;
                 DeviceAttachedStringEvent = null;
                 DeviceDetachedStringEvent = null;
                 DevicePropertiesUpdatedEvent = null;
