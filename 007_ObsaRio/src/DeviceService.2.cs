@@ -332,6 +332,7 @@ namespace ObsaRio
                     try
                     {
                         invocationComplete.WaitOne();
+                        invocationComplete.Dispose();
                         // Adds a fixed 100 ms delay after the gate opens and before the read
                         // begins.
                         Thread.Sleep(100);
@@ -548,11 +549,12 @@ namespace ObsaRio
             }
             catch (Exception e)
             {
-                // Unlike the checked refusals above, this path returns UnknownError without
-                // invoking the callback.
+                // Like the checked refusals above, this path invokes the callback with an empty
+                // ConfigSet and returns UnknownError.
                 LogWriter.Error("Exception caught while getting device configuration.");
                 LogWriter.Error(LogWriter.GetExceptionString(e));
                 result = DeviceServiceOperationResult.UnknownError;
+                callback?.Invoke(SdkOperationResultConverter.ToSdkOperationResult(result), ConfigSet.Empty().ToString(), context);
                 return result;
             }
             finally
@@ -590,6 +592,7 @@ namespace ObsaRio
                         // The task waits for the gate set in this method's finally block, then
                         // waits a further 100 ms before starting.
                         invocationComplete.WaitOne();
+                        invocationComplete.Dispose();
                         Thread.Sleep(100);
                         // The return value is not used here. Results reach the caller only through
                         // the callbacks passed in.
