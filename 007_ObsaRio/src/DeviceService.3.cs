@@ -251,7 +251,7 @@ namespace ObsaRio
                                             // Overrides are matched by DeviceOptionId, and the
                                             // first match wins; options without a match keep their
                                             // values.
-                                            var optCustomData = deviceOptionsEnabled != null ? deviceOptionsEnabled.FirstOrDefault(opt => opt.DeviceOptionId == option.DeviceOptionId) : null;
+                                            var optCustomData = deviceOptionsEnabled != null && option != null ? deviceOptionsEnabled.FirstOrDefault(opt => opt.DeviceOptionId == option.DeviceOptionId) : null;
                                             if (optCustomData != null)
                                             {
                                                 option.IsEnabled = optCustomData.IsEnabled;
@@ -535,7 +535,7 @@ namespace ObsaRio
                                     // The override merge is the same as in the test-engine path:
                                     // first match by DeviceOptionId, with sub-option lists
                                     // replaced only when non-empty.
-                                    var optCustomData = deviceOptionsEnabled != null ? deviceOptionsEnabled.FirstOrDefault(opt => opt.DeviceOptionId == option.DeviceOptionId) : null;
+                                    var optCustomData = deviceOptionsEnabled != null && option != null ? deviceOptionsEnabled.FirstOrDefault(opt => opt.DeviceOptionId == option.DeviceOptionId) : null;
                                     if (optCustomData != null)
                                     {
                                         option.IsEnabled = optCustomData.IsEnabled;
