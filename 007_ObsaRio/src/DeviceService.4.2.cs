@@ -17,19 +17,21 @@ namespace ObsaRio
         /// </summary>
         public static void ResetIsUpgradeInProgress()
         {
+            bool replayDbRead;
             lock (IsUpgradeInProgressLock)
             {
                 IsUpgradeInProgress = false;
                 // -1 marks that no product is being upgraded.
                 UpgradingProductId = -1;
+                replayDbRead = PostUpgradeDbReadFlag;
+                PostUpgradeDbReadFlag = false;
             }
 
             // A database update that arrived while an upgrade ran was deferred by
             // OnDatabaseUpdated; it is replayed here, outside the lock, so the catalogue reload
             // does not hold the upgrade lock.
-            if (PostUpgradeDbReadFlag)
+            if (replayDbRead)
             {
-                PostUpgradeDbReadFlag = false;
                 (Instance as DeviceService)?.OnDatabaseUpdated(Instance, new ELLEVIOServerInteraction.DatabaseUpdatedEventArgs(DataService.Instance.OperatingSystems, DataService.Instance.DeviceModels, false));
             }
         }
@@ -164,14 +166,17 @@ namespace ObsaRio
             // Reloading the catalogue and re-announcing devices mid-upgrade could disturb the
             // device being flashed, so the reload is only flagged and ResetIsUpgradeInProgress
             // performs it later.
-            if (IsUpgradeInProgressCheck() == false)
+            bool upgrading;
+            lock (IsUpgradeInProgressLock)
+            {
+                upgrading = IsUpgradeInProgress;
+                if (upgrading)
+                    PostUpgradeDbReadFlag = true;
+            }
+            if (upgrading == false)
             {
                 _DeviceModelCatalog = DataService.Instance.DeviceModels?.Where(dm => dm.IsEnabled)?.ToList();
                 LoadDevices();
-            }
-            else
-            {
-                PostUpgradeDbReadFlag = true;
             }
         }
 
