@@ -565,14 +565,17 @@ namespace ObsaRio
                                         // read callback fires here, after the device is Idle, and
                                         // the item is removed from the queue first.
                                         searchDevice.device.CurrentState = GlobalState.Idle;
-                                        // This read of ReadConfigurationQueue does not take
-                                        // _ReadConfigurationQueueLock, unlike the read in
+                                        // This read of ReadConfigurationQueue takes
+                                        // _ReadConfigurationQueueLock, like the read in
                                         // HidToDFUDeviceConfigurationReset.
-                                        if (ReadConfigurationQueue.TryGetValue(searchDevice.device.DeviceID, out var queueItem))
+                                        lock (_ReadConfigurationQueueLock)
                                         {
-                                            LogWriter.Trace(string.Format("Trying to remove a read configuration item from the read queue for device ID {0}", searchDevice.device.DeviceID));
-                                            ReadConfigurationQueue.Remove(searchDevice.device.DeviceID);
-                                            queueItem.Callback?.Invoke(queueItem.Result, queueItem.Configuration, queueItem.Context);
+                                            if (ReadConfigurationQueue.TryGetValue(searchDevice.device.DeviceID, out var queueItem))
+                                            {
+                                                LogWriter.Trace(string.Format("Trying to remove a read configuration item from the read queue for device ID {0}", searchDevice.device.DeviceID));
+                                                ReadConfigurationQueue.Remove(searchDevice.device.DeviceID);
+                                                queueItem.Callback?.Invoke(queueItem.Result, queueItem.Configuration, queueItem.Context);
+                                            }
                                         }
                                         if (WriteConfigurationMetaData.Devices.Any(x => { return x?.DeviceID == searchDevice.device.DeviceID; }))
                                         {
