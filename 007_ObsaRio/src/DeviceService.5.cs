@@ -113,10 +113,13 @@ namespace ObsaRio
                                 // the latest arrival within the one-second window survives; e.g.
                                 // arrivals A then B at one location 300 ms apart leave only B, and
                                 // A's thread later finds A gone and logs that it was replaced.
-                                EventClass.Instance.preEventList.RemoveAll(x => x.eventType == RaiseEvent.Connect && x.deviceProperty.DeviceLocation.Equals(prop.DeviceLocation));
                                 WindowsEvent winEvent = new WindowsEvent(RaiseEvent.Connect, prop);
+                                lock (EventClass.Instance.preEventList)
+                                {
+                                    EventClass.Instance.preEventList.RemoveAll(x => x.eventType == RaiseEvent.Connect && x.deviceProperty.DeviceLocation.Equals(prop.DeviceLocation));
+                                    EventClass.Instance.preEventList.Add(winEvent);
+                                }
                                 RenriVel.LogWriter.Trace("id = " + winEvent.id);
-                                EventClass.Instance.preEventList.Add(winEvent);
                                 // Each arrival waits one second on its own thread before being
                                 // moved to the event list, so a repeat arrival at the same
                                 // location within that second can replace it.
@@ -126,10 +129,18 @@ namespace ObsaRio
                                     // application exits during the wait.
                                     Thread.CurrentThread.IsBackground = true;
                                     Thread.Sleep(1000);
-                                    if (EventClass.Instance.preEventList.Contains(winEvent))
+                                    bool isPending = false;
+                                    lock (EventClass.Instance.preEventList)
+                                    {
+                                        if (EventClass.Instance.preEventList.Contains(winEvent))
+                                        {
+                                            EventClass.Instance.preEventList.Remove(winEvent);
+                                            isPending = true;
+                                        }
+                                    }
+                                    if (isPending)
                                     {
                                         RenriVel.LogWriter.Debug("ARRIVAL: Add device " + winEvent.id + ", " + winEvent.deviceProperty.DevicePath + ", " + winEvent.deviceProperty.DeviceLocation + " to event list");
-                                        EventClass.Instance.preEventList.Remove(winEvent);
                                         EventClass.Instance.AddEvent(winEvent);
                                     }
                                     else
@@ -212,7 +223,7 @@ namespace ObsaRio
 
                 // Lowering both the name and the built filter makes the match case-insensitive,
                 // since X4 formatting gives upper-case hex.
-                var name = intf.Name.ToLower();
+                var name = intf.Name.ToLowerInvariant();
                 RenriVel.LogWriter.Debug("Device name: " + name);
 
                 if (_DatabaseAvailable)
@@ -281,7 +292,7 @@ namespace ObsaRio
 
             if (!WinUsb.SetupDiGetDeviceInterfaceDetail(infoSet, ref deviceInterfaceData, IntPtr.Zero, 0, ref size, IntPtr.Zero))
             {
-                detailedData.Size = 5;
+                detailedData.Size = IntPtr.Size == 8 ? 8 : 5;
 
                 if (!WinUsb.SetupDiGetDeviceInterfaceDetail(infoSet, ref deviceInterfaceData, ref detailedData, size, ref size, IntPtr.Zero))
                 {
@@ -807,7 +818,7 @@ namespace ObsaRio
                 if (String.IsNullOrEmpty(firmwareFile))
                     return null;
 
-                using (FileStream firmwareStream = new FileStream(firmwareFile, System.IO.FileMode.Open))
+                using (FileStream firmwareStream = new FileStream(firmwareFile, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     using (MemoryStream content = new MemoryStream())
                     {
