@@ -72,14 +72,16 @@ namespace ObsaRio
 
                             if (prop != null)
                             {
-                                //remove all previous connect events for same device
-                                EventClass.Instance.preEventList.RemoveAll(x => x.eventType == RaiseEvent.Connect && x.deviceProperty.DeviceLocation.Equals(prop.DeviceLocation));
-
                                 var prearrivalEvt = new WindowsEvent(RaiseEvent.Connect, prop);
 
-                                LogWriter.Trace("id = " + prearrivalEvt.id);
+                                lock (EventClass.Instance.preEventList)
+                                {
+                                    //remove all previous connect events for same device
+                                    EventClass.Instance.preEventList.RemoveAll(x => x.eventType == RaiseEvent.Connect && x.deviceProperty.DeviceLocation.Equals(prop.DeviceLocation));
+                                    EventClass.Instance.preEventList.Add(prearrivalEvt);
+                                }
 
-                                EventClass.Instance.preEventList.Add(prearrivalEvt);
+                                LogWriter.Trace("id = " + prearrivalEvt.id);
 
                                 new Thread(() =>
                                 {
@@ -89,12 +91,16 @@ namespace ObsaRio
                                     // event from preEventList first, so only the last arrival in a
                                     // burst becomes a Connect event.
                                     Thread.Sleep(1000);
-                                    // If Contains is false, a later arrival at the same location
+                                    // If Remove finds nothing, a later arrival at the same location
                                     // removed this event, and it is dropped without being queued.
-                                    if (EventClass.Instance.preEventList.Contains(prearrivalEvt))
+                                    bool isPending = false;
+                                    lock (EventClass.Instance.preEventList)
+                                    {
+                                        isPending = EventClass.Instance.preEventList.Remove(prearrivalEvt);
+                                    }
+                                    if (isPending)
                                     {
                                         LogWriter.Debug("ARRIVAL: Add device " + prearrivalEvt.id + ", " + prearrivalEvt.deviceProperty.DevicePath + ", " + prearrivalEvt.deviceProperty.DeviceLocation + " to event list");
-                                        EventClass.Instance.preEventList.Remove(prearrivalEvt);
                                         EventClass.Instance.AddEvent(prearrivalEvt);
                                     }
                                     else
@@ -181,7 +187,7 @@ namespace ObsaRio
 
                 // The name is lower-cased so it can be compared against the lower-cased
                 // "vid_xxxx&pid_xxxx" ids built below.
-                var deviceNameString = devBroadcastDeviceinterface.Name.ToLower();
+                var deviceNameString = devBroadcastDeviceinterface.Name.ToLowerInvariant();
 
                 LogWriter.Debug("Device name: " + deviceNameString);
 
@@ -266,7 +272,7 @@ namespace ObsaRio
             {
                 // The detail struct's Size field must hold the size of its fixed header, not the
                 // buffer length. Changing this value makes the second call fail.
-                detailedInterfaceData.Size = 5;
+                detailedInterfaceData.Size = IntPtr.Size == 8 ? 8 : 5;
 
                 var bufferSuccess = WinUsb.SetupDiGetDeviceInterfaceDetail(
                     infoSet,
