@@ -38,6 +38,7 @@ namespace ObsaRio
                     DiscoverableDevice resultDevice = this.DetectedDevices.Where(x => x.device.DeviceID == deviceId).FirstOrDefault();
 
                     invocationComplete.WaitOne();
+                    invocationComplete.Dispose();
 
                     Thread.Sleep(100); // little delay for the return callback to happen
                     if (DeviceService.IsConfigurationInProgressCheck())
@@ -109,10 +110,21 @@ namespace ObsaRio
                         {
                             if (fetchFMFromUrl)
                             {
-                                Task<byte[]> task = new HttpClient().GetByteArrayAsync(fw.URLFirmwareFile);
-                                task.Wait(token);
+                                Task<byte[]> task;
+                                using (HttpClient httpClient = new HttpClient())
+                                {
+                                    task = httpClient.GetByteArrayAsync(fw.URLFirmwareFile);
+                                    try
+                                    {
+                                        task.Wait(token);
+                                    }
+                                    catch (AggregateException)
+                                    {
+                                        // task status is checked below
+                                    }
+                                }
 
-                                if (task.IsFaulted || task.Result == null || !task.Result.Any())
+                                if (task.IsFaulted || task.IsCanceled || task.Result == null || !task.Result.Any())
                                 {
                                     RenriVel.LogWriter.Error($"Failed to download firmware from Url [{fw.URLFirmwareFile}]");
                                     finishCallback?.Invoke(SdkOperationResultConverter.ToSdkOperationResult(DeviceServiceOperationResult.DataServerError), SerializationHelper.SerializeObject<Device>(new Device()), context);
