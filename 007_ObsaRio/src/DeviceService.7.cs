@@ -30,6 +30,7 @@ namespace ObsaRio
                 {
                     DiscoverableDevice resultDevice = DetectedDevices.Where((DiscoverableDevice x) => x.device.DeviceID == deviceId).FirstOrDefault();
                     invocationComplete.WaitOne();
+                    invocationComplete.Dispose();
                     Thread.Sleep(100);
                     if (IsConfigurationInProgressCheck())
                     {
@@ -109,9 +110,20 @@ namespace ObsaRio
                         {
                             if (isFirmwareFromUrl)
                             {
-                                Task<byte[]> downloadTask = new HttpClient().GetByteArrayAsync(fwInfo.URLFirmwareFile);
-                                downloadTask.Wait(token);
-                                if (downloadTask.IsFaulted || downloadTask.Result == null || !downloadTask.Result.Any())
+                                Task<byte[]> downloadTask;
+                                using (HttpClient httpClient = new HttpClient())
+                                {
+                                    downloadTask = httpClient.GetByteArrayAsync(fwInfo.URLFirmwareFile);
+                                    try
+                                    {
+                                        downloadTask.Wait(token);
+                                    }
+                                    catch (AggregateException)
+                                    {
+                                        // task status is checked below
+                                    }
+                                }
+                                if (downloadTask.IsFaulted || downloadTask.IsCanceled || downloadTask.Result == null || !downloadTask.Result.Any())
                                 {
                                     RenriVel.LogWriter.Error("Failed to download firmware from Url [" + fwInfo.URLFirmwareFile + "]");
                                     finishCallback?.Invoke(SdkOperationResultConverter.ToSdkOperationResult(DeviceServiceOperationResult.DataServerError), new Device().SerializeObject(), context);
@@ -253,6 +265,7 @@ namespace ObsaRio
                             StartHIDDFUUpgrade(discoverableDevices, firmwareFilePath, statusCallBack, finishCallback, upgradeDeviceCancelTokenSource, context);
                             break;
                         case ModeType.DFU_OTA:
+                        case ModeType.DFU_OTA_IN_APP:
                         case ModeType.HID_8670:
                         case ModeType.HID_5135:
                             StartClassicDFUUpgrade(discoverableDevices, statusCallBack, finishCallback, context, firmwareFilePath, externalFlashFirmwareFilePath, efUpdateSettings);
