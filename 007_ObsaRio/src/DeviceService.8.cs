@@ -134,9 +134,9 @@ namespace ObsaRio
             deviceDetails = string.Empty;
             try
             {
-                // An unknown ID is not rejected here; a null device is passed to the serializer
-                // and its output is returned with Success.
+                // An unknown ID is rejected with DeviceNotFound before anything is serialized.
                 var dev = _AvailableDevices.FirstOrDefault(d => d.DeviceID == deviceId);
+                if (dev == null) { return DeviceServiceOperationResult.DeviceNotFound; }
                 deviceDetails = SerializationHelper.SerializeObject(dev);
                 return DeviceServiceOperationResult.Success;
             }
@@ -541,6 +541,12 @@ namespace ObsaRio
                                 finishCallback?.Invoke((DeviceUpdatedResult)DeviceServiceOperationResult.FirmwareNotFound, deviceId, currentFirmwareVersion, firmwareFilePath ?? null, String.Empty, context);
                                 return;
                             }
+                            if (upgradingDevice.CurrentCoreConfiguration == null)
+                            {
+                                LogWriter.Warn($"Failed to get current core configuration for device ID={deviceId} in order to verify if upgrade is possible.");
+                                finishCallback?.Invoke((DeviceUpdatedResult)DeviceServiceOperationResult.CoreConfigurationNotFound, deviceId, currentFirmwareVersion, firmwareFilePath, String.Empty, context);
+                                return;
+                            }
                             // Get available FW versions for this device
                             var availableFirmwares = upgradingDevice
                                 .CurrentCoreConfiguration
@@ -575,13 +581,12 @@ namespace ObsaRio
                                 var latestGetResult = GetLatestFirmwareVersion(deviceId, out var latestFW);
 
                                 // An empty latest version with a Success result still ends the
-                                // upgrade, but it is reported with the Success code cast to a
-                                // DeviceUpdatedResult.
+                                // upgrade, and it is reported as FirmwareNotFound.
                                 if (latestGetResult != DeviceServiceOperationResult.Success ||
                                     String.IsNullOrWhiteSpace(latestFW))
                                 {
                                     LogWriter.Warn($"Failed to get latest FW version for device ID={deviceId} in order to verify if upgrade is possible.");
-                                    finishCallback?.Invoke((DeviceUpdatedResult)latestGetResult, deviceId, currentFirmwareVersion, firmwareFilePath ?? latestFW, String.Empty, context);
+                                    finishCallback?.Invoke((DeviceUpdatedResult)(latestGetResult == DeviceServiceOperationResult.Success ? DeviceServiceOperationResult.FirmwareNotFound : latestGetResult), deviceId, currentFirmwareVersion, firmwareFilePath ?? latestFW, String.Empty, context);
                                     return;
                                 }
 
@@ -637,6 +642,7 @@ namespace ObsaRio
                                     {
                                         // It normally takes about 36s for the headset to reboot into "DFU mode"
                                         int timeoutMilliseconds = 120000; // retry duration
+                                        bool resultReported = false;
 
                                         // Both while(true) loops run their body once and then
                                         // break; the real waiting is done by the polling loops
@@ -708,8 +714,8 @@ namespace ObsaRio
                                                                     }
                                                                     // Decremented before checking completion, so the
                                                                     // last poll that succeeds may still leave the budget
-                                                                    // negative and trigger the timeout report after the
-                                                                    // loop as well.
+                                                                    // negative; a reported result keeps the timeout
+                                                                    // report after the loop from firing as well.
                                                                     timeoutMilliseconds -= (int)timerDelay.Interval;
 
 
@@ -750,6 +756,7 @@ namespace ObsaRio
                                                                             LogWriter.Error("Failed to CleanUp files for Airoha");
                                                                             LogWriter.Error(RenriVel.LogWriter.GetExceptionString(ex));
                                                                         }
+                                                                        resultReported = true;
                                                                         LogWriter.Debug("Airoha device update Successfully without UpgradeResultHandling");
                                                                         // When the caller named no file, the version
                                                                         // actually chosen is reported. .Value assumes
@@ -794,6 +801,7 @@ namespace ObsaRio
                                                                             LogWriter.Error("Failed to CleanUp files for Airoha");
                                                                             LogWriter.Error(RenriVel.LogWriter.GetExceptionString(ex));
                                                                         }
+                                                                        resultReported = true;
                                                                         LogWriter.Debug("Airoha device update was not successful, no com port found");
                                                                         finishCallback(DeviceUpdatedResult.GeneralDeviceUpdateError, deviceId, currentFirmwareVersion, firmwareFilePath,
                                                                         String.Empty, context);
@@ -821,8 +829,9 @@ namespace ObsaRio
                                                                 }
                                                                 // A negative budget here means the inner phase ran
                                                                 // out of time without the device reporting a result.
-                                                                if (timeoutMilliseconds < 0)
+                                                                if (timeoutMilliseconds < 0 && !resultReported)
                                                                 {
+                                                                    resultReported = true;
                                                                     LogWriter.Debug($"미니칩 hid device reconnect 요청 후 타임아웃 상황에 도달하였습니다." +
                                                                         $"디바이스 연결을 해제하여 주시기 바랍니다.");
                                                                     finishCallback(DeviceUpdatedResult.GeneralDeviceUpdateError, deviceId, currentFirmwareVersion,
@@ -846,10 +855,10 @@ namespace ObsaRio
                                                     Thread.Sleep(100);
                                                 }
 
-                                                // Reached both after the first-phase timeout and
-                                                // after an inner timeout, because the budget
-                                                // variable is shared between the two phases.
-                                                if (timeoutMilliseconds < 0)
+                                                // The budget variable is shared between the two
+                                                // phases; an inner timeout has already been
+                                                // reported and sets resultReported.
+                                                if (timeoutMilliseconds < 0 && !resultReported)
                                                 {
                                                     LogWriter.Debug($"미니칩 hid device reconnect 요청 후 타임아웃 상황에 도달하였습니다." +
                                                         $"디바이스 연결을 해제하여 주시기 바랍니다.");
@@ -932,6 +941,7 @@ namespace ObsaRio
                 // Releases any background work waiting on this event; it runs on every exit path,
                 // including the exception path, so a waiter is never left blocked.
                 invocationComplete.Set();
+                invocationComplete.Dispose();
             }
         }
 
@@ -1095,6 +1105,7 @@ namespace ObsaRio
                     // Removing the wait lets a fast failure invoke the callback while the caller
                     // still awaits the return value.
                     invocationComplete.WaitOne();
+                    invocationComplete.Dispose();
                     // Keeps progress visible for at least 100 ms before the result is reported,
                     // even when installation finishes at once.
                     Thread.Sleep(100); // small delay before returning for user to see progress
