@@ -108,6 +108,7 @@ namespace ObsaRio
                 // FirstOrDefault returns the first device with this ID, so when IDs repeat, later
                 // devices with the same ID are never seen by any of these lookups.
                 var device = _AvailableDevices.FirstOrDefault(dev => dev.DeviceID == deviceId);
+                if (device == null) return DeviceServiceOperationResult.DeviceNotFound;
                 deviceDetails = SerializationHelper.SerializeObject(device);
 
                 return DeviceServiceOperationResult.Success;
@@ -401,6 +402,7 @@ namespace ObsaRio
             finally
             {
                 invocationComplete.Set();
+                invocationComplete.Dispose();
             }
         }
 
@@ -559,6 +561,7 @@ namespace ObsaRio
                     // so the callback runs only after this method has reached its return, even if
                     // the install finishes at once.
                     invocationComplete.WaitOne();
+                    invocationComplete.Dispose();
                     Thread.Sleep(100);
 
                     // The device-level result is converted to the SDK result type before it is

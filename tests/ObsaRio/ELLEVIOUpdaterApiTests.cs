@@ -133,6 +133,7 @@ namespace Tests.ObsaRio
         {
             Initialize();
             Assert.Equal((int)SdkErrorCodes.DeviceNotFound, ELLEVIOUpdaterApi.Instance.GetCurrentFirmwareVersion(9999, out string version));
+            Assert.Equal((int)SdkErrorCodes.DeviceNotFound, ELLEVIOUpdaterApi.Instance.GetHeadsetDetails(9999, out string details));
         }
     }
 }
