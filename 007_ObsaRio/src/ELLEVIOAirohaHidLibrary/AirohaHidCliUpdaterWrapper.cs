@@ -82,7 +82,7 @@ namespace ObsaRio.ELLEVIOAirohaHidLibrary
                     LogWriter.Debug("Abort requested -> Start Abort Update");
                     return (Int32)DeviceServiceOperationResult.UpgradeAborted.ToSdkOperationResult();
                 }
-                else { proc.Start(); proc.BeginOutputReadLine(); proc.WaitForExit(timeoutMs); }                
+                else { proc.Start(); proc.BeginOutputReadLine(); if (proc.WaitForExit(timeoutMs)) proc.WaitForExit(); }                
 
                 // True both for a normal exit and for one caused by the handler's kill, in which
                 // case the exit code of the killed process is returned.
@@ -104,6 +104,7 @@ namespace ObsaRio.ELLEVIOAirohaHidLibrary
                 // be ignored by the handler.
                 proc.OutputDataReceived -= HandleAirohaCliProgressOutput;
                 CurrentDevice = null;
+                proc?.Dispose();
             }
         }
 
