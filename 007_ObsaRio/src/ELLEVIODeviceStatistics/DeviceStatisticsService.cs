@@ -418,9 +418,21 @@ namespace ObsaRio.ELLEVIODeviceStatistics
         }
 
         /// <summary>
-        /// Returns the dictionary's value collection itself, not a copy, and reads it without
-        /// taking _DataLock.
+        /// Returns copies of the records, taken under _DataLock.
         /// </summary>
-        public IEnumerable<KnownDeviceRecord> GetKnownDevicesList() => _KnownDevices.Values;
+        public IEnumerable<KnownDeviceRecord> GetKnownDevicesList()
+        {
+            lock (_DataLock)
+            {
+                return _KnownDevices.Values.Select(r => new KnownDeviceRecord
+                {
+                    VendorId = r.VendorId,
+                    ProductId = r.ProductId,
+                    FWVersion = r.FWVersion,
+                    MacAddress = r.MacAddress,
+                    LastSeenUtcTicks = r.LastSeenUtcTicks
+                }).ToList();
+            }
+        }
     }
 }
