@@ -269,6 +269,7 @@ namespace ObsaRio.ELLEVIOHidDfuLibrary
                         if (IsAbortUpdateToken.IsCancellationRequested)
                         {
                             AbortUpgrade();
+                            HidDfuAPI.HidDfu.hidDfuDisconnect();
                             UpdateAbortEvent?.Invoke(this, new EventArgs());
                             LogWriter.Trace($"upgradeWithConnect start Abort Update");
                             return HIDDFU_ERROR_NONE;
@@ -284,6 +285,7 @@ namespace ObsaRio.ELLEVIOHidDfuLibrary
                         {
                             if (responseTimeOut > responseTimeOutInterval)
                             {
+                                HidDfuAPI.HidDfu.hidDfuDisconnect();
                                 return HIDDFU_ERROR_OP_PARTIAL_SUCCESS_NO_RESPONSE;
                             }
                             else
@@ -304,6 +306,7 @@ namespace ObsaRio.ELLEVIOHidDfuLibrary
                         if (upgradeResult != HIDDFU_ERROR_NONE)
                         {
                             LogWriter.Error($"upgradeWithConnect method, upgrade failed, error code = {upgradeResult}");
+                            HidDfuAPI.HidDfu.hidDfuDisconnect();
                             return upgradeResult;
                         }
 
@@ -333,6 +336,7 @@ namespace ObsaRio.ELLEVIOHidDfuLibrary
             catch (Exception ex)
             {
                 LogWriter.Error($"upgradeWithConnect failed Exception Message = {ex.Message}\n Exception StackTrace = {ex.StackTrace}");
+                try { HidDfuAPI.HidDfu.hidDfuDisconnect(); } catch (Exception) { }
                 return HIDDFU_ERROR_UNKNOWN;
             }
 
