@@ -282,8 +282,11 @@ namespace ObsaRio.ELLEVIONotifications
             {
                 if (_ServiceCancellationTokens != null)
                 {
-                    _ServiceCancellationTokens.ForEach(t => t.Cancel());
-                    _ServiceCancellationTokens.Clear();
+                    lock (_CancellationLock)
+                    {
+                        _ServiceCancellationTokens.ForEach(t => t.Cancel());
+                        _ServiceCancellationTokens.Clear();
+                    }
                 }
 
                 if (_CancellationTokens != null)
@@ -325,9 +328,9 @@ namespace ObsaRio.ELLEVIONotifications
         {
             try
             {
-                // The token is checked only at the start of each attempt and is passed to the
-                // server call, so a cancellation takes effect at the next attempt or inside that
-                // call.
+                // The token is checked at the start of each attempt, ends the wait between
+                // attempts and is passed to the server call, so a cancellation takes effect during
+                // the wait, at the next attempt or inside that call.
                 token?.ThrowIfCancellationRequested();
 
                 var json = BuildRequestJson();
@@ -350,7 +353,7 @@ namespace ObsaRio.ELLEVIONotifications
                 if (currentAttempt < _RetryIntervals.Length)
                 {
                     LogWriter.Debug($"Retrying notifications read. Interval: {_RetryIntervals[currentAttempt].TotalMinutes} min, attempt: {currentAttempt + 1} of {_RetryIntervals.Length}");
-                    Thread.Sleep(_RetryIntervals[currentAttempt]);
+                    (token ?? CancellationToken.None).WaitHandle.WaitOne(_RetryIntervals[currentAttempt]);
                     return CheckWithRetry(token, ++currentAttempt);
                 }
 
