@@ -127,8 +127,15 @@ namespace ObsaRio.ELLEVIOServerInteraction
         {
             if (!_Disposed)
             {
-                _DataServerChannelFactory.Close();
-                (_DataServerChannelFactory as IDisposable)?.Dispose();
+                if (_DataServerChannelFactory?.State == CommunicationState.Faulted)
+                {
+                    _DataServerChannelFactory.Abort();
+                }
+                else if (_DataServerChannelFactory != null)
+                {
+                    _DataServerChannelFactory.Close();
+                    (_DataServerChannelFactory as IDisposable)?.Dispose();
+                }
                 _Disposed = true;
             }
         }
