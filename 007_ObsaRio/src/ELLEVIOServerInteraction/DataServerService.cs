@@ -107,6 +107,31 @@ namespace ObsaRio.ELLEVIOServerInteraction
         }
 
 
+        private static void CloseChannel(object channel)
+        {
+            var communicationObject = channel as System.ServiceModel.ICommunicationObject;
+            if (communicationObject == null)
+            {
+                return;
+            }
+
+            try
+            {
+                if (communicationObject.State == System.ServiceModel.CommunicationState.Faulted)
+                {
+                    communicationObject.Abort();
+                }
+                else
+                {
+                    communicationObject.Close();
+                }
+            }
+            catch (Exception)
+            {
+                communicationObject.Abort();
+            }
+        }
+
         public DataServerOperationResult TestServerConnection(CancellationToken? token = null, bool isSilent = true)
         {
             ELLEVIODeviceDbServiceReference.IDeviceStorage channel = null;
@@ -151,14 +176,14 @@ namespace ObsaRio.ELLEVIOServerInteraction
             }
             finally
             {
-                (channel as System.ServiceModel.ICommunicationObject)?.Close();
+                CloseChannel(channel);
                 (channel as IDisposable)?.Dispose();
             }
         }
 
         public GeneralOperationResult TestServerConnectionAsync(TestServerAccessCallback callback, ulong context, bool isSilent = true)
         {
-            ManualResetEvent invocationComplete = new ManualResetEvent(false);
+            ManualResetEventSlim invocationComplete = new ManualResetEventSlim(false);
 
             try
             {
@@ -177,7 +202,7 @@ namespace ObsaRio.ELLEVIOServerInteraction
                     {
                         DataServerOperationResult op = TestServerConnection(token, isSilent);
 
-                        invocationComplete.WaitOne();
+                        invocationComplete.Wait();
                         Thread.Sleep(100); // ensure that invocation is completed. Here we leave time for bookkeeping tasks
 
                         callback(SdkOperationResultConverter.ToSdkOperationResult(op), context);
@@ -248,7 +273,7 @@ namespace ObsaRio.ELLEVIOServerInteraction
             }
             finally
             {
-                (channel as System.ServiceModel.ICommunicationObject)?.Close();
+                CloseChannel(channel);
                 (channel as IDisposable)?.Dispose();
             }
         }
@@ -284,7 +309,7 @@ namespace ObsaRio.ELLEVIOServerInteraction
             }
             finally
             {
-                (channel as System.ServiceModel.ICommunicationObject)?.Close();
+                CloseChannel(channel);
                 (channel as IDisposable)?.Dispose();
             }
         }
@@ -327,7 +352,7 @@ namespace ObsaRio.ELLEVIOServerInteraction
             }
             finally
             {
-                (channel as System.ServiceModel.ICommunicationObject)?.Close();
+                CloseChannel(channel);
                 (channel as IDisposable)?.Dispose();
             }
         }
@@ -422,7 +447,7 @@ namespace ObsaRio.ELLEVIOServerInteraction
             }
             finally
             {
-                (channel as System.ServiceModel.ICommunicationObject)?.Close();
+                CloseChannel(channel);
                 (channel as IDisposable)?.Dispose();
             }
         }
@@ -512,7 +537,7 @@ namespace ObsaRio.ELLEVIOServerInteraction
             }
             finally
             {
-                (channel as System.ServiceModel.ICommunicationObject)?.Close();
+                CloseChannel(channel);
                 (channel as IDisposable)?.Dispose();
             }
         }
