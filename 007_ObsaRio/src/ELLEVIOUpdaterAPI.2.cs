@@ -178,23 +178,31 @@ namespace ObsaRio
                 // it; several operations may share one context and are then all cancelled
                 // together.
                 var tsItem = new KeyValuePair<UInt64, CancellationTokenSource>(context, cancellationTokenSource);
-                lock (_CancellationLock)
-                {
-                    _CancellationTokens.Add(tsItem);
-                }
 
                 // Only the first call builds the instance; on later calls the dataSourceMode,
-                // logLevel and serverType arguments are ignored and only the data service is
-                // restarted when headsets are connected.
+                // logLevel and serverType arguments are ignored, the device events are reattached
+                // after a cease, and the data service is restarted when headsets are connected.
                 if (Instance == null)
                 {
                     Instance = new ELLEVIOUpdaterApi(dataSourceMode, logLevel, serverType);
                 }
-                else if (Instance.deviceService.HasConnectedDevices)
+                else
                 {
-                    // Restarts the data service on an existing instance, since CeaseActivity
-                    // stopped it.
-                    Instance.dataService.Run();
+                    if (Instance.APIState == SdkState.Idle)
+                    {
+                        Instance.deviceService.SubscribeBaseEvents(Instance.OnDeviceConnected, Instance.OnDeviceDisconnected);
+                    }
+                    if (Instance.deviceService.HasConnectedDevices)
+                    {
+                        // Restarts the data service on an existing instance, since CeaseActivity
+                        // stopped it.
+                        Instance.dataService.Run();
+                    }
+                }
+
+                lock (_CancellationLock)
+                {
+                    _CancellationTokens.Add(tsItem);
                 }
 
                 Task.Run(() =>
@@ -231,6 +239,8 @@ namespace ObsaRio
                             // nothing happens.
                             _CancellationTokens.Remove(tsItem);
                         }
+                        invocationComplete.WaitOne();
+                        invocationComplete.Dispose();
                     }
                 }, token);
 
@@ -253,7 +263,7 @@ namespace ObsaRio
 
         public int SetLoggingLevel(int logLevel)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -327,6 +337,7 @@ namespace ObsaRio
                 int sdkResult = SdkOperationResultConverter.ToSdkOperationResult(deviceService.CeaseActivity());
                 if (sdkResult != 0)
                 {
+                    deviceService.SubscribeBaseEvents(OnDeviceConnected, OnDeviceDisconnected);
                     return sdkResult;
                 }
 
@@ -411,6 +422,7 @@ namespace ObsaRio
                         int sdkResult = GetSDKVersion(out string version, versionFieldCount, token);
                         invocationComplete.WaitOne();
                         Thread.Sleep(100);
+                        token.ThrowIfCancellationRequested();
                         callback?.Invoke(sdkResult, version, context);
                     }
                     catch (OperationCanceledException)
@@ -431,6 +443,8 @@ namespace ObsaRio
                         {
                             _CancellationTokens.Remove(tsItem);
                         }
+                        invocationComplete.WaitOne();
+                        invocationComplete.Dispose();
                     }
                 }, token);
 
@@ -451,7 +465,7 @@ namespace ObsaRio
 
         public int SubscribeEvents(AttachedDeviceCallback Attached, DetachedDeviceCallback Detached, DevicePropertiesUpdatedCallback DevicePropertiesUpdated, DBUpdatedCallback DBUpdated = null, DeferredErrorHandler Deferred = null, NoOpCallback NoOp = null, DeviceBatteryLevelCallback DeviceBatteryLevelChanged = null)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -488,7 +502,7 @@ namespace ObsaRio
         {
             try
             {
-                if (Instance.APIState != SdkState.Active)
+                if (APIState != SdkState.Active)
                 {
                     return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
                 }
@@ -541,7 +555,7 @@ namespace ObsaRio
 
         public int SendNoOp(string text)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -566,7 +580,7 @@ namespace ObsaRio
         /*CANCEL ASYNC CALLBACK*/
         public int CancelAsyncCallback(UInt64 context)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -626,7 +640,7 @@ namespace ObsaRio
             // The out value is set before the state check so callers get an empty array, not null,
             // when the SDK is not active.
             devices = Array.Empty<Device>();
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -638,7 +652,7 @@ namespace ObsaRio
         {
             // Empty rather than null when the SDK is not active.
             serializedDevices = string.Empty;
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -649,7 +663,7 @@ namespace ObsaRio
         public int GetHeadsetDetails(int DeviceID, out string deviceDetails)
         {
             deviceDetails = string.Empty;
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -660,7 +674,7 @@ namespace ObsaRio
         public int GetDeviceName(int DeviceID, out string deviceName)
         {
             deviceName = string.Empty;
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -671,7 +685,7 @@ namespace ObsaRio
         public int GetCurrentFirmwareVersion(int DeviceID, out string deviceFWVersion)
         {
             deviceFWVersion = string.Empty;
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -682,7 +696,7 @@ namespace ObsaRio
         public int GetLatestFirmwareVersion(int DeviceID, out string deviceFWVersion)
         {
             deviceFWVersion = string.Empty;
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -693,7 +707,7 @@ namespace ObsaRio
         public int GetDeviceFirmwareReleaseNoteUrl(int DeviceID, out string releaseNoteUrl)
         {
             releaseNoteUrl = string.Empty;
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -704,7 +718,7 @@ namespace ObsaRio
         public int GetDeviceRegulatoryCertificationUrl(int DeviceID, out string regCertUrl)
         {
             regCertUrl = string.Empty;
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -715,7 +729,7 @@ namespace ObsaRio
         public int GetDeviceUserManualUrl(int DeviceID, out string usrManUrl)
         {
             usrManUrl = string.Empty;
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -726,7 +740,7 @@ namespace ObsaRio
         public int GetAvailableFirmwareVersionsForDevice(int DeviceID, out string[] versions)
         {
             versions = Array.Empty<string>();
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -738,7 +752,7 @@ namespace ObsaRio
         {
             // Unlike the other getters, the image stays null when the SDK is not active.
             deviceImage = null;
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -748,7 +762,7 @@ namespace ObsaRio
 
         public int InstallDrivers(InstallDriversCallback callback, UInt64 context) 
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -764,7 +778,7 @@ namespace ObsaRio
 
         public int StartUpgrade(int DeviceID, UpdateStatusCallback statusCallBack, UpdateDeviceCallback callback, UInt64 context, string firmwareFile, string externalFlashFirmwareFile, string externalFlashSettingsJson = null, bool isReportOnly = false)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -774,7 +788,7 @@ namespace ObsaRio
 
         public int CancelFWUpgrade()
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -785,7 +799,7 @@ namespace ObsaRio
         public int QueryConfigurationSettings(int DeviceID, out string configurationSettings)
         {
             configurationSettings = string.Empty;
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -795,7 +809,7 @@ namespace ObsaRio
 
         public int QueryHeadsetConfiguration(int DeviceID, QueryHeadsetConfigurationCallback callback, UInt64 context)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -805,7 +819,7 @@ namespace ObsaRio
 
         public int SetHeadsetConfiguration(int DeviceID, string deviceConfiguration, SetHeadsetConfigurationByDeviceCallback deviceCallback, SetHeadsetConfigurationCallback callback, UInt64 context, bool isReportOnly = false)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -815,7 +829,7 @@ namespace ObsaRio
 
         public int ResetHeadsetConfiguration(int DeviceID, SetHeadsetConfigurationByDeviceCallback deviceCallback, SetHeadsetConfigurationCallback callback, UInt64 context, bool isReportOnly = false)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -825,7 +839,7 @@ namespace ObsaRio
 
         public int TestServerAccess(TestServerAccessCallback callback, UInt64 context)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -842,7 +856,7 @@ namespace ObsaRio
 
         public int SetSeverType(ServerType serverType)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -852,7 +866,7 @@ namespace ObsaRio
 
         public int RefreshConfig(RefreshConfigCallback callback, UInt64 context)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -890,6 +904,8 @@ namespace ObsaRio
                 // Detached before the config manager is disposed so no change notification reaches
                 // a half-disposed instance.
                 configManager.ConfigChanged -= OnConfigChanged;
+                Application.ThreadException -= Application_ThreadException;
+                AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
 
                 deviceService.Dispose();
                 dataService.Dispose();
