@@ -342,26 +342,33 @@ namespace ObsaRio
                 CancellationToken token = tokenSource.Token;
                 KeyValuePair<ulong, CancellationTokenSource> tsItem = new KeyValuePair<ulong, CancellationTokenSource>(context, tokenSource);
 
-                lock (_CancellationLock)
-                {
-                    _CancellationTokens.Add(tsItem);
-                }
-
                 // The constructor runs only on the first call, or after CeaseActivity(true) has
                 // cleared Instance. A repeat call keeps the existing instance, so the data-source
-                // mode, log level and server type passed now are ignored. It only restarts the
-                // data service when online with a device connected.
+                // mode, log level and server type passed now are ignored. It reattaches the device
+                // handlers and, when online, restarts the notification service and, with a device
+                // connected, the data service.
                 if (Instance == null)
                 {
                     Instance = new ELLEVIOUpdaterApi(dataSourceMode, logLevel, serverType);
                 }
                 else
                 {
+                    Instance.deviceService.UnsubscribeBaseEvents(Instance.OnDeviceConnected, Instance.OnDeviceDisconnected);
+                    Instance.deviceService.SubscribeBaseEvents(Instance.OnDeviceConnected, Instance.OnDeviceDisconnected);
+                    if (!ConfigManager.Instance.Configuration.OfflineModeEnabled)
+                    {
+                        Instance.notificationService.Run();
+                    }
                     if (!ConfigManager.Instance.Configuration.OfflineModeEnabled &&
                         Instance.deviceService.HasConnectedDevices)
                     {
                         Instance.dataService.Run();
                     }
+                }
+
+                lock (_CancellationLock)
+                {
+                    _CancellationTokens.Add(tsItem);
                 }
 
                 // Activation happens on a pool thread. APIState becomes Active before the task
@@ -401,6 +408,8 @@ namespace ObsaRio
                         {
                             _CancellationTokens.Remove(tsItem);
                         }
+                        invocationComplete.WaitOne();
+                        invocationComplete.Dispose();
                     }
                 }, token);
 
@@ -438,7 +447,7 @@ namespace ObsaRio
         {
             // Requires the Active state like the other commands, even though the logger it
             // reconfigures is shared by the whole SDK.
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -540,6 +549,7 @@ namespace ObsaRio
                 int result = SdkOperationResultConverter.ToSdkOperationResult(deviceService.CeaseActivity());
                 if (result != (int)GeneralOperationResult.Success)
                 {
+                    deviceService.SubscribeBaseEvents(OnDeviceConnected, OnDeviceDisconnected);
                     return result;
                 }
 
@@ -677,6 +687,7 @@ namespace ObsaRio
                         int result = GetSDKVersion(out string version, versionFieldCount, token);
                         invocationComplete.WaitOne();
                         Thread.Sleep(100);
+                        token.ThrowIfCancellationRequested();
                         callback?.Invoke(result, version, context);
                     }
                     catch (OperationCanceledException)
@@ -703,6 +714,8 @@ namespace ObsaRio
                         {
                             _CancellationTokens.Remove(tsItem);
                         }
+                        invocationComplete.WaitOne();
+                        invocationComplete.Dispose();
                     }
                 }, token);
 
@@ -744,7 +757,7 @@ namespace ObsaRio
             // Returns NotInitialized before touching any callback. Past that check, the general
             // callbacks are combined into the existing delegates, and the device-related callbacks
             // go to the device service. Only the device service's result becomes the return value.
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -795,7 +808,7 @@ namespace ObsaRio
         {
             try
             {
-                if (Instance.APIState != SdkState.Active)
+                if (APIState != SdkState.Active)
                 {
                     return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
                 }
@@ -866,7 +879,7 @@ namespace ObsaRio
         /// </returns>
         public int SendNoOp(String text)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -907,7 +920,7 @@ namespace ObsaRio
         /// </returns>
         public int CancelAsyncCallback(ulong context)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1007,7 +1020,7 @@ namespace ObsaRio
             // empty, non-null array. On the forwarded path the device service assigns it.
             devices = Array.Empty<Device>();
 
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1037,7 +1050,7 @@ namespace ObsaRio
             // empty text rather than null; the device service supplies the JSON otherwise.
             serializedDevices = String.Empty;
 
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1067,7 +1080,7 @@ namespace ObsaRio
             // are left to the device service. The out value stays empty on NotInitialized.
             deviceDetails = String.Empty;
 
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1097,7 +1110,7 @@ namespace ObsaRio
             // otherwise whatever the device service assigns along with its converted result.
             deviceName = String.Empty;
 
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1127,7 +1140,7 @@ namespace ObsaRio
             // GetAvailableFirmwareVersionsForDevice report what could be installed.
             deviceFWVersion = String.Empty;
 
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1158,7 +1171,7 @@ namespace ObsaRio
             // NotInitialized.
             deviceFWVersion = String.Empty;
 
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1188,7 +1201,7 @@ namespace ObsaRio
             // release note address for this device ID.
             releaseNoteUrl = String.Empty;
 
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1218,7 +1231,7 @@ namespace ObsaRio
             // service's value and converted result are passed back unchanged.
             regCertUrl = String.Empty;
 
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1248,7 +1261,7 @@ namespace ObsaRio
             // unassigned value on the NotInitialized path.
             usrManUrl = String.Empty;
 
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1278,7 +1291,7 @@ namespace ObsaRio
             // NotInitialized is returned; the device service replaces it on the forwarded path.
             versions = Array.Empty<String>();
 
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1308,7 +1321,7 @@ namespace ObsaRio
             // for null when NotInitialized is returned.
             deviceImage = null;
 
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1339,7 +1352,7 @@ namespace ObsaRio
         {
             // Passes callback and context unchanged to the device service's InstallDriversAsync,
             // and returns only that call's converted start result.
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1442,7 +1455,7 @@ namespace ObsaRio
         {
             // All firmware arguments, including null or empty file names and the settings text,
             // are passed on untouched; this method does not interpret them.
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1468,7 +1481,7 @@ namespace ObsaRio
         {
             // Takes no device ID or context, so it targets whatever upgrade the device service has
             // in progress. CancelAsyncCallback does not go through this path.
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1499,7 +1512,7 @@ namespace ObsaRio
             // out string, which stays empty on NotInitialized.
             configurationSettings = String.Empty;
 
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1532,7 +1545,7 @@ namespace ObsaRio
         {
             // Returns only the converted start result; callback and context go unchanged to the
             // device service's asynchronous query.
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1579,7 +1592,7 @@ namespace ObsaRio
         {
             // Passes the configuration text, both callbacks, context and isReportOnly straight to
             // the device service; the configuration is not examined here.
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1624,7 +1637,7 @@ namespace ObsaRio
             // Same shape as SetHeadsetConfiguration but without a configuration argument; the
             // reset request is handed to the device service with the same callbacks, context and
             // flag.
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1653,7 +1666,7 @@ namespace ObsaRio
         /// </returns>
         public int TestServerAccess(TestServerAccessCallback callback, ulong context)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1678,7 +1691,7 @@ namespace ObsaRio
         ///   <c>TestServerAccess</c> be called to first confirm that the server is accessible.</param>
         public int SetSeverType(ServerType serverType)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1713,7 +1726,7 @@ namespace ObsaRio
         /// </returns>
         public int RefreshConfig(RefreshConfigCallback callback, ulong context)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1753,7 +1766,7 @@ namespace ObsaRio
         /// </returns>
         public int GetNotifications(GetNotificationsJsonCallback callback, ulong context)
         {
-            if (Instance.APIState != SdkState.Active)
+            if (APIState != SdkState.Active)
             {
                 return SdkOperationResultConverter.ToSdkOperationResult(GeneralOperationResult.NotInitialized);
             }
@@ -1807,6 +1820,8 @@ namespace ObsaRio
             if (!_Disposed)
             {
                 configManager.ConfigChanged -= OnConfigChanged;
+                Application.ThreadException -= Application_ThreadException;
+                AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
                 deviceService.Dispose();
                 dataService.Dispose();
                 dataServerService.Dispose();
