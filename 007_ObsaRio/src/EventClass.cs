@@ -106,6 +106,7 @@ namespace ObsaRio
                 {
                     RenriVel.LogWriter.Error(RenriVel.LogWriter.GetExceptionString(exc));
                     DeferredErrorNotifier.PublishErrorMessage(GeneralOperationResult.UnknownError.ToSdkOperationResult());
+                    ProcessEventTimer.Start();
                 }
             }
         }
@@ -175,6 +176,7 @@ namespace ObsaRio
                         {
                             RenriVel.LogWriter.Debug("remove event with id = " + id + ", eventType = " + eventList[i].eventType.ToString());
                             eventList.Remove(eventList[i]);
+                            i--;
                         }
                     }
                     RenriVel.LogWriter.Debug("CURRENT LIST:");
