@@ -30,6 +30,8 @@ namespace NamedPipes
     public class CommandReceivedEventArgs : EventArgs
     {
         public int CommandId { get; set; }
+
+        public int CallId { get; set; }
     }
 
     public enum PipeMode
@@ -179,14 +181,18 @@ namespace NamedPipes
                 try
                 {
                     buffer = new byte[8];
-                    bytesRead = _PipeStream.Read(buffer, 0, 8);
+                    int n;
+                    while (bytesRead < 8 && (n = _PipeStream.Read(buffer, bytesRead, 8 - bytesRead)) > 0)
+                    {
+                        bytesRead += n;
+                    }
                 }
                 catch//avoid the exception when quit
                 {
                     break;
                 }
 
-                if (bytesRead == 0)
+                if (bytesRead < 8)
                 {
                     break;
                 }
@@ -254,7 +260,7 @@ namespace NamedPipes
         }
         private void FireOnPipeCommandReceived(int commandId, int callId)
         {
-            if (OnPipeCommandReceived != null) OnPipeCommandReceived(this, new CommandReceivedEventArgs() { CommandId = commandId });
+            if (OnPipeCommandReceived != null) OnPipeCommandReceived(this, new CommandReceivedEventArgs() { CommandId = commandId, CallId = callId });
         }
     }
 }
