@@ -51,7 +51,7 @@ namespace RenriVel
             };
 
             var loglvl = getLoggerLevel(loglevel);
-            var rule = new LoggingRule(Instance.Name, loglvl, logfile);
+            var rule = new LoggingRule(Instance.Name, loglvl, logfile) { RuleName = Instance.Name };
             // Starts from the active configuration when one exists, so targets and rules set up
             // elsewhere are kept alongside this one.
             var config = LogManager.Configuration ?? new LoggingConfiguration();
@@ -65,7 +65,7 @@ namespace RenriVel
             config.AddTarget(Instance.Name, logfile);
             // Rules are collected with ToList before removal so the rule collection is not changed
             // while it is being enumerated.
-            foreach (var loggingRule in config.LoggingRules.Where(r => r.NameMatches(Instance.Name)).ToList())
+            foreach (var loggingRule in config.LoggingRules.Where(r => Instance.Name.Equals(r.RuleName)).ToList())
             {
                 config.LoggingRules.Remove(loggingRule);
             }
