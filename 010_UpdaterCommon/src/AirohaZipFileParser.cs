@@ -39,7 +39,7 @@ namespace Updater.Common
             }
 
             // Only check for info.xml existence. If there is no hex file that will be detectable from the SDK
-            var zip = ZipFile.Read(zipFwFilePath);
+            using var zip = ZipFile.Read(zipFwFilePath);
             // The entry name must match info.xml exactly, ignoring case. A file with that name
             // inside a subfolder has a different FileName and does not count.
             return zip.Entries.FirstOrDefault(e => e.FileName.Equals(InfoXmlName, StringComparison.InvariantCultureIgnoreCase)) != null; // Valid ZIP file without info.xml is not Airoha
@@ -86,7 +86,7 @@ namespace Updater.Common
         /// </summary>
         private static XDocument? ExtractXmlInfo(string zipFwFilePath)
         {
-            var zip = ZipFile.Read(zipFwFilePath);
+            using var zip = ZipFile.Read(zipFwFilePath);
             var infoXml = zip.Entries.FirstOrDefault(e => e.FileName.Equals(InfoXmlName, StringComparison.InvariantCultureIgnoreCase));
             if (infoXml != null)
             {
