@@ -44,7 +44,7 @@ namespace Updater.Common.Mediator
 
 		public void Send(object sender, T msg)
 		{
-			foreach (var kvp in clients)
+			foreach (var kvp in new List<KeyValuePair<object, Action<T>>>(clients))
 			{
 				kvp.Value?.Invoke(msg);
 			}
