@@ -2,11 +2,13 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Media;
+using System.Xml;
 using Updater.Common.Enums;
 using RenriVel;
 using SharpVectors.Converters;
@@ -204,7 +206,17 @@ namespace Updater.Common.NotificationCenter {
         }
 
         private static Brush ResolveDynamicBrush(string key) {
-            return Application.Current.Dispatcher.Invoke(() => Application.Current.MainWindow?.TryFindResource(key) as Brush)?.CloneCurrentValue();
+            if (Application.Current?.Dispatcher == null) {
+                return null;
+            }
+
+            return Application.Current.Dispatcher.Invoke(() => {
+                Brush brush = (Application.Current?.MainWindow?.TryFindResource(key) as Brush)?.CloneCurrentValue();
+                if (brush != null && brush.CanFreeze) {
+                    brush.Freeze();
+                }
+                return brush;
+            });
         }
 
         /// <summary>
@@ -267,6 +279,10 @@ namespace Updater.Common.NotificationCenter {
                 xamlContent = ReplaceBrushReferencesWithDynamicResource(xamlContent, dynamicBrushKey);
                 xamlContent = EnsureWpfXamlNamespaces(xamlContent);
 
+                if (!IsPlainMediaXaml(xamlContent, dynamicBrushKey)) {
+                    return null;
+                }
+
                 object parsed;
                 using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(xamlContent), writable: false)) {
                     parsed = XamlReader.Load(ms);
@@ -276,6 +292,49 @@ namespace Updater.Common.NotificationCenter {
             } catch {
                 return null;
             }
+        }
+
+        private static bool IsPlainMediaXaml(string xamlContent, string dynamicBrushKey) {
+            const string presentationNamespace = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
+            const string xmlnsNamespace = "http://www.w3.org/2000/xmlns/";
+            string dynamicResourceExpression = "{DynamicResource " + dynamicBrushKey + "}";
+            Assembly mediaAssembly = typeof(Drawing).Assembly;
+
+            XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
+            using (XmlReader reader = XmlReader.Create(new StringReader(xamlContent), settings)) {
+                while (reader.Read()) {
+                    if (reader.NodeType != XmlNodeType.Element) {
+                        continue;
+                    }
+
+                    if (!string.Equals(reader.NamespaceURI, presentationNamespace, StringComparison.Ordinal)) {
+                        return false;
+                    }
+
+                    Type type = mediaAssembly.GetType("System.Windows.Media." + reader.LocalName.Split('.')[0], false);
+                    if (type == null || !typeof(Freezable).IsAssignableFrom(type)) {
+                        return false;
+                    }
+
+                    while (reader.MoveToNextAttribute()) {
+                        if (string.Equals(reader.NamespaceURI, xmlnsNamespace, StringComparison.Ordinal)) {
+                            continue;
+                        }
+
+                        if (!string.IsNullOrEmpty(reader.NamespaceURI)) {
+                            return false;
+                        }
+
+                        if (reader.Value.TrimStart().StartsWith("{", StringComparison.Ordinal) && !string.Equals(reader.Value, dynamicResourceExpression, StringComparison.Ordinal)) {
+                            return false;
+                        }
+                    }
+
+                    reader.MoveToElement();
+                }
+            }
+
+            return true;
         }
 
         private static string ReplaceBrushReferencesWithDynamicResource(string xamlContent, string dynamicBrushKey) {
