@@ -50,6 +50,7 @@ namespace Updater.Common.NotificationCenter {
         /// </summary>
         public NotificationItem() {
             ThemeManager.ThemeUpdated += HandleThemeUpdated;
+            SetValue(ActionsProperty, new ObservableCollection<NotificationItemAction>());
         }
 
         /// <summary>
