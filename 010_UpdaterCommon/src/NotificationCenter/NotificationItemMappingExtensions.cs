@@ -109,7 +109,7 @@ namespace Updater.Common.NotificationCenter
                     FeedbackType = dto.FeedbackType,
                     Upvoted = dto.Upvoted,
                     Downvoted = dto.Downvoted,
-                    ReceivedAt = DateTimeOffset.FromUnixTimeMilliseconds(dto.ReceivedAt)
+                    ReceivedAt = FromUnixTimeMilliseconds(dto.ReceivedAt)
                 };
                 notificationItem.BuildImageForCurrentTheme();
                 return notificationItem;
