@@ -282,7 +282,8 @@ namespace Updater.Common.NotificationCenter
 		/// <summary>
 		/// Reverses PersistSnapshot: read UTF-8 text, decrypt with StringCipher, decode Base64,
 		/// then parse the binary payload. A blank file or failed decrypt leaves the list unchanged,
-		/// while a readable file replaces the whole list. Any exception is logged and swallowed.
+		/// while a readable file replaces listed items with matching UUIDs and keeps the others.
+		/// Any exception is logged and swallowed.
 		/// </summary>
 		public async Task LoadFromFile(string filePath)
 		{
@@ -322,7 +323,11 @@ namespace Updater.Common.NotificationCenter
 				{
 					Application.Current.Dispatcher.Invoke(() =>
 					{
-						Notifications.Clear();
+						var loadedUuids = new HashSet<string>(loadedItems.Select(i => i.NotificationUuid));
+						foreach (var existing in Notifications.Where(n => loadedUuids.Contains(n.NotificationUuid)).ToList())
+						{
+							Notifications.Remove(existing);
+						}
 						foreach (var item in loadedItems)
 						{
 							// The handler is attached here as well, so loaded items persist and
@@ -458,7 +463,7 @@ namespace Updater.Common.NotificationCenter
 						NotificationItem[] snapshot;
 						lock (_notificationsLock)
 						{
-							snapshot = Notifications.ToArray();
+							snapshot = Application.Current.Dispatcher.Invoke(() => Notifications.ToArray());
 						}
 
 						await Application.Current.Dispatcher.InvokeAsync(() =>
