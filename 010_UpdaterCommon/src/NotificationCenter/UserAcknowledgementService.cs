@@ -395,7 +395,7 @@ namespace Updater.Common.NotificationCenter
                                   notification_uuid = acknowledgement.NotificationId,
                                   client_uuid = ELLEVIOUpdaterApi.Instance.ClientId.ToString(),
                                   dateTime = acknowledgement.AcknowledgedAt.UtcDateTime
-                                                            .ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+                                                            .ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
                                   fileUrl = acknowledgement.DocumentLink
                               };
 
