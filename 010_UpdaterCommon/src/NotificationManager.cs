@@ -4,7 +4,7 @@
  * newest first and the list is capped at three entries. When the main window is not minimized, the
  * message fades and is removed after its own display time. A message is also forwarded as a
  * Windows notification when it asks for one or the window is minimized or hidden. Removal, by
- * timer or by the close command, calls NotifyClosed on the message.
+ * timer, by the cap or by the close command, calls NotifyClosed on the message once.
  */
 using RenriVel;
 using System;
@@ -67,10 +67,14 @@ namespace Updater.Common
                     return;
 
                 // The newest message goes to index 0; with three shown, a fourth makes Count 4 and
-                // RemoveAt(3) drops the oldest.
+                // RemoveAt(3) drops the oldest, which is told it was closed.
                 Notifications.Insert(0, msg);
                 if (Notifications.Count > MAX_MESSAGES)
+                {
+                    var dropped = Notifications[MAX_MESSAGES];
                     Notifications.RemoveAt(MAX_MESSAGES);
+                    dropped.NotifyClosed();
+                }
 
                 if (Application.Current.MainWindow.WindowState != WindowState.Minimized)
                 {
@@ -83,8 +87,8 @@ namespace Updater.Common
                         await Task.Delay(1000);
                         await Application.Current.Dispatcher.InvokeAsync(() =>
                         {
-                            Notifications.Remove(msg);
-                            msg.NotifyClosed();
+                            if (Notifications.Remove(msg))
+                                msg.NotifyClosed();
                         });
                     });
                 }
