@@ -308,6 +308,16 @@ namespace Updater.Common.ServerInteraction
 
                             using (Process installCheckerProcess = Process.Start(installCheckerProcessStartInfo))
                             {
+                                try
+                                {
+                                    await Task.Run(() => installCheckerProcess.WaitForInputIdle());
+                                    installCheckerProcess.Refresh();
+                                }
+                                catch (InvalidOperationException)
+                                {
+                                    // Process has no message loop or has already exited
+                                }
+
                                 if (installCheckerProcess.MainWindowHandle != IntPtr.Zero)
                                 {
                                     NativeWindowMethods.ShowWindow(installCheckerProcess.MainWindowHandle, 9);
