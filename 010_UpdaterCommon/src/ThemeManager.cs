@@ -58,7 +58,7 @@ namespace Updater.Common
                 // The theme dictionary is recognised by "/Themes/" in its source path; reusing it
                 // keeps a single theme dictionary in the merged list instead of stacking them.
                 var existingResourceDict = Application.Current.Resources.MergedDictionaries
-                    .FirstOrDefault(rd => rd.Source.ToString().Contains("/Themes/"));
+                    .FirstOrDefault(rd => rd.Source != null && rd.Source.ToString().Contains("/Themes/"));
                 if (existingResourceDict is null)
                     Application.Current.Resources.MergedDictionaries.Add(new ResourceDictionary() { Source = value.Value });
                 else
