@@ -303,17 +303,17 @@ namespace VelreRia
                                     found = true;
                                 }
                             }
-                            else if (container.DeviceOptionName.Equals(key) && !string.IsNullOrEmpty(subKey))
+                            else if (key.Equals(container.DeviceOptionName) && !string.IsNullOrEmpty(subKey))
                             {
                                 // subType narrows the search to "state" or "value" sub-options.
                                 // Empty searches both, and any other text matches neither.
                                 if ((container.StateSubOptions != null &&
-                                    container.StateSubOptions.Any(x => x.SubOptionName.Equals(subKey)) && (string.IsNullOrEmpty(subType) || subType == "state")) ||
+                                    container.StateSubOptions.Any(x => subKey.Equals(x.SubOptionName)) && (string.IsNullOrEmpty(subType) || subType == "state")) ||
                                     (container.ValueSubOptions != null &&
-                                    container.ValueSubOptions.Any(x => x.SubOptionName.Equals(subKey)) && (string.IsNullOrEmpty(subType) || subType == "value")))
+                                    container.ValueSubOptions.Any(x => subKey.Equals(x.SubOptionName)) && (string.IsNullOrEmpty(subType) || subType == "value")))
                                     found = true;
                             }
-                            else if (container.MisaniaButtonName.Equals(key))
+                            else if (key.Equals(container.MisaniaButtonName))
                             {
                                 found = true;
                             }
@@ -333,8 +333,10 @@ namespace VelreRia
                 }
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LogWriter.Error(string.Format("Exception caught while checking if ADK {0} configurations contain key {1}", AdkId, key));
+                LogWriter.Error(LogWriter.GetExceptionString(e));
             }
             LogWriter.Debug("return false");
             LogWriter.Trace("Exiting.");
@@ -376,15 +378,15 @@ namespace VelreRia
                                     found = true;
                                 }
                             }
-                            else if (container.DeviceOptionName.Equals(key) && !string.IsNullOrEmpty(subKey))
+                            else if (key.Equals(container.DeviceOptionName) && !string.IsNullOrEmpty(subKey))
                             {
                                 if ((container.StateSubOptions != null &&
-                                    container.StateSubOptions.Any(x => x.SubOptionName.Equals(subKey)) && (string.IsNullOrEmpty(subType) || subType == "state")) ||
+                                    container.StateSubOptions.Any(x => subKey.Equals(x.SubOptionName)) && (string.IsNullOrEmpty(subType) || subType == "state")) ||
                                     (container.ValueSubOptions != null &&
-                                    container.ValueSubOptions.Any(x => x.SubOptionName.Equals(subKey)) && (string.IsNullOrEmpty(subType) || subType == "value")))
+                                    container.ValueSubOptions.Any(x => subKey.Equals(x.SubOptionName)) && (string.IsNullOrEmpty(subType) || subType == "value")))
                                     found = true;
                             }
-                            else if (container.MisaniaButtonName.Equals(key))
+                            else if (key.Equals(container.MisaniaButtonName))
                             {
                                 found = true;
                             }
@@ -403,8 +405,10 @@ namespace VelreRia
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LogWriter.Error(string.Format("Exception caught while checking if ADK {0} HID configurations contain key {1}", AdkId, key));
+                LogWriter.Error(LogWriter.GetExceptionString(e));
             }
             LogWriter.Debug("return false");
             LogWriter.Trace("Exiting.");
@@ -446,11 +450,11 @@ namespace VelreRia
                         {
                             // Under the default button option name, subOptionName is compared with
                             // button names, not with sub-option names.
-                            return HIDConfigurations.Any(c => c.MisaniaButtonName.Equals(subOptionName));
+                            return HIDConfigurations.Any(c => subOptionName.Equals(c.MisaniaButtonName));
                         }
                         // A container matches only when its own device option name and one of its
                         // sub-configurations both match.
-                        return HIDConfigurations.Any(c => c.DeviceOptionName.Equals(optionName) && c.GetSubConfigurations().Any(so => so.SubOptionName.Equals(subOptionName)));
+                        return HIDConfigurations.Any(c => optionName.Equals(c.DeviceOptionName) && c.GetSubConfigurations().Any(so => subOptionName.Equals(so.SubOptionName)));
                     }
                     else
                     {
@@ -466,9 +470,9 @@ namespace VelreRia
                         // Check if the sub-option name matches any Misania button name as these can be configured under default bp button name.
                         if (optionName == ConfigurationDefinitions.DefaultBPButtonConfigName)
                         {
-                            return Configurations.Any(c => c.MisaniaButtonName.Equals(subOptionName));
+                            return Configurations.Any(c => subOptionName.Equals(c.MisaniaButtonName));
                         }
-                        return Configurations.Any(c => c.DeviceOptionName.Equals(optionName) && c.GetSubConfigurations().Any(so => so.SubOptionName.Equals(subOptionName)));
+                        return Configurations.Any(c => optionName.Equals(c.DeviceOptionName) && c.GetSubConfigurations().Any(so => subOptionName.Equals(so.SubOptionName)));
                     }
                     else
                     {
