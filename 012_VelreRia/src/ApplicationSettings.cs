@@ -239,8 +239,8 @@ namespace VelreRia
 
         /// <summary>
         /// Replaces the stored readme bytes and name from an uploaded file. A null upload leaves
-        /// the current document untouched, and any failure is logged rather than thrown, so the
-        /// caller cannot tell whether the save happened.
+        /// the current document untouched, and any failure is logged and then rethrown to the
+        /// caller.
         /// </summary>
         public void SaveReadMeDocument(HttpPostedFileBase readMeDocument)
         {
@@ -249,18 +249,16 @@ namespace VelreRia
             {
                 if (readMeDocument != null)
                 {
-                    // The name is set before the copy, so if the copy throws, the new name can sit
+                    using (var target = new MemoryStream())
+                    {
+                        // The upload is copied with the default buffer size.
+                        readMeDocument.InputStream.CopyTo(target);
+                        this.ReadMeDocument = target.ToArray();
+                    }
+                    // The name is set only after the copy, so a failed copy leaves the old name
                     // beside the old bytes.
                     ReadMeDocumentName = readMeDocument.FileName;
                     LogWriter.Warn("readMeDocument Name = " + this.ReadMeDocumentName);
-                    using (var target = new MemoryStream())
-                    {
-                        // The stream length is used only as the copy buffer size; the cast
-                        // requires the upload to be under 2 GB, and a zero-length upload makes
-                        // CopyTo throw, which the catch logs.
-                        readMeDocument.InputStream.CopyTo(target, (int)readMeDocument.InputStream.Length);
-                        this.ReadMeDocument = target.ToArray();
-                    }
                 }
                 else
                 {
@@ -270,13 +268,14 @@ namespace VelreRia
             catch (Exception e)
             {
                 LogWriter.Error(LogWriter.GetExceptionString(e));
+                throw;
             }
             LogWriter.Trace("Exiting.");
         }
 
         /// <summary>
         /// Same contract as SaveReadMeDocument, but for the troubleshooting document: null is
-        /// ignored and errors are logged only.
+        /// ignored and errors are logged and rethrown.
         /// </summary>
         public void SaveTroubleDocument(HttpPostedFileBase troubleDocument)
         {
@@ -285,16 +284,15 @@ namespace VelreRia
             {
                 if (troubleDocument != null)
                 {
-                    // Set before the copy, so a failed copy can leave a new name with old bytes.
-                    TroubleshootingDocumentName = troubleDocument.FileName;
-                    LogWriter.Warn("EraseName Name = " + this.TroubleshootingDocumentName);
                     using (var target = new MemoryStream())
                     {
-                        // Buffer size comes from the upload length; a zero-length file throws here
-                        // and is only logged.
-                        troubleDocument.InputStream.CopyTo(target, (int)troubleDocument.InputStream.Length);
+                        // The upload is copied with the default buffer size.
+                        troubleDocument.InputStream.CopyTo(target);
                         this.TroubleshootingDocument = target.ToArray();
                     }
+                    // Set after the copy, so a failed copy leaves the old name with the old bytes.
+                    TroubleshootingDocumentName = troubleDocument.FileName;
+                    LogWriter.Warn("EraseName Name = " + this.TroubleshootingDocumentName);
                 }
                 else
                 {
@@ -304,6 +302,7 @@ namespace VelreRia
             catch (Exception e)
             {
                 LogWriter.Error(LogWriter.GetExceptionString(e));
+                throw;
             }
             LogWriter.Trace("Exiting.");
         }
