@@ -112,7 +112,7 @@ namespace VelreRia
 
         /// <summary>
         /// Stores an uploaded release note. A null upload keeps the existing note, and exceptions
-        /// are logged rather than rethrown.
+        /// are logged and rethrown.
         /// </summary>
         public void SaveReleaseNoteDocument(HttpPostedFileBase releaseNoteDocument)
         {
@@ -121,17 +121,15 @@ namespace VelreRia
             {
                 if (releaseNoteDocument != null)
                 {
-                    // The name is assigned before the bytes, so a failed copy can leave the new
+                    // The name is assigned after the bytes, so a failed copy keeps the previous
                     // name with the previous content.
-                    ReleaseNoteDocumentName = releaseNoteDocument.FileName;
-                    LogWriter.Debug("ReleaseNoteDocumentName = " + releaseNoteDocument.FileName);
                     using (var target = new MemoryStream())
                     {
-                        // Length is only the buffer size; an empty upload makes CopyTo throw,
-                        // which the catch logs.
-                        releaseNoteDocument.InputStream.CopyTo(target, (int)releaseNoteDocument.InputStream.Length);
+                        releaseNoteDocument.InputStream.CopyTo(target);
                         this.ReleaseNoteDocument = target.ToArray();
                     }
+                    ReleaseNoteDocumentName = releaseNoteDocument.FileName;
+                    LogWriter.Debug("ReleaseNoteDocumentName = " + releaseNoteDocument.FileName);
                 }
                 else
                 {
@@ -141,6 +139,7 @@ namespace VelreRia
             catch (Exception e)
             {
                 LogWriter.Error(LogWriter.GetExceptionString(e));
+                throw;
             }
             LogWriter.Trace("Exiting.");
         }
