@@ -114,9 +114,11 @@ namespace VelreRia.AudioTesting
                         {"lineZ", ""}
                     };
 
-                    // Moves i forward through at most four lines. The outer loop's i++ then steps
-                    // past the last line read.
-                    for (int blockEnd = i + 4; i < blockEnd; i++)
+                    // Moves i forward through at most four lines. After a full block i is on the
+                    // line after the last one read; if that line is the next header, i is stepped
+                    // back so the outer loop's i++ lands on it.
+                    int blockEnd = i + 4;
+                    for (; i < blockEnd; i++)
                     {
                         if (i >= lines.Count)
                         {
@@ -155,6 +157,10 @@ namespace VelreRia.AudioTesting
                                 }
                             }
                         }
+                    }
+                    if (i == blockEnd && i < lines.Count && IsHeader(lines[i]))
+                    {
+                        i--;
                     }
 
                     // A block needs a header and an X line. A header with no data line after it is
