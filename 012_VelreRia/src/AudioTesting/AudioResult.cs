@@ -146,10 +146,11 @@ namespace VelreRia.AudioTesting
                             }
 
                             Verdicts verdict = Verdicts.NA;
-                            // The verdict text is title-cased to match the Verdicts member names.
+                            // The verdict text is title-cased and matched to the Verdicts member
+                            // names ignoring case.
                             // Title-casing uses the current culture, so the result can depend on
                             // the machine's settings.
-                            if (Enum.TryParse(CultureInfo.CurrentCulture.TextInfo.ToTitleCase(splittedLine[verdictIndex].ToLower()), out verdict))
+                            if (Enum.TryParse(CultureInfo.CurrentCulture.TextInfo.ToTitleCase(splittedLine[verdictIndex].ToLower()), true, out verdict))
                             {
                                 // The result is created without a test. The caller has to attach
                                 // it.
