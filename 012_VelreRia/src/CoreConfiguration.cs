@@ -325,6 +325,7 @@ namespace VelreRia
             DeviceModels = null;
             AdkVersionIntervals = null;
             DeviceSettings = null;
+            StatisticsRecords = null;
             LogWriter.Trace("Exiting.");
         }
 
