@@ -70,24 +70,23 @@ namespace VelreRia
                 {
                     if (IconBytes != null)
                     {
-                        System.Drawing.Bitmap bitmapImage = null;
-                        using (MemoryStream stream = new MemoryStream(IconBytes))
-                        {
-                            bitmapImage = new System.Drawing.Bitmap(stream);
-                        }
-                        // Every pure white pixel becomes transparent, including white inside the
-                        // icon, not just the background.
-                        bitmapImage.MakeTransparent(System.Drawing.Color.White);
                         BitmapImage img;
-                        using (var stream = new MemoryStream())
+                        using (MemoryStream stream = new MemoryStream(IconBytes))
+                        using (System.Drawing.Bitmap bitmapImage = new System.Drawing.Bitmap(stream))
                         {
-                            bitmapImage.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-                            stream.Position = 0;
-                            img = new BitmapImage();
-                            img.BeginInit();
-                            img.StreamSource = stream;
-                            img.CacheOption = BitmapCacheOption.OnLoad;
-                            img.EndInit();
+                            // Every pure white pixel becomes transparent, including white inside the
+                            // icon, not just the background.
+                            bitmapImage.MakeTransparent(System.Drawing.Color.White);
+                            using (var pngStream = new MemoryStream())
+                            {
+                                bitmapImage.Save(pngStream, System.Drawing.Imaging.ImageFormat.Png);
+                                pngStream.Position = 0;
+                                img = new BitmapImage();
+                                img.BeginInit();
+                                img.StreamSource = pngStream;
+                                img.CacheOption = BitmapCacheOption.OnLoad;
+                                img.EndInit();
+                            }
                         }
                         return img;
                     }
@@ -688,16 +687,14 @@ namespace VelreRia
             {
                 if (iconFile != null)
                 {
-                    IconFileName = iconFile.FileName;
-                    LogWriter.Debug("IconFileName = " + IconFileName);
                     using (var targetStream = new MemoryStream())
                     {
-                        // The stream length is passed as the copy buffer size, so the whole upload
-                        // is read in one buffer; an empty upload gives a zero buffer size, which
-                        // CopyTo rejects, and the error is only logged.
-                        iconFile.InputStream.CopyTo(targetStream, (int)iconFile.InputStream.Length);
+                        // The upload is copied with the default buffer size.
+                        iconFile.InputStream.CopyTo(targetStream);
                         IconBytes = targetStream.ToArray();
                     }
+                    IconFileName = iconFile.FileName;
+                    LogWriter.Debug("IconFileName = " + IconFileName);
                 }
                 else
                 {
@@ -707,6 +704,7 @@ namespace VelreRia
             catch (Exception ex)
             {
                 LogWriter.Error(LogWriter.GetExceptionString(ex));
+                throw;
             }
 
             LogWriter.Trace("Exiting.");
@@ -723,21 +721,22 @@ namespace VelreRia
 
             try
             {
-                Image iconFile = Image.FromFile(iconFilePath);
-
-                if (iconFile != null)
+                using (Image iconFile = Image.FromFile(iconFilePath))
                 {
-                    IconFileName = Path.GetFileName(iconFilePath);
-                    LogWriter.Debug("IconFileName = " + IconFileName);
-                    using (var targetStream = new MemoryStream())
+                    if (iconFile != null)
                     {
-                        iconFile.Save(targetStream, System.Drawing.Imaging.ImageFormat.Png);
-                        IconBytes = targetStream.ToArray();
+                        using (var targetStream = new MemoryStream())
+                        {
+                            iconFile.Save(targetStream, System.Drawing.Imaging.ImageFormat.Png);
+                            IconBytes = targetStream.ToArray();
+                        }
+                        IconFileName = Path.GetFileName(iconFilePath);
+                        LogWriter.Debug("IconFileName = " + IconFileName);
                     }
-                }
-                else
-                {
-                    LogWriter.Warn("iconFile is null");
+                    else
+                    {
+                        LogWriter.Warn("iconFile is null");
+                    }
                 }
             }
             catch (Exception ex)
@@ -759,13 +758,13 @@ namespace VelreRia
             {
                 if (dfuHelpFile != null)
                 {
-                    DFUHelpDocumentName = dfuHelpFile.FileName;
-                    LogWriter.Debug("DFUHelpDocumentName = " + DFUHelpDocumentName);
                     using (var targetStream = new MemoryStream())
                     {
-                        dfuHelpFile.InputStream.CopyTo(targetStream, (int)dfuHelpFile.InputStream.Length);
+                        dfuHelpFile.InputStream.CopyTo(targetStream);
                         DFUHelpDocument = targetStream.ToArray();
                     }
+                    DFUHelpDocumentName = dfuHelpFile.FileName;
+                    LogWriter.Debug("DFUHelpDocumentName = " + DFUHelpDocumentName);
                 }
                 else
                 {
@@ -775,6 +774,7 @@ namespace VelreRia
             catch (Exception ex)
             {
                 LogWriter.Error(LogWriter.GetExceptionString(ex));
+                throw;
             }
 
             LogWriter.Trace("Exiting.");
