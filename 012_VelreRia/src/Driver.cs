@@ -145,22 +145,20 @@ namespace VelreRia
                 // A null upload keeps the stored archive and its name.
                 if (driverArchive != null)
                 {
-                    DriverArchiveName = driverArchive.FileName;
-                    LogWriter.Warn("DriverArchiveName = " + DriverArchiveName);
-
                     using (var binaryReader = new MemoryStream())
                     {
-                        // The whole stream is copied, and the second argument is only the buffer
-                        // size. An empty upload fails with ArgumentOutOfRangeException, which is
-                        // logged and swallowed, leaving the new name set but the archive
-                        // unchanged.
-                        driverArchive.InputStream.CopyTo(binaryReader, (int)driverArchive.InputStream.Length);
+                        // The whole stream is copied with the default buffer size. The new name
+                        // is set only after the archive is stored.
+                        driverArchive.InputStream.CopyTo(binaryReader);
                         DriverArchive = binaryReader.ToArray();
                     }
+
+                    DriverArchiveName = driverArchive.FileName;
+                    LogWriter.Warn("DriverArchiveName = " + DriverArchiveName);
                 }
                 else { LogWriter.Warn("driverArchive is null"); }
             }
-            catch (Exception ex) { LogWriter.Error(LogWriter.GetExceptionString(ex)); }
+            catch (Exception ex) { LogWriter.Error(LogWriter.GetExceptionString(ex)); throw; }
 
             LogWriter.Trace("Exiting.");
         }
@@ -175,21 +173,21 @@ namespace VelreRia
             try
             {
                 // Same rules as SaveDriverArchive: null keeps the stored note, and failures are
-                // only logged.
+                // logged and rethrown.
                 if (releaseNote != null)
                 {
-                    ReleaseNoteDocumentName = releaseNote.FileName;
-                    LogWriter.Warn("ReleaseNoteDocumentName = " + ReleaseNoteDocumentName);
-
                     using (var binaryReader = new MemoryStream())
                     {
-                        releaseNote.InputStream.CopyTo(binaryReader, (int)releaseNote.InputStream.Length);
+                        releaseNote.InputStream.CopyTo(binaryReader);
                         ReleaseNoteDocument = binaryReader.ToArray();
                     }
+
+                    ReleaseNoteDocumentName = releaseNote.FileName;
+                    LogWriter.Warn("ReleaseNoteDocumentName = " + ReleaseNoteDocumentName);
                 }
                 else { LogWriter.Warn("releaseNote is null"); }
             }
-            catch (Exception ex) { LogWriter.Error(LogWriter.GetExceptionString(ex)); }
+            catch (Exception ex) { LogWriter.Error(LogWriter.GetExceptionString(ex)); throw; }
 
             LogWriter.Trace("Exiting.");
         }
