@@ -240,7 +240,11 @@ namespace VelreRia
                                                     // contains a dot is never split again.
                                                     if (!versionString.Contains(".") &&
                                                         format.SeparatorInsertIndex > 0 &&
-                                                        format.SeparatorInsertIndex < versionString.Length)
+                                                        format.SeparatorInsertIndex <
+                                                        (String.IsNullOrEmpty(format.AfterVersionString) ||
+                                                         versionString.IndexOf(format.AfterVersionString) < 0
+                                                            ? versionString.Length
+                                                            : versionString.IndexOf(format.AfterVersionString)))
                                                     {
                                                         versionString =
                                                             versionString.Insert(format.SeparatorInsertIndex, ".");
