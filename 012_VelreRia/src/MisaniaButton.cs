@@ -57,14 +57,16 @@ namespace VelreRia
 					{
 						Bitmap bitmap = null;
 						using (var ms = new MemoryStream(IconBytes))
+						using (var source = new Bitmap(ms))
 						{
-							bitmap = new Bitmap(ms);
+							bitmap = new Bitmap(source);
 						}
 
 						// Every pure white pixel becomes transparent, so white areas inside the
 						// icon are lost too.
 						bitmap.MakeTransparent(System.Drawing.Color.White);
 
+						using (bitmap)
 						using (var ms = new MemoryStream())
 						{
 							// PNG keeps the alpha channel that MakeTransparent added.
@@ -184,7 +186,7 @@ namespace VelreRia
 		}
 
 		/// <summary>
-		/// A null file leaves IconFileName and IconBytes unchanged. Errors are logged, not thrown.
+		/// A null file leaves IconFileName and IconBytes unchanged. Errors are logged and rethrown.
 		/// </summary>
 		public void SaveIconFile(HttpPostedFileBase iconFile)
 		{
@@ -194,14 +196,14 @@ namespace VelreRia
 			{
 				if (iconFile != null)
 				{
-					IconFileName = iconFile.FileName;
-					LogWriter.Debug("IconFileName = " + IconFileName);
-
 					using (var memoryStream = new MemoryStream())
 					{
-						iconFile.InputStream.CopyTo(memoryStream, (int)iconFile.InputStream.Length);
+						iconFile.InputStream.CopyTo(memoryStream);
 						IconBytes = memoryStream.ToArray();
 					}
+
+					IconFileName = iconFile.FileName;
+					LogWriter.Debug("IconFileName = " + IconFileName);
 				}
 				else
 				{
@@ -211,6 +213,7 @@ namespace VelreRia
 			catch (Exception ex)
 			{
 				LogWriter.Error(LogWriter.GetExceptionString(ex));
+				throw;
 			}
 
 			LogWriter.Trace("Exiting.");
