@@ -34,9 +34,10 @@ namespace VelreRia.Statistics
         [DataMember]
         public byte[] Image
         {
-            // Decoded from ImageString on every read. It has no setter, so an image can only be
-            // set through the string.
+            // Decoded from ImageString on every read. Its setter is private and ignores the value,
+            // so an image can only be set through the string.
             get { return Util.ConvertBase64StringToArray(ImageString); }
+            private set { }
         }
 
         public ReportChart()
