@@ -133,14 +133,11 @@ namespace VelreRia.Users
                 {
                     if (IconBytes != null)
                     {
-                        // The bitmap is built from a stream that is disposed right after, and it
-                        // is then drawn into a separate PNG stream.
-                        Bitmap icon = null;
-
+                        // The bitmap is built from a stream that stays open while the bitmap is used,
+                        // and it is then drawn into a separate PNG stream.
                         using (var ms = new MemoryStream(IconBytes))
+                        using (Bitmap icon = new Bitmap(ms))
                         {
-                            icon = new Bitmap(ms);
-                        }
 
                         // Pure white pixels become transparent, so white parts of the icon itself
                         // disappear as well.
@@ -159,6 +156,7 @@ namespace VelreRia.Users
                             b.EndInit();
 
                             return b;
+                        }
                         }
                     }
                 }
