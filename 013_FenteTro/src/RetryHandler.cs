@@ -44,6 +44,12 @@ namespace FenteTro
                 }
 
                 LogWriter.Error($"SendAsync: Failed to send statistics data to external API - try {i+1} of {retryCount+1} - [{(int)response.StatusCode} - {response.ReasonPhrase}]");
+
+                if (i < retryCount)
+                {
+                    response.Dispose();
+                    await Task.Delay(retryDelay, cancellationToken);
+                }
             }
 
             // Holds the last failed response, which callers must check for success.
