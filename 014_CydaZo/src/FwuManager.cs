@@ -140,11 +140,19 @@ namespace CydaZo
 
             // Options must be applied before the precondition query, since region and language
             // affect whether the build vector satisfies the device.
-            SetFirmwareConfiguration(fwUpdater);
-            var preconditionStatusCode = await fwUpdater.GetPreconditionStatusAsync();
-            if (preconditionStatusCode != PreconditionStatusCode.Success)
+            try
             {
-                throw new PreconditionNotSatisfiedException(preconditionStatusCode);
+                SetFirmwareConfiguration(fwUpdater);
+                var preconditionStatusCode = await fwUpdater.GetPreconditionStatusAsync();
+                if (preconditionStatusCode != PreconditionStatusCode.Success)
+                {
+                    throw new PreconditionNotSatisfiedException(preconditionStatusCode);
+                }
+            }
+            catch
+            {
+                fwUpdater.Dispose();
+                throw;
             }
 
             return fwUpdater;
@@ -166,7 +174,7 @@ namespace CydaZo
             {
                 return await firmwareUpdaterFactory.GetFirmwareUpdaterAsync(device, fwuConfiguration.FirmwareFile);
             }
-            else if (Enum.TryParse(fwuConfiguration.Protocol, out FirmwareUpdateProtocolId protocol))
+            else if (Enum.TryParse(fwuConfiguration.Protocol, out FirmwareUpdateProtocolId protocol) && Enum.IsDefined(typeof(FirmwareUpdateProtocolId), protocol))
             {
                 return await firmwareUpdaterFactory.GetFirmwareUpdaterAsync(device, fwuConfiguration.FirmwareFile, protocol);
             }
