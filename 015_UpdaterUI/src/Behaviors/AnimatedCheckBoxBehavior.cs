@@ -148,6 +148,7 @@ namespace UpdaterUI.Behaviors {
         }
 
         protected override void OnDetaching() {
+            this.AssociatedObject.Loaded -= this.LoadedHandler;
             base.OnDetaching();
         }
     }
