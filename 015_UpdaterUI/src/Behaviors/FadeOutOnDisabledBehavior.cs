@@ -21,6 +21,7 @@ namespace UpdaterUI.Behaviors {
             }
 
             this.AssociatedObject.Visibility = Visibility.Visible;
+            this.AssociatedObject.IsEnabledChanged -= this.OnEnabledChanged;
             this.AssociatedObject.IsEnabledChanged += this.OnEnabledChanged;
         }
 
@@ -42,6 +43,8 @@ namespace UpdaterUI.Behaviors {
         }
 
         protected override void OnDetaching() {
+            this.AssociatedObject.Loaded -= this.OnLoaded;
+            this.AssociatedObject.IsEnabledChanged -= this.OnEnabledChanged;
             base.OnDetaching();
         }
     }
