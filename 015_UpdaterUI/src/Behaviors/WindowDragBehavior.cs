@@ -46,7 +46,7 @@ public class WindowDragBehavior : Behavior<FrameworkElement>
             if (window!.WindowState == WindowState.Maximized)
             {
                 // Calculate the relative X and Y positions of the mouse on the screen
-                var position = AssociatedObject.PointToScreen(e.MouseDevice.GetPosition(window));
+                var position = window.PointToScreen(e.MouseDevice.GetPosition(window));
                 // Places the restored window so the cursor keeps its relative spot: near the left
                 // edge it pins to zero, near the right edge it keeps the same distance from the
                 // right border, otherwise it centres on the cursor.
@@ -54,7 +54,7 @@ public class WindowDragBehavior : Behavior<FrameworkElement>
                 {
                     window.Left = 0;
                 }
-                else if (position.X >= window.RestoreBounds.Width)
+                else if (position.X >= window.ActualWidth - (window.RestoreBounds.Width / 2))
                 {
                     window.Left = position.X - (window.RestoreBounds.Width - (window.ActualWidth - position.X));
                 }
@@ -71,11 +71,15 @@ public class WindowDragBehavior : Behavior<FrameworkElement>
             // The window is restored before dragging, so DragMove always runs on a normal-state
             // window.
             window!.DragMove();
+            itemClicked = false;
         }
     }
 
     protected override void OnDetaching()
     {
+        AssociatedObject.MouseLeftButtonDown -= MouseLeftButtonDown;
+        AssociatedObject.MouseLeftButtonUp -= MouseLeftButtonUp;
+        AssociatedObject.MouseMove -= MouseMove;
         base.OnDetaching();
     }
 }
