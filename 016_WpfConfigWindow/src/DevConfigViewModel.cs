@@ -321,6 +321,7 @@ namespace WpfConfigWindow
             {
                 // Exceptions are logged and not rethrown, so ShowForm still goes on to show the
                 // window.
+                IsReadInProgress = false;
                 LogWriter.Error("Exception caught while trying to read device configuration");
                 LogWriter.Error(LogWriter.GetExceptionString(e));
             }
@@ -362,6 +363,7 @@ namespace WpfConfigWindow
             }
             catch (Exception e)
             {
+                IsWriteInProgress = false;
                 LogWriter.Error("Exception caught while trying to write device configuration");
                 LogWriter.Error(LogWriter.GetExceptionString(e));
             }
