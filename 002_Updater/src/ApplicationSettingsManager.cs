@@ -44,8 +44,8 @@ namespace Updater
                 throw new NotImplementedException("Unknown ApplicationSetting Name=" + name);
 
             // Types must match exactly, so a subclass or an int for a long setting is rejected. A
-            // null value throws NullReferenceException here.
-            if (apropriate.PropertyType != value.GetType())
+            // null value is accepted only for a reference-type setting.
+            if (value == null ? apropriate.PropertyType.IsValueType : apropriate.PropertyType != value.GetType())
                 throw new ArgumentException("Wrong data type for ApplicationSetting Name=" + name);
 
             Properties.Settings.Default[name] = value;
