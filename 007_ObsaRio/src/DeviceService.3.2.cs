@@ -220,7 +220,7 @@ namespace ObsaRio
                                             // device's own lists only when they are non-empty, so
                                             // an empty override leaves the built-in choices in
                                             // place.
-                                            var deviceOpCustomData = deviceOptionsCustomData?.FirstOrDefault(opt => opt.DeviceOptionId == option.DeviceOptionId);
+                                            var deviceOpCustomData = option != null ? deviceOptionsCustomData?.FirstOrDefault(opt => opt.DeviceOptionId == option.DeviceOptionId) : null;
                                             if (deviceOpCustomData != null)
                                             {
                                                 option.IsEnabled = deviceOpCustomData.IsEnabled;
@@ -509,7 +509,7 @@ namespace ObsaRio
                                 {
                                     foreach (var option in deviceOptions)
                                     {
-                                        var deviceOpCustomData = deviceOptionsCustomData?.FirstOrDefault(opt => opt.DeviceOptionId == option.DeviceOptionId);
+                                        var deviceOpCustomData = option != null ? deviceOptionsCustomData?.FirstOrDefault(opt => opt.DeviceOptionId == option.DeviceOptionId) : null;
                                         if (deviceOpCustomData != null)
                                         {
                                             option.IsEnabled = deviceOpCustomData.IsEnabled;

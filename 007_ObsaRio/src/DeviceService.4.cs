@@ -559,12 +559,15 @@ namespace ObsaRio
                                             // configuration and context.
                                             searchDevice.device.CurrentState = GlobalState.Idle;
 
-                                            if (ReadConfigurationQueue.TryGetValue(searchDevice.device.DeviceID, out ReadConfigurationQueueItem qItem))
+                                            lock (_ReadConfigurationQueueLock)
                                             {
-                                                LogWriter.Trace($"Trying to remove a read configuration item from the read queue for device ID {searchDevice.device.DeviceID}");
-                                                ReadConfigurationQueue.Remove(searchDevice.device.DeviceID);
+                                                if (ReadConfigurationQueue.TryGetValue(searchDevice.device.DeviceID, out ReadConfigurationQueueItem qItem))
+                                                {
+                                                    LogWriter.Trace($"Trying to remove a read configuration item from the read queue for device ID {searchDevice.device.DeviceID}");
+                                                    ReadConfigurationQueue.Remove(searchDevice.device.DeviceID);
 
-                                                qItem.Callback?.Invoke(qItem.Result, qItem.Configuration, qItem.Context);
+                                                    qItem.Callback?.Invoke(qItem.Result, qItem.Configuration, qItem.Context);
+                                                }
                                             }
 
                                             // An abort or a cancelled token completes

@@ -599,6 +599,7 @@ namespace ObsaRio
                     try
                     {
                         invocationComplete.WaitOne();
+                        invocationComplete.Dispose();
                         Thread.Sleep(100);
                         // The return code is discarded; ResetHeadsetConfigurationInternal has
                         // already reported through the callbacks.
