@@ -75,7 +75,7 @@ namespace ObsaRio.ELLEVIOAirohaHidLibrary
                     proc.BeginOutputReadLine();
                     // WaitForExit(int) returns false on timeout. HasExited then tells a finished
                     // updater apart from one still running.
-                    proc.WaitForExit(AirohaCliMaxOperationTimeMs);
+                    if (proc.WaitForExit(AirohaCliMaxOperationTimeMs)) proc.WaitForExit();
                     if (proc.HasExited)
                     {
                         // The updater's own exit code is passed back unchanged as the operation
@@ -97,6 +97,7 @@ namespace ObsaRio.ELLEVIOAirohaHidLibrary
                 // a finished run.
                 proc.OutputDataReceived -= HandleAirohaCliProgressOutput;
                 CurrentDevice = null;
+                proc?.Dispose();
             }
         }
 
