@@ -28,6 +28,7 @@ public class CopyTextBehavior : Behavior<TextBlock>
 
     protected override void OnDetaching()
     {
+        AssociatedObject.MouseLeftButtonUp -= OnMouseLeftButtonUp;
         base.OnDetaching();
     }
 }

@@ -34,6 +34,7 @@ public class MaximizeRestoreBehavior : Behavior<Control>
 
     protected override void OnDetaching()
     {
+        AssociatedObject.PreviewMouseDoubleClick -= MouseDoubleClick;
         base.OnDetaching();
     }
 }

@@ -54,6 +54,7 @@ public class PreventWidthGrowthBehavior : Behavior<FrameworkElement>
 
     protected override void OnDetaching()
     {
+        AssociatedObject.SizeChanged -= OnSizeChanged;
         base.OnDetaching();
     }
 }

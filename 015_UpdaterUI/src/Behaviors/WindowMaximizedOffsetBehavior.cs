@@ -34,6 +34,7 @@ public class WindowMaximizedOffsetBehavior : Behavior<MainWindow>
 
     protected override void OnDetaching()
     {
+        AssociatedObject.StateChanged -= OnWindowStateChanged;
         base.OnDetaching();
     }
 }
