@@ -286,11 +286,7 @@ namespace VelreRia
 
                     using (var binaryReader = new MemoryStream())
                     {
-                        // The second CopyTo argument is the buffer size, not a byte count, and the
-                        // whole stream is copied. A zero-length upload gives a buffer size of 0,
-                        // which CopyTo rejects with ArgumentOutOfRangeException; the catch below
-                        // logs it.
-                        firmwareFile.InputStream.CopyTo(binaryReader, (int)firmwareFile.InputStream.Length);
+                        firmwareFile.InputStream.CopyTo(binaryReader);
                         DFUFile = binaryReader.ToArray();
                     }
                 }
@@ -320,7 +316,7 @@ namespace VelreRia
 
                     using (var binaryReader = new MemoryStream())
                     {
-                        firmwareOTAFile.InputStream.CopyTo(binaryReader, (int)firmwareOTAFile.InputStream.Length);
+                        firmwareOTAFile.InputStream.CopyTo(binaryReader);
                         OTAFile = binaryReader.ToArray();
                     }
                 }
@@ -350,7 +346,7 @@ namespace VelreRia
 
                     using (var binaryReader = new MemoryStream())
                     {
-                        eraseFile.InputStream.CopyTo(binaryReader, (int)eraseFile.InputStream.Length);
+                        eraseFile.InputStream.CopyTo(binaryReader);
                         EraseFile = binaryReader.ToArray();
                     }
                 }
@@ -377,7 +373,7 @@ namespace VelreRia
 
                     using (var binaryReader = new MemoryStream())
                     {
-                        OTAEraseFile.InputStream.CopyTo(binaryReader, (int)OTAEraseFile.InputStream.Length);
+                        OTAEraseFile.InputStream.CopyTo(binaryReader);
                         this.OTAEraseFile = binaryReader.ToArray();
                     }
                 }
@@ -406,7 +402,7 @@ namespace VelreRia
 
                     using (var binaryReader = new MemoryStream())
                     {
-                        externalFlashFile.InputStream.CopyTo(binaryReader, (int)externalFlashFile.InputStream.Length);
+                        externalFlashFile.InputStream.CopyTo(binaryReader);
                         ExternalFlashFirmware.ExternalFlashFile = binaryReader.ToArray();
                     }
                 }
@@ -434,7 +430,7 @@ namespace VelreRia
 
                     using (var binaryReader = new MemoryStream())
                     {
-                        OTAexternalFlashFile.InputStream.CopyTo(binaryReader, (int)OTAexternalFlashFile.InputStream.Length);
+                        OTAexternalFlashFile.InputStream.CopyTo(binaryReader);
                         ExternalFlashFirmware.OTAExternalFlashFile = binaryReader.ToArray();
                     }
                 }
@@ -460,7 +456,7 @@ namespace VelreRia
 
             using (var binaryReader = new MemoryStream())
             {
-                externalFlashFile.InputStream.CopyTo(binaryReader, (int)externalFlashFile.InputStream.Length);
+                externalFlashFile.InputStream.CopyTo(binaryReader);
                 array = binaryReader.ToArray();
                 externalFlashFile.InputStream.CopyTo(binaryReader, (int)externalFlashFile.InputStream.Length - 16); ;
                 xuvFileContent = Encoding.ASCII.GetString(binaryReader.ToArray());
@@ -515,8 +511,7 @@ namespace VelreRia
             LogWriter.Trace("Entering..");
             try
             {
-                // A null upload keeps the stored document and name. A zero-length upload fails in
-                // CopyTo and is only logged.
+                // A null upload keeps the stored document and name.
                 if (messageHelpFile != null)
                 {
                     NameMessageHelpDocumentConnect = messageHelpFile.FileName;
@@ -524,7 +519,7 @@ namespace VelreRia
 
                     using (var binaryReader = new MemoryStream())
                     {
-                        messageHelpFile.InputStream.CopyTo(binaryReader, (int)messageHelpFile.InputStream.Length);
+                        messageHelpFile.InputStream.CopyTo(binaryReader);
                         MessageHelpDocumentConnect = binaryReader.ToArray();
                     }
                 }
@@ -551,7 +546,7 @@ namespace VelreRia
 
                     using (var binaryReader = new MemoryStream())
                     {
-                        messageHelpFile.InputStream.CopyTo(binaryReader, (int)messageHelpFile.InputStream.Length);
+                        messageHelpFile.InputStream.CopyTo(binaryReader);
                         MessageHelpDocumentAfterUpdate = binaryReader.ToArray();
                     }
                 }
