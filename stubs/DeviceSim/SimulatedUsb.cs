@@ -15,7 +15,7 @@
  *
  * Start state: DEVICESIM_HEADSETS (environment variable, integer, default 1) default headsets are
  * attached. Headset n (0-based) has VendorId 0x04D2 (1234), ProductId 0x0010 (16) - the ids the
- * SDK's own comments use as their example (DeviceService.5.cs IdsToString) - Name "Simulated
+ * SDK's own comments use as their example (DeviceService.WindowsMessages.cs IdsToString) - Name "Simulated
  * Headset", FirmwareVersion "1.0.0", Mode "HID", BatteryLevel 80, MacAddress 00:11:22:33:44:nn, and
  *   DevicePath  \\?\hid#vid_04d2&pid_0010#sim&n#{4d1e55b2-f16f-11cf-88cb-001111000030}
  *   InstanceId  HID\VID_04D2&PID_0010\SIM&n
