@@ -1,5 +1,5 @@
 /*
- * STAND-IN for the native DFU engine and the Windows device calls that 001_DFUCLI (DFU_CLI.cs)
+ * STAND-IN for the native DFU engine and the Windows device calls that DFUCLI (DFU_CLI.cs)
  * makes through unsafe pointers (`DFUEngine`, `Module1.*`, global namespace as native types are).
  * It works on the simulated headsets of SimulatedUsb; nothing here is the real engine.
  *

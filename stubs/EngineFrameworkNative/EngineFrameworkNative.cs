@@ -1,5 +1,5 @@
 /*
- * STAND-IN for the native (C++) half of 005_TELDEDORHostToolsCommonEngineFra: the native message
+ * STAND-IN for the native (C++) half of TELDEDOR.HostTools.Common.EngineFrameworkClr: the native message
  * handler and engine observer objects and the native module functions its managed code calls.
  * There is no native engine here, so the native objects are plain 8-byte blocks (as
  * MessageHandler.DestroyUnmanaged frees them) with the member at offset 4 that it destroys.

@@ -1,6 +1,6 @@
 /*
  * STAND-IN for the vendor's command-line parser (not served by any registry). Written from its
- * callers in 014_CydaZo: options take one dash; [Switch] sets a bool, [Parameter] takes the next
+ * callers in CydaZo: options take one dash; [Switch] sets a bool, [Parameter] takes the next
  * word (ints and comma-separated int lists are converted), [ParameterGroup] properties are created
  * and filled from the same words, and a missing [Required] option or an unknown one is refused.
  */

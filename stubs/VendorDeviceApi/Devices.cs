@@ -1,7 +1,7 @@
 /*
  * STAND-IN for the vendor device API's devices, matching, firmware updaters and helpers (not
  * served by any registry; the devices are a host boundary). Written from the members that
- * 014_CydaZo calls. The attached devices are the simulated headsets of stubs/DeviceSim: they are
+ * CydaZo calls. The attached devices are the simulated headsets of stubs/DeviceSim: they are
  * matched by instance id, product id or serial number, and updated from a firmware file with
  * progress events. A headset's serial number is its "SerialNumber" setting, else its MAC address
  * without colons. An update's precondition is NoUpdatesNeeded when the file's version equals the

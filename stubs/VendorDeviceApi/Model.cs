@@ -1,6 +1,6 @@
 /*
  * STAND-IN for the vendor device API's value types, option type, enums and exceptions (not served
- * by any registry). Written from the members that 014_CydaZo uses.
+ * by any registry). Written from the members that CydaZo uses.
  */
 using System;
 using System.Collections.Generic;

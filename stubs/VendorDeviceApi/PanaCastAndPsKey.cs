@@ -1,6 +1,6 @@
 /*
  * STAND-IN for the vendor's PanaCast updater and its native API, and for the PS key API of the
- * chip (not served by any registry; devices). Written from the members that 014_CydaZo calls; the
+ * chip (not served by any registry; devices). Written from the members that CydaZo calls; the
  * devices are the simulated headsets of stubs/DeviceSim, found by serial number.
  */
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the one type of ASP.NET MVC (System.Web.Mvc, not served here) that the data model
-// (012_VelreRia) uses: an item of a drop-down list.
+// (VelreRia) uses: an item of a drop-down list.
 namespace System.Web.Mvc
 {
     public class SelectListItem
