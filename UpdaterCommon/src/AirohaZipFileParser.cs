@@ -60,7 +60,7 @@ namespace Updater.Common
 
             // Only the first targetUsbPids node found anywhere under the root is used; any later
             // ones are ignored.
-            var pids = xml?.Root?.Descendants(TargetUsbPidsNodeName).FirstOrDefault()?.Elements(TargetUsbPidsElementNodeName).Select(e => ProducIdExtensions.ParsePidIntFromHex(e.Value));
+            var pids = xml?.Root?.Descendants(TargetUsbPidsNodeName).FirstOrDefault()?.Elements(TargetUsbPidsElementNodeName).Select(e => ProductIdExtensions.ParsePidIntFromHex(e.Value));
 
             return (name, pids);
         }
