@@ -527,13 +527,13 @@ namespace ObsaRio
                     }
                     else
                     {
-                        string result1;
+                        string headsetConfiguration;
                         // All other modes read synchronously on this worker thread. The result
                         // string is passed to the callback exactly as returned.
-                        DeviceServiceOperationResult operationResult = ReadHeadsetConfiguration(targetDevice, out result1);
+                        DeviceServiceOperationResult operationResult = ReadHeadsetConfiguration(targetDevice, out headsetConfiguration);
                         if (callback != null)
                         {
-                            callback.Invoke(SdkOperationResultConverter.ToSdkOperationResult(operationResult), result1, context);
+                            callback.Invoke(SdkOperationResultConverter.ToSdkOperationResult(operationResult), headsetConfiguration, context);
                         }
                         result = operationResult;
                     }
@@ -569,7 +569,7 @@ namespace ObsaRio
         /// outcomes through the callbacks. The configuration string, both callbacks and
         /// isReportOnly are passed unchanged to SetHeadsetConfigurationInternal.
         /// </summary>
-        public GeneralOperationResult SetHeadsetConfigurationAsync(int deviceId, string configuartion, SetHeadsetConfigurationByDeviceCallback deviceCallback, SetHeadsetConfigurationCallback callback, ulong context, bool isReportOnly = false)
+        public GeneralOperationResult SetHeadsetConfigurationAsync(int deviceId, string configuration, SetHeadsetConfigurationByDeviceCallback deviceCallback, SetHeadsetConfigurationCallback callback, ulong context, bool isReportOnly = false)
         {
             LogWriter.Trace($"Entering...");
             
@@ -596,7 +596,7 @@ namespace ObsaRio
                         Thread.Sleep(100);
                         // The return value is not used here. Results reach the caller only through
                         // the callbacks passed in.
-                        SetHeadsetConfigurationInternal(deviceId, configuartion, deviceCallback, callback, context, token, isReportOnly);
+                        SetHeadsetConfigurationInternal(deviceId, configuration, deviceCallback, callback, context, token, isReportOnly);
                     }
                     catch (OperationCanceledException)
                     {

@@ -147,16 +147,16 @@ namespace ObsaRio
                 {
                     // The task is taken before any device is queued, because the queue chain
                     // completes this source and must not finish before it is captured.
-                    var configurationTask = WriteConfigurationMetaData.WriteConifgurationTcs?.Task;
-                    foreach (var _Device in devices)
+                    var configurationTask = WriteConfigurationMetaData.WriteConfigurationTcs?.Task;
+                    foreach (var device in devices)
                     {
-                        LogWriter.Trace(string.Format("Adding device ID {0} to the write configuration queue.", _Device.DeviceID));
+                        LogWriter.Trace(string.Format("Adding device ID {0} to the write configuration queue.", device.DeviceID));
                         // Devices join the shared queue in group order;
                         // ClassicDFUStartConfigureNext always works on index 0.
-                        WriteConfigurationMetaData.AddDevice(_Device);
+                        WriteConfigurationMetaData.AddDevice(device);
                     }
                     // Only the first queued device is handled by this call; the overall outcome
-                    // arrives through WriteConifgurationTcs.
+                    // arrives through WriteConfigurationTcs.
                     ClassicDFUStartConfigureNext();
 
                     // Result blocks this thread with no timeout until the completion source is
@@ -177,37 +177,37 @@ namespace ObsaRio
                 // The combined result follows every device in turn. Example: writes of ok, fail,
                 // ok give Success, then PartialDFUFailure, then PartialDFUFailure, because
                 // anyFailed stays true. Writes of fail, fail give DFUFailed.
-                ELLEVIOEnums.DeviceServiceOperationResult result1 = ELLEVIOEnums.DeviceServiceOperationResult.Success;
+                ELLEVIOEnums.DeviceServiceOperationResult combinedResult = ELLEVIOEnums.DeviceServiceOperationResult.Success;
                 var anySucceeded = false;
                 var anyFailed = false;
                 int numOfSuccessfulConfigWrites = 0;
 
-                foreach (var _Device in devices)
+                foreach (var device in devices)
                 {
                     // Devices are written one after another, and the token is not checked inside
                     // this loop.
-                    ELLEVIOEnums.DeviceServiceOperationResult result2 = ApplyHeadsetConfiguration(_Device, configuration);
+                    ELLEVIOEnums.DeviceServiceOperationResult deviceResult = ApplyHeadsetConfiguration(device, configuration);
 
-                    if (result2 == ELLEVIOEnums.DeviceServiceOperationResult.Success)
+                    if (deviceResult == ELLEVIOEnums.DeviceServiceOperationResult.Success)
                     {
                         anySucceeded = true;
                         numOfSuccessfulConfigWrites++;
-                        result1 = anyFailed ? ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationPartialSuccess : ELLEVIOEnums.DeviceServiceOperationResult.Success;
+                        combinedResult = anyFailed ? ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationPartialSuccess : ELLEVIOEnums.DeviceServiceOperationResult.Success;
                     }
                     else
                     {
                         anyFailed = true;
-                        result1 = anySucceeded ? ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationPartialSuccess : ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationWriteFailed;
+                        combinedResult = anySucceeded ? ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationPartialSuccess : ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationWriteFailed;
                     }
 
                     // The per-device callback fires after each write, whatever its outcome.
-                    deviceCallback?.Invoke(_Device.DeviceID, result2.ToSdkOperationResult(), context);
+                    deviceCallback?.Invoke(device.DeviceID, deviceResult.ToSdkOperationResult(), context);
                 }
                 // The summary reports how many writes succeeded out of the group size, for example
                 // 2 of 3 in the ok, fail, ok case.
-                callback?.Invoke(result1.ToSdkOperationResult(), numOfSuccessfulConfigWrites, devices.Count(), context);
+                callback?.Invoke(combinedResult.ToSdkOperationResult(), numOfSuccessfulConfigWrites, devices.Count(), context);
 
-                return result1;
+                return combinedResult;
             }
             catch (OperationCanceledException)
             {
@@ -306,18 +306,18 @@ namespace ObsaRio
                 int numOfResetWrites = 0;
                 // The task is captured before queueing for the same reason as in the DFU set path;
                 // here the source is read without a null check.
-                var configurationTask = WriteConfigurationMetaData.WriteConifgurationTcs.Task;
-                foreach (var _Device in devices)
+                var configurationTask = WriteConfigurationMetaData.WriteConfigurationTcs.Task;
+                foreach (var device in devices)
                 {
                     // Each device is queued and marked as in a restore-default reset before the
                     // reset is requested.
-                    WriteConfigurationMetaData.AddDevice(_Device);
-                    _Device.CurrentState = GlobalState.DeviceConfigurationRestoreDefaultReset;
+                    WriteConfigurationMetaData.AddDevice(device);
+                    device.CurrentState = GlobalState.DeviceConfigurationRestoreDefaultReset;
                     // A reset that is refused at once only triggers a per-device WriteFailed
                     // callback; the device stays queued and the loop goes on.
-                    if (!_Device.ResetConfigurationToDefault())
+                    if (!device.ResetConfigurationToDefault())
                     {
-                        deviceCallback?.Invoke(_Device.DeviceID, ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationWriteFailed.ToSdkOperationResult(), context);
+                        deviceCallback?.Invoke(device.DeviceID, ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationWriteFailed.ToSdkOperationResult(), context);
                     }
                 }
 
@@ -377,14 +377,14 @@ namespace ObsaRio
                 if (!WriteConfigurationMetaData.Devices.Any())
                 {
                     LogWriter.Error("No devices to configure in WriteConfigurationMetadata.");
-                    WriteConfigurationMetaData.WriteConifgurationTcs.SetResult(ELLEVIOEnums.DeviceServiceOperationResult.DeviceNotFound);
+                    WriteConfigurationMetaData.WriteConfigurationTcs.SetResult(ELLEVIOEnums.DeviceServiceOperationResult.DeviceNotFound);
                     return;
                 }
 
-                Device _Device = WriteConfigurationMetaData.Devices.FirstOrDefault();
+                Device device = WriteConfigurationMetaData.Devices.FirstOrDefault();
 
                 // Null entries are dropped and the next entry is tried.
-                if (_Device == null)
+                if (device == null)
                 {
                     LogWriter.Warn("Next device to configure in WriteConfigurationMetadata is null. Skipping...");
                     WriteConfigurationMetaData.Devices.RemoveAt(0);
@@ -392,18 +392,18 @@ namespace ObsaRio
                     return;
                 }
 
-                LogWriter.Debug($"Trying to switch device ID = {_Device?.DeviceID} to classic DFU mode, set current state to HidToDFUDeviceConfigurationReset.");
+                LogWriter.Debug($"Trying to switch device ID = {device?.DeviceID} to classic DFU mode, set current state to HidToDFUDeviceConfigurationReset.");
                 // The state is set before the switch call and is put back to Idle only if the
                 // switch fails.
-                _Device.CurrentState = GlobalState.HidToDFUDeviceConfigurationReset;
+                device.CurrentState = GlobalState.HidToDFUDeviceConfigurationReset;
 
                 LogWriter.Debug($"Call SwitchToClassicDFU");
-                if (!_Device.SwitchToClassicDFU())
+                if (!device.SwitchToClassicDFU())
                 {
-                    LogWriter.Error($"SwitchToClassicDFU failed for device ID = {_Device.DeviceID}");
-                    LogWriter.Trace($"Trying to remove a write configuration item from the write queue for device ID {_Device.DeviceID}");
+                    LogWriter.Error($"SwitchToClassicDFU failed for device ID = {device.DeviceID}");
+                    LogWriter.Trace($"Trying to remove a write configuration item from the write queue for device ID {device.DeviceID}");
                     WriteConfigurationMetaData.Devices.RemoveAt(0);
-                    _Device.CurrentState = GlobalState.Idle;
+                    device.CurrentState = GlobalState.Idle;
                     ClassicDFUStartConfigureNext();
                 }
             }

@@ -324,7 +324,7 @@ namespace ObsaRio
                                             // false, nothing is done.
                                             if (searchDevice.device.DeviceProperties.Mode == ModeType.USB_DFU || searchDevice.device.DeviceProperties.Mode == ModeType.USB_DFU_HID_BT)
                                             {
-                                                searchDevice.device.CallUpdateStatus(5, 3, 0, false);
+                                                searchDevice.device.CallUpdateStatus((int)GlobalState.DoneVerify, (int)EventUpdateType.ErrorType, 0, false);
                                             }
                                             else if (searchDevice.device.DeviceProperties.Mode == ModeType.USB_DFU_HID_HID)
                                             {
@@ -357,12 +357,12 @@ namespace ObsaRio
                                             // this event.
                                             if (IsDeviceDisconnected(searchDevice.device, deviceProperty))
                                             {
-                                                searchDevice.device.CallUpdateStatus(5, 3, 0, false); //for BT flow this triggers a retry
+                                                searchDevice.device.CallUpdateStatus((int)GlobalState.DoneVerify, (int)EventUpdateType.ErrorType, 0, false); //for BT flow this triggers a retry
 
                                                 return; //skip OperationSucceeded - the time will come if it gets re-attached again
                                             }
 
-                                            searchDevice.device.CallUpdateStatus(5, 2, 0, false);
+                                            searchDevice.device.CallUpdateStatus((int)GlobalState.DoneVerify, (int)EventUpdateType.CompletedType, 0, false);
 
                                             // The order matters here. The state becomes Idle and
                                             // the finish callback gets the serialized device
@@ -490,7 +490,7 @@ namespace ObsaRio
                                         // Restore-to-default records Success for the device
                                         // without sending anything to it here, then removes it
                                         // from the list. Unlike the write path, this branch
-                                        // completes WriteConifgurationTcs itself once the last
+                                        // completes WriteConfigurationTcs itself once the last
                                         // device is gone, and it never resets the device.
                                         if (WriteConfigurationMetaData.Devices.Any(d => d.DeviceID == searchDevice.device.DeviceID))
                                         {
@@ -529,7 +529,7 @@ namespace ObsaRio
                                                     resetHeadsetConfigurationResult = DeviceServiceOperationResult.DeviceConfigurationPartialSuccess;
                                                 }
 
-                                                WriteConfigurationMetaData.WriteConifgurationTcs.SetResult(resetHeadsetConfigurationResult);
+                                                WriteConfigurationMetaData.WriteConfigurationTcs.SetResult(resetHeadsetConfigurationResult);
                                             }
                                         }
                                         break;
@@ -571,7 +571,7 @@ namespace ObsaRio
                                             }
 
                                             // An abort or a cancelled token completes
-                                            // WriteConifgurationTcs at once, even while other
+                                            // WriteConfigurationTcs at once, even while other
                                             // devices are still listed. Otherwise the next device
                                             // is started, or, once the list is empty, the results
                                             // are summarised. [Success, Success] gives Success,
@@ -585,11 +585,11 @@ namespace ObsaRio
 
                                                 if (WriteConfigurationMetaData.IsAbortRequested())
                                                 {
-                                                    WriteConfigurationMetaData.WriteConifgurationTcs.SetResult(DeviceServiceOperationResult.DeviceConfigurationInterrupted);
+                                                    WriteConfigurationMetaData.WriteConfigurationTcs.SetResult(DeviceServiceOperationResult.DeviceConfigurationInterrupted);
                                                 }
                                                 else if (WriteConfigurationMetaData.CancellationToken?.IsCancellationRequested == true) // only if not abort
                                                 {
-                                                    WriteConfigurationMetaData.WriteConifgurationTcs.SetResult(DeviceServiceOperationResult.DeviceServiceOperationCancelled);
+                                                    WriteConfigurationMetaData.WriteConfigurationTcs.SetResult(DeviceServiceOperationResult.DeviceServiceOperationCancelled);
                                                 }
                                                 else
                                                 {
@@ -612,7 +612,7 @@ namespace ObsaRio
                                                             applyHeadsetConfigurationResult = DeviceServiceOperationResult.DeviceConfigurationPartialSuccess;
                                                         }
 
-                                                        WriteConfigurationMetaData.WriteConifgurationTcs.SetResult(applyHeadsetConfigurationResult);
+                                                        WriteConfigurationMetaData.WriteConfigurationTcs.SetResult(applyHeadsetConfigurationResult);
                                                     }
                                                 }
                                             }

@@ -90,12 +90,12 @@ namespace ObsaRio
                 }
 
                 var readStream = new MemoryStream(driver.DriverArchive);
-                var ro = new ReadOptions
+                var readOptions = new ReadOptions
                 {
                     StatusMessageWriter = System.Console.Out
                 };
 
-                using (ZipFile zip = ZipFile.Read(readStream, ro))
+                using (ZipFile zip = ZipFile.Read(readStream, readOptions))
                 {
                     var extractRoot = Path.GetFullPath(driverBasePath);
                     // The trailing separator is needed for the prefix check below: without it, a
@@ -231,9 +231,9 @@ namespace ObsaRio
         /// core configuration, and every device in the list falls inside that firmware's version
         /// intervals. An empty list, a missing configuration or no matching firmware gives false.
         /// </summary>
-        private bool IsDeviceVersionsValid(List<DiscoverableDevice> devicesWiththeSelcetedProductId)
+        private bool IsDeviceVersionsValid(List<DiscoverableDevice> devicesWithTheSelectedProductId)
         {
-            var firstDevice = devicesWiththeSelcetedProductId.FirstOrDefault();
+            var firstDevice = devicesWithTheSelectedProductId.FirstOrDefault();
 
             if (firstDevice == null)
             {
@@ -255,20 +255,20 @@ namespace ObsaRio
             // The first device alone chooses the firmware entry; the other devices are then
             // checked against that same entry, so mixed versions that would need different
             // firmware are rejected.
-            var firm = coreConfig.Firmwares
+            var firmware = coreConfig.Firmwares
                         .Where(f => f.IsEnabled
                             && VersionInterval.IsVersionInIntervals(new ELLEVIOUtils.Version(firstDevice.device.FWVersion),
                                                                      f.VersionIntervals)
                         ).FirstOrDefault();
 
-            if (firm == null)
+            if (firmware == null)
             {
                 return false;
             }
 
-            return devicesWiththeSelcetedProductId
+            return devicesWithTheSelectedProductId
                     .All(device =>
-                        VersionInterval.IsVersionInIntervals(new ELLEVIOUtils.Version(device.device.FWVersion), firm.VersionIntervals)
+                        VersionInterval.IsVersionInIntervals(new ELLEVIOUtils.Version(device.device.FWVersion), firmware.VersionIntervals)
                 );
         }
 
@@ -580,7 +580,7 @@ namespace ObsaRio
             DeferredErrors.DeferredErrorNotifier.SubscribeErrorHandler(failureDelegate);
         }
 
-        private void StartClassicDFUUpgrade(List<DiscoverableDevice> devicesWiththeSelcetedProductId,
+        private void StartClassicDFUUpgrade(List<DiscoverableDevice> devicesWithTheSelectedProductId,
                                             UpdateStatusCallback statusCallBack,
                                             UpdateDeviceCallback finishCallback,
                                             ulong context,
@@ -592,7 +592,7 @@ namespace ObsaRio
             var dfuFileData = GetFirmwareContent(firmwareFilePath);
             var dfuEFFileData = GetFirmwareContent(efFirmwareFilePath);
 
-            foreach (DiscoverableDevice device in devicesWiththeSelcetedProductId)
+            foreach (DiscoverableDevice device in devicesWithTheSelectedProductId)
             {
                 device.device.CurrentState = GlobalState.WaitingForUpdate;
                 device.device.DFUFileData = dfuFileData;
@@ -655,7 +655,7 @@ namespace ObsaRio
             });
         }
 
-        private void StartHIDDFUUpgrade(List<DiscoverableDevice> devicesWiththeSelcetedProductId,
+        private void StartHIDDFUUpgrade(List<DiscoverableDevice> devicesWithTheSelectedProductId,
                                         string firmwareFilePath,
                                         UpdateStatusCallback statusCallBack,
                                         UpdateDeviceCallback finishCallback,
@@ -665,10 +665,10 @@ namespace ObsaRio
             // Each call replaces the stored updater. The token source passed in is the one
             // CancelFWUpgrade cancels.
             HID_DFU_Update = new ELLEVIOHidDfuLibrary.HIDDFUUpdate(firmwareFilePath, statusCallBack, finishCallback, tokenSource, context);
-            HID_DFU_Update.StartUpdateHIDDfu(devicesWiththeSelcetedProductId);
+            HID_DFU_Update.StartUpdateHIDDfu(devicesWithTheSelectedProductId);
         }
 
-        private void StartAirohaHidUpgrade(List<DiscoverableDevice> devicesWiththeSelcetedProductId, 
+        private void StartAirohaHidUpgrade(List<DiscoverableDevice> devicesWithTheSelectedProductId, 
                                            string firmwareFilePath, 
                                            UpdateStatusCallback statusCallBack, 
                                            UpdateDeviceCallback finishCallback, 
@@ -676,7 +676,7 @@ namespace ObsaRio
                                            ulong context)
         {
             AirohaHidUpdate = new ELLEVIOAirohaHidLibrary.AirohaHidUpdate(firmwareFilePath, statusCallBack, finishCallback, tokenSource, context);
-            AirohaHidUpdate.StartUpdate(devicesWiththeSelcetedProductId);
+            AirohaHidUpdate.StartUpdate(devicesWithTheSelectedProductId);
         }
     }
 }

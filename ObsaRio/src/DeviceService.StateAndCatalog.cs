@@ -98,7 +98,7 @@ namespace ObsaRio
                 WriteConfigurationMetaData.CancellationToken = token;
                 // A fresh completion source per change keeps a waiter on an earlier change from
                 // being completed by this one.
-                WriteConfigurationMetaData.WriteConifgurationTcs = new TaskCompletionSource<DeviceServiceOperationResult>();
+                WriteConfigurationMetaData.WriteConfigurationTcs = new TaskCompletionSource<DeviceServiceOperationResult>();
                 return true;
             }
         }

@@ -88,7 +88,7 @@ namespace ObsaRio
                     {
                         isDeviceFw = true;
                         string fwVersion;
-                        if (GetLatestFirmwareVersion(deviceId, out fwVersion) != 0)
+                        if (GetLatestFirmwareVersion(deviceId, out fwVersion) != DeviceServiceOperationResult.Success)
                         {
                             RenriVel.LogWriter.Error("Failed to get latest firmware version.");
                             finishCallback?.Invoke(SdkOperationResultConverter.ToSdkOperationResult(DeviceServiceOperationResult.FirmwareNotFound), new Device().SerializeObject(), context);
@@ -135,7 +135,7 @@ namespace ObsaRio
                             }
                             else
                             {
-                                if (DataServerService.Instance.GetFirmwareContent(fwInfo.FirmwareId, out fwContent, null, true) != 0)
+                                if (DataServerService.Instance.GetFirmwareContent(fwInfo.FirmwareId, out fwContent, null, true) != DataServerOperationResult.Success)
                                 {
                                     RenriVel.LogWriter.Error($"Failed to download firmware content for firmware Id = {fwInfo.FirmwareId}");
                                     finishCallback?.Invoke(SdkOperationResultConverter.ToSdkOperationResult(DeviceServiceOperationResult.DataServerError), new Device().SerializeObject(), context);
@@ -178,7 +178,7 @@ namespace ObsaRio
                         {
                             if (fwContent == null)
                             {
-                                if (DataServerService.Instance.GetFirmwareContent(fwInfo.FirmwareId, out fwContent, null, true) != 0)
+                                if (DataServerService.Instance.GetFirmwareContent(fwInfo.FirmwareId, out fwContent, null, true) != DataServerOperationResult.Success)
                                 {
                                     RenriVel.LogWriter.Error($"Failed to download firmware content for firmware Id = {fwInfo.FirmwareId}");
                                     finishCallback?.Invoke(SdkOperationResultConverter.ToSdkOperationResult(DeviceServiceOperationResult.DataServerError), new Device().SerializeObject(), context);

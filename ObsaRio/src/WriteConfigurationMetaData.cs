@@ -13,7 +13,7 @@ namespace ObsaRio
         public List<Device> Devices { get; private set; }
         public SetHeadsetConfigurationByDeviceCallback DeviceCallback { get; set; }
         public System.Threading.CancellationToken? CancellationToken { get; set; } 
-        public System.Threading.Tasks.TaskCompletionSource<DeviceServiceOperationResult> WriteConifgurationTcs { get; set; }
+        public System.Threading.Tasks.TaskCompletionSource<DeviceServiceOperationResult> WriteConfigurationTcs { get; set; }
         public string Configuration { get; set; }
         public ulong Context { get; set; }
 
@@ -23,7 +23,7 @@ namespace ObsaRio
             Devices = new List<Device>();
             DeviceCallback = null;
             CancellationToken = null;
-            WriteConifgurationTcs = null;
+            WriteConfigurationTcs = null;
             Configuration = string.Empty;
             Context = 0;
 
@@ -50,7 +50,7 @@ namespace ObsaRio
             Devices.Clear();
             DeviceCallback = null;
             CancellationToken = null;
-            WriteConifgurationTcs = null;
+            WriteConfigurationTcs = null;
             Configuration = string.Empty;
             Context = 0;
 

@@ -95,7 +95,7 @@ namespace ObsaRio.ELLEVIOAirohaHidLibrary
                 // Reached only when WaitForExit timed out with the process still running.
                 proc?.Kill();
                 StatusUpdate?.Invoke(CurrentDevice, CommonUpdateState.State.Downloading, ELLEVIOInterfaces.EventUpdateType.ErrorType, 0);
-                return (int)DeviceServiceOperationResult.OperationTimeOut.ToSdkOperationResult();
+                return DeviceServiceOperationResult.OperationTimeOut.ToSdkOperationResult();
 
             }
             finally

@@ -55,8 +55,7 @@ namespace ObsaRio.ELLEVIOServerInteraction
         {
             try
             {
-                var channel = _DataServerChannelFactory.CreateChannel();
-                return channel;
+                return _DataServerChannelFactory.CreateChannel();
             }
             catch (Exception ex)
             {
