@@ -46,7 +46,7 @@ namespace NamedPipes
         public const uint FILE_FLAG_OVERLAPPED = (0x40000000);
         private short _Pipe_PingCount = 0;
         public readonly string PipeName;
-        private PipeDirection ClientType;
+        private PipeDirection Direction;
         public readonly PipeMode Mode;
         private PipeStream _PipeStream;
 
@@ -77,7 +77,7 @@ namespace NamedPipes
             }
             catch (Exception) { }
             PipeName = name;
-            ClientType = direction;
+            Direction = direction;
             Mode = mode;
             _Pipe_PingTimer.Interval = 10000;
             _Pipe_PingTimer.AutoReset = false;
@@ -156,7 +156,7 @@ namespace NamedPipes
                     _PipeStream = namedPipeserverStream;
                 }
                 IsConnected = true;
-                if (ClientType == PipeDirection.In)
+                if (Direction == PipeDirection.In)
                 {
                     isread = true;
                     readThread= new Thread(Read);
@@ -198,7 +198,7 @@ namespace NamedPipes
                 }
                 var commandId = BitConverter.ToInt32(buffer, 0);
                 var callId = BitConverter.ToInt32(buffer, 4);
-                FireOnPipeCommandReceived((int)commandId, (int)callId);
+                FireOnPipeCommandReceived(commandId, callId);
             }
             FireOnPipeMessage("Stop reading", Severity.Info);
             Stop();
@@ -209,14 +209,14 @@ namespace NamedPipes
             if (!IsConnected) return;
             try
             {
-                byte[] ainfo = BitConverter.GetBytes(eventId);
-                byte[] eventArgs = BitConverter.GetBytes(callId);
-                byte[] buffer1 = new byte[ainfo.Length + eventArgs.Length];
-                ainfo.CopyTo(buffer1, 0);
-                eventArgs.CopyTo(buffer1, 4);
+                byte[] eventIdBytes = BitConverter.GetBytes(eventId);
+                byte[] callIdBytes = BitConverter.GetBytes(callId);
+                byte[] buffer = new byte[eventIdBytes.Length + callIdBytes.Length];
+                eventIdBytes.CopyTo(buffer, 0);
+                callIdBytes.CopyTo(buffer, 4);
                 if (_PipeStream.CanWrite)
                 {
-                    _PipeStream.Write(buffer1, 0, buffer1.Length);
+                    _PipeStream.Write(buffer, 0, buffer.Length);
                     _PipeStream.Flush();
                 }
             }

@@ -242,10 +242,9 @@ namespace RenriVel
         {
             try
             {
-                var msg = method + message;
                 // The leading " | " continues the default layout's "date | LEVEL | " columns
                 // before the caller tag.
-                return " | " + msg;
+                return " | " + method + message;
             }
             catch (Exception)
             {

@@ -38,14 +38,14 @@ namespace Updater
             LogWriter.Info($"ApplicationSettings changed, Name={name} Value={value}");
 
             // Names are compared case-sensitively.
-            var apropriate = Properties.Settings.Default.Properties.Cast<SettingsProperty>().FirstOrDefault(prop => prop.Name == name);
+            var setting = Properties.Settings.Default.Properties.Cast<SettingsProperty>().FirstOrDefault(prop => prop.Name == name);
 
-            if (apropriate == null)
+            if (setting == null)
                 throw new NotImplementedException("Unknown ApplicationSetting Name=" + name);
 
             // Types must match exactly, so a subclass or an int for a long setting is rejected. A
             // null value is accepted only for a reference-type setting.
-            if (value == null ? apropriate.PropertyType.IsValueType : apropriate.PropertyType != value.GetType())
+            if (value == null ? setting.PropertyType.IsValueType : setting.PropertyType != value.GetType())
                 throw new ArgumentException("Wrong data type for ApplicationSetting Name=" + name);
 
             Properties.Settings.Default[name] = value;

@@ -286,7 +286,7 @@ namespace VelreRia
                     if (!string.IsNullOrEmpty(key))
                     {
                         ConfigurationType confType;
-                        bool isTrue = Enum.TryParse(key, out confType);
+                        bool isConfigurationType = Enum.TryParse(key, out confType);
 
                         // For a non-enum key the branches are tried in order. If the device option
                         // name matches and subKey is given, only the sub-options decide that
@@ -296,7 +296,7 @@ namespace VelreRia
                         {
                             bool found = false;
 
-                            if (isTrue)
+                            if (isConfigurationType)
                             {
                                 if (container.Type == confType)
                                 {
@@ -363,7 +363,7 @@ namespace VelreRia
                     if (!string.IsNullOrEmpty(key))
                     {
                         ConfigurationType confType;
-                        bool isTrue = Enum.TryParse(key, out confType);
+                        bool isConfigurationType = Enum.TryParse(key, out confType);
 
                         foreach (var container in HIDConfigurations)
                         {
@@ -371,7 +371,7 @@ namespace VelreRia
                             // carries over to the next.
                             bool found = false;
 
-                            if (isTrue)
+                            if (isConfigurationType)
                             {
                                 if (container.Type == confType)
                                 {

@@ -16,9 +16,9 @@ namespace VelreRia
         public string Description;
         public int CompareTo(object obj)
         {
-            var lop = obj as ConfigOptionValueDescription;
-            if (lop != null)
-                return string.Compare(Name, lop.Name, StringComparison.Ordinal);
+            var other = obj as ConfigOptionValueDescription;
+            if (other != null)
+                return string.Compare(Name, other.Name, StringComparison.Ordinal);
             throw new ArgumentException("Object is not a ConfigOptionValueDescription");
         }
     }

@@ -289,26 +289,26 @@ namespace VelreRia
             {
                 // Spaces are removed before splitting, so "46D - C52B" and "46D-C52B" parse the
                 // same.
-                var str = s.Replace(" ", "").Split('-');
+                var parts = s.Replace(" ", "").Split('-');
                 LogWriter.Trace("Exiting.");
                 return new CoreConfiguration
                 {
-                    VendorIdHex = str[0],
-                    ProductIdHex = str[1],
-                    UsageHex = str[2],
-                    UsagePageHex = str[3],
-                    Mode = (ModeType)Enum.Parse(typeof(ModeType), str[4])
+                    VendorIdHex = parts[0],
+                    ProductIdHex = parts[1],
+                    UsageHex = parts[2],
+                    UsagePageHex = parts[3],
+                    Mode = (ModeType)Enum.Parse(typeof(ModeType), parts[4])
                 };
             }
-            var str1 = s.Split(' ');
+            var fields = s.Split(' ');
             LogWriter.Trace("Exiting.");
             return new CoreConfiguration
             {
-                VendorIdHex = str1[0],
-                ProductIdHex = str1[1],
-                UsageHex = str1[2],
-                UsagePageHex = str1[3],
-                Mode = (ModeType)Enum.Parse(typeof(ModeType), str1[4])
+                VendorIdHex = fields[0],
+                ProductIdHex = fields[1],
+                UsageHex = fields[2],
+                UsagePageHex = fields[3],
+                Mode = (ModeType)Enum.Parse(typeof(ModeType), fields[4])
             };
         }
 

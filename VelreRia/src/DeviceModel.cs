@@ -584,9 +584,9 @@ namespace VelreRia
                             List<CoreConfiguration> coreConfigurations = deviceSettings.CoreConfigurations.ToList();
                             index++;
                         }
-                        foreach (var parrbutt in deviceSettings.MisaniaButtons)
+                        foreach (var misaniaButton in deviceSettings.MisaniaButtons)
                         {
-                            parKeysCount += parrbutt.Name.Length;
+                            parKeysCount += misaniaButton.Name.Length;
                         }
                         foreach (var deviceOption in deviceSettings.DeviceOptions)
                         {

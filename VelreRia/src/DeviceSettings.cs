@@ -335,24 +335,24 @@ namespace VelreRia
             // relationship loses its old members; MisaniaButtons must not be null here, and
             // neither may source.MisaniaButtons.
             MisaniaButtons.Clear();
-            List<MisaniaButton> tmpPBLst = new List<MisaniaButton>();
-            foreach (MisaniaButton pB in source.MisaniaButtons)
+            List<MisaniaButton> misaniaButtons = new List<MisaniaButton>();
+            foreach (MisaniaButton misaniaButton in source.MisaniaButtons)
             {
-                tmpPBLst.Add(pB);
+                misaniaButtons.Add(misaniaButton);
             }
             // The new list holds the same MisaniaButton objects as the source rather than copies,
             // so both settings then refer to the same entities.
-            MisaniaButtons = tmpPBLst;
+            MisaniaButtons = misaniaButtons;
 
             // As with the buttons, DeviceOptions and source.DeviceOptions must both be non-null,
             // and the source's DeviceOption objects are shared, not duplicated.
             DeviceOptions.Clear();
-            List<DeviceOption> tmpDOLst = new List<DeviceOption>();
-            foreach (DeviceOption dO in source.DeviceOptions)
+            List<DeviceOption> deviceOptions = new List<DeviceOption>();
+            foreach (DeviceOption deviceOption in source.DeviceOptions)
             {
-                tmpDOLst.Add(dO);
+                deviceOptions.Add(deviceOption);
             }
-            DeviceOptions = tmpDOLst;
+            DeviceOptions = deviceOptions;
         }
     }
 }

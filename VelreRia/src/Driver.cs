@@ -145,12 +145,12 @@ namespace VelreRia
                 // A null upload keeps the stored archive and its name.
                 if (driverArchive != null)
                 {
-                    using (var binaryReader = new MemoryStream())
+                    using (var memoryStream = new MemoryStream())
                     {
                         // The whole stream is copied with the default buffer size. The new name
                         // is set only after the archive is stored.
-                        driverArchive.InputStream.CopyTo(binaryReader);
-                        DriverArchive = binaryReader.ToArray();
+                        driverArchive.InputStream.CopyTo(memoryStream);
+                        DriverArchive = memoryStream.ToArray();
                     }
 
                     DriverArchiveName = driverArchive.FileName;
@@ -176,10 +176,10 @@ namespace VelreRia
                 // logged and rethrown.
                 if (releaseNote != null)
                 {
-                    using (var binaryReader = new MemoryStream())
+                    using (var memoryStream = new MemoryStream())
                     {
-                        releaseNote.InputStream.CopyTo(binaryReader);
-                        ReleaseNoteDocument = binaryReader.ToArray();
+                        releaseNote.InputStream.CopyTo(memoryStream);
+                        ReleaseNoteDocument = memoryStream.ToArray();
                     }
 
                     ReleaseNoteDocumentName = releaseNote.FileName;

@@ -284,10 +284,10 @@ namespace VelreRia
                     Name = firmwareFile.FileName;
                     LogWriter.Warn("firmwareFile Name = " + Name);
 
-                    using (var binaryReader = new MemoryStream())
+                    using (var memoryStream = new MemoryStream())
                     {
-                        firmwareFile.InputStream.CopyTo(binaryReader);
-                        DFUFile = binaryReader.ToArray();
+                        firmwareFile.InputStream.CopyTo(memoryStream);
+                        DFUFile = memoryStream.ToArray();
                     }
                 }
                 else { LogWriter.Warn("firmwareFile is null"); }
@@ -314,10 +314,10 @@ namespace VelreRia
                     NameOTAFile = firmwareOTAFile.FileName;
                     LogWriter.Warn("firmwareFile Name = " + Name);
 
-                    using (var binaryReader = new MemoryStream())
+                    using (var memoryStream = new MemoryStream())
                     {
-                        firmwareOTAFile.InputStream.CopyTo(binaryReader);
-                        OTAFile = binaryReader.ToArray();
+                        firmwareOTAFile.InputStream.CopyTo(memoryStream);
+                        OTAFile = memoryStream.ToArray();
                     }
                 }
                 else { LogWriter.Warn("firmwareFile is null"); }
@@ -344,10 +344,10 @@ namespace VelreRia
                     EraseName = eraseFile.FileName;
                     LogWriter.Warn("EraseName Name = " + EraseName);
 
-                    using (var binaryReader = new MemoryStream())
+                    using (var memoryStream = new MemoryStream())
                     {
-                        eraseFile.InputStream.CopyTo(binaryReader);
-                        EraseFile = binaryReader.ToArray();
+                        eraseFile.InputStream.CopyTo(memoryStream);
+                        EraseFile = memoryStream.ToArray();
                     }
                 }
                 else { LogWriter.Warn("eraseFile is null"); }
@@ -371,10 +371,10 @@ namespace VelreRia
                     NameOTAEraseFile = OTAEraseFile.FileName;
                     LogWriter.Warn("OTAEraseFile Name = " + OTAEraseFile?.ToString());
 
-                    using (var binaryReader = new MemoryStream())
+                    using (var memoryStream = new MemoryStream())
                     {
-                        OTAEraseFile.InputStream.CopyTo(binaryReader);
-                        this.OTAEraseFile = binaryReader.ToArray();
+                        OTAEraseFile.InputStream.CopyTo(memoryStream);
+                        this.OTAEraseFile = memoryStream.ToArray();
                     }
                 }
                 else { LogWriter.Warn("OTAEraseFile is null"); }
@@ -400,10 +400,10 @@ namespace VelreRia
                     ExternalFlashFirmware.Name = externalFlashFile.FileName;
                     LogWriter.Warn("ExternalFlashFirmwareName Name = " + EraseName);
 
-                    using (var binaryReader = new MemoryStream())
+                    using (var memoryStream = new MemoryStream())
                     {
-                        externalFlashFile.InputStream.CopyTo(binaryReader);
-                        ExternalFlashFirmware.ExternalFlashFile = binaryReader.ToArray();
+                        externalFlashFile.InputStream.CopyTo(memoryStream);
+                        ExternalFlashFirmware.ExternalFlashFile = memoryStream.ToArray();
                     }
                 }
                 else { LogWriter.Warn("externalFlashFirmware is null"); }
@@ -428,10 +428,10 @@ namespace VelreRia
                     ExternalFlashFirmware.NameOTAExternalFlashFile = OTAexternalFlashFile.FileName;
                     LogWriter.Warn("OTAexternalFlashFile Name = " + EraseName);
 
-                    using (var binaryReader = new MemoryStream())
+                    using (var memoryStream = new MemoryStream())
                     {
-                        OTAexternalFlashFile.InputStream.CopyTo(binaryReader);
-                        ExternalFlashFirmware.OTAExternalFlashFile = binaryReader.ToArray();
+                        OTAexternalFlashFile.InputStream.CopyTo(memoryStream);
+                        ExternalFlashFirmware.OTAExternalFlashFile = memoryStream.ToArray();
                     }
                 }
                 else { LogWriter.Warn("OTAexternalFlashFile is null"); }
@@ -454,12 +454,12 @@ namespace VelreRia
             byte[] array;
             string xuvFileContent;
 
-            using (var binaryReader = new MemoryStream())
+            using (var memoryStream = new MemoryStream())
             {
-                externalFlashFile.InputStream.CopyTo(binaryReader);
-                array = binaryReader.ToArray();
-                externalFlashFile.InputStream.CopyTo(binaryReader, (int)externalFlashFile.InputStream.Length - 16); ;
-                xuvFileContent = Encoding.ASCII.GetString(binaryReader.ToArray());
+                externalFlashFile.InputStream.CopyTo(memoryStream);
+                array = memoryStream.ToArray();
+                externalFlashFile.InputStream.CopyTo(memoryStream, (int)externalFlashFile.InputStream.Length - 16); ;
+                xuvFileContent = Encoding.ASCII.GetString(memoryStream.ToArray());
             }
             // Takes lines that start with '@', six hex digits and spaces, and captures the four
             // hex digits that follow. For a line "@0000A0 1F2E" the capture is "1F2E".
@@ -517,10 +517,10 @@ namespace VelreRia
                     NameMessageHelpDocumentConnect = messageHelpFile.FileName;
                     LogWriter.Debug($"DFUHelpDocumentName = {NameMessageHelpDocumentConnect}");
 
-                    using (var binaryReader = new MemoryStream())
+                    using (var memoryStream = new MemoryStream())
                     {
-                        messageHelpFile.InputStream.CopyTo(binaryReader);
-                        MessageHelpDocumentConnect = binaryReader.ToArray();
+                        messageHelpFile.InputStream.CopyTo(memoryStream);
+                        MessageHelpDocumentConnect = memoryStream.ToArray();
                     }
                 }
                 else { LogWriter.Warn("iconFile is null"); }
@@ -544,10 +544,10 @@ namespace VelreRia
                     NameMessageHelpDocumentAfterUpdate = messageHelpFile.FileName;
                     LogWriter.Debug($"DFUHelpDocumentName = {NameMessageHelpDocumentAfterUpdate}");
 
-                    using (var binaryReader = new MemoryStream())
+                    using (var memoryStream = new MemoryStream())
                     {
-                        messageHelpFile.InputStream.CopyTo(binaryReader);
-                        MessageHelpDocumentAfterUpdate = binaryReader.ToArray();
+                        messageHelpFile.InputStream.CopyTo(memoryStream);
+                        MessageHelpDocumentAfterUpdate = memoryStream.ToArray();
                     }
                 }
                 else { LogWriter.Warn("iconFile is null"); }

@@ -110,9 +110,9 @@ namespace VelreRia
             // null after logging, without trying the formats that remain.
             try
             {
-                foreach (var ff in formats)
+                foreach (var format in formats)
                 {
-                    Version version = GetVersion(str, ff);
+                    Version version = GetVersion(str, format);
                     if (version != null)
                     {
                         LogWriter.Debug("return " + version.StringVersion);
@@ -261,8 +261,8 @@ namespace VelreRia
                                                         // this point, IndexOf gives -1 and Substring throws;
                                                         // that exception is caught below and the call
                                                         // returns null.
-                                                        int aind = versionString.IndexOf(format.AfterVersionString);
-                                                        versionString = versionString.Substring(0, aind);
+                                                        int afterIndex = versionString.IndexOf(format.AfterVersionString);
+                                                        versionString = versionString.Substring(0, afterIndex);
                                                     }
 
                                                     if (!String.IsNullOrEmpty(versionString))

@@ -191,20 +191,20 @@ namespace VelreRia
                     RenriVel.LogWriter.Warn("currentWord or mask is null");
                 }
 
-                int mr = 0;
+                int maskedValue = 0;
                 // With an empty mask text the value is parsed unchanged. A null mask or an empty
                 // value ends in the catch and returns -1.
                 if (mask.IsBitValue)
                 {
-                    mr = Convert.ToInt32(currentWord, 2);
+                    maskedValue = Convert.ToInt32(currentWord, 2);
                 }
                 else
                 {
-                    mr = int.Parse(currentWord, NumberStyles.AllowHexSpecifier);
+                    maskedValue = int.Parse(currentWord, NumberStyles.AllowHexSpecifier);
                 }
-                RenriVel.LogWriter.Debug("return " + mr.ToString());
+                RenriVel.LogWriter.Debug("return " + maskedValue.ToString());
                 RenriVel.LogWriter.Trace("Exiting.");
-                return mr;
+                return maskedValue;
             }
             catch (Exception ex)
             {

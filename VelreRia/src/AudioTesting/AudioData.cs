@@ -106,7 +106,7 @@ namespace VelreRia.AudioTesting
 
                 for (int i = 0; i < lines.Count; i++)
                 {
-                    Dictionary<string, string> lines4 = new Dictionary<string, string>
+                    Dictionary<string, string> blockLines = new Dictionary<string, string>
                     {
                         {"lineHeader", "" },
                         {"lineX", ""},
@@ -128,9 +128,9 @@ namespace VelreRia.AudioTesting
                         {
                             if (IsHeader(lines[i]))
                             {
-                                if (string.IsNullOrEmpty(lines4["lineHeader"]))
+                                if (string.IsNullOrEmpty(blockLines["lineHeader"]))
                                 {
-                                    lines4["lineHeader"] = lines[i];
+                                    blockLines["lineHeader"] = lines[i];
                                 }
                                 else
                                 {
@@ -143,17 +143,17 @@ namespace VelreRia.AudioTesting
                             }
                             else
                             {
-                                if (string.IsNullOrEmpty(lines4["lineX"]))
+                                if (string.IsNullOrEmpty(blockLines["lineX"]))
                                 {
-                                    lines4["lineX"] = lines[i];
+                                    blockLines["lineX"] = lines[i];
                                 }
-                                else if (string.IsNullOrEmpty(lines4["lineY"]))
+                                else if (string.IsNullOrEmpty(blockLines["lineY"]))
                                 {
-                                    lines4["lineY"] = lines[i];
+                                    blockLines["lineY"] = lines[i];
                                 }
-                                else if (string.IsNullOrEmpty(lines4["lineZ"]))
+                                else if (string.IsNullOrEmpty(blockLines["lineZ"]))
                                 {
-                                    lines4["lineZ"] = lines[i];
+                                    blockLines["lineZ"] = lines[i];
                                 }
                             }
                         }
@@ -165,11 +165,11 @@ namespace VelreRia.AudioTesting
 
                     // A block needs a header and an X line. A header with no data line after it is
                     // dropped.
-                    if (!string.IsNullOrEmpty(lines4["lineHeader"]) && !string.IsNullOrEmpty(lines4["lineX"]))
+                    if (!string.IsNullOrEmpty(blockLines["lineHeader"]) && !string.IsNullOrEmpty(blockLines["lineX"]))
                     {
                         var audioData = new AudioData();
                         var points = new List<Point3D>();
-                        var arrHeader = lines4["lineHeader"].Split(',').ToList();
+                        var arrHeader = blockLines["lineHeader"].Split(',').ToList();
                         List<string> xValues;
                         List<string> yValues;
                         List<string> zValues;
@@ -209,9 +209,9 @@ namespace VelreRia.AudioTesting
                         #endregion
 
                         #region Get points and check if data is correct
-                        xValues = lines4["lineX"].Split(',').ToList();
-                        yValues = lines4["lineY"].Split(',').ToList();
-                        zValues = lines4["lineZ"].Split(',').ToList();
+                        xValues = blockLines["lineX"].Split(',').ToList();
+                        yValues = blockLines["lineY"].Split(',').ToList();
+                        zValues = blockLines["lineZ"].Split(',').ToList();
 
                         // The first field of each data line is a label, so a line needs at least
                         // one value after it. Y and Z must either hold only that label (no values)
