@@ -8,6 +8,7 @@ using ObsaRio;
 using RenriVel;
 using Messages;
 using Updater.Common;
+using Updater.Common.Enums.Sdk;
 using ELLEVIOUtils;
 using ELLEVIOUtils.Configuration;
 
@@ -388,7 +389,7 @@ namespace WpfConfigWindow
                 {
                     ReadWriteStatus = "Read succeeded...";
                 }
-                else if (resultCode == -140)
+                else if (resultCode == (int)SdkErrorCodes.DeviceConfigurationPartialSuccess)
                 {
                     ReadWriteStatus = "Read partially succeeded...";
                 }
@@ -458,7 +459,7 @@ namespace WpfConfigWindow
         /// Completion callback for SetHeadsetConfiguration. The flag is cleared first so closing is
         /// allowed again even if the rest throws.
         /// </summary>
-        private void SetHeadsetConfigurationHandler(int resultCode, int succededDevicesCount, int attemptedDevicesCount, ulong context)
+        private void SetHeadsetConfigurationHandler(int resultCode, int succeededDevicesCount, int attemptedDevicesCount, ulong context)
         {
             try
             {
@@ -469,9 +470,9 @@ namespace WpfConfigWindow
                 {
                     ReadWriteStatus = "Write succeeded...";
                 }
-                else if (resultCode == -140)
+                else if (resultCode == (int)SdkErrorCodes.DeviceConfigurationPartialSuccess)
                 {
-                    ReadWriteStatus = $"Write partially succeeded... {succededDevicesCount} out of {attemptedDevicesCount} devices succeded.";
+                    ReadWriteStatus = $"Write partially succeeded... {succeededDevicesCount} out of {attemptedDevicesCount} devices succeded.";
                 }
                 else
                 {

@@ -113,8 +113,8 @@ namespace WpfConfigWindow
 
         private bool IsPhoneNumber(string text)
         {
-            Regex deviceRegex = new Regex("^[0-9]{1,15}$");
-            return deviceRegex.IsMatch(text);
+            Regex phoneNumberRegex = new Regex("^[0-9]{1,15}$");
+            return phoneNumberRegex.IsMatch(text);
         }
 
         private bool IsGridVisible(Grid grid)

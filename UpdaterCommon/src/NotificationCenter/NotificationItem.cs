@@ -329,8 +329,8 @@ namespace Updater.Common.NotificationCenter {
         void SendFeedback(string notificationId, string url, string method, string type) {
             switch (type) {
                 case "binary":
-                    string m = JsonHelper.SerializeObject(new { notification_uuid = notificationId, client_uuid = ELLEVIOUpdaterApi.Instance.ClientId, vote = Upvoted });
-                    WebProxyService.Instance.ProxyRequest(url, method, m);
+                    string requestBody = JsonHelper.SerializeObject(new { notification_uuid = notificationId, client_uuid = ELLEVIOUpdaterApi.Instance.ClientId, vote = Upvoted });
+                    WebProxyService.Instance.ProxyRequest(url, method, requestBody);
                     break;
                 default:
                     LogWriter.Error("Unsupported feedback type " + type + " for " + notificationId);
@@ -387,8 +387,7 @@ namespace Updater.Common.NotificationCenter {
                 return;
             }
 
-            ImageSource imageSource = await NotificationImageSourceFactory.Create(ImageBytes, ImageUrl, Priority);
-            Image = imageSource;
+            Image = await NotificationImageSourceFactory.Create(ImageBytes, ImageUrl, Priority);
         }
 
         /// <summary>

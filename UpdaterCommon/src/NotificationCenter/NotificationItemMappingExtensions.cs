@@ -34,7 +34,7 @@ namespace Updater.Common.NotificationCenter
             // that thread, it runs directly.
             return Application.Current.Dispatcher.Invoke(() =>
             {
-                var notification = new NotificationItem
+                return new NotificationItem
                 {
                     NotificationUuid = jsonDto.NotificationUuid,
                     Type = jsonDto.Type,
@@ -61,8 +61,6 @@ namespace Updater.Common.NotificationCenter
                     FeedbackUrlMethod = jsonDto.Feedback?.Endpoint?.Method,
                     FeedbackType = jsonDto.Feedback?.Type,
                 };
-
-                return notification;
             });
         }
 

@@ -146,7 +146,7 @@ namespace Updater.Common.NotificationCenter
                 return;
             }
             // May be null, in which case RecordAcknowledgement logs and skips the record.
-            var documentLink = TryResolveLegalNotificaitonDocumentUrl(notificationAction);
+            var documentLink = TryResolveLegalNotificationDocumentUrl(notificationAction);
             RecordAcknowledgement(documentLink, notificationAction.NotificationUuid);
         }
 
@@ -155,7 +155,7 @@ namespace Updater.Common.NotificationCenter
         /// the same uuid in NotificationsService and returns the Value of its first "link" action
         /// (case-insensitive type) whose value is not blank. It returns null if none is found.
         /// </summary>
-        private string TryResolveLegalNotificaitonDocumentUrl(NotificationItemAction notificationAction)
+        private string TryResolveLegalNotificationDocumentUrl(NotificationItemAction notificationAction)
         {
             var url = notificationAction.Value;
             if (!string.IsNullOrWhiteSpace(url))

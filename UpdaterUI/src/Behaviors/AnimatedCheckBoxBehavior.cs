@@ -43,7 +43,7 @@ namespace UpdaterUI.Behaviors {
                 checkedState.Storyboard = this.GetCheckedStoryboard(bulletDecorator!);
             }
             if(uncheckedState != null) {
-                uncheckedState.Storyboard = this.GetUnheckedStoryboard(bulletDecorator!);
+                uncheckedState.Storyboard = this.GetUncheckedStoryboard(bulletDecorator!);
             }
         }
 
@@ -102,7 +102,7 @@ namespace UpdaterUI.Behaviors {
         /// Mirrors the checked storyboard, running the same three animations backwards over the
         /// same duration.
         /// </summary>
-        private Storyboard? GetUnheckedStoryboard(FrameworkElement bulletDecorator) {
+        private Storyboard? GetUncheckedStoryboard(FrameworkElement bulletDecorator) {
             Storyboard storyboard = new();
 
             ColorAnimation colorTransition = new();

@@ -27,8 +27,7 @@ public class WindowMaximizedOffsetBehavior : Behavior<MainWindow>
     {
         if (AssociatedObject.WindowState == System.Windows.WindowState.Maximized)
         {
-            var offscreenOffsetThickness = WindowHelper.GetWindowOffscreenThickness(AssociatedObject);
-            AssociatedObject.OffscreenThickness = offscreenOffsetThickness;
+            AssociatedObject.OffscreenThickness = WindowHelper.GetWindowOffscreenThickness(AssociatedObject);
         }
     }
 

@@ -342,9 +342,7 @@ namespace UpdaterUI.ViewModel
 
                                     if (result != 0)
                                     {
-                                        string error = string.Empty;
-                                        error = string.Format("Unable to start an upgrade, error code is {0}", result);
-                                        MessageBox.Show(error, GlobalInfo.Instance.ProductName, MessageBoxButton.OK, MessageBoxImage.Hand);
+                                        MessageBox.Show(string.Format("Unable to start an upgrade, error code is {0}", result), GlobalInfo.Instance.ProductName, MessageBoxButton.OK, MessageBoxImage.Hand);
                                     }
                                 }                            
                             }
@@ -489,10 +487,10 @@ namespace UpdaterUI.ViewModel
                     // The literal "N/A" is what SetEnabledUpdateButton compares against, so this
                     // default has to stay in step with that check.
                     string latestVersion = "N/A";
-                    string firmareFile;
-                    if (ELLEVIOUpdaterApi.Instance.GetLatestFirmwareVersion(device.DeviceID, out firmareFile) == 0 && !string.IsNullOrEmpty(firmareFile))
+                    string firmwareVersion;
+                    if (ELLEVIOUpdaterApi.Instance.GetLatestFirmwareVersion(device.DeviceID, out firmwareVersion) == 0 && !string.IsNullOrEmpty(firmwareVersion))
                     {
-                        latestVersion = firmareFile;
+                        latestVersion = firmwareVersion;
                         RenriVel.LogWriter.Debug("latestVersion = " + latestVersion);
                     }
                     else
@@ -728,10 +726,10 @@ namespace UpdaterUI.ViewModel
                         }
 
                         string latestVersion = "N/A";
-                        string firmareFile;
-                        if (ELLEVIOUpdaterApi.Instance.GetLatestFirmwareVersion(device.DeviceID, out firmareFile) == 0 && !string.IsNullOrEmpty(firmareFile))
+                        string firmwareVersion;
+                        if (ELLEVIOUpdaterApi.Instance.GetLatestFirmwareVersion(device.DeviceID, out firmwareVersion) == 0 && !string.IsNullOrEmpty(firmwareVersion))
                         {
-                          latestVersion = firmareFile;
+                          latestVersion = firmwareVersion;
                           RenriVel.LogWriter.Debug("LatestVersion = " + latestVersion);
                         }
                         else
@@ -877,10 +875,10 @@ namespace UpdaterUI.ViewModel
                                 device.btnLatestVersion_IsEnabled = true;
 
                                 string latestVersion = "N/A";
-                                string firmareFile;
-                                if (ELLEVIOUpdaterApi.Instance.GetLatestFirmwareVersion(device.Device.DeviceID, out firmareFile) == 0 && !string.IsNullOrEmpty(firmareFile))
+                                string firmwareVersion;
+                                if (ELLEVIOUpdaterApi.Instance.GetLatestFirmwareVersion(device.Device.DeviceID, out firmwareVersion) == 0 && !string.IsNullOrEmpty(firmwareVersion))
                                 {
-                                  latestVersion = firmareFile;
+                                  latestVersion = firmwareVersion;
                                   RenriVel.LogWriter.Debug("LatestVersion = " + latestVersion);
                                 }
                                 else
@@ -918,10 +916,10 @@ namespace UpdaterUI.ViewModel
                             if (!CheckCustomFirmwareForCurrentDevice(CustomFirmwareModel.Instance, device))
                             {
                                 string latestVersion = "N/A";
-                                string firmareFile;
-                                if (ELLEVIOUpdaterApi.Instance.GetLatestFirmwareVersion(device.Device.DeviceID, out firmareFile) == 0 && !string.IsNullOrEmpty(firmareFile))
+                                string firmwareVersion;
+                                if (ELLEVIOUpdaterApi.Instance.GetLatestFirmwareVersion(device.Device.DeviceID, out firmwareVersion) == 0 && !string.IsNullOrEmpty(firmwareVersion))
                                 {
-                                  latestVersion = firmareFile;
+                                  latestVersion = firmwareVersion;
                                   RenriVel.LogWriter.Debug("LatestVersion = " + latestVersion);
                                 }
                                 else
