@@ -41,7 +41,7 @@ namespace DFU_CLI
         {
             this.engineHandlers = new DFUEngine.Handler[] { this.raise_StartedEvent, this.raise_ProgressEvent, this.raise_CompletedEvent };
             this._Engine = DFUEngine.Create();
-            this.mLsn = DFUEngine.Callback.Create(this.engineHandlers[0], this.engineHandlers[1], this.engineHandlers[2]);
+            this.engineListener = DFUEngine.Callback.Create(this.engineHandlers[0], this.engineHandlers[1], this.engineHandlers[2]);
         }
 
         private unsafe bool IsDeviceConnected(string entryPath)

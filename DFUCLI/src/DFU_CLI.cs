@@ -35,7 +35,7 @@ namespace DFU_CLI
 
         public unsafe void* handle;
         private unsafe DFUEngine* _Engine;
-        private unsafe void* mLsn;
+        private unsafe void* engineListener;
 
         public unsafe delegate void Started(DFUEngine* engine, DFUEngine.Status* status);
         public unsafe delegate void Completed(DFUEngine* engine, DFUEngine.Status* status);
@@ -149,7 +149,7 @@ namespace DFU_CLI
             // The KeepAlive after this call keeps the wrapper reachable until the native call
             // returns. Without it, the finalizer could free the engine while native code still
             // uses it.
-            Module1.aqw(this._Engine, (DFUEngine.Callback*)this.mLsn);
+            Module1.aqw(this._Engine, (DFUEngine.Callback*)this.engineListener);
             System.GC.KeepAlive((object)this);
         }
 
@@ -603,11 +603,11 @@ namespace DFU_CLI
         }
 
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
         {
             // Both branches release the same native engine. Dispose releases it early, and the
             // finalizer releases it if Dispose was never called.
-            if (A_0)
+            if (disposing)
             {
                 this.DestroyEngine();
             }

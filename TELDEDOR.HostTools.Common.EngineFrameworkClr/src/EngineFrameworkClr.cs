@@ -174,7 +174,7 @@ namespace TELDEDOR.HostTools.Common.EngineFrameworkClr
 			}
 		}
 		[SpecialName]
-		protected void raise_Status(object value0, TELDEDOR.HostTools.Common.EngineFrameworkClr.StatusEventArgs value1)
+		protected void raise_Status(object sender, TELDEDOR.HostTools.Common.EngineFrameworkClr.StatusEventArgs e)
 		{
 			// The delegate is copied to a local before the null check, so a subscriber that
 			// unsubscribes on another thread between the check and the call cannot cause a null
@@ -182,16 +182,16 @@ namespace TELDEDOR.HostTools.Common.EngineFrameworkClr
 			TELDEDOR.HostTools.Common.EngineFrameworkClr.MessageHandler.StatusEventHandler handler = this.Status;
 			if (handler != null)
 			{
-				handler(value0, value1);
+				handler(sender, e);
 			}
 		}
 		[SpecialName]
-		protected void raise_Progress(object value0, TELDEDOR.HostTools.Common.EngineFrameworkClr.ProgressEventArgs value1)
+		protected void raise_Progress(object sender, TELDEDOR.HostTools.Common.EngineFrameworkClr.ProgressEventArgs e)
 		{
 			TELDEDOR.HostTools.Common.EngineFrameworkClr.MessageHandler.ProgressEventHandler handler = this.Progress;
 			if (handler != null)
 			{
-				handler(value0, value1);
+				handler(sender, e);
 			}
 		}
 		/// <summary>
@@ -211,12 +211,12 @@ namespace TELDEDOR.HostTools.Common.EngineFrameworkClr
 			}
 		}
 		[SpecialName]
-		protected void raise_Debug(object value0, TELDEDOR.HostTools.Common.EngineFrameworkClr.DebugEventArgs value1)
+		protected void raise_Debug(object sender, TELDEDOR.HostTools.Common.EngineFrameworkClr.DebugEventArgs e)
 		{
 			TELDEDOR.HostTools.Common.EngineFrameworkClr.MessageHandler.DebugEventHandler handler = this.Debug;
 			if (handler != null)
 			{
-				handler(value0, value1);
+				handler(sender, e);
 			}
 		}
 		/// <summary>
@@ -615,9 +615,9 @@ namespace TELDEDOR.HostTools.Common.EngineFrameworkClr
 		/// Native memory is released only when the argument is true, the explicit Dispose path. A
 		/// false call leaves the native handler in place.
 		/// </summary>
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (A_0)
+			if (disposing)
 			{
 				this.DestroyUnmanaged();
 			}
@@ -643,18 +643,18 @@ namespace std
 	internal struct exception_ptr
 	{
 		/// <summary>
-		/// Copies the exception pointer from A_1 into A_0 through the native helper. Both pointers
+		/// Copies the exception pointer from source into target through the native helper. Both pointers
 		/// must refer to valid 8-byte storage.
 		/// </summary>
 		[SpecialName]
-		public static unsafe void Copy(std.exception_ptr* A_0, std.exception_ptr* A_1)
+		public static unsafe void Copy(std.exception_ptr* target, std.exception_ptr* source)
 		{
-			NativeModule.__ExceptionPtrCopy((void*)A_0, (void*)A_1);
+			NativeModule.__ExceptionPtrCopy((void*)target, (void*)source);
 		}
 		[SpecialName]
-		public static unsafe void Destroy(std.exception_ptr* A_0)
+		public static unsafe void Destroy(std.exception_ptr* target)
 		{
-			NativeModule.__ExceptionPtrDestroy((void*)A_0);
+			NativeModule.__ExceptionPtrDestroy((void*)target);
 		}
 	}
 }
@@ -672,12 +672,12 @@ namespace RuntimeSupport
 		[SecuritySafeCritical]
 		internal void AddHandler(EventHandler handler)
 		{
-			bool flag = false;
+			bool lockTaken = false;
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
-				Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+				Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
 				// Prepares the delegate ahead of time so that it can later run inside the
 				// constrained region during unload without needing JIT compilation at that point.
 				RuntimeHelpers.PrepareDelegate(handler);
@@ -687,7 +687,7 @@ namespace RuntimeSupport
 			}
 			finally
 			{
-				if (flag)
+				if (lockTaken)
 				{
 					Monitor.Exit(ModuleUninitializer.@lock);
 				}
@@ -719,12 +719,12 @@ namespace RuntimeSupport
 		[SecurityCritical, PrePrepareMethod]
 		private void SingletonDomainUnload(object source, EventArgs arguments)
 		{
-			bool flag = false;
+			bool lockTaken = false;
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
-				Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+				Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
 				IEnumerator enumerator = this.GetEnumerator();
 				try
 				{
@@ -744,7 +744,7 @@ namespace RuntimeSupport
 			}
 			finally
 			{
-				if (flag)
+				if (lockTaken)
 				{
 					Monitor.Exit(ModuleUninitializer.@lock);
 				}

@@ -29,8 +29,8 @@ namespace Tests
         [Fact]
         public void XmlRoundTripKeepsTheData()
         {
-            var interval = new ConfigOptionValueDescription { Name = "On", Description = "Light on" };
-            var copy = SerializationHelper.DeserializeXmlString<ConfigOptionValueDescription>(SerializationHelper.SerializeObject(interval));
+            var optionValue = new ConfigOptionValueDescription { Name = "On", Description = "Light on" };
+            var copy = SerializationHelper.DeserializeXmlString<ConfigOptionValueDescription>(SerializationHelper.SerializeObject(optionValue));
             Assert.Equal("On", copy.Name);
             Assert.Equal("Light on", copy.Description);
         }

@@ -37,13 +37,13 @@ namespace CydaZo.FirmwareUpdate
             firmwareUpdater.ProgressChanged += this.ProgressChanged;
 
             var timeout = firmwareUpdater.GetMaxUpdateTimeout();
-            var timeoutToken = new CancellationTokenSource(timeout);
+            var timeoutSource = new CancellationTokenSource(timeout);
             
             try
             {
                 // When the updater's maximum timeout expires, the completion source is cancelled,
                 // and the await below turns that into a timeout failure.
-                timeoutToken.Token.Register(() => completionSource.TrySetCanceled());
+                timeoutSource.Token.Register(() => completionSource.TrySetCanceled());
 
                 progressMonitor.ProgressChanged(0, ProgressState.Copying);
 
@@ -89,7 +89,7 @@ namespace CydaZo.FirmwareUpdate
             }
             finally
             {
-                timeoutToken.Dispose();
+                timeoutSource.Dispose();
             }
         }
 

@@ -30,7 +30,7 @@ namespace CydaZo.Output
             int maxFirmwareVersionLength = MaxLength(devices, d => d.FirmwareVersion, DeviceInfoHeader[2]);
             // Protocol IDs are formatted here and again per row; both must use FormatProtocolIds
             // so the measured width matches the printed text.
-            int maxNameProtocolIdLength = MaxLength(devices, d => FormatProtocolIds(d.FirmwareUpdateProtocolIds), DeviceInfoHeader[3]);
+            int maxProtocolIdLength = MaxLength(devices, d => FormatProtocolIds(d.FirmwareUpdateProtocolIds), DeviceInfoHeader[3]);
 
             StringBuilder sb = new StringBuilder();
 
@@ -38,7 +38,7 @@ namespace CydaZo.Output
                 $"{DeviceInfoHeader[0].PadRight(maxNameLength)}{Spacing}" +
                 $"{DeviceInfoHeader[1].PadRight(maxSerialNumberLength)}{Spacing}" +
                 $"{DeviceInfoHeader[2].PadRight(maxFirmwareVersionLength)}{Spacing}" +
-                $"{DeviceInfoHeader[3].PadRight(maxNameProtocolIdLength)}");
+                $"{DeviceInfoHeader[3].PadRight(maxProtocolIdLength)}");
 
             foreach (var device in devices)
             {
@@ -46,7 +46,7 @@ namespace CydaZo.Output
                     $"{device.Name.PadRight(maxNameLength)}{Spacing}" +
                     $"{device.SerialNumber.PadRight(maxSerialNumberLength)}{Spacing}" +
                     $"{device.FirmwareVersion.PadRight(maxFirmwareVersionLength)}{Spacing}" +
-                    $"{FormatProtocolIds(device.FirmwareUpdateProtocolIds).PadRight(maxNameProtocolIdLength)}");
+                    $"{FormatProtocolIds(device.FirmwareUpdateProtocolIds).PadRight(maxProtocolIdLength)}");
             }
 
             return sb.ToString();

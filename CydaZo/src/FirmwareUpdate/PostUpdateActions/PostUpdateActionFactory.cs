@@ -40,7 +40,7 @@ internal class PostUpdateActionFactory : IPostUpdateActionFactory
         {
             new MapUpdateErrorAction(),
             GetSerialNumberUpdateAction(targetDevice),
-            GetWaitForNormalModelAction(targetDevice),
+            GetWaitForNormalModeAction(targetDevice),
             new UpdateStatusMapping(targetDevice, fwuConfiguration.TransferOnly),
         };
 
@@ -63,7 +63,7 @@ internal class PostUpdateActionFactory : IPostUpdateActionFactory
         return new UpdateCsrSerialNumber(logger, serialNumberModifier, fwuConfiguration, targetDevice);
     }
 
-    private IPostUpdateAction GetWaitForNormalModelAction(MatchingDevice targetDevice)
+    private IPostUpdateAction GetWaitForNormalModeAction(MatchingDevice targetDevice)
     {
         return new WaitForDeviceInNormalMode(logger, fwuConfiguration, deviceAwaiter, progressMonitor, targetDevice);
     }
