@@ -28,7 +28,7 @@ namespace ObsaRio
     /// can differ.
     /// </summary>
     public delegate void SetHeadsetConfigurationCallback(
-        int resultCode, int succededDevicesCount, int attemptedDevicesCount, ulong context);
+        int resultCode, int succeededDevicesCount, int attemptedDevicesCount, ulong context);
 
     public delegate void SetHeadsetConfigurationByDeviceCallback(
         int deviceId, int resultCode, ulong context);

@@ -541,7 +541,7 @@ namespace ObsaRio
                                                 LogWriter.Trace("ResetHeadsetConfiguration failed for some devices, return DeviceConfigurationPartialSuccess.");
                                                 result = DeviceServiceOperationResult.DeviceConfigurationPartialSuccess;
                                             }
-                                            WriteConfigurationMetaData.WriteConifgurationTcs.SetResult(result);
+                                            WriteConfigurationMetaData.WriteConfigurationTcs.SetResult(result);
                                         }
                                     }
                                     break;
@@ -587,7 +587,7 @@ namespace ObsaRio
                                             // the pending list is empty.
                                             if (WriteConfigurationMetaData.IsAbortRequested())
                                             {
-                                                WriteConfigurationMetaData.WriteConifgurationTcs.SetResult(DeviceServiceOperationResult.DeviceConfigurationInterrupted);
+                                                WriteConfigurationMetaData.WriteConfigurationTcs.SetResult(DeviceServiceOperationResult.DeviceConfigurationInterrupted);
                                             }
                                             else if (WriteConfigurationMetaData.CancellationToken?.IsCancellationRequested != true)
                                             {
@@ -609,12 +609,12 @@ namespace ObsaRio
                                                         LogWriter.Trace("SetHeadsetConfiguration failed for some devices, return DeviceConfigurationPartialSuccess.");
                                                         result = DeviceServiceOperationResult.DeviceConfigurationPartialSuccess;
                                                     }
-                                                    WriteConfigurationMetaData.WriteConifgurationTcs.SetResult(result);
+                                                    WriteConfigurationMetaData.WriteConfigurationTcs.SetResult(result);
                                                 }
                                             }
                                             else
                                             {
-                                                WriteConfigurationMetaData.WriteConifgurationTcs.SetResult(DeviceServiceOperationResult.DeviceServiceOperationCancelled);
+                                                WriteConfigurationMetaData.WriteConfigurationTcs.SetResult(DeviceServiceOperationResult.DeviceServiceOperationCancelled);
                                             }
                                         }
                                     }
