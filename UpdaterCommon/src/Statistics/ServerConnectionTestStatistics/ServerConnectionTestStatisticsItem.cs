@@ -1,17 +1,23 @@
-/*
- * Carries one server connection test result as a statistics record whose JSON field names are
- * fixed by the JsonProperty attributes. Values are set once through the constructor, and the
- * client id is read from the SDK instance at construction.
- */
 using FenteTro;
 using Newtonsoft.Json;
 
 namespace Updater.Common.Statistics.ServerConnectionTestStatistics
 {
+    /// <summary>
+    /// One connection test report; the JSON names below are the wire format and must not change.
+    /// </summary>
     public class ServerConnectionTestStatisticsItem : IStatisticsItem
     {
-        public ServerConnectionTestStatisticsItem(string productVersion, string productVersionType, int osMajor, int osMinor, bool is64bit,
-                                            string status, string availability, int latency)
+        public ServerConnectionTestStatisticsItem(string productVersion,
+                                                    string productVersionType,
+                                                    int osMajor,
+                                                    int osMinor,
+                                                    bool is64bit,
+                                                    string status,
+                                                    string availability,
+                                                    int latency,
+                                                    string macAddress,
+                                                    string clientIpAddress)
         {
             ProductVersion = productVersion;
             ProductVersionType = productVersionType;
@@ -21,33 +27,35 @@ namespace Updater.Common.Statistics.ServerConnectionTestStatistics
             Status = status;
             Availability = availability;
             Latency = latency;
-            // Read from the SDK at construction rather than passed in, so each instance takes the
-            // id current at that moment.
-            ClientId = ObsaRio.ELLEVIOUpdaterApi.Instance.ClientId.ToString();
+            MacAddress = macAddress;
+            ClientIpAddress = clientIpAddress;
         }
 
         /// <summary>
-        /// Builds a new item from the same test values; its client id is read from the SDK again,
-        /// not copied from this item.
+        /// Builds a new item with the same values; every field is a string, int or bool, so nothing
+        /// is shared that can change.
         /// </summary>
         public IStatisticsItem Copy()
         {
-            return new ServerConnectionTestStatisticsItem(ProductVersion, ProductVersionType, OsMajorVersion, OsMinorVersion, Is64Bit, Status, Availability, Latency);
+            return new ServerConnectionTestStatisticsItem(ProductVersion,
+                                                        ProductVersionType,
+                                                        OsMajorVersion,
+                                                        OsMinorVersion,
+                                                        Is64Bit,
+                                                        Status,
+                                                        Availability,
+                                                        Latency,
+                                                        MacAddress,
+                                                        ClientIpAddress);
         }
 
-        /// <summary>
-        /// These names form the JSON sent to the statistics endpoint, so renaming one changes the
-        /// payload the server receives.
-        /// </summary>
         [JsonProperty("product_version")]
         public string ProductVersion { get; private set; }
-
         [JsonProperty("product_version_type")]
         public string ProductVersionType { get; private set; }
 
         [JsonProperty("os_version_major")]
         public int OsMajorVersion { get; private set; }
-
         [JsonProperty("os_version_minor")]
         public int OsMinorVersion { get; private set; }
 
@@ -63,7 +71,13 @@ namespace Updater.Common.Statistics.ServerConnectionTestStatistics
         [JsonProperty("latency")]
         public int Latency { get; private set; }
 
-        [JsonProperty("clientId")]
-        public string ClientId { get; private set; }
+        [JsonProperty("mac_address")]
+        public string MacAddress { get; private set; }
+
+        /// <summary>
+        /// Always sent empty by the connection checker.
+        /// </summary>
+        [JsonProperty("client_ip_address")]
+        public string ClientIpAddress { get; private set; }
     }
 }

@@ -1,33 +1,37 @@
-/*
- * Posts connection test statistics to a fixed reporting URL through the shared web proxy service.
- * A single instance is created lazily and reached through Instance.
- */
 using FenteTro;
-using System.Collections.Generic;
-using Updater.Common.ServerInteraction;
-using Updater.Common.ServerInteraction.WebProxy;
-using ELLEVIOUtils;
 
 namespace Updater.Common.Statistics.ServerConnectionTestStatistics
 {
-    public class ServerConnectionTestStatisticsService
+    /// <summary>
+    /// Lazily created singleton posting to API_URL.
+    /// </summary>
+    public class ServerConnectionTestStatisticsService : StatisticsService<ServerConnectionTestStatisticsItem>
     {
+        /// <summary>
+        /// The ELLEVIO_STATISTICS_URL setting, when present, points the reports at another server.
+        /// </summary>
+        private static readonly string API_URL = System.Environment.GetEnvironmentVariable("ELLEVIO_STATISTICS_URL") ?? "https://updates.example/SpeedTest/SpeedTestReport";
+
+        #region[Private-properties]
+
         private static ServerConnectionTestStatisticsService _Instance;
-        private static readonly string API_URL = "https://speedtest.updates.example/SpeedTest/SpeedTestReport";
         private static readonly object _SyncLock = new object();
 
-        private ServerConnectionTestStatisticsService()
-        {
+        #endregion
 
+        /// <summary>
+        /// The second base argument, 1, is passed on unchanged to StatisticsService.
+        /// </summary>
+        private ServerConnectionTestStatisticsService():base(API_URL, 1)
+        {
         }
 
         public static ServerConnectionTestStatisticsService Instance
         {
             get
             {
-                // Double-checked locking: the outer test skips the lock once the instance exists,
-                // and the inner one stops two threads that both saw null from creating two
-                // instances.
+                // Double-checked locking makes only one instance get built when several threads
+                // ask at once.
                 if (_Instance == null)
                 {
                     lock (_SyncLock)
@@ -38,18 +42,8 @@ namespace Updater.Common.Statistics.ServerConnectionTestStatistics
                         }
                     }
                 }
-
                 return _Instance;
             }
         }
-
-        public void SendStatistics(ServerConnectionTestStatisticsItem stats)
-        {
-            // The payload is a JSON array even for one record, so the single item is wrapped in a
-            // list.
-            var serialized = JsonHelper.SerializeObject(new List<ServerConnectionTestStatisticsItem>() { stats });
-            WebProxyService.Instance.ProxyRequest(API_URL, "POST", serialized);
-        }
-
     }
 }
