@@ -505,12 +505,13 @@ namespace DFU_CLI
             if (state == 4 || state == 7)
             {
                 // The upper three bytes of the first 32-bit word give the wait in milliseconds;
-                // for a word of 0x0001F400 the shift gives 0x1F4, a 500 ms sleep. Once this second
-                // poll succeeds the method returns Success whatever state it reports.
+                // for a word of 0x0001F400 the shift gives 0x1F4, a 500 ms sleep. A failed second
+                // poll is passed up; a successful one gives Success unless it reports state 10.
                 Module1.Sleep(*(uint*)status >> 8);
-                if (this.GetStatus(entryPath, status) == ResultCode.Success)
+                result = this.GetStatus(entryPath, status);
+                if (result != ResultCode.Success || *((byte*)status + 4) != 10)
                 {
-                    return ResultCode.Success;
+                    return result;
                 }
             }
 

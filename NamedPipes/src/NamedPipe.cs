@@ -146,7 +146,7 @@ namespace NamedPipes
                     FireOnPipeMessage("Waiting for client connection...", Severity.Info);
                     LogWriter.Debug(PipeName + ": Waiting for client connection...\n");
                     PipeSecurity ps = new PipeSecurity();
-                    SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                    SecurityIdentifier sid = WindowsIdentity.GetCurrent().User;
                     ps.AddAccessRule(new
                     PipeAccessRule(sid, PipeAccessRights.ReadWrite, AccessControlType.Allow));
                     NamedPipeServerStream namedPipeserverStream = new NamedPipeServerStream(PipeName,

@@ -50,6 +50,7 @@ namespace ObsaRio
                                                                                         bool isReportOnly = false)
         {
             LogWriter.Trace("Entering...");
+            bool configurationClaimed = false;
             try
             {
                 // The token is nullable, so with no token every cancellation check here is
@@ -69,7 +70,8 @@ namespace ObsaRio
 
                 // A false return means another write already holds the configuration state; the
                 // callbacks, configuration, context and token are handed over with the claim.
-                if (!SetConfigurationInProgress(deviceCallback, configuration, context, token))
+                configurationClaimed = SetConfigurationInProgress(deviceCallback, configuration, context, token);
+                if (!configurationClaimed)
                 {
                     LogWriter.Error(string.Format("Unable to start configuration for device ID={0} - another configuration is already in progress.", deviceId));
                     callback?.Invoke(ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationWriteInProgress.ToSdkOperationResult(), 0, 0, context);
@@ -226,8 +228,12 @@ namespace ObsaRio
             }
             finally
             {
-                // Runs on every exit, including the early refusals before the claim succeeded.
-                ResetIsConfigurationInProgress();
+                // Frees the configuration state only if this call claimed it; an early refusal
+                // leaves the claim of the operation that holds it.
+                if (configurationClaimed)
+                {
+                    ResetIsConfigurationInProgress();
+                }
                 LogWriter.Trace("Exiting...");
             }
         }
@@ -245,6 +251,7 @@ namespace ObsaRio
                                                                                         bool isReportOnly = false)
         {
             LogWriter.Trace("Entering...");
+            bool configurationClaimed = false;
             try
             {
                 token?.ThrowIfCancellationRequested();
@@ -258,7 +265,8 @@ namespace ObsaRio
 
                 token?.ThrowIfCancellationRequested();
 
-                if (!SetConfigurationInProgress(deviceCallback, ResetConfigurationString, context, token))
+                configurationClaimed = SetConfigurationInProgress(deviceCallback, ResetConfigurationString, context, token);
+                if (!configurationClaimed)
                 {
                     LogWriter.Error(string.Format("Unable to start configuration reset for device ID={0} - another configuration is already in progress.", deviceId));
                     callback?.Invoke(ELLEVIOEnums.DeviceServiceOperationResult.DeviceConfigurationWriteInProgress.ToSdkOperationResult(), 0, 0, context);
@@ -330,7 +338,9 @@ namespace ObsaRio
 
                 if (result != ELLEVIOEnums.DeviceServiceOperationResult.DeviceServiceOperationCancelled)
                 {
-                    // The total is the size of the product group.
+                    // The success count comes from WriteConfigurationMetaData.Results; the total is
+                    // the size of the product group.
+                    numOfResetWrites = WriteConfigurationMetaData.Results.Count(r => r == ELLEVIOEnums.DeviceServiceOperationResult.Success);
                     callback?.Invoke(result.ToSdkOperationResult(), numOfResetWrites, devices.Count(), context);
                 }
 
@@ -349,9 +359,12 @@ namespace ObsaRio
             }
             finally
             {
-                // Frees the configuration state on every exit, so a later set or reset can claim
-                // it.
-                ResetIsConfigurationInProgress();
+                // Frees the configuration state on every exit after this call claimed it, so a
+                // later set or reset can claim it.
+                if (configurationClaimed)
+                {
+                    ResetIsConfigurationInProgress();
+                }
                 LogWriter.Trace("Exiting...");
             }
         }
@@ -364,7 +377,8 @@ namespace ObsaRio
         /// Takes the head of WriteConfigurationMetaData.Devices and asks it to switch to classic
         /// DFU. A successful switch returns with the device still at the head of the queue. A
         /// failed switch removes it, sets it to Idle and recurses to the next device, so the
-        /// recursion is at most as deep as the queue. Exceptions are logged and not rethrown.
+        /// recursion is at most as deep as the queue. Exceptions are logged and not rethrown; they
+        /// complete the shared source with UnknownError.
         /// </summary>
         void ClassicDFUStartConfigureNext()
         {
@@ -411,6 +425,7 @@ namespace ObsaRio
             {
                 LogWriter.Error("Exception caught while trying to configure next classic DFU device");
                 LogWriter.Error(RenriVel.LogWriter.GetExceptionString(e));
+                WriteConfigurationMetaData.WriteConfigurationTcs?.TrySetResult(ELLEVIOEnums.DeviceServiceOperationResult.UnknownError);
             }
             finally
             {

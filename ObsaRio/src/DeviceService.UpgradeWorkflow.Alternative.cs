@@ -282,6 +282,7 @@ namespace ObsaRio
                         case ModeType.HID_5126:
                             StartHIDDFUUpgrade(resultMultipleDevices, firmwareFilePath, statusCallBack, finishCallback, upgradeDeviceCancelTokenSource, context);
                             break;
+                        case ModeType.HID_8670:
                         case ModeType.CLASSIC_DFU:
                             StartClassicDFUUpgrade(resultMultipleDevices, statusCallBack, finishCallback, context, firmwareFilePath, externalFlashFirmwareFilePath, efSettings);
                             break;

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using ELLEVIOUtils;
@@ -126,6 +127,31 @@ namespace Tests.ObsaRio
         {
             Initialize();
             Assert.Equal((int)SdkErrorCodes.ForbiddenInOfflineMode, ELLEVIOUpdaterApi.Instance.GetNotifications((code, json, context) => { }, 4));
+        }
+
+        [Fact]
+        public void ARefusedConfigurationWriteLeavesTheRunningOneItsClaim()
+        {
+            Initialize();
+            var service = typeof(ELLEVIOUpdaterApi).Assembly.GetType("ObsaRio.DeviceService");
+            // A configuration write is running: it holds the claim.
+            Assert.True((bool)service.GetMethod("SetConfigurationInProgress", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null, "{}", 1UL, null }));
+            try
+            {
+                // Each refused set or reset must leave the claim, so the next one is refused too.
+                for (var i = 0; i < 3; i++)
+                {
+                    var refused = new TaskCompletionSource<int>();
+                    SetHeadsetConfigurationCallback callback = (code, succeeded, total, context) => refused.TrySetResult(code);
+                    Assert.Equal(0, i == 1 ? ELLEVIOUpdaterApi.Instance.ResetHeadsetConfiguration(1, null, callback, 8) : ELLEVIOUpdaterApi.Instance.SetHeadsetConfiguration(1, "{}", null, callback, 8));
+                    Assert.True(refused.Task.Wait(10000));
+                    Assert.Equal((int)SdkErrorCodes.DeviceConfigurationWriteInProgress, refused.Task.Result);
+                }
+            }
+            finally
+            {
+                service.GetMethod("ResetIsConfigurationInProgress").Invoke(null, null);
+            }
         }
 
         [Fact]

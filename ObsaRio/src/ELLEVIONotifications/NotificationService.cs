@@ -242,7 +242,8 @@ namespace ObsaRio.ELLEVIONotifications
 
         /// <summary>
         /// Cancels and disposes every token registered under this context, so duplicate keys are
-        /// all handled; a context with no entries still returns Success.
+        /// all handled, then hands the context on to the data server, which holds the tokens of
+        /// the requests that GetNotificationsAsync dispatched.
         /// </summary>
         public GeneralOperationResult CancelAsyncCallback(ulong context)
         {
@@ -262,7 +263,7 @@ namespace ObsaRio.ELLEVIONotifications
                     _CancellationTokens.RemoveAll(t => t.Key == context);
                 }
 
-                return GeneralOperationResult.Success;
+                return _DataServerService.CancelAsyncCallback(context);
             }
             catch (Exception exception)
             {

@@ -280,7 +280,7 @@ namespace Updater.Common.ServerInteraction
             {
                 if (AvailableUpdate != null)
                 {
-                    if (!string.IsNullOrEmpty(AvailableUpdate.URLApplicationUpdate) && Uri.IsWellFormedUriString(AvailableUpdate.URLApplicationUpdate, UriKind.RelativeOrAbsolute))
+                    if (!string.IsNullOrEmpty(AvailableUpdate.URLApplicationUpdate) && Uri.TryCreate(AvailableUpdate.URLApplicationUpdate, UriKind.Absolute, out Uri updateUri) && updateUri.Scheme == Uri.UriSchemeHttps)
                     {
                         LogWriter.Trace("Entering..");
 
